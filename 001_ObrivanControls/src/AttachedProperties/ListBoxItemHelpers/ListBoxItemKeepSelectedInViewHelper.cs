@@ -1,0 +1,51 @@
+using System.Windows;
+using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
+
+namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
+{
+    /// <summary>
+    /// Brings a ListBoxItem into view each time it becomes selected.
+    /// </summary>
+    internal class ListBoxItemKeepSelectedInViewHelper : KeepSelectedInViewHelper<System.Windows.Controls.ListBoxItem>
+    {
+        public ListBoxItemKeepSelectedInViewHelper(System.Windows.Controls.ListBoxItem treeItem)
+            : base(treeItem)
+        {
+        }
+
+        private void listItem_SelectedChanged(object sender, RoutedEventArgs arg)
+        {
+            // Selected is routed, so OriginalSource is used to act on the item that was actually
+            // selected.
+            var item = arg.OriginalSource as System.Windows.Controls.ListBoxItem;
+
+            var vmItem = item.DataContext as Core.ViewModelItem;
+
+            if (item.IsSelected)
+            {
+                // Items bound to a ViewModelItem use the delayed path from the base class; any
+                // other item is scrolled into view at once.
+                if (vmItem != null)
+                {
+                    DelayedBringIntoView();
+                }
+                else
+                {
+                    item.BringIntoView();
+                }
+            }
+        }
+
+        public override void HookupSelectionEvents(System.Windows.Controls.ListBoxItem item)
+        {
+            item.AddHandler(System.Windows.Controls.ListBoxItem.SelectedEvent, new RoutedEventHandler(listItem_SelectedChanged));
+        }
+
+        public override void UnHookupSelectionEvents(System.Windows.Controls.ListBoxItem item)
+        {
+            // RemoveHandler matches by target method, so a fresh delegate removes the one added in
+            // HookupSelectionEvents.
+            item.RemoveHandler(System.Windows.Controls.ListBoxItem.SelectedEvent, new RoutedEventHandler(listItem_SelectedChanged));
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Windows;
+using Obrivan.Controls.AttachedProperties.Helpers;
+
+namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
+{
+    /// <summary>
+    /// Adds a selection helper to a ListBoxItem each time the property changes.
+    /// </summary>
+    class ViewModelSelection : PropertyHelpersBase<System.Windows.Controls.ListBoxItem>
+    {
+        public static void PropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var listBoxItem = d as System.Windows.Controls.ListBoxItem;
+
+            // The helper is not stored anywhere; it stays alive through whatever its base class
+            // subscribes to.
+            var listBoxItemViewModelSelectionHelper = new ListBoxItemViewModelSelectionHelper(listBoxItem);
+        }
+    }
+}

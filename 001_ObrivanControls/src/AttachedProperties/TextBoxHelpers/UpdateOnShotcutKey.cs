@@ -1,0 +1,16 @@
+using Obrivan.Controls.AttachedProperties.Helpers;
+using System.Windows.Controls;
+using System.Windows;
+
+namespace Obrivan.Controls.AttachedProperties.TextBoxHelpers
+{
+    class UpdateOnShotcutKey : PropertyHelpersBase<System.Windows.Controls.TextBox>
+    {
+        /// <summary>
+        /// Nothing is subscribed, so the attached value is stored but changes no behaviour.
+        /// </summary>
+        public static void PropertyChanged( DependencyObject d , DependencyPropertyChangedEventArgs e )
+        {
+        }
+    }
+}

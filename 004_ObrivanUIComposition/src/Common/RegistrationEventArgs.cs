@@ -1,0 +1,71 @@
+using System;
+using Microsoft.Practices.Unity;
+
+namespace Obrivan.UIComposition.Common
+{
+    /// <summary>
+    /// Each subclass of RegistrationEventArgs fixes one of these values in its constructor.
+    /// </summary>
+    public enum RegistrationAction
+    {
+        Registering,
+        Registered,
+        Unregistering,
+        Unregistered,
+    }
+
+    public class RegistrationEventArgs : EventArgs
+    {
+        public RegistrationEventArgs(IMetadataOwner owner)
+        {            
+            Owner = owner;
+        }
+
+        public IMetadataOwner Owner { get; private set; }
+        /// <summary>
+        /// Settable after construction and null until whoever raises the event assigns it.
+        /// </summary>
+        public IUnityContainer Container { get; set; }
+        /// <summary>
+        /// A plain RegistrationEventArgs reads Registering here, the default value 0, because only
+        /// subclasses assign Action.
+        /// </summary>
+        public RegistrationAction Action { get; protected set; }
+    }
+
+    public class RegisteringEventArgs : RegistrationEventArgs
+    {
+        public RegisteringEventArgs(IMetadataOwner owner)
+            : base(owner)
+        {
+            Action = RegistrationAction.Registering;
+        }
+    }
+
+    public class UnregisteringEventArgs : RegistrationEventArgs
+    {
+        public UnregisteringEventArgs(IMetadataOwner owner)
+            : base(owner)
+        {
+            Action = RegistrationAction.Unregistering;
+        }
+    }
+    public class UnregisteredEventArgs : RegistrationEventArgs
+    {
+        public UnregisteredEventArgs(IMetadataOwner owner)
+            : base(owner)
+        {
+            Action = RegistrationAction.Unregistered;
+        }
+    }
+
+    public class RegisteredEventArgs : RegistrationEventArgs
+    {
+        public RegisteredEventArgs(IMetadataOwner owner)
+            : base(owner)
+        {
+            Action = RegistrationAction.Registered;
+        }
+    }
+
+}

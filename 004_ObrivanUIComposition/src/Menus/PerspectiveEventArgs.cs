@@ -1,0 +1,21 @@
+using System;
+using Microsoft.Practices.Composite.Events;
+using Microsoft.Practices.Composite;
+
+namespace Obrivan.UIComposition.Menus
+{
+    /// <summary>
+    /// Carries the perspective type that became active.
+    /// </summary>
+    public class PerspectiveEventArgs: EventArgs
+    {
+        public PerspectiveEventArgs(
+                    Type perspective)
+        {
+            Perspective = perspective;
+        }
+
+        public Type Perspective { get; private set; }
+    }
+
+}

@@ -1,0 +1,20 @@
+using System;
+using Microsoft.Practices.Unity;
+
+namespace Obrivan.UIComposition.Paneling.Definitions
+{
+    public interface IExtenderDefinition
+    {
+        void RegisterExtender(IUnityContainer container);
+
+        /// <summary>
+        /// Lets callers test a requested extender type before calling CreateExtender.
+        /// </summary>
+        bool IsExtenderSupported(Type requestedExtenderType);
+
+        object CreateExtender();
+
+        Type Context { get; }
+        Type ViewModel { get; }
+    }
+}

@@ -1,0 +1,6 @@
+using Obrivan.Contracts;
+using Microsoft.Practices.Unity;
+
+namespace Obrivan.UIComposition.Paneling.Definitions
+{
+}

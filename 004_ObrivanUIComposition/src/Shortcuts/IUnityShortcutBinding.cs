@@ -1,0 +1,9 @@
+using Microsoft.Practices.Unity;
+
+namespace Obrivan.UIComposition.Shortcuts
+{
+    public interface IUnityShortcutBinding
+    {
+        IUnityContainer UnityContainer { get; set; }
+    }
+}

@@ -1,0 +1,17 @@
+namespace Obsidian.Events
+{
+    using System;
+    using Obrivan.CAL.Selection;
+
+
+    /// <summary>
+    /// Holds the currently selected perspective, identified by its Type.
+    /// </summary>
+    public class SelectedPerspective : SingleSelection<Type>
+    {
+        #region Ctor
+        #endregion
+    }
+	
+	
+}

@@ -1,0 +1,12 @@
+using Obsidian.Solution;
+using Obrivan.CAL.Selection;
+
+namespace Obsidian.Events
+{
+    /// <summary>
+    /// Selection holding the solution currently being edited.
+    /// </summary>
+    public class SelectedSolution : SingleSelection<LightSaberSolution>
+    {
+    }
+}
