@@ -2,13 +2,6 @@ using ObriVan.Core.Services;
 
 namespace ObriVan.Core.Models;
 
-public enum BarcodeContentMode
-{
-    Any,
-    Alphanumeric,
-    DigitsOnly
-}
-
 /// <summary>Shipping-label barcode rule with courier detection and guarded multi-frame confirmation.</summary>
 public sealed record BarcodeScanRule(
     BarcodeContentMode ContentMode = BarcodeContentMode.Any,
@@ -22,7 +15,7 @@ public sealed record BarcodeScanRule(
     /// </summary>
     private static readonly char[] PrefixSeparators = [',', ';', '，', '；', '\r', '\n'];
     private readonly BarcodeRuleKind _kind = BarcodeRuleKind.OwnCodes;
-    private readonly OwnCodeCheck _ownCheck = OwnCodeCheck.None;
+    private readonly OwnCodeCheck _ownCheck = OwnCodeCheck.Rules;
     private readonly IReadOnlyList<string> _disabledCouriers = Array.Empty<string>();
     private readonly bool _acceptOtherCouriers;
     private readonly IReadOnlyList<string> _samples = Array.Empty<string>();
@@ -62,7 +55,7 @@ public sealed record BarcodeScanRule(
 
         // Courier mode returns early, so length, content and prefix settings have no effect on
         // courier codes.
-        if (Kind == BarcodeRuleKind.CourierCodes)
+        if (Kind == BarcodeRuleKind.CourierLabels)
         {
             return CourierLabelCatalog.Accepts(
                 normalized, symbology, DisabledCouriers, AcceptOtherCouriers)

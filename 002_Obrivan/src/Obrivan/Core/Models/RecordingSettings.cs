@@ -119,13 +119,13 @@ public sealed record RecordingSettings
         OutputFramesPerSecond * KeyFrameIntervalSeconds;
 
     /// <summary>
-    /// A stored AudioMode of None with AudioEnabled true is read as SystemMicrophone, so settings
+    /// A stored AudioMode of Muted with AudioEnabled true is read as SystemMicrophone, so settings
     /// that only set the flag still record audio. Derived properties are excluded from JSON so only
     /// the source fields are saved.
     /// </summary>
     [JsonIgnore]
     public RecordingAudioMode EffectiveAudioMode =>
-        AudioMode == RecordingAudioMode.None && AudioEnabled
+        AudioMode == RecordingAudioMode.Muted && AudioEnabled
             ? RecordingAudioMode.SystemMicrophone
             : AudioMode;
 
@@ -139,7 +139,7 @@ public sealed record RecordingSettings
 
     [JsonIgnore]
     public bool HasAudio =>
-        EffectiveAudioMode != RecordingAudioMode.None;
+        EffectiveAudioMode != RecordingAudioMode.Muted;
 
     /// <summary>
     /// A new rule object is built on every read, so callers should hold the result rather than

@@ -5,7 +5,7 @@ namespace ObriVan.Core.Services;
 public static class RecordingFilePolicy
 {
     public static bool ShouldPromptForDuplicate(DuplicateOrderPolicy policy, bool duplicateExists)
-        => duplicateExists && policy != DuplicateOrderPolicy.AlwaysCreateSeparate;
+        => duplicateExists && policy != DuplicateOrderPolicy.DirectRecord;
 
     // Matches the MP4 suffix a recording carries for a tracking number, in the
     // output directory and all its subdirectories.

@@ -14,7 +14,7 @@ public static class SequentialOrderRecordingPolicy
         string? currentOrder,
         string? scannedOrder)
     {
-        if (workflowMode is not (WorkflowMode.Order or WorkflowMode.Cash) || !isRecording)
+        if (workflowMode is not (WorkflowMode.Shipping or WorkflowMode.Return) || !isRecording)
             return false;
 
         // Codes are trimmed and compared case-insensitively, so " ab12 " and "AB12" count as the
