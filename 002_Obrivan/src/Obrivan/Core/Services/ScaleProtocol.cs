@@ -75,10 +75,10 @@ public sealed partial class ScaleProtocol
         var chars = text.ToCharArray();
         Array.Reverse(chars);
         var normal = new string(chars);
-        // After reversal a leading minus ends up at the end, so it is stripped and applied
-        // separately.
-        var negative = normal.EndsWith('-');
-        return double.TryParse(normal.TrimEnd('-'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value)
+        // A minus sent after the reversed digits ends up in front after reversal (and one sent
+        // before them at the end), so it is stripped and applied separately.
+        var negative = normal.StartsWith('-') || normal.EndsWith('-');
+        return double.TryParse(normal.Trim('-'), NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value)
             && value <= MaxKilograms
             ? new ScaleReading(negative ? -value : value)
             : null;
