@@ -5,7 +5,7 @@ using Obrivan.UIComposition.ContextMenus;
 using Obrivan.UIComposition.Shortcuts;
 using Obrivan.Utils;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition
 {

@@ -1,5 +1,5 @@
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections;
 using System.Collections.Generic;

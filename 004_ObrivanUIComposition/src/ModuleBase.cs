@@ -3,7 +3,7 @@ using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition.Paneling;
 using Microsoft.Practices.Composite.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using Obrivan.Data;
 using Obrivan.UIComposition.Common;

@@ -6,7 +6,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using System.Windows;
 using JalsaLor.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obsidian.Resources;
 using Obsidian.Services;
 using Obsidian.Services.Hid;

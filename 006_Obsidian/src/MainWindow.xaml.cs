@@ -2,13 +2,12 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Practices.Composite.UnityExtensions;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition.Paneling;
 using Obrivan.UIComposition.Shortcuts;
 using Obrivan.UIComposition.ToolBars;
-using Microsoft.Practices.Composite.Presentation.Regions;
 using Obsidian.Services;
 namespace Obsidian {
 	public partial class MainWindow : Window {

@@ -10,7 +10,7 @@ using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Shortcuts;
 using Obrivan.UIComposition.ToolBars;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obsidian.Commands;
 using Obsidian.Events;
 using Obsidian.Resources;

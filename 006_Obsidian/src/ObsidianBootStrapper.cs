@@ -1,7 +1,7 @@
 using Obrivan.UIComposition;
 using Microsoft.Practices.Composite.Modularity;
 using Microsoft.Practices.Composite.UnityExtensions;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.ComponentModel;
 using System.Windows;
 

@@ -50,10 +50,10 @@ namespace Obrivan.Controls.AttachedProperties
         private static void OnClick(object sender, EventArgs args)
         {
             var button = sender.SafeCast<System.Windows.Controls.Button>("Click handler only available on Button");
-            FrameworkElement parent = button;
+            System.Windows.FrameworkElement parent = button;
             while (parent != null && parent.ContextMenu == null)
             {
-                parent = parent.Parent as FrameworkElement;
+                parent = parent.Parent as System.Windows.FrameworkElement;
             }
             // With no menu anywhere up the chain the click does nothing.
             if (parent == null) return;

@@ -123,7 +123,7 @@ namespace Obrivan.Controls.AttachedProperties
 
         public static void SearchChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var txt = d.SafeCast<TextBox>(SearchProperty);
+            var txt = d.SafeCast<System.Windows.Controls.TextBox>(SearchProperty);
             var cmd = e.NewValue as ICommand;
             if (cmd != null)
             {
@@ -158,7 +158,7 @@ namespace Obrivan.Controls.AttachedProperties
 
         static void txt_TextChanged(object sender, TextChangedEventArgs e)
         {
-            var txt = sender.SafeCast<TextBox>("Textbox handler must be registered on a text box");
+            var txt = sender.SafeCast<System.Windows.Controls.TextBox>("Textbox handler must be registered on a text box");
             // The command is read again at event time, so a command swapped in later is used
             // without re-subscribing.
             var cmd = GetSearch(txt);
@@ -416,7 +416,7 @@ namespace Obrivan.Controls.AttachedProperties
         }
 
         private static readonly HashSet<Type> PreviewInputBindingsExceptedSource 
-            = new HashSet<Type> { typeof(TextBox) };
+            = new HashSet<Type> { typeof(System.Windows.Controls.TextBox) };
 
         public static void RegisterExceptedPreviewInputBindingsSource(Type t)
         {
@@ -474,7 +474,7 @@ namespace Obrivan.Controls.AttachedProperties
 
         public static void CopyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var ctrl = d as FrameworkElement;
+            var ctrl = d as System.Windows.FrameworkElement;
             if (ctrl == null) return;
             // Unhooking before hooking keeps exactly one handler when one command replaces
             // another.
@@ -520,7 +520,7 @@ namespace Obrivan.Controls.AttachedProperties
 
         public static void PasteChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            var ctrl = d as FrameworkElement;
+            var ctrl = d as System.Windows.FrameworkElement;
             if (ctrl == null) return;
             // Unhooking before hooking keeps exactly one handler when one command replaces
             // another.

@@ -68,15 +68,15 @@ namespace Obrivan.Controls.AttachedProperties
         /// elements inside the template can find the host by walking up the visual tree.
         /// </summary>
         public static readonly DependencyProperty AttachedContentHostProperty = DependencyProperty.RegisterAttached(
-            "AttachedContentHost", typeof(ItemsControl), typeof(Control), new UIPropertyMetadata()
+            "AttachedContentHost", typeof(System.Windows.Controls.ItemsControl), typeof(Control), new UIPropertyMetadata()
             );
 
-        public static ItemsControl GetAttachedContentHost(DependencyObject obj)
+        public static System.Windows.Controls.ItemsControl GetAttachedContentHost(DependencyObject obj)
         {
-            return (ItemsControl)obj.CheckedGetValue(AttachedContentHostProperty);
+            return (System.Windows.Controls.ItemsControl)obj.CheckedGetValue(AttachedContentHostProperty);
         }
 
-        public static void SetAttachedContentHost(DependencyObject obj, ItemsControl value)
+        public static void SetAttachedContentHost(DependencyObject obj, System.Windows.Controls.ItemsControl value)
         {
             obj.CheckedSetValue(AttachedContentHostProperty, value);
         }

@@ -9,6 +9,6 @@ namespace Obrivan.Controls.AttachedProperties {
 	public class RectangleSelectionEventArgs : RoutedEventArgs {
 		public RectangleSelectionEventArgs(RoutedEvent routedEvent) : base(routedEvent) {
 		}
-		public IEnumerable<FrameworkElement> SelectedItems { get;internal set; }
+		public IEnumerable<System.Windows.FrameworkElement> SelectedItems { get;internal set; }
 	}
 }

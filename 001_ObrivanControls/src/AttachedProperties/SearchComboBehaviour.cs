@@ -119,7 +119,7 @@ namespace Obrivan.Controls.AttachedProperties
 		/// </summary>
 		protected virtual void OnLoaded(object sender, RoutedEventArgs e)
 		{
-			TextBox = Owner.Template.FindName("PART_SearchText", Owner) as TextBox;
+			TextBox = Owner.Template.FindName("PART_SearchText", Owner) as System.Windows.Controls.TextBox;
 			ListBox = Owner.Template.FindName("PART_SearchResults", Owner) as System.Windows.Controls.Primitives.Selector;
 			
 			if (TextBox != null)
@@ -184,7 +184,7 @@ namespace Obrivan.Controls.AttachedProperties
 
 		#region Properties
 		public System.Windows.Controls.ComboBox Owner { get; set; }
-		public TextBox TextBox { get; set; }
+		public System.Windows.Controls.TextBox TextBox { get; set; }
 		public System.Collections.IEnumerable SearchResultItems
 		{
 			get { return (IEnumerable)GetValue(SearchResultItemsProperty); }

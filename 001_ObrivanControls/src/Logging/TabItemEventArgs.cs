@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Windows.Controls;
 
 namespace Obrivan.Controls.Logging
 {

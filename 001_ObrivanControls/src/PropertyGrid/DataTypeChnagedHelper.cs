@@ -6,7 +6,6 @@ namespace Obrivan.Controls.PropertyGrid
 
     using Obrivan.Utils;
 
-    using global::Obrivan.Controls.ValueSetter;
 
     /// <summary>
     /// Attached to a container to re-select its style or template when its item raises

@@ -1,16 +1,9 @@
 using System.Windows;
 using System.Windows.Controls;
-using Obrivan.Business;
 using Obrivan.Core;
 using Obrivan.Dependency;
-using Obrivan.Dependency.Behaviors;
-using Obrivan.Dependency.Core;
-using Obrivan.Messages;
 using Obrivan.Utils;
-using NCalc;
 using System.ComponentModel;
-using Obrivan.Core.Serialization;
-using Obrivan.Dependency.Expressions;
 
 namespace Obrivan.Controls.PropertyGrid
 {

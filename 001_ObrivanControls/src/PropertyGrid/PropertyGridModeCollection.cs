@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using Obrivan.Core;
 using Obrivan.Dependency;
-using Obrivan.Dependency.Core;
 
 namespace Obrivan.Controls.PropertyGrid
 {

@@ -20,7 +20,7 @@ namespace Obrivan.UIComposition.Commanding
         public MetadataCollection Metadata { get; set; }
 
         public void OwnerRegistered(
-              Microsoft.Practices.Unity.IUnityContainer container, object newOwner)
+              Unity.IUnityContainer container, object newOwner)
         {
             container = container.AssertParameterNotNull("container");
             newOwner = newOwner.AssertParameterNotNull("newOwner");
@@ -34,7 +34,7 @@ namespace Obrivan.UIComposition.Commanding
 
         }
 
-        public void Overridden(Microsoft.Practices.Unity.IUnityContainer container, object oldOwner)
+        public void Overridden(Unity.IUnityContainer container, object oldOwner)
         {
             container = container.AssertParameterNotNull("container");
 

@@ -6,7 +6,7 @@ namespace Obrivan.UIComposition.Commanding
     using System.Reflection;
     using System.Reflection.Emit;
     using Microsoft.Practices.Composite.Events;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Obrivan.Utils;
 
     internal class CommandContainerOverrideClassCreator
@@ -15,7 +15,7 @@ namespace Obrivan.UIComposition.Commanding
         private static readonly ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule("CmdsModule");
 
         private static int UniqueId;
-        private static MethodInfo resolveGenericMethod = typeof(IUnityContainer).GetMethod("Resolve", new Type[] { });
+        private static MethodInfo resolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
         private static MethodInfo getEventMethod = typeof(IEventAggregator).GetMethod("GetEvent");
         private static MethodInfo getCommmandMethod = typeof(UICommandManager).GetMethod("GetCommand");
 
@@ -183,7 +183,7 @@ namespace Obrivan.UIComposition.Commanding
 
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldfld, unityFiled);
-            il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(srvProp.PropertyType));
+            il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(srvProp.PropertyType));
             il.Emit(OpCodes.Stloc, previousValue);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldloc, previousValue);
@@ -249,10 +249,10 @@ namespace Obrivan.UIComposition.Commanding
             // An interface type is resolved directly from the container. Any other type is treated
             // as an event type and obtained through GetEvent<T>().
             if (selProp.PropertyType.IsInterface)
-                il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(selProp.PropertyType));
+                il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(selProp.PropertyType));
             else
             {
-                il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
+                il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
                 il.Emit(OpCodes.Callvirt, getEventMethod.MakeGenericMethod(selProp.PropertyType));
             }
             il.Emit(OpCodes.Stloc, previousValue);
@@ -333,7 +333,7 @@ namespace Obrivan.UIComposition.Commanding
 
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldfld, unityFiled);
-            il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(typeof(UICommandManager)));
+            il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(typeof(UICommandManager)));
             il.Emit(OpCodes.Ldloc, lambdaLocalBuilder);
             il.Emit(OpCodes.Callvirt, getCommmandMethod.MakeGenericMethod(cmdInterface, cmdProp.PropertyType));
             il.Emit(OpCodes.Stloc, previousValue);

@@ -6,7 +6,7 @@ namespace Obrivan.UIComposition.Commanding
     using System.Reflection;
     using System.Reflection.Emit;
     using Microsoft.Practices.Composite.Events;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Obrivan.Utils;
 
     internal class CommandContainerOverrideClassCreator
@@ -24,10 +24,10 @@ namespace Obrivan.UIComposition.Commanding
         /// </summary>
         private static int UniqueId;
         /// <summary>
-        /// The parameterless Resolve overload is the generic Resolve&lt;T&gt;(). It is closed over
+        /// The static Resolve&lt;T&gt;(container) helper. It is closed over
         /// a concrete type with MakeGenericMethod for each property.
         /// </summary>
-        private static MethodInfo resolveGenericMethod = typeof(IUnityContainer).GetMethod("Resolve", new Type[] { });
+        private static MethodInfo resolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
         private static MethodInfo getEventMethod = typeof(IEventAggregator).GetMethod("GetEvent");
         /// <summary>
         /// GetCommand is closed over two type arguments: the command interface and the property
@@ -205,7 +205,7 @@ namespace Obrivan.UIComposition.Commanding
 
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldfld, unityFiled);
-            il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(srvProp.PropertyType));
+            il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(srvProp.PropertyType));
             il.Emit(OpCodes.Stloc, previousValue);
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldloc, previousValue);
@@ -275,10 +275,10 @@ namespace Obrivan.UIComposition.Commanding
             // An interface type is resolved directly from the container. Any other type is treated
             // as an event type and obtained through GetEvent<T>().
             if (selProp.PropertyType.IsInterface)
-                il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(selProp.PropertyType));
+                il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(selProp.PropertyType));
             else
             {
-                il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
+                il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
                 il.Emit(OpCodes.Callvirt, getEventMethod.MakeGenericMethod(selProp.PropertyType));
             }
             il.Emit(OpCodes.Stloc, previousValue);
@@ -359,7 +359,7 @@ namespace Obrivan.UIComposition.Commanding
 
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldfld, unityFiled);
-            il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(typeof(UICommandManager)));
+            il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(typeof(UICommandManager)));
             il.Emit(OpCodes.Ldloc, lambdaLocalBuilder);
             // The argument order on the stack is the manager instance first and then the lambda,
             // matching GetCommand<TInterface, TCommand>(expression).

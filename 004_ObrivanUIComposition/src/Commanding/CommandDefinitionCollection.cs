@@ -3,7 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using Obrivan.UIComposition.Common;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Commanding
 {

@@ -7,7 +7,7 @@ using System.Reflection.Emit;
 using Obrivan.CAL.Services;
 using Obrivan.Utils;
 
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.ContextMenus;
 
 namespace Obrivan.UIComposition.Commanding
@@ -20,10 +20,10 @@ namespace Obrivan.UIComposition.Commanding
     {
         private readonly MethodInfo getCommmandMethod = typeof (UICommandManager).GetMethod("GetCommand");
         /// <summary>
-        /// Picks the parameterless generic Resolve overload, so it must be closed with
+        /// Picks the static generic Resolve helper, so it must be closed with
         /// MakeGenericMethod before it is emitted.
         /// </summary>
-        private readonly MethodInfo resolveGenericMethod = typeof (IUnityContainer).GetMethod("Resolve", new Type[0]);
+        private readonly MethodInfo resolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
         private readonly object[] empty = new object[0];
 
         #region IObjectInitializer Members
@@ -87,7 +87,7 @@ namespace Obrivan.UIComposition.Commanding
                 il.Emit(OpCodes.Ldloc, objectVar);
                 il.Emit(OpCodes.Ldloc, unityContainerVar);
 
-                il.Emit(OpCodes.Callvirt, resolveGenericMethod.MakeGenericMethod(typeof(UICommandManager)));
+                il.Emit(OpCodes.Call, resolveGenericMethod.MakeGenericMethod(typeof(UICommandManager)));
                 if(cmdInfo.CmdAliasSource != null)
                 {
                     // A second copy of the manager stays on the stack as the instance for

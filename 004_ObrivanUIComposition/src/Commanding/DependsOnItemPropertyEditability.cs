@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.Dependency;
 using Obrivan.Metadata.PropertyGrid;
 using Obrivan.Utils;

@@ -1,5 +1,5 @@
 using System;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.Dependency;
 using Obrivan.Metadata.PropertyGrid;
 using Obrivan.Utils;

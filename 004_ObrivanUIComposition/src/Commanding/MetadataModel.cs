@@ -4,7 +4,7 @@ using System.Linq.Expressions;
 using Obrivan.Core;
 using Obrivan.UIComposition.Common;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Commanding
 {

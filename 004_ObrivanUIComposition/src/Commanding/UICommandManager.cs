@@ -9,7 +9,7 @@ namespace Obrivan.UIComposition.Commanding
     using System.Windows.Input;
     using Obrivan.UIComposition.Common;
     using Obrivan.Utils;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// <para>The UI command manager controls the commands in the application.</para>

@@ -1,6 +1,6 @@
 using System.Windows;
 using System;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Collections.Specialized;
 using System.Linq.Expressions;
 using Obrivan.Utils;

@@ -1,6 +1,6 @@
 using System.Windows;
 using System;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Composite.Events;
 using Obrivan.CAL.Selection;
 using Obrivan.Utils;

@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Windows;
 using System;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Practices.Composite.Events;
 using Obrivan.Utils;
 

@@ -1,5 +1,5 @@
 using Obrivan.Core;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.CommonCommands
 {

@@ -1,5 +1,5 @@
 using Obrivan.UIComposition.Paneling.Definitions;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Config
 {

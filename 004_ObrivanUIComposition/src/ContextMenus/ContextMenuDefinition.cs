@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Input;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Common;
 using Obrivan.UIComposition.Menus;

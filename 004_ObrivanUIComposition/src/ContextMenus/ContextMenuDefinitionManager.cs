@@ -4,7 +4,7 @@ using System.Windows;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition.Paneling.Definitions;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.ContextMenus
 {

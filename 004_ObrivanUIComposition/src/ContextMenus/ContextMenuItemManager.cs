@@ -3,7 +3,7 @@ using System.Windows.Input;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Menus;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 using MenuItem = System.Windows.Controls.MenuItem;
 
 namespace Obrivan.UIComposition.ContextMenus

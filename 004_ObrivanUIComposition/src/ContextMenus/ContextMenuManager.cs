@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Obrivan.UIComposition.Menus;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.ContextMenus
 {

@@ -2,7 +2,7 @@ using System.Linq;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Menus;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 
 namespace Obrivan.UIComposition.ContextMenus

@@ -1,8 +1,6 @@
-using Microsoft.Practices.Composite.Regions;
 using System.Windows;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows.Controls.Primitives;
-using Microsoft.Practices.Composite.Presentation.Regions;
 
 namespace Obrivan.UIComposition.Extenders
 {

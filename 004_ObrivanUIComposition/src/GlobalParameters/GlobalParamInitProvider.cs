@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using Obrivan.CAL.Services;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.GlobalParameters
 {
@@ -24,7 +24,7 @@ namespace Obrivan.UIComposition.GlobalParameters
         public GlobalParamInitProvider()
         {
             //Cache reflection methods
-            ResolveGenericMethod = typeof (IUnityContainer).GetMethod("Resolve", new Type[0]);
+            ResolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
             // Picks the GetParameter overload that takes a string key, not the expression
             // overload.
             GetParameterMethod =
@@ -83,7 +83,7 @@ namespace Obrivan.UIComposition.GlobalParameters
             il.Emit(OpCodes.Ldloc, unityContainerVar);
             // The service is resolved once per initialisation and kept in a local, not once per
             // property.
-            il.Emit(OpCodes.Callvirt, ResolveGenericMethod.MakeGenericMethod(typeof (GlobalParametersService)));
+            il.Emit(OpCodes.Call, ResolveGenericMethod.MakeGenericMethod(typeof (GlobalParametersService)));
             il.Emit(OpCodes.Stloc, globalParamSvcVar);
 
             foreach (PropertyInfo pi in properties)

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.GlobalParameters
 {

@@ -14,11 +14,11 @@ namespace Obrivan.UIComposition.Menus
             get { return false; }
         }
 
-        public void OwnerRegistered(Microsoft.Practices.Unity.IUnityContainer container, object newOwner)
+        public void OwnerRegistered(Unity.IUnityContainer container, object newOwner)
         {
         }
 
-        public void Overridden(Microsoft.Practices.Unity.IUnityContainer container, object oldOwner)
+        public void Overridden(Unity.IUnityContainer container, object oldOwner)
         {
         }
 

@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obrivan.UIComposition.Commanding;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.Utils;
 using Obrivan.Data;
-using Microsoft.Practices.Composite.Regions;
 using System.Windows;
-using Microsoft.Practices.Composite.Presentation.Regions;
 
 namespace Obrivan.UIComposition.Menus
 {

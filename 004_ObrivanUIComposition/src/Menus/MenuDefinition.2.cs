@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Obrivan.Data;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Menus
 {

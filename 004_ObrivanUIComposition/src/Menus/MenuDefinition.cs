@@ -6,7 +6,7 @@ using System.Windows.Input;
 using Obrivan.UIComposition.Common;
 using Obrivan.UIComposition.Shortcuts;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Menus
 {

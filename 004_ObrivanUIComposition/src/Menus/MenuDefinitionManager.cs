@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Obrivan.UIComposition.Common;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Menus
 {

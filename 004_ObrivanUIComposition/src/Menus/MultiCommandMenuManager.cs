@@ -21,7 +21,7 @@ namespace Obrivan.UIComposition.Menus
         /// <summary>
         /// Stores the created definition so Overridden can unregister the same instance.
         /// </summary>
-        public override void OwnerRegistered(Microsoft.Practices.Unity.IUnityContainer container, object newOwner)
+        public override void OwnerRegistered(Unity.IUnityContainer container, object newOwner)
         {
             registeredDefinition = new MultiCommandMenuDefinition
             {
@@ -35,7 +35,7 @@ namespace Obrivan.UIComposition.Menus
             };
             container.AssertParameterNotNull("container").Resolve<MenuDefinitionManager>().RegisterMenuDefinition(registeredDefinition);
         }
-        public override void Overridden(Microsoft.Practices.Unity.IUnityContainer container, object oldOwner)
+        public override void Overridden(Unity.IUnityContainer container, object oldOwner)
         {
             container.AssertParameterNotNull("container").Resolve<MenuDefinitionManager>().UnregisterMenuDefinition(registeredDefinition);
         }

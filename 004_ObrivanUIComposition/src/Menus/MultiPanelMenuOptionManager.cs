@@ -1,10 +1,9 @@
 using System.Windows.Controls;
-using Microsoft.Practices.Composite.Presentation.Regions;
 using Obrivan.UIComposition.Paneling;
 using System;
 using Obrivan.Utils;
 using System.Linq;
-using Microsoft.Practices.Unity;
+using Unity;
 
 
 using Microsoft.Practices.Composite.Events;

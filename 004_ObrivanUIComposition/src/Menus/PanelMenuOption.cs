@@ -1,9 +1,8 @@
 using System;
 
 using System.Windows.Controls;
-using Microsoft.Practices.Composite.Presentation.Regions;
 using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Paneling;
 using Obrivan.Utils;
 using Obrivan.UIComposition.Paneling.Definitions;

@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Microsoft.Practices.Composite.Presentation.Regions;
 using Obrivan.UIComposition.Paneling;
 using Obrivan.Utils;
 using System.Linq;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Controls;
-using Microsoft.Practices.Composite.Presentation.Regions;
 using Obrivan.UIComposition.Paneling;
 using Obrivan.UIComposition.Paneling.Definitions;
 using Obrivan.Utils;

@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.Composite;
 
 namespace Obrivan.UIComposition.Menus
 {

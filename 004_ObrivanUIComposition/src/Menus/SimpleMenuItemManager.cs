@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows.Input;
 using System.Windows.Controls;
 using Obrivan.UIComposition.Shortcuts;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Shortcuts.ShortcutBindings;
 using MenuItem = System.Windows.Controls.MenuItem;
 

@@ -1,5 +1,5 @@
 using System;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Common;
 using Obrivan.UIComposition.Paneling.Definitions;
 

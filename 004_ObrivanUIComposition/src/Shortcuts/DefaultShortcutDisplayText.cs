@@ -1,6 +1,6 @@
 using System;
 using Obrivan.Metadata;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Shortcuts {
 	public class DefaultShortcutDisplayText : IDefinitionMetadata, ICloneable {

@@ -1,6 +1,6 @@
 using System.Windows.Input;
 using Obrivan.UIComposition.ContextMenus;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Shortcuts.UserGesture;
 
 namespace Obrivan.UIComposition.Shortcuts

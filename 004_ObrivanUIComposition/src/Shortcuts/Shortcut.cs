@@ -4,7 +4,7 @@ namespace Obrivan.UIComposition.Shortcuts
     using Obrivan.Utils;
     using System;
     using Data.Internal.CodeGeneration;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Command metadata that publishes a keyboard shortcut for its owning command and can be

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Input;
 using Obrivan.Metadata.ScmlParser;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.ContextMenus;
 using Obrivan.UIComposition.Shortcuts.ShortcutBindings;
 

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Input;
 using Obrivan.UIComposition;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Windows;
 using System.Linq.Expressions;
 using Obrivan.UIComposition.Shortcuts;

@@ -8,6 +8,7 @@ namespace Obrivan.UIComposition.Shortcuts
 {
     using System.Collections.Generic;
     using Controls.AttachedProperties;
+    using FrameworkElement = System.Windows.FrameworkElement;
     using ContextMenus;
     using Obrivan.Utils;
 

@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.ToolBars
 {

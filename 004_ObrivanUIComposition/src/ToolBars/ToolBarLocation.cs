@@ -86,12 +86,12 @@ namespace Obrivan.UIComposition.ToolBars
 
 		#region IDefinitionMetadata Members
 
-		public virtual void OwnerRegistered(Microsoft.Practices.Unity.IUnityContainer container, object newOwner)
+		public virtual void OwnerRegistered(Unity.IUnityContainer container, object newOwner)
 		{
 
 		}
 
-		public virtual void Overridden(Microsoft.Practices.Unity.IUnityContainer container, object oldOwner)
+		public virtual void Overridden(Unity.IUnityContainer container, object oldOwner)
 		{
 
 		}

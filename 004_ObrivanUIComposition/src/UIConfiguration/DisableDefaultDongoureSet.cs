@@ -2,7 +2,7 @@ using System;
 
 using Obrivan.Utils;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.UIConfiguration
 {

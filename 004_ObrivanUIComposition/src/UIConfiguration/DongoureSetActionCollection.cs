@@ -57,7 +57,7 @@ namespace Obrivan.UIComposition.UIConfiguration
 
         #endregion
 
-        public void RegisterAll(Microsoft.Practices.Unity.IUnityContainer unity)
+        public void RegisterAll(Unity.IUnityContainer unity)
         {
             unity = unity.AssertParameterNotNull("unity");
 

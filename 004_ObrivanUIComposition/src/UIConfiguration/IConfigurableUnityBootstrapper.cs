@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.ToolBars;
 using Obrivan.UIComposition.Extenders;
 

@@ -1,4 +1,4 @@
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Shortcuts;
 
 namespace Obrivan.UIComposition.UIConfiguration

@@ -2,7 +2,7 @@ using System;
 
 using Obrivan.Utils;
 
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition.ContextMenus;
 using Obrivan.UIComposition.Paneling.Definitions;

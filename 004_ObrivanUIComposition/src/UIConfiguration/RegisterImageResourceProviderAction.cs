@@ -6,7 +6,7 @@ namespace Obrivan.UIComposition.UIConfiguration
 {
     public class RegisterImageResourceProviderAction : RegisterResourceProvider
     {
-        public override void Run(Microsoft.Practices.Unity.IUnityContainer unityContainer)
+        public override void Run(Unity.IUnityContainer unityContainer)
         {
             var provider = new ImagesFromZipFileResourceProvider(this.ResourceFile, ResourcePath + "/*", ResourcePath + "/");
             unityContainer.AssertParameterNotNull("unityContainer").Resolve<UIResourceManager>().RegisterChainedProvider(this.Category, provider);

@@ -1,6 +1,6 @@
 using Obrivan.UIComposition.Resources;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.UIConfiguration
 {

@@ -17,7 +17,7 @@ namespace Obrivan.UIComposition.UIConfiguration
 
         #region IUIConfigAction Members
 
-        public void Run(Microsoft.Practices.Unity.IUnityContainer unityContainer)
+        public void Run(Unity.IUnityContainer unityContainer)
         {
             unityContainer = unityContainer.AssertParameterNotNull("unityContainer");
             var cmdManager = unityContainer.Resolve<UICommandManager>();

@@ -6,7 +6,7 @@ namespace Obrivan.UIComposition.UIConfiguration
 {
     public class RemoveContextMenuDefinitionAction : RemoveMenuDefinitionAction
     {
-        protected override Menus.MenuDefinitionManager GetDefinitionManager(Microsoft.Practices.Unity.IUnityContainer container)
+        protected override Menus.MenuDefinitionManager GetDefinitionManager(Unity.IUnityContainer container)
         {
             return container.AssertParameterNotNull("container").Resolve<ContextMenuDefinitionManager>();
         }

@@ -46,7 +46,7 @@ namespace Obrivan.UIComposition.UIConfiguration
             };
         }
 
-        protected virtual MenuDefinitionManager GetDefinitionManager(Microsoft.Practices.Unity.IUnityContainer container)
+        protected virtual MenuDefinitionManager GetDefinitionManager(Unity.IUnityContainer container)
         {
             container.AssertParameterNotNull("unityContainer");
 
@@ -57,7 +57,7 @@ namespace Obrivan.UIComposition.UIConfiguration
 
         #region IUIConfigAction Members
 
-        public void Run(Microsoft.Practices.Unity.IUnityContainer unityContainer)
+        public void Run(Unity.IUnityContainer unityContainer)
         {
             var manager = GetDefinitionManager(unityContainer) as MenuDefinitionManager;
             var menuDef = manager.GetMenuDefinition(this.Context, this.UniqueName);

@@ -45,7 +45,7 @@ namespace Obrivan.UIComposition.UIConfiguration
 
         #region IUIConfigAction Members
 
-        public void Run(Microsoft.Practices.Unity.IUnityContainer unityContainer)
+        public void Run(Unity.IUnityContainer unityContainer)
         {
             unityContainer = unityContainer.AssertParameterNotNull("unityContainer");
             var manager = unityContainer.Resolve<UIDefinitionManager>();

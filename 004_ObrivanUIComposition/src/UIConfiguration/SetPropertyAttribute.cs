@@ -1,7 +1,7 @@
 using System;
 using Obrivan.Controls.PropertyGrid.ObjectAdapterClasses.VisibilityManagers;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.UIConfiguration
 {

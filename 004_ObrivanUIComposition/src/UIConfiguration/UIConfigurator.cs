@@ -14,7 +14,7 @@ using Obrivan.UIComposition.ContextMenus;
 using Obrivan.UIComposition.Menus;
 using Obrivan.Utils;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.UIConfiguration
 {

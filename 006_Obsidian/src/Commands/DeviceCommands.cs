@@ -4,7 +4,7 @@ namespace Obsidian.Commands
     using Obrivan.UIComposition.Commanding;
     using Obrivan.UIComposition.Common;
     using Obrivan.UIComposition.Menus;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Obsidian.Events;
     using Obsidian.Resources;
     using Obsidian.Services;

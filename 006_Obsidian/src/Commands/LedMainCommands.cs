@@ -9,7 +9,6 @@ using Obrivan.UIComposition.Common;
 using Obrivan.UIComposition.Input;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition;
-using Microsoft.Practices.Composite.Regions;
 using Obsidian.Commands;
 using Obsidian.Controls;
 using Obsidian.Modules;

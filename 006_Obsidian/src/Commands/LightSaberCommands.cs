@@ -8,7 +8,7 @@ using Obrivan.UIComposition;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Common;
 using Obrivan.UIComposition.Menus;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obsidian.Commands;
 using Obsidian.Controls;
 using Obsidian.Events;

@@ -1,6 +1,7 @@
 using Obrivan.UIComposition;
 using Obsidian.Services;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 
 namespace Obsidian.Modules
 {

@@ -23,7 +23,7 @@ using Obsidian.UI.About;
 using Obsidian.UI.WriteFilesOperation;
 using Obsidian.UI.ColorConfig;
 using System.Resources;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obsidian.Modules
 {

@@ -8,7 +8,8 @@ using Obrivan.UIComposition.Shortcuts;
 using Obrivan.UIComposition.Shortcuts.UserGesture;
 using Microsoft.Practices.Composite.Events;
 using Microsoft.Practices.Composite.Modularity;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 using System.Windows;
 
 namespace Obsidian.Modules

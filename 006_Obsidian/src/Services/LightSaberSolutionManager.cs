@@ -9,7 +9,6 @@ using Obrivan.CAL.Selection;
 using Obrivan.CAL.Services;
 using Obrivan.Data.ScmlParser;
 using Obrivan.Utils;
-using Microsoft.Practices.Composite.Logging;
 using Obsidian.Events;
 using Obsidian.Resources;
 using Obsidian.Services.Devices;

@@ -1,11 +1,11 @@
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ComboBoxHelpers
 {
+    using System.Windows;
+    using System.Windows.Input;
+    using System.Windows.Controls;
+    using System.Windows.Controls.Primitives;
 
     public static class CloseSelectedValueChanged
     {

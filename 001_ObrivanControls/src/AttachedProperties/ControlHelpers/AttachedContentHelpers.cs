@@ -1,11 +1,12 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Utils;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 
 namespace Obrivan.Controls.AttachedProperties.ControlHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Media;
+
     internal class AttachedContentHelpers : PropertyHelpersBase<System.Windows.Controls.Control>
     {
         #region Attached Content

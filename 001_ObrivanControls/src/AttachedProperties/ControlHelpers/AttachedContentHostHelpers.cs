@@ -1,9 +1,10 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace Obrivan.Controls.AttachedProperties.ControlHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+
     internal class AttachedContentHostHelpers : PropertyHelpersBase<System.Windows.Controls.Control>
     {
         #region Attached Content Host

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Controls;
-using System.Windows.Threading;
 
 namespace Obrivan.Controls.AttachedProperties.FrameworkElementHelpers
 {
+    using System.Windows;
+    using System.Windows.Input;
+    using System.Windows.Controls;
+    using System.Windows.Threading;
+
     internal class FocusFirstVisibleButton : PropertyHelpersBase<System.Windows.FrameworkElement>
     {
         public static void PropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Specialized;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ItemsControlHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Media;
+
     /// <summary>
     /// Attaches an AutoScrollHelper to an ItemsControl while the owning bool property is true;
     /// switching it off or on again disposes the old helper before a new one is stored.
@@ -82,7 +83,7 @@ namespace Obrivan.Controls.AttachedProperties.ItemsControlHelpers
                 if (Math.Abs(e.VerticalChange) < float.Epsilon)
                     return;
 
-                if(!ItemsControl.GetDisableAutoScrollOnManualScroll(this.itemsControl))
+                if(!AttachedProperties.ItemsControl.GetDisableAutoScrollOnManualScroll(this.itemsControl))
                     return;
 
                 var dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;

@@ -1,12 +1,13 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ItemsControlHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+
     /// <summary>
     /// Stops the SelectAll routed command from running when the ItemsControl itself is the original
     /// source.

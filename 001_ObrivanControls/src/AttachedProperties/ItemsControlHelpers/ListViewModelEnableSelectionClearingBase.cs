@@ -1,13 +1,14 @@
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using Obrivan.Core;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ItemsControlHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Controls.Primitives;
+    using System.Windows.Input;
+
     /// <summary>
     /// When using MultiSelect on a list if you click on a different item it does not clear the selection. The user has to hold ctrl to prevent clearing the selection.
     /// </summary>

@@ -1,12 +1,13 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Core;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+
     /// <summary>
     /// Selects a TreeViewItem or ListBoxItem on any mouse button press, including right clicks;
     /// other element types throw.

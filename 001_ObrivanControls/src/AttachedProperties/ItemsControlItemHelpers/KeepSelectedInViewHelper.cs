@@ -1,12 +1,13 @@
 using System;
 using System.ComponentModel;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
 using Obrivan.Core;
 
 namespace Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+
     /// <summary>
     /// Brings a container into view when its ViewModelItem becomes the last selected item, and
     /// cleans up when the container is virtualised away.

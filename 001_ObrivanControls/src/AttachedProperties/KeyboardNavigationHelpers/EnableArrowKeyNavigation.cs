@@ -1,11 +1,12 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.KeyboardNavigationHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+
     //http://stackoverflow.com/questions/3693777/wpf-equivalent-of-a-container-managed-tab-navigation-without-tabpanel-tabgroup
     class EnableArrowKeyNavigation : PropertyHelpersBase<UIElement>
     {

@@ -1,9 +1,10 @@
-using System.Windows;
 using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
 {
+    using System.Windows;
+
     /// <summary>
     /// Attached-property handler behind KeepSelectedInView for ListBoxItem; the helper it creates
     /// is stored per item in a private attached property so it can be disposed later.

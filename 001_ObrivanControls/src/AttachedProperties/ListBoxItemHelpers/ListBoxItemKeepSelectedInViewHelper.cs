@@ -1,8 +1,9 @@
-using System.Windows;
 using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
 
 namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
 {
+    using System.Windows;
+
     /// <summary>
     /// Brings a ListBoxItem into view each time it becomes selected.
     /// </summary>

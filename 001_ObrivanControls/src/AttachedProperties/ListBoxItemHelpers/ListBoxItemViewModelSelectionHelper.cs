@@ -1,9 +1,10 @@
-using System.Windows;
-using System.Windows.Controls;
 using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+
     /// <summary>
     /// Clears the Selected state of the item as soon as it is set, once the item is loaded.
     /// </summary>

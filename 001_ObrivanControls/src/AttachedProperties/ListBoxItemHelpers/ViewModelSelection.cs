@@ -1,8 +1,9 @@
-using System.Windows;
 using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
 {
+    using System.Windows;
+
     /// <summary>
     /// Adds a selection helper to a ListBoxItem each time the property changes.
     /// </summary>

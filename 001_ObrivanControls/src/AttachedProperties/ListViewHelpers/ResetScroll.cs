@@ -2,13 +2,14 @@ using System;
 using System.Collections;
 using System.ComponentModel;
 using System.Linq.Expressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Media;
+
     /// <summary>
     /// Scrolls a ListView back to the top when its ItemsSource is replaced.
     /// </summary>

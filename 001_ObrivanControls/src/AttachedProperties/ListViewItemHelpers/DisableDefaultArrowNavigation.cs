@@ -1,10 +1,11 @@
-using System.Windows;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Input;
+
     /// <summary>
     /// Marks Up and Down as handled on the item so the list does not move the selection.
     /// </summary>

@@ -1,9 +1,10 @@
-using System.Windows;
 using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 {
+    using System.Windows;
+
     /// <summary>
     /// Same as the ListBoxItem version, applied to ListViewItem.
     /// </summary>

@@ -1,9 +1,10 @@
-using System.Windows;
-using System.Windows.Controls;
 using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+
     /// <summary>
     /// Same as the ListBoxItem version, applied to ListViewItem.
     /// </summary>

@@ -1,8 +1,9 @@
-using System.Windows;
 using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 {
+    using System.Windows;
+
     /// <summary>
     /// Brings a ListViewItem into view each time it becomes selected.
     /// </summary>

@@ -1,12 +1,13 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Core;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+
     /// <summary>
     /// Takes a ListViewItem out of the Tab order and selects it when it gets focus or a mouse
     /// button is released on it.

@@ -1,8 +1,9 @@
-using System.Windows;
 using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 {
+    using System.Windows;
+
     class ViewModelSelection : PropertyHelpersBase<System.Windows.Controls.ListViewItem>
     {
         public static void PropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

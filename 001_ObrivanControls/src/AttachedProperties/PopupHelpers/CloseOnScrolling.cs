@@ -1,13 +1,14 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Core;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.PopupHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Controls.Primitives;
+
     /// <summary>
     /// Closes a Popup when the ScrollViewer that contains its PlacementTarget scrolls. Each popup
     /// gets its own helper, stored in a private attached property.

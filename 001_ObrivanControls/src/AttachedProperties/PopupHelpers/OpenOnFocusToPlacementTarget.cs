@@ -2,12 +2,13 @@ using System;
 using Obrivan.Core;
 using Obrivan.Utils;
 using System.Linq.Expressions;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 
 namespace Obrivan.Controls.AttachedProperties.PopupHelpers {
+	using System.Windows;
+	using System.Windows.Controls;
+	using System.Windows.Controls.Primitives;
+	using System.Windows.Input;
+
 	/// <summary>
 	/// Keeps one OpenOnFocusToPlacementTargetHandler per popup in a private attached property, so
 	/// repeated changes reuse it instead of stacking handlers.

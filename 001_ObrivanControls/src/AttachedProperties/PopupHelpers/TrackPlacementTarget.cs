@@ -1,9 +1,10 @@
 using System;
-using System.Windows;
-using System.Windows.Controls.Primitives;
 using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.PopupHelpers {
+	using System.Windows;
+	using System.Windows.Controls.Primitives;
+
 	/// <summary>
 	/// While enabled, each opening of the popup with a placement target creates a Helper that
 	/// watches the target's layout until the popup closes.

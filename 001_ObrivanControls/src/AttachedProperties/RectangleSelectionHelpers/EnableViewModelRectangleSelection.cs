@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Input;
 using Obrivan.Core;
-using Obrivan.Controls.Extensions.ViewModelExtensions;
 using Obrivan.Utils;
 using System.Linq;
 using Obrivan.Controls.AttachedProperties.Helpers;

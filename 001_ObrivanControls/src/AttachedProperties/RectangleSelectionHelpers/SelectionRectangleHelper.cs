@@ -1,14 +1,15 @@
 using System;
-using System.Windows;
-using System.Windows.Documents;
-using System.Windows.Controls;
-using System.Windows.Input;
 using System.Collections.Generic;
-using System.Windows.Media;
 using Obrivan.Utils;
 using Obrivan.Core;
 
 namespace Obrivan.Controls.AttachedProperties.RectangleSelectionHelpers {
+  using System.Windows;
+  using System.Windows.Documents;
+  using System.Windows.Controls;
+  using System.Windows.Input;
+  using System.Windows.Media;
+
   /// <summary>
   /// Attaches rectangle selection to one element. A left press inside the element arms a drag, and
   /// moving past the system drag distance shows the adorner and captures the mouse. Releasing the

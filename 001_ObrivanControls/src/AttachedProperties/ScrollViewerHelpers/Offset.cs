@@ -1,6 +1,6 @@
-using Obrivan.Controls.AttachedProperties.Helpers;
 using System.Windows;
 using System.Windows.Controls;
+using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.ScrollViewerHelpers
 {

@@ -1,13 +1,13 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Collections.Generic;
 using System.Linq;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.ScrollViewerHelpers
 {
+	using System.Windows;
+	using System.Windows.Controls;
+	using System.Windows.Controls.Primitives;
 	using ScrollViewer = System.Windows.Controls.ScrollViewer;
 
 	/// <summary>

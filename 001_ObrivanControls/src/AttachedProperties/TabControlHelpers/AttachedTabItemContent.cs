@@ -1,11 +1,11 @@
-using System.Windows;
-using System.Windows.Controls;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Core;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.TabControlHelpers
 {
+	using System.Windows;
+	using System.Windows.Controls;
 	using TabControl = System.Windows.Controls.TabControl;
 
 	/// <summary>

@@ -1,9 +1,9 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace Obrivan.Controls.AttachedProperties.TabControlHelpers
 {
+	using System.Windows;
+	using System.Windows.Controls;
 	using TabControl = System.Windows.Controls.TabControl;
 
 	/// <summary>

@@ -1,11 +1,12 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows.Controls;
-using System.Windows;
-using System.Windows.Input;
 using System;
 
 namespace Obrivan.Controls.AttachedProperties.TextBoxHelpers
 {
+    using System.Windows.Controls;
+    using System.Windows;
+    using System.Windows.Input;
+
     /// <summary>
     /// Switches a TextBox between single-line and wrapping, scrolling layout depending on whether
     /// the text holds a newline.

@@ -1,11 +1,12 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows.Threading;
 
 namespace Obrivan.Controls.AttachedProperties.TextBoxHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+    using System.Windows.Threading;
+
     class MoveCursorToEndOnFocus : PropertyHelpersBase<System.Windows.Controls.TextBox>
     {
         public static void PropertyChanged( DependencyObject d , DependencyPropertyChangedEventArgs e )

@@ -1,10 +1,11 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
 
 namespace Obrivan.Controls.AttachedProperties.TextBoxHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+
     class SelectOnFocus : PropertyHelpersBase<System.Windows.Controls.TextBox>
     {
         public static void PropertyChanged( DependencyObject d , DependencyPropertyChangedEventArgs e )

@@ -1,10 +1,11 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows.Controls;
-using System.Windows;
-using System.Windows.Input;
 
 namespace Obrivan.Controls.AttachedProperties.TextBoxHelpers
 {
+    using System.Windows.Controls;
+    using System.Windows;
+    using System.Windows.Input;
+
     class UpdateOnLostKeyboardFocus : PropertyHelpersBase<System.Windows.Controls.TextBox>
     {
         public static void PropertyChanged( DependencyObject d , DependencyPropertyChangedEventArgs e )

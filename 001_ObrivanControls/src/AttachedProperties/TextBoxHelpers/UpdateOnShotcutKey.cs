@@ -1,9 +1,10 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows.Controls;
-using System.Windows;
 
 namespace Obrivan.Controls.AttachedProperties.TextBoxHelpers
 {
+    using System.Windows.Controls;
+    using System.Windows;
+
     class UpdateOnShotcutKey : PropertyHelpersBase<System.Windows.Controls.TextBox>
     {
         /// <summary>

@@ -1,9 +1,10 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows.Controls;
-using System.Windows;
 
 namespace Obrivan.Controls.AttachedProperties.TooltipHelpers
 {
+    using System.Windows.Controls;
+    using System.Windows;
+
     /// <summary>
     /// Re-binds a ToolTip to its owner's current DataContext every time it opens.
     /// </summary>

@@ -1,10 +1,11 @@
 using Obrivan.Controls.AttachedProperties.Helpers;
-using System.Windows.Controls;
-using System.Windows;
-using System.Windows.Input;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewHelpers
 {
+    using System.Windows.Controls;
+    using System.Windows;
+    using System.Windows.Input;
+
     class EnableArrowKeySelection : PropertyHelpersBase<System.Windows.Controls.TreeView>
     {
         public static void OnPropertyChanged( DependencyObject d , DependencyPropertyChangedEventArgs e )

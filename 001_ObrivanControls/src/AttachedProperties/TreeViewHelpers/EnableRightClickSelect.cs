@@ -1,11 +1,12 @@
 using Obrivan.Core;
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Input;
+
     class EnableRightClickSelect
     {
         public static void OnPropertyChangedChanged( DependencyObject d, DependencyPropertyChangedEventArgs e )

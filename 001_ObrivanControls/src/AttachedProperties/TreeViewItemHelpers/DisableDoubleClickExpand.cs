@@ -1,10 +1,11 @@
-using System.Windows;
-using System.Windows.Input;
-using System.Windows.Controls;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Input;
+    using System.Windows.Controls;
+
     class DisableDoubleClickExpand
     {
         /// <summary>

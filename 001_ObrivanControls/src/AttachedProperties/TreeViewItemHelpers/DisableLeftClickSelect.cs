@@ -1,10 +1,11 @@
-using System.Windows.Controls;
-using System.Windows;
 using Obrivan.Utils;
-using System.Windows.Input;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 {
+    using System.Windows.Controls;
+    using System.Windows;
+    using System.Windows.Input;
+
     class DisableLeftClickSelect
     {
         /// <summary>

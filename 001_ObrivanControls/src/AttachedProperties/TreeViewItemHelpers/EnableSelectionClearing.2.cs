@@ -1,15 +1,16 @@
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using Obrivan.Core;
 using Obrivan.Utils;
 using System.Reflection;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Controls.Primitives;
+    using System.Windows.Input;
+
     /// <summary>
     /// Clears a tree's multi-selection on clicks in empty space and resets its selected value when
     /// nothing is selected.

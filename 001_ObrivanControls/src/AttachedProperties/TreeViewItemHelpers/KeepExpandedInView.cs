@@ -1,15 +1,16 @@
 using System;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Threading;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Utils;
 using JetBrains.Annotations;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 {
+	using System.Windows;
+	using System.Windows.Controls;
+	using System.Windows.Controls.Primitives;
+	using System.Windows.Threading;
+
 	internal class KeepExpandedInView : PropertyHelpersBase<System.Windows.Controls.TreeViewItem>
 	{
 		public static void OnPropertyChanged([NotNull] DependencyObject d, DependencyPropertyChangedEventArgs e)

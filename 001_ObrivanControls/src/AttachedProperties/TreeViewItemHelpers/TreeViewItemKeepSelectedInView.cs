@@ -1,5 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
 using Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers;
 using Obrivan.Utils;
 using JetBrains.Annotations;
@@ -7,6 +5,9 @@ using Obrivan.Core;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 {
+	using System.Windows;
+	using System.Windows.Controls;
+
 	/// <summary>
 	/// Stores the helper in an attached property so that turning the behaviour off can find and
 	/// dispose the same instance.

@@ -1,7 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using Obrivan.Controls.AttachedProperties.Helpers;
 using Obrivan.Core;
 using Obrivan.Utils;
@@ -9,6 +5,11 @@ using JetBrains.Annotations;
 
 namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 {
+	using System.Windows;
+	using System.Windows.Controls;
+	using System.Windows.Controls.Primitives;
+	using System.Windows.Input;
+
 	internal class TreeItemViewModelSelectionHelper : ViewModelSelectionHelper<System.Windows.Controls.TreeViewItem>
 	{
 		public TreeItemViewModelSelectionHelper(System.Windows.Controls.TreeViewItem owner)

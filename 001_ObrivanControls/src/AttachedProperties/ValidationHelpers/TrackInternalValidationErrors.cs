@@ -1,10 +1,11 @@
 using System;
-using System.Windows;
 using Obrivan.Utils;
 using JetBrains.Annotations;
 
 namespace Obrivan.Controls.AttachedProperties.ValidationHelpers
 {
+	using System.Windows;
+
 	/// <summary>
 	/// Owns at most one helper per element, kept in HelperProperty.
 	/// </summary>

@@ -1,16 +1,17 @@
 using System;
 using System.Collections.ObjectModel;
-using System.Windows;
-using System.Windows.Controls;
 
 namespace Obrivan.Controls.AttachedProperties.ValidationHelpers
 {
+    using System.Windows;
+    using System.Windows.Controls;
+
     internal class TrackInternalValidationErrorsHelper : IDisposable
     {
         public TrackInternalValidationErrorsHelper(FrameworkElement owner)
         {
             Owner = owner;
-            Validation.SetInternalErrors(owner, errorCollection = new ObservableCollection<ValidationError>());
+            AttachedProperties.Validation.SetInternalErrors(owner, errorCollection = new ObservableCollection<ValidationError>());
             // True also catches errors already handled by inner elements, so none are missed.
             owner.AddHandler(System.Windows.Controls.Validation.ErrorEvent, new EventHandler<ValidationErrorEventArgs>(OnValidationError), true);
         }
@@ -29,7 +30,7 @@ namespace Obrivan.Controls.AttachedProperties.ValidationHelpers
                 errorCollection.Remove(e.Error);
             }
             // Recomputed after every add or remove, so the flag follows the collection.
-            Validation.SetHasInternalErrors(Owner, errorCollection.Count != 0);
+            AttachedProperties.Validation.SetHasInternalErrors(Owner, errorCollection.Count != 0);
         }
 
 
@@ -45,7 +46,7 @@ namespace Obrivan.Controls.AttachedProperties.ValidationHelpers
         {
             System.Windows.Controls.Validation.RemoveErrorHandler(Owner, new EventHandler<ValidationErrorEventArgs>(OnValidationError));
             // Detaches the collection from the owner once the handler is gone.
-            Validation.SetInternalErrors(Owner, null);
+            AttachedProperties.Validation.SetInternalErrors(Owner, null);
         }
     }
 }

@@ -1,16 +1,17 @@
 using System;
-using System.Windows;
-using System.Windows.Forms;
-using System.Windows.Forms.Integration;
-using System.Windows.Input;
 using Obrivan.Utils;
-using Point = System.Windows.Point;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using MouseButtons = System.Windows.Forms.MouseButtons;
-using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
 
 namespace Obrivan.Controls.AttachedProperties.WindowsFormsHostHelpers
 {
+    using System.Windows;
+    using System.Windows.Forms;
+    using System.Windows.Forms.Integration;
+    using System.Windows.Input;
+    using Point = System.Windows.Point;
+    using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
+    using MouseButtons = System.Windows.Forms.MouseButtons;
+    using MouseEventArgs = System.Windows.Forms.MouseEventArgs;
+
     /// <summary>
     /// Attached helper that re-raises mouse down, up and move from a hosted Windows Forms child as
     /// WPF input events, with the host as source.

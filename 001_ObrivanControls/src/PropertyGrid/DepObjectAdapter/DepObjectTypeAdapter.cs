@@ -65,9 +65,9 @@ namespace Obrivan.Controls.PropertyGrid.DepObjectAdapter
             var ti = GetTypeInfo(depProp.PropertyType);
             var ctti = ti as ObjectCollectionTypeInfo;
             if (ctti != null)
-                return new DepCollectionPropertyInfo(ownerType, depProp, ctti);
+                return new DepCollectionPropertyInfo(ownerType, depProp, ctti, false);
             
-            return new DepPropertyInfo(ownerType, depProp, ti);
+            return new DepPropertyInfo(ownerType, depProp, ti, null, false);
         }
 
         protected override ObjectDescriptorBase CreatePropertyDescriptor(IPropertyInfo info, string displayMode)

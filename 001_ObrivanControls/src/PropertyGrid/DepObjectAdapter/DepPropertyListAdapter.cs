@@ -84,7 +84,7 @@ namespace Obrivan.Controls.PropertyGrid.DepObjectAdapter
             if (depPropertyDesciptor == null)
                 return null;
 
-            return depPropertyDesciptor.GetItemAdapter(ObjectAdapter);
+            return (ObjectItemAdapterBase)depPropertyDesciptor.GetItemAdapter(ObjectAdapter);
         }
 
         public override IEnumerable<DepProperty> GetPropertyNames(object o)

@@ -5,11 +5,8 @@ using System.ComponentModel;
 using System.Linq;
 using Obrivan.Utils;
 using System.Linq.Expressions;
-using Obrivan.Controls.PropertyGrid.Commands;
 using System.Windows;
 using Obrivan.Metadata.PropertyGrid;
-using Obrivan.Controls.PropertyGrid.Editors;
-using Obrivan.Controls.PropertyGrid.PropertyDescriptor;
 
 namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 {

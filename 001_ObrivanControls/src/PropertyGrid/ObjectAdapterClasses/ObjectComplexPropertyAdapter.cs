@@ -2,11 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Obrivan.Commands;
-using Obrivan.Controls.Designers.PropertierGridDesigners;
-using Obrivan.Log;
 using Obrivan.Utils;
-using Obrivan.Utils.BindingManager;
 
 namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Obrivan.Commands;
-using Obrivan.Controls.Designers.PropertierGridDesigners;
 using Obrivan.Utils;
-using Obrivan.Utils.BindingManager;
 
 namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 {

@@ -1,7 +1,5 @@
 using System.Linq;
 using System.Windows;
-using Obrivan.Controls.Values;
-using Obrivan.Core.Reflection;
 using Obrivan.Utils;
 
 namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses

@@ -4,11 +4,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows;
-using Obrivan.Cmd;
 using Obrivan.Core;
 using Obrivan.Metadata.PropertyGrid;
 using Obrivan.Utils;
-using Obrivan.Widgets.Editors;
 
 namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 {
@@ -51,7 +49,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 
         protected virtual IPropertyInfo GetPropertyInfo(PropertyInfo info)
         {
-            this.AssertParameterNotNull(info, "info");
+            ObjectExtensions.AssertParameterNotNull(info, "info");
 
             if (IsCollectionProperty(info))
             {
@@ -93,7 +91,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 
         protected virtual ObjectDescriptorBase CreatePropertyDescriptor(IPropertyInfo info, string displayMode)
         {
-            this.AssertParameterNotNull(info, "info");
+            ObjectExtensions.AssertParameterNotNull(info, "info");
 
             // The collection check comes before the IsComplex check, so a collection property
             // always becomes a list row, even if it is complex.
@@ -122,7 +120,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 
         protected virtual IEnumerable<ObjectCategoryInfo> GetCategoryInfo(Type type, bool isSubObject)
         {
-            this.AssertParameterNotNull(type, "type");
+            ObjectExtensions.AssertParameterNotNull(type, "type");
             // The 'as' cast turns a failed cast into null, which the calls below would not accept.
             var cAttrs = type.GetCustomAttributes(typeof(CategoryDisplayInfoAttribute), true) as CategoryDisplayInfoAttribute[];
             if (isSubObject)
@@ -132,12 +130,12 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
                 // have no category attribute; for those the category part passed in is null.
                 var result = cAttrs.
                     GroupJoin(
-                        type.GetCustomAttributes<ComplexTypeCategoryInfoAttribute>(), attr => attr.CategoryName,
+                        ReflectionUtils.GetCustomAttributes<ComplexTypeCategoryInfoAttribute>(type), attr => attr.CategoryName,
                         ccAttrs => ccAttrs.CategoryName,
                         (attr, ccAttrs) => new ObjectCategoryInfo(attr, ccAttrs.LastOrDefault())
                     ).
                     Union(
-                        type.GetCustomAttributes<ComplexTypeCategoryInfoAttribute>().
+                        ReflectionUtils.GetCustomAttributes<ComplexTypeCategoryInfoAttribute>(type).
                             GroupJoin(cAttrs, ccAttrs => ccAttrs.CategoryName, attr => attr.CategoryName, (ccAttrs, attrs) => new { ccAttrs, attrs }).
                             Where(a => !a.attrs.Any()).
                             Select(a => new ObjectCategoryInfo(a.attrs.LastOrDefault(), a.ccAttrs))

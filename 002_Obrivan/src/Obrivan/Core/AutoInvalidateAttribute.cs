@@ -1,5 +1,4 @@
 using System;
-using PresentationUtils;
 
 namespace Obrivan.Core {
     /// <summary>

@@ -12,7 +12,7 @@ namespace Obrivan.Core
 	using Obrivan.Core.DragDropUtil;
 	using System.Windows.Controls;
 	using System.Collections;
-	using Microsoft.Practices.Unity;
+	using Unity;
 
 	/// <summary>
 	/// Base for list screens whose children are built lazily by CreateContentItems. The selection

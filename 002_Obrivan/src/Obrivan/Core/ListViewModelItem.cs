@@ -1,4 +1,3 @@
-using PresentationUtils;
 using Obrivan.Utils;
 
 namespace Obrivan.Core {

@@ -11,7 +11,7 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 
 namespace Obrivan.Core
 {
-    public abstract class TreeViewModel<T> : ListViewModel<T>, ITreeViewModel<T> where T : class
+    public abstract class TreeViewModel<T> : ListViewModel<T>, ITreeViewModel<T>, ISingleUpdateChildViewModel where T : class
     {
         private string oldFilter;
         private IEnumerator<ViewModelItem> searchEtor;
@@ -68,7 +68,7 @@ namespace Obrivan.Core
         {
             // Walks only into nodes whose children are already created. Children that do not exist
             // yet are registered later, when they are created.
-            var removed = items.Descendants(tvi => tvi.AreChildrenCreated ? tvi.Items : null);
+            var removed = items.Descendants<ViewModelItem, TreeViewModelItem>(tvi => tvi.AreChildrenCreated ? tvi.Items : null);
             base.OnViewModelItemCreated(removed);
 
             foreach (TreeViewModelItem tvi in removed.OfType<TreeViewModelItem>())
@@ -251,7 +251,7 @@ namespace Obrivan.Core
 
         protected override void OnViewModelItemReleased(IEnumerable<ViewModelItem> items)
         {
-            var removed = items.Descendants(tvi => tvi.AreChildrenCreated ? tvi.Items : null);
+            var removed = items.Descendants<ViewModelItem, TreeViewModelItem>(tvi => tvi.AreChildrenCreated ? tvi.Items : null);
             base.OnViewModelItemReleased(removed);
 
             foreach (var item in removed.OfType<TreeViewModelItem>())

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows;
 
 using System.Collections;
-using PresentationUtils;
 
 namespace Obrivan.Core {
     /// <summary>

@@ -8,7 +8,6 @@ using System.Collections;
 using System.Collections.Specialized;
 using System.Threading;
 using Obrivan.Utils;
-using PresentationUtils;
 
 namespace Obrivan.Core {
     /// <summary>

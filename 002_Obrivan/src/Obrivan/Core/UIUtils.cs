@@ -12,7 +12,7 @@ namespace Obrivan.Core
     /// </summary>
     public static class UIUtils
     {
-        public static bool IsChildOf(FrameworkElement parent, FrameworkElement child)
+        public static bool IsChildOf(this FrameworkElement parent, FrameworkElement child)
         {
             if (parent == null)
                 return false;
@@ -39,9 +39,28 @@ namespace Obrivan.Core
         }
 
         /// <summary>
+        /// The first element the filter accepts, climbing from this element up to top, as a T
+        /// (null when it is no T).
+        /// </summary>
+        public static T GetParent<T>(this DependencyObject @this, DependencyObject top, Func<DependencyObject, bool> filter)
+            where T : DependencyObject
+        {
+            return GetParent(@this, top, filter) as T;
+        }
+
+        /// <summary>
+        /// The nearest element of type T among this element and its ancestors, up to the root.
+        /// </summary>
+        public static T FindParent<T>(this DependencyObject @this)
+            where T : DependencyObject
+        {
+            return GetParent<T>(@this, null);
+        }
+
+        /// <summary>
         ///     Находит элемент среди родителей заданного контрола
         /// </summary>
-        public static DependencyObject GetLogicalParent(FrameworkElement element, FrameworkElement top, Type type)
+        public static DependencyObject GetLogicalParent(this FrameworkElement element, FrameworkElement top, Type type)
         {
             type = type.AssertNotNull(ErrorMessages.ArgumentCannotBeNull, "type");
 
@@ -68,7 +87,7 @@ namespace Obrivan.Core
         /// <summary>
         ///     Находит элемент среди родителей заданного контрола
         /// </summary>
-        public static DependencyObject GetParent(DependencyObject @this, DependencyObject top, Type type)
+        public static DependencyObject GetParent(this DependencyObject @this, DependencyObject top, Type type)
         {
             type = type.AssertNotNull(ErrorMessages.ArgumentCannotBeNull, "type");
 

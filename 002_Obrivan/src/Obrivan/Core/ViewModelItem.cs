@@ -6,7 +6,6 @@ namespace Obrivan.Core {
 	using System.Windows;
 	using Obrivan.Utils;
 	using System.ComponentModel;
-	using Microsoft.Practices.Composite;
 	using Microsoft.Practices.Composite.Presentation.Commands;
 
 	public abstract class ViewModelItem : ObservableObject {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Obrivan.Core.Utils;
-using PresentationUtils;
 using Obrivan.Utils;
 using System.Runtime.CompilerServices;
 

@@ -10,7 +10,7 @@ namespace Obrivan.Utils
 	/// Resolves the method by name once, public or not, static or instance; an overload match
 	/// throws AmbiguousMatchException.
 	/// </summary>
-	public class GenericMethodInvoker<T>
+	public partial class GenericMethodInvoker<T>
 	{
 		private readonly MethodInfo mi;
 	    private readonly Dictionary<Type, object> Cache = new Dictionary<Type, object>();

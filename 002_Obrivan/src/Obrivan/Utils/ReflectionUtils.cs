@@ -93,7 +93,7 @@ namespace Obrivan.Utils
         /// <param name="propertyExpression">An expression of form () => obj.Property</param>
         /// <returns>The name of the property</returns>
         /// <exception cref="ArgumentException">If the specified expression is not of the form () => obj.Prop</exception>
-        public static string GetPropertyName<T, TResult>(Expression<Func<T, TResult>> propertyExpression)
+        public static string GetPropertyName<T, TResult>(this Expression<Func<T, TResult>> propertyExpression)
         {
             propertyExpression = propertyExpression.AssertParameterNotNull("propertyExpression");
             var exp = propertyExpression.Body.SafeCast<MemberExpression>(ErrorMessages.LambdaMustBePropertyAccess);
@@ -102,7 +102,7 @@ namespace Obrivan.Utils
         }
 
         public static PropertyChangedEventArgs GetPropertyChangedEventArgs<T, TResult>(
-            Expression<Func<T, TResult>> propExpression)
+            this Expression<Func<T, TResult>> propExpression)
         {
             propExpression = propExpression.AssertParameterNotNull("propExpression");
 
@@ -112,13 +112,13 @@ namespace Obrivan.Utils
             
         }
 
-        public static PropertyInfo GetPropertyInfo<T, TResult>(Expression<Func<T, TResult>> propExpression)
+        public static PropertyInfo GetPropertyInfo<T, TResult>(this Expression<Func<T, TResult>> propExpression)
         {
             propExpression = propExpression.AssertParameterNotNull("propExpression");
             var exp = propExpression.Body.SafeCast<MemberExpression>(ErrorMessages.LambdaMustBePropertyAccess);
             return (PropertyInfo)exp.Member.SafeCast<PropertyInfo>(ErrorMessages.LambdaMustBePropertyAccess);
         }
-        public static PropertyInfo GetPropertyInfo<TResult>(Expression<Func<TResult>> propExpression)
+        public static PropertyInfo GetPropertyInfo<TResult>(this Expression<Func<TResult>> propExpression)
         {
             propExpression = propExpression.AssertParameterNotNull("propExpression");
             var exp = propExpression.Body.SafeCast<MemberExpression>(ErrorMessages.LambdaMustBePropertyAccess);
@@ -350,7 +350,7 @@ namespace Obrivan.Utils
         /// <param name="pi">The target property</param>
         /// <returns>A lambda expression of form getter(target) where target is an instance of the the containing class
         /// of the property referenced by <paramref name="pi">the property info</paramref></returns>
-        public static Func<object, object> BuildGetter(PropertyInfo pi)
+        public static Func<object, object> BuildGetter(this PropertyInfo pi)
         {
             pi = pi.AssertParameterNotNull("pi");
             Func<object, object> res;
@@ -389,7 +389,7 @@ namespace Obrivan.Utils
         /// the standard accessibility checks</param>
         /// <returns>A dynamic method in form setter(target, value) where target is an instance of the the containing class
         /// of the property referenced by <paramref name="pi">the property info</paramref> and value is the value to set to the property</returns>
-        public static Action<object, object> BuildSetter(PropertyInfo pi, bool nonPublic = false)
+        public static Action<object, object> BuildSetter(this PropertyInfo pi, bool nonPublic = false)
         {
             pi = pi.AssertParameterNotNull("pi");
             Action<object, object> res;
@@ -453,7 +453,7 @@ namespace Obrivan.Utils
         /// <param name="type">The target type</param>
         /// <param name="includeGenerics">Any generic base classes will be treated as generic type definitions if true, otherwise they'll be treated as-is.</param>
         /// <returns>An enumerable sequence of base types</returns>
-        public static IEnumerable<Type> GetBaseTypes(Type type, bool includeGenerics)
+        public static IEnumerable<Type> GetBaseTypes(this Type type, bool includeGenerics)
         {
             // The sequence starts with the type itself and ends at object. Passing null yields
             // nothing.
@@ -517,7 +517,7 @@ namespace Obrivan.Utils
         /// <typeparam name="TResult">The type of the result</typeparam>
         /// <param name="func">The lambda expression to get the method name from</param>
         /// <returns>The <see cref="MethodInfo"/> instance that reflects the method</returns>
-        public static MethodInfo GetMethodInfo<T, TResult>(Expression<Func<T, TResult>> func)
+        public static MethodInfo GetMethodInfo<T, TResult>(this Expression<Func<T, TResult>> func)
         {
             return GetMethodInfoInternal(func);
         }
@@ -530,7 +530,7 @@ namespace Obrivan.Utils
         /// <typeparam name="TResult">The type of the result</typeparam>
         /// <param name="func">The lambda expression to get the method name from</param>
         /// <returns>The <see cref="MethodInfo"/> instance that reflects the method</returns>
-        public static MethodInfo GetMethodInfo<T1, T2, TResult>(Expression<Func<T1, T2, TResult>> func)
+        public static MethodInfo GetMethodInfo<T1, T2, TResult>(this Expression<Func<T1, T2, TResult>> func)
         {
             return GetMethodInfoInternal(func);
         }
@@ -747,7 +747,7 @@ namespace Obrivan.Utils
         #region Type from assembly
 
         private static Dictionary<string, Assembly> cachedAssemblies = new Dictionary<string, Assembly>();
-        public static Type GetTypeFromSimpleAssemblyName(string simpleName)
+        public static Type GetTypeFromSimpleAssemblyName(this string simpleName)
         {
             simpleName.AssertParameterNotNull("simpleName");
             // The input must be exactly "FullName, AssemblyName". Any other comma, such as one in

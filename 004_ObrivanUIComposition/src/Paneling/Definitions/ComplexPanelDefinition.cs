@@ -2,7 +2,7 @@ namespace Obrivan.UIComposition.Paneling.Definitions
 {
     using System.Collections.Generic;
     using Obrivan.Utils;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Defines a complex panel. A complex panel is composed of multiple <see cref="SubpanelDefinition" />,

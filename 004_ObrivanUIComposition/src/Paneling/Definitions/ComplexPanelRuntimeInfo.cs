@@ -4,7 +4,7 @@ namespace Obrivan.UIComposition.Paneling.Definitions
     using System.Collections.Generic;
     using System.Linq;
     using Obrivan.Utils;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// This class implements the runtime information for a complex panel definition.

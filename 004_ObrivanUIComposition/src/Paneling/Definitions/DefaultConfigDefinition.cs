@@ -1,8 +1,7 @@
 using System.Windows;
 using Obrivan.UIComposition.Config;
 using Obrivan.UIComposition.Paneling.Runtime;
-using Microsoft.Practices.Composite.Presentation.Regions;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions
 {

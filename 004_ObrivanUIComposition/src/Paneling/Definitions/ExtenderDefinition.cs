@@ -2,7 +2,7 @@ namespace Obrivan.UIComposition.Paneling.Definitions
 {
     using System;
     using Obrivan.Utils;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Definition for a panel extender.

@@ -1,6 +1,6 @@
 using System;
 using Obrivan.Contracts;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions
 {

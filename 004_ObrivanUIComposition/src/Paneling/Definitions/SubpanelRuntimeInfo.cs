@@ -1,5 +1,5 @@
 using Obrivan.Contracts;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions
 {

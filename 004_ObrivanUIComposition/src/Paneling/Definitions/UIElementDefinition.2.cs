@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Practices.Unity;
+using Unity;
 using Obrivan.Utils;
 using System.Windows;
 using Obrivan.UIComposition.Extenders;

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using Obrivan.UIComposition.Common;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 #endregion Using directives
 

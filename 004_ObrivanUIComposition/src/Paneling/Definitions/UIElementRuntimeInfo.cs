@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using Obrivan.UIComposition.Paneling.Definitions;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions {
 

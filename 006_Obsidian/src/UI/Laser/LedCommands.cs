@@ -1,6 +1,6 @@
 using Obrivan.UIComposition;
 using Obrivan.UIComposition.Commanding;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Linq;
 using Obrivan.Utils;
 using System;

@@ -3,7 +3,7 @@ using System.Reflection.Emit;
 using Obrivan.CAL.Services.ObjectInitializers;
 using Obrivan.Utils;
 using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.CAL.Services
 {

@@ -1,7 +1,6 @@
 using System;
-using Microsoft.Practices.Composite;
 using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.Unity;
+using Unity;
 using System.Collections.Generic;
 
 namespace Obrivan.CAL.Services

@@ -29,8 +29,30 @@ public static class RecordingFilePolicy
                 .EndsWith(suffix, StringComparison.OrdinalIgnoreCase));
     }
 
+    // Deletes the MP4 recordings under the output directory that were last written more than
+    // retentionDays before utcNow; a file that cannot be deleted is left for the next cleanup.
+    public static void DeleteExpiredRecordings(string outputDirectory, int retentionDays, DateTime utcNow)
+    {
+        if (!Directory.Exists(outputDirectory))
+            return;
+
+        var cutoff = utcNow.AddDays(-retentionDays);
+        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true };
+        foreach (var path in Directory.EnumerateFiles(outputDirectory, "*.mp4", options))
+        {
+            try
+            {
+                if (File.GetLastWriteTimeUtc(path) < cutoff)
+                    File.Delete(path);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+            }
+        }
+    }
+
     // Replaces characters a file name cannot hold and caps the length at 80.
-    private static string SanitizeFileName(string value)
+    public static string SanitizeFileName(string value)
     {
         // Surrounding spaces are trimmed before the cut, so they don't use up any of the 80
         // characters.

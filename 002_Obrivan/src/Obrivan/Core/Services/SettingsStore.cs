@@ -6,15 +6,21 @@ namespace ObriVan.Core.Services;
 public sealed class SettingsStore
 {
     private static readonly JsonSerializerOptions SerializerOptions = new() { WriteIndented = true };
+    private static readonly string DefaultSettingsPath = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "ObriVan",
+        "settings.json");
     private readonly string _settingsPath;
 
     public SettingsStore(string? settingsPath = null)
     {
-        _settingsPath = settingsPath ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "ObriVan",
-            "settings.json");
+        _settingsPath = settingsPath ?? DefaultSettingsPath;
     }
+
+    /// <summary>Whether the default settings file has been saved on this machine.</summary>
+    public static bool Exists => File.Exists(DefaultSettingsPath);
+
+    public string SettingsDirectory => Path.GetDirectoryName(Path.GetFullPath(_settingsPath))!;
 
     public async Task<RecordingSettings> LoadAsync(CancellationToken cancellationToken = default)
     {

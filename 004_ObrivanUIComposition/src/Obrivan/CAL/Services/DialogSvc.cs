@@ -6,7 +6,7 @@ using Obrivan.Core;
 using Obrivan.UIComposition;
 using Obrivan.UIComposition.Paneling.Definitions;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.CAL.Services
 {

@@ -7,7 +7,7 @@ using Obrivan.Core.Resources;
 using Obrivan.Utils;
 using Microsoft.Practices.Composite.Events;
 using Microsoft.Practices.Composite.Presentation.Events;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.CAL.Services.ObjectInitializers
 {
@@ -32,7 +32,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
         /// </summary>
         public EventHandlersInitor()
         {
-            ResolveGenericMethod = typeof(IUnityContainer).GetMethod("Resolve", new Type[0]);
+            ResolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
             GetEventMethod = typeof(IEventAggregator).GetMethod("GetEvent");
             HandlerMethod = typeof(HandlerProxy).GetMethod("Handler");
             HandlerCtor = typeof(HandlerProxy).GetConstructors().First();
@@ -63,7 +63,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
                     && baseDefinition.IsDefined<HandlesAttribute>(false))
                     continue;
 
-                var handlesAttributes = mi.GetCustomAttributes<HandlesAttribute>(false);
+                var handlesAttributes = ReflectionUtils.GetCustomAttributes<HandlesAttribute>(mi, false);
                 var miParams = mi.GetParameters();
 
                 // Zero parameters is allowed and gets wrapped below. More than one cannot match
@@ -125,7 +125,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
 
             var evtAggregator = il.DeclareLocal(typeof(IEventAggregator));
             il.Emit(OpCodes.Ldloc, unityContainerVar);
-            il.Emit(OpCodes.Callvirt, ResolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
+            il.Emit(OpCodes.Call, ResolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
             il.Emit(OpCodes.Stloc, evtAggregator);
 
             foreach (var mi in methodInfos)
@@ -133,7 +133,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
                 if (!mi.IsDefined<HandlesAttribute>(true))
                     continue;
 
-                var handlesAttributes = mi.GetCustomAttributes<HandlesAttribute>(true);
+                var handlesAttributes = ReflectionUtils.GetCustomAttributes<HandlesAttribute>(mi, true);
 
                 foreach (var attr in handlesAttributes)
                 {

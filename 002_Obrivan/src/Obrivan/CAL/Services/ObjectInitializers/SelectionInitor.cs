@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using Obrivan.Utils;
 using Microsoft.Practices.Composite.Events;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace Obrivan.CAL.Services.ObjectInitializers
 {
@@ -21,7 +21,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
 
         public SelectionInitor()
         {
-            ResolveGenericMethod = typeof(IUnityContainer).GetMethod("Resolve", new Type[0]);
+            ResolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
             GetEventMethod = typeof(IEventAggregator).GetMethod("GetEvent");
         }
 
@@ -68,7 +68,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
 
             var evtAggregator = il.DeclareLocal(typeof(IEventAggregator));
             il.Emit(OpCodes.Ldloc, unityContainerVar);
-            il.Emit(OpCodes.Callvirt, ResolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
+            il.Emit(OpCodes.Call, ResolveGenericMethod.MakeGenericMethod(typeof(IEventAggregator)));
             il.Emit(OpCodes.Stloc, evtAggregator);
 
             foreach (var prop in selections)

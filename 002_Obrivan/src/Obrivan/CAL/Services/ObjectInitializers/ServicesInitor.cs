@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using Obrivan.Utils;
-using Microsoft.Practices.Unity;
+using Unity;
 namespace Obrivan.CAL.Services.ObjectInitializers 
 {
     /// <summary>
@@ -15,9 +15,9 @@ namespace Obrivan.CAL.Services.ObjectInitializers
         private readonly MethodInfo ResolveGenericMethod;
         public ServicesInitor()
         {
-            // The parameterless Resolve overload, used as the open generic Resolve<T> that
+            // The static Resolve<T>(container) helper, used as the open generic Resolve<T> that
             // FastInit closes over each property type.
-            ResolveGenericMethod = typeof(IUnityContainer).GetMethod("Resolve", new Type[0]);
+            ResolveGenericMethod = typeof(UnityResolver).GetMethod("Resolve");
         }
 
         public void ReflectionInit(object valueToInit, Type type, IUnityContainer unityContainer)
@@ -55,7 +55,7 @@ namespace Obrivan.CAL.Services.ObjectInitializers
                 // call finds its target, then its value.
                 il.Emit(OpCodes.Ldloc, objectVar);
                 il.Emit(OpCodes.Ldloc, unityContainerVar);
-                il.Emit(OpCodes.Callvirt, ResolveGenericMethod.MakeGenericMethod(prop.PropertyType));
+                il.Emit(OpCodes.Call, ResolveGenericMethod.MakeGenericMethod(prop.PropertyType));
                 il.Emit(OpCodes.Callvirt, prop.GetSetMethod(true));                
             }
         }

@@ -1,0 +1,49 @@
+using Obrivan.Utils;
+using Xunit;
+
+namespace ObrivanTests;
+
+public class UtilsTests
+{
+    [Fact]
+    public void ScopedValueNestsAndRestores()
+    {
+        var value = new ScopedValue<int>(1);
+        var log = new List<string>();
+        value.OnScopeBegin += (_, e) => log.Add($"begin {e.Value}->{e.Scope.Value}");
+        value.OnScopeEnd += (_, e) => log.Add($"end {e.Value}->{e.Scope.Value}");
+
+        using (value.BeginValueScope(2))
+        {
+            using (value.BeginValueScope(3))
+                Assert.Equal(3, value.Value);
+            Assert.Equal(2, value.Value);
+        }
+
+        Assert.Equal(1, value.Value);
+        Assert.Equal(new[] { "begin 1->2", "begin 2->3", "end 3->2", "end 2->1" }, log);
+    }
+
+    [Theory]
+    [InlineData(5, "int")]
+    [InlineData("s", "string")]
+    [InlineData(2.0, "other")]
+    public void CaseTypeTakesFirstMatchingCase(object value, string expected)
+    {
+        var result = value.CaseType<object, int, string>(_ => "int")
+            .CaseType<string>(_ => "string")
+            .CaseType<object>(_ => "late")
+            .Result;
+        Assert.Equal(expected == "other" ? "late" : expected, result);
+        Assert.Throws<NotSupportedException>(() => value.CaseType<object, Guid>(_ => { }).DefaultThrow("no {0}", "case"));
+    }
+
+    [Fact]
+    public void SimpleAssemblyQualifiedNameRoundTrips()
+    {
+        var name = typeof(ScopedValue<>).GetSimpleAssemblyQualifiedName();
+        Assert.Equal("Obrivan.Utils.ScopedValue`1, Obrivan", name);
+        Assert.Equal(typeof(ScopedValue<>), name.GetTypeFromSimpleAssemblyName());
+        Assert.Throws<InvalidOperationException>(() => "X.Y, NoSuchAssembly".GetTypeFromSimpleAssemblyName());
+    }
+}
