@@ -42,21 +42,27 @@ namespace Obrivan.Data.ScmlParser
 		private static readonly NamespaceCollection NsCollection;
 
 		/// <summary>
+		/// The assembly that holds System.String and the other built-in types ("mscorlib" on .NET
+		/// Framework, System.Private.CoreLib here); XmlTypeTagResolver looks assemblies up by this name.
+		/// </summary>
+		private static readonly string CoreLibrary = typeof(string).Assembly.GetName().Name;
+
+		/// <summary>
 		/// Runs once per closed type T. The namespace table it fills is shared by every serializer
 		/// instance for that T.
 		/// </summary>
 		static GenericScmlSerializer() {
 			var type = typeof (T);
 			NsCollection = new NamespaceCollection {
-				{ "", "mscorlib", "System.String" },
-				{ "", "mscorlib", "System.Single" },
-				{ "", "mscorlib", "System.Double" },
-				{ "", "mscorlib", "System.Byte" },
-				{ "", "mscorlib", "System.Int32" },
-				{ "", "mscorlib", "System.Int16" },
-				{ "", "mscorlib", "System.UInt32" },
-				{ "", "mscorlib", "System.UInt16" },
-				{ "", "mscorlib", "System.Boolean" },
+				{ "", CoreLibrary, "System.String" },
+				{ "", CoreLibrary, "System.Single" },
+				{ "", CoreLibrary, "System.Double" },
+				{ "", CoreLibrary, "System.Byte" },
+				{ "", CoreLibrary, "System.Int32" },
+				{ "", CoreLibrary, "System.Int16" },
+				{ "", CoreLibrary, "System.UInt32" },
+				{ "", CoreLibrary, "System.UInt16" },
+				{ "", CoreLibrary, "System.Boolean" },
 			};
 
             if (NsCollection.All(a => a.Item3 != type.FullName))

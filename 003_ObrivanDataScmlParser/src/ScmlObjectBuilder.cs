@@ -150,7 +150,7 @@ namespace Obrivan.Data.ScmlParser
                 return ResolveSimpleObject(objectType,  element);
             }
 
-            private CtorAction ResolveSimpleObject([CanBeNull]IObjectType type,
+            private CtorAction ResolveSimpleObject([JetBrains.Annotations.CanBeNull]IObjectType type,
                 [NotNull]ScmlElement element)
             {
 
@@ -181,7 +181,7 @@ namespace Obrivan.Data.ScmlParser
             /// object therefore exists before its attribute setters, property elements and content
             /// run, and is closed after them.
             /// </summary>
-            private CtorAction ResolveComplexObject([CanBeNull]IObjectType type, [NotNull]ScmlElement element)
+            private CtorAction ResolveComplexObject([JetBrains.Annotations.CanBeNull]IObjectType type, [NotNull]ScmlElement element)
             {
                 // Shared between attributes and property elements, so setting a property once as
                 // an attribute and once as a property element counts as a duplicate. The duplicate

@@ -39,9 +39,8 @@ namespace Obrivan.Data.ScmlParser.Scml
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Obrivan.Data.ScmlParser.Scml.Scml.csv").AssertNotNull())
             using (var sr = new StreamReader(stream))
             {
-                // Splitting on Environment.NewLine means the CSV line endings must match the
-                // platform's, otherwise the whole file reads as one line.
-                string[] split = sr.ReadToEnd().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                // Both line ending styles are accepted, so the CSV reads the same on every platform.
+                string[] split = sr.ReadToEnd().Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 // The first header cell is the row-label corner and is skipped. Spaces are removed
                 // so that a heading such as "White Space" parses as the enum name.

@@ -28,22 +28,22 @@ namespace Obrivan.Data.ScmlParser.XmlParser
         }
 
         /// <summary>
-        /// Only the tokenizer is replaced, with null meaning FastTokenizer. The built state machine
+        /// Only the tokenizer is replaced, with null meaning Tokenizer. The built state machine
         /// is kept.
         /// </summary>
         public void ClearCachedParserData(ITokenizer newTokenizer = null)
         {
-            tokenizer = newTokenizer ?? new FastTokenizer();
+            tokenizer = newTokenizer ?? new Tokenizer();
         }
 
         /// <summary>
-        /// A null tokenizer falls back to FastTokenizer. The state machine is built once here and
+        /// A null tokenizer falls back to Tokenizer. The state machine is built once here and
         /// shared by every Parse call. Each call gets its own worker, so parse state does not leak
         /// between calls.
         /// </summary>
         public LooseXmlParser(ITokenizer tokenizer)
         {
-            this.tokenizer = tokenizer ?? new FastTokenizer();
+            this.tokenizer = tokenizer ?? new Tokenizer();
 
             // Full state names come from the group nesting. The root group has no name, so its
             // states become "/Start" and "/ErrorState", and nested ones become e.g.

@@ -101,7 +101,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 currentCharacter = chars[location.Position];
 
                 // The lookup is by raw char, so every state has to answer every character; the
-                // Free and Text class entries in BuildStateMachine are the catch-alls for that. An
+                // Any and TextBlockChars class entries in BuildStateMachine are the catch-alls for that. An
                 // entry whose last number is 0 leaves AdvanceBy at 0: the same character is read
                 // again in the destination state. This lets a token end on a character that
                 // belongs to the next token, without that character being consumed.
@@ -134,7 +134,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     // must therefore hold a byte for every value from 0 to 0xFFFF, or the read
                     // goes past its end. The table is read for every character dispatched,
                     // including ones that are about to be re-read with AdvanceBy 0.
-                    if ((cvf[currentCharacter] & (byte)XmlCharacterTypes.Whitespace) == 0)
+                    if ((cvf[currentCharacter] & (byte)XmlCharacterTypes.WhiteSpace) == 0)
                     {
                         currentWhiteSpaceFlag = false;
                     }
@@ -721,7 +721,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 Start = new TokenizerState("Start")
                     {
                         {'<', "/Node/OpenningTagToken", null},
-                        {XmlCharacterTypes.Text, "/Node/TextBlock", null, 0}
+                        {XmlCharacterTypes.TextBlockChars, "/Node/TextBlock", null, 0}
                     };
 
             // This is added first so that it takes index 0, which TokenizeInternal uses as its
@@ -733,7 +733,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 NodeStart = new TokenizerState("Start")
                     {
                         {'<', "/Node/OpenningTagToken", null},
-                        {XmlCharacterTypes.Text, "/Node/TextBlock", null, 0}
+                        {XmlCharacterTypes.TextBlockChars, "/Node/TextBlock", null, 0}
                     };
 
             // Each '\n' ends a text node and starts the next one in the same state. Long text is
@@ -743,7 +743,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 NodeTextBlock = new TokenizerState("TextBlock")
                     {
                         {'\n', "/Node/TextBlock", XmlNodeType.Text},
-                        {XmlCharacterTypes.Text, null, null},
+                        {XmlCharacterTypes.TextBlockChars, null, null},
                         {'<', "/Node/Start", XmlNodeType.Text, 0}
                     };
 
@@ -756,8 +756,8 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                         {'!', "/Node/Comment/Start"},
                         {'?', "/Node/ProcessingInstruction/Start"},
                         {'/', "/Node/CloseTag/Start"},
-                        {XmlCharacterTypes.Name, "/Node/StartTag/Start", null, 0},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Start", XmlNodeType.StartElement, 0}
+                        {XmlCharacterTypes.LetterDigit, "/Node/StartTag/Start", null, 0},
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Start", XmlNodeType.StartElement, 0}
                     };
 
             var
@@ -772,11 +772,11 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             var
                 StartTagStart = new TokenizerState("Start")
                     {
-                        {XmlCharacterTypes.Name, "/Node/StartTag/TagName", null},
+                        {XmlCharacterTypes.LetterDigit, "/Node/StartTag/TagName", null},
                         {'<', "/Node/Start", XmlNodeType.Text, 0},
                         {'>', "/Node/StartTag/EndTag"},
                         {'/', "/Node/StartTag/EmptyTag/Start"},
-                        {XmlCharacterTypes.Whitespace, "/Node/StartTag/TagWhiteSpace", null, 0},
+                        {XmlCharacterTypes.WhiteSpace, "/Node/StartTag/TagWhiteSpace", null, 0},
                         {'=', "/Node/StartTag/Attribute/Start", null, 0},
                         {'"', "/Node/StartTag/Attribute/Start", null, 0}
                     };
@@ -786,9 +786,9 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 StartTagTagName = new TokenizerState("TagName",
                     XmlNodeType.StartElement)
                     {
-                        {XmlCharacterTypes.Name, null},
-                        {XmlCharacterTypes.Whitespace, "/Node/StartTag/TagWhiteSpace", null, 0},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Start", null, 0}
+                        {XmlCharacterTypes.LetterDigit, null},
+                        {XmlCharacterTypes.WhiteSpace, "/Node/StartTag/TagWhiteSpace", null, 0},
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Start", null, 0}
                     };
 
             // Node/StartTag/TagWhiteSpace
@@ -797,18 +797,18 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     XmlNodeType.Text)
                     {
                         {'\n', "/Node/StartTag/TagWhiteSpace"},
-                        {XmlCharacterTypes.Whitespace, null},
+                        {XmlCharacterTypes.WhiteSpace, null},
                         {new[] {'/', '>'}, "/Node/StartTag/Start", null, 0},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Attribute/Start", null, 0}
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Attribute/Start", null, 0}
                     };
 
             // Node/StartTag/Attribute
             var
                 StartTagAttributeStart = new TokenizerState("Start")
                     {
-                        {XmlCharacterTypes.Name, "/Node/StartTag/Attribute/Name"},
+                        {XmlCharacterTypes.LetterDigit, "/Node/StartTag/Attribute/Name"},
 
-                        {XmlCharacterTypes.Whitespace, "/Node/StartTag/Attribute/WhiteSpace"},
+                        {XmlCharacterTypes.WhiteSpace, "/Node/StartTag/Attribute/WhiteSpace"},
                         {new[] {'/', '>'}, "/Node/StartTag/Start", null, 0},
 
                         {'"', "/Node/StartTag/Attribute/Value"},
@@ -823,12 +823,12 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 StartTagAttributeName = new TokenizerState("Name",
                     XmlNodeType.AttributeName)
                     {
-                        {XmlCharacterTypes.Name, null},
+                        {XmlCharacterTypes.LetterDigit, null},
 
-                        {XmlCharacterTypes.Whitespace, "/Node/StartTag/Attribute/WhiteSpace", null, 0},
+                        {XmlCharacterTypes.WhiteSpace, "/Node/StartTag/Attribute/WhiteSpace", null, 0},
 
                         {'=', "/Node/StartTag/Attribute/Start", null, 0},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Attribute/Start", null, 0}
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Attribute/Start", null, 0}
                     };
 
             var
@@ -836,8 +836,8 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     XmlNodeType.Text)
                     {
                         {'\n', "/Node/StartTag/Attribute/WhiteSpace"},
-                        {XmlCharacterTypes.Whitespace, null},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Attribute/Start", null, 0}
+                        {XmlCharacterTypes.WhiteSpace, null},
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Attribute/Start", null, 0}
                     };
 
             // The equals token is emitted when the next character is seen, and that character is
@@ -847,7 +847,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         {'"', "/Node/StartTag/Attribute/Start",
                             XmlNodeType.AttributeEqualsToken, 0},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Attribute/Start",
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Attribute/Start",
                             XmlNodeType.AttributeEqualsToken, 0}
                     };
 
@@ -860,7 +860,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         {XmlCharacterTypes.AttributeValue, null},
                         {'"', "/Node/StartTag/Attribute/EndValue"},
-                        { XmlCharacterTypes.Free,
+                        { XmlCharacterTypes.Any,
                             "/Node/StartTag/Attribute/Start",
                             XmlNodeType.AttributeValue,
                             0
@@ -870,7 +870,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             var
                 StartTagAttributeEndValue = new TokenizerState("EndValue")
                     {
-                        { XmlCharacterTypes.Free,
+                        { XmlCharacterTypes.Any,
                             "/Node/StartTag/Attribute/Start",
                             XmlNodeType.AttributeValue,
                             0
@@ -893,7 +893,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 StartTagEmptyTagStart = new TokenizerState("Start")
                     {
                         {'>', "/Node/Start", XmlNodeType.EndTagToken},
-                        {XmlCharacterTypes.Free, "/Node/StartTag/Attribute/Start", null, 0}
+                        {XmlCharacterTypes.Any, "/Node/StartTag/Attribute/Start", null, 0}
                     };
 
             var
@@ -906,7 +906,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             var
                 StartTagEndTag = new TokenizerState("EndTag")
                     {
-                        {XmlCharacterTypes.Free, "/Node/Start",
+                        {XmlCharacterTypes.Any, "/Node/Start",
                             XmlNodeType.EndTagToken, 0
                         }
                     };
@@ -928,8 +928,8 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             var
                 CloseTagStart = new TokenizerState("Start")
                     {
-                        {XmlCharacterTypes.Name, "/Node/CloseTag/TagName"},
-                        {XmlCharacterTypes.Whitespace, "/Node/CloseTag/TagWhiteSpace", XmlNodeType.EndElement},
+                        {XmlCharacterTypes.LetterDigit, "/Node/CloseTag/TagName"},
+                        {XmlCharacterTypes.WhiteSpace, "/Node/CloseTag/TagWhiteSpace", XmlNodeType.EndElement},
                         {'>', "/Node/CloseTag/EndTag", XmlNodeType.EndElement}
                     };
 
@@ -937,19 +937,19 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 CloseTagTagName = new TokenizerState("TagName",
                     XmlNodeType.EndElement)
                     {
-                        {XmlCharacterTypes.Name, null},
+                        {XmlCharacterTypes.LetterDigit, null},
                         {'>', "/Node/CloseTag/EndTag", null, 0},
-                        {XmlCharacterTypes.Whitespace, "/Node/CloseTag/TagWhiteSpace", null, 0},
-                        {XmlCharacterTypes.Free, "/Node/CloseTag/TagText", null, 0} // will probably never be executed, but included regardless
+                        {XmlCharacterTypes.WhiteSpace, "/Node/CloseTag/TagWhiteSpace", null, 0},
+                        {XmlCharacterTypes.Any, "/Node/CloseTag/TagText", null, 0} // will probably never be executed, but included regardless
                     };
 
             var
                 CloseTagTagWhiteSpace = new TokenizerState("TagWhiteSpace")
                     {
                         {'\n', "/Node/CloseTag/TagWhiteSpace"},
-                        {XmlCharacterTypes.Whitespace, null},
+                        {XmlCharacterTypes.WhiteSpace, null},
                         {'/', "/Node/CloseTag/Start", XmlNodeType.Text, 0},
-                        {XmlCharacterTypes.Free, "/Node/CloseTag/TagText", XmlNodeType.Text, 0} // will probably never be executed, but included regardless
+                        {XmlCharacterTypes.Any, "/Node/CloseTag/TagText", XmlNodeType.Text, 0} // will probably never be executed, but included regardless
                     };
 
             // Text left over in a closing tag is scanned until '<' or '>'.
@@ -959,13 +959,13 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         {'<', "/Node/Start"},
                         {'>', "/Node/CloseTag/EndTag"},
-                        {XmlCharacterTypes.Free, null, null, 1}
+                        {XmlCharacterTypes.Any, null, null, 1}
                     };
 
             var
                 CloseTagEndTag = new TokenizerState("EndTag")
                     {
-                        { XmlCharacterTypes.Free, "/Node/Start", XmlNodeType.EndTagToken }
+                        { XmlCharacterTypes.Any, "/Node/Start", XmlNodeType.EndTagToken }
                     };
 
             var
@@ -984,15 +984,15 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             var
                 PIStart = new TokenizerState("Start")
                     {
-                        { XmlCharacterTypes.Name, "/Node/ProcessingInstruction/PITarget" }
+                        { XmlCharacterTypes.LetterDigit, "/Node/ProcessingInstruction/PITarget" }
                     };
 
             var
                 PIFirstEndToken = new TokenizerState("FirstEndToken")
                     {
                         { '>', "/Node/ProcessingInstruction/End" },
-                        { XmlCharacterTypes.Whitespace, "/Node/ProcessingInstruction/PIWhiteSpace", XmlNodeType.Text },
-                        { XmlCharacterTypes.Name, "/Node/ProcessingInstruction/Attribute/Start", XmlNodeType.Text },
+                        { XmlCharacterTypes.WhiteSpace, "/Node/ProcessingInstruction/PIWhiteSpace", XmlNodeType.Text },
+                        { XmlCharacterTypes.LetterDigit, "/Node/ProcessingInstruction/Attribute/Start", XmlNodeType.Text },
                         { '<', "/Start", XmlNodeType.Text, 0 }
                     };
 
@@ -1001,7 +1001,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             var
                 PIEnd = new TokenizerState("End")
                     {
-                        { XmlCharacterTypes.Free, "/Node/Start", XmlNodeType.ProcessingInstructionEnd, 0 }
+                        { XmlCharacterTypes.Any, "/Node/Start", XmlNodeType.ProcessingInstructionEnd, 0 }
                     };
 
             // The target name accumulates after "<?" and is emitted as ProcessingInstructionStart
@@ -1011,9 +1011,9 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     XmlNodeType.ProcessingInstructionStart)
                     {
                         { '?', "/Node/ProcessingInstruction/FirstEndToken" },
-                        { XmlCharacterTypes.Name, null },
-                        { XmlCharacterTypes.Whitespace, "/Node/ProcessingInstruction/PIWhiteSpace", null, 0 },
-                        { XmlCharacterTypes.Free, "/Node/ProcessingInstruction/Start", null, 0 }
+                        { XmlCharacterTypes.LetterDigit, null },
+                        { XmlCharacterTypes.WhiteSpace, "/Node/ProcessingInstruction/PIWhiteSpace", null, 0 },
+                        { XmlCharacterTypes.Any, "/Node/ProcessingInstruction/Start", null, 0 }
                     };
 
             var
@@ -1022,8 +1022,8 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         { '?', "/Node/ProcessingInstruction/FirstEndToken" },
                         { '\n', "/Node/ProcessingInstruction/PIWhiteSpace" },
-                        { XmlCharacterTypes.Whitespace, null },
-                        { XmlCharacterTypes.Free, "/Node/ProcessingInstruction/Attribute/Start", null, 0 }
+                        { XmlCharacterTypes.WhiteSpace, null },
+                        { XmlCharacterTypes.Any, "/Node/ProcessingInstruction/Attribute/Start", null, 0 }
                     };
 
             var
@@ -1034,23 +1034,23 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                         { '=', "/Node/ProcessingInstruction/Attribute/Equals" },
                         { '<', "/Node/Start", null, 0 },
                         { '>', "/Node/ProcessingInstruction/End" },
-                        { XmlCharacterTypes.Name, "/Node/ProcessingInstruction/Attribute/Name" },
-                        { XmlCharacterTypes.Whitespace, "/Node/ProcessingInstruction/PIWhiteSpace" }
+                        { XmlCharacterTypes.LetterDigit, "/Node/ProcessingInstruction/Attribute/Name" },
+                        { XmlCharacterTypes.WhiteSpace, "/Node/ProcessingInstruction/PIWhiteSpace" }
                     };
 
             var
                 PIAttributeName = new TokenizerState("Name",
                     XmlNodeType.AttributeName)
                     {
-                        { XmlCharacterTypes.Name,
+                        { XmlCharacterTypes.LetterDigit,
                             null },
-                        { XmlCharacterTypes.Whitespace,
+                        { XmlCharacterTypes.WhiteSpace,
                             "/Node/ProcessingInstruction/Attribute/WhiteSpace",
                             null, 0 },
                         { '=',
                             "/Node/ProcessingInstruction/Attribute/Start",
                             null, 0 },
-                        { XmlCharacterTypes.Free,
+                        { XmlCharacterTypes.Any,
                             "/Node/ProcessingInstruction/Attribute/Start",
                             null, 0 }
                     };
@@ -1061,8 +1061,8 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         { '\n',
                             "/Node/ProcessingInstruction/Attribute/WhiteSpace" },
-                        { XmlCharacterTypes.Whitespace, null },
-                        { XmlCharacterTypes.Free, "/Node/ProcessingInstruction/Attribute/Start",
+                        { XmlCharacterTypes.WhiteSpace, null },
+                        { XmlCharacterTypes.Any, "/Node/ProcessingInstruction/Attribute/Start",
                             null, 0 }
                     };
 
@@ -1071,7 +1071,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         { '"', "/Node/ProcessingInstruction/Attribute/Start",
                             XmlNodeType.AttributeEqualsToken, 0 },
-                        { XmlCharacterTypes.Free, "/Node/ProcessingInstruction/Attribute/Start",
+                        { XmlCharacterTypes.Any, "/Node/ProcessingInstruction/Attribute/Start",
                             XmlNodeType.AttributeEqualsToken, 0 }
                     };
 
@@ -1080,14 +1080,14 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                     {
                         { XmlCharacterTypes.AttributeValue, null },
                         { '"', "/Node/ProcessingInstruction/Attribute/EndValue" },
-                        { XmlCharacterTypes.Free, "/Node/ProcessingInstruction/Attribute/Start",
+                        { XmlCharacterTypes.Any, "/Node/ProcessingInstruction/Attribute/Start",
                             XmlNodeType.AttributeValue, 0 }
                     };
 
             var
                 PIAttributeEndValue = new TokenizerState("EndValue")
                     {
-                        { XmlCharacterTypes.Free, "/Node/ProcessingInstruction/Attribute/Start",
+                        { XmlCharacterTypes.Any, "/Node/ProcessingInstruction/Attribute/Start",
                             XmlNodeType.AttributeValue, 0 }
                     };
 
@@ -1120,28 +1120,28 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 CommentStart = new TokenizerState("Start")
                     {
                         {'-', "/Node/Comment/SecondMark"},
-                        { XmlCharacterTypes.Free, "/Node/Start", XmlNodeType.Text }
+                        { XmlCharacterTypes.Any, "/Node/Start", XmlNodeType.Text }
                     };
 
             var
                 CommentSecondMark = new TokenizerState("SecondMark")
                     {
                         {'-', "/Node/Comment/CommentText"},
-                        { XmlCharacterTypes.Free, "/Node/Start", XmlNodeType.Text }
+                        { XmlCharacterTypes.Any, "/Node/Start", XmlNodeType.Text }
                     };
 
             var
                 CommentCommentText = new TokenizerState("CommentText")
                     {
                         {'-', "/Node/Comment/FirstClosingMark"},
-                        {XmlCharacterTypes.Text, '<', null}
+                        {XmlCharacterTypes.TextBlockChars, '<', null}
                     };
 
             var
                 CommentFirstClosingMark = new TokenizerState("FirstClosingMark")
                     {
                         {'-', "/Node/Comment/SecondClosingMark"},
-                        {XmlCharacterTypes.Text, '<', "/Node/Comment/CommentText"}
+                        {XmlCharacterTypes.TextBlockChars, '<', "/Node/Comment/CommentText"}
                     };
 
             // Only "-->" closes the comment. The emitted Comment node's value includes the "<!--"
@@ -1150,7 +1150,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 CommentSecondClosingMark = new TokenizerState("SecondClosingMark")
                     {
                         {'>', "/Node/Start", XmlNodeType.Comment},
-                        {XmlCharacterTypes.Text, '<', "/Node/Comment/CommentText"}
+                        {XmlCharacterTypes.TextBlockChars, '<', "/Node/Comment/CommentText"}
                     };
 
             var
@@ -1175,7 +1175,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                 UnsupportedTransitionState = new TokenizerState("UnsupportedTransitionState")
                     {
                         {'<', "/Node/Start", XmlNodeType.Text, 0},
-                        {XmlCharacterTypes.Free, null}
+                        {XmlCharacterTypes.Any, null}
                     };
 
             StartGroup.Add(UnsupportedTransitionState);
@@ -1184,7 +1184,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
 
             // Build runs last, after every group named in a destination path has been added to the
             // tree.
-            this.StateMachine.Build();
+            StartGroup.Build();
 
         }
 

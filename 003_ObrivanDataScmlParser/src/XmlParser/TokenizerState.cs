@@ -2,7 +2,6 @@ using System.Linq;
 using System.Xml;
 using System.Diagnostics.Contracts;
 using Obrivan.Utils;
-using Obrivan.XmlUtils;
 
 namespace Obrivan.Data.ScmlParser.XmlParser
 {

@@ -100,7 +100,7 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
         public virtual IObjectProperty ResolveProperty(string name)
         {
             // An unknown name gives null rather than throwing.
-            return Properties.GetValueOrDefault(name, null);
+            return GeneralUtils.GetValueOrDefault(Properties, name, null);
         }
 
         /// <summary>

@@ -417,7 +417,7 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
             // ScmlIgnorePropertyAttribute on the class lists member names to skip, which also
             // covers members inherited from base classes that cannot be marked with XmlIgnore.
             HashSet<string> ignoredProperties = new HashSet<string>(
-                    objectType.BaseType.GetCustomAttributes<ScmlIgnorePropertyAttribute>().Select(a => a.Name));
+                    ReflectionUtils.GetCustomAttributes<ScmlIgnorePropertyAttribute>(objectType.BaseType).Select(a => a.Name));
 
             var properties = Pinfo
                     .Where(pi => !ignoredProperties.Contains(pi.Name))
