@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
+using ObriVan.App.Gpu;
 using ObriVan.App.Services;
 using ObriVan.Core.Models;
 using ObriVan.Core.Services;
@@ -39,6 +40,14 @@ public partial class App
         "Entry point: a failed startup is logged and the app shuts down.")]
     protected override async void OnStartup(StartupEventArgs e)
     {
+        // The GPU recorder child is this program started again with --gpu-recorder: it records and
+        // exits without any window, crash handler or updater hook.
+        if (e.Args.Contains(GpuRecorderHost.Switch))
+        {
+            Shutdown(GpuRecorderHost.Run(e.Args));
+            return;
+        }
+
         // Crash handlers are attached before anything else runs, so a failure in the updater hook
         // or in loading state is still recorded.
         AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
@@ -48,6 +57,7 @@ public partial class App
         // Velopack's hook runs before any window exists, so install and update invocations can be
         // handled and exit before the app starts.
         VelopackApp.Build().Run();
+        DiagnosticsService.Start();
 
         base.OnStartup(e);
 
@@ -60,21 +70,24 @@ public partial class App
             var loaded = await store.LoadAsync();
 
             var settings = SettingsStore.Exists
-                ? await new SettingsService().LoadAsync()
+                ? await new SettingsStore().LoadAsync()
                 : new RecordingSettings();
 
-            // Both cleanups use the saved retention period, or the default settings' period when
-            // no settings file exists yet.
-            DiagnosticsService.RemoveBadDownloadedAudio(retentionDays: settings.AudioRetentionDays);
-            DiagnosticsService.RemoveOldAudio(retentionDays: settings.AudioRetentionDays);
+            // The cloud cache's cut-off downloads go, and its copies older than the saved retention
+            // period (the default settings' period when no settings file exists yet).
+            DiagnosticsService.RemoveBadDownloadedAudio(retentionDays: settings.RecordingRetentionDays);
+            DiagnosticsService.RemoveOldAudio(retentionDays: settings.RecordingRetentionDays);
 
-            var exePath = Environment.ProcessPath ?? string.Empty;
             // Updates stays null on installs that are not configured for updates; later code
             // checks it for null and carries on without updating.
-            var realUpdates = UpdateService.IsConfiguredForObriVan(exePath);
-            if (realUpdates)
+            var updateService = new UpdateService(loaded.DeviceId);
+            if (updateService.State.Stage != UpdateStage.Disabled)
             {
-                Updates = UpdateService.Create(exePath);
+                Updates = updateService;
+            }
+            else
+            {
+                updateService.Dispose();
             }
 
             if (loaded.Token is null)
@@ -86,7 +99,7 @@ public partial class App
             }
 
             // A build below the minimum version updates before it gets into the app.
-            if (Updates is { RequiresMandatoryUpdate: true } updates)
+            if (Updates is { } updates && updates.CachedPolicyRequiresUpdate())
             {
                 // True means the app is already shutting down, for a restart into the update or
                 // after a failed install, so no main window may open.

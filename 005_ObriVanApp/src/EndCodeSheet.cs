@@ -1,7 +1,8 @@
 using ObriVan.App.Services;
 using ObriVan.Core.Services;
 using System.IO;
-using ZXingCpp;
+using ZXing;
+using ZXing.Common;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -195,11 +196,9 @@ public static class EndCodeSheet
 
     internal static Canvas QrCode(string text, double size)
     {
-        using var barcode = new ZXingCpp.Barcode(text, new CreatorOptions(BarcodeFormat.QRCode));
-        // Scale 1 yields exactly one pixel per module, so the pixel grid is the module matrix.
-        using var writer = new WriterOptions { Scale = 1, AddQuietZones = false };
-        using var qr = barcode.ToImage(writer);
-        var pixels = qr.ToArray();
+        var writer = new BarcodeWriterGeneric { Format = BarcodeFormat.QR_CODE, Options = new EncodingOptions { Margin = 0 } };
+        // No size and no margin yield exactly one cell per module, so the matrix is the module grid.
+        var qr = writer.Encode(text);
         var width = qr.Width;
         // Four-module quiet zone drawn as blank canvas around the symbol.
         const int margin = 4;
@@ -210,7 +209,7 @@ public static class EndCodeSheet
         using (var context = geometry.Open())
             for (var y = 0; y < qr.Height; y++)
                 for (var x = 0; x < width; x++)
-                    if (pixels[y * width + x] < 128)
+                    if (qr[x, y])
                     {
                         var px = (x + margin) * cell;
                         var py = (y + margin) * cell;

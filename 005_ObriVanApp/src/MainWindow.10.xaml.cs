@@ -51,7 +51,7 @@ public partial class MainWindow : System.Windows.Window
         SelectRadioByTag(settings.MotionBlurReduction.ToString(), new[] { DeblurOffRadio, DeblurStandardRadio, DeblurStrongRadio });
         UpdateDeblurStatus();
         UpdateProcessingStatus();
-        MicrophonePanel.Visibility = audioMode == RecordingAudioMode.Microphone ? Visibility.Visible : Visibility.Collapsed;
+        MicrophonePanel.Visibility = audioMode == RecordingAudioMode.SystemMicrophone ? Visibility.Visible : Visibility.Collapsed;
         _suppressAudioModeChanges = false;
 
         SelectByTag(LanguageComboBox, settings.UiLanguage);
@@ -80,7 +80,7 @@ public partial class MainWindow : System.Windows.Window
         SelectByTag(BarcodeConfirmationComboBox, Math.Clamp(settings.BarcodeConfirmationFrames, 1, 5).ToString(CultureInfo.InvariantCulture));
 
         BarcodeScanRule rule = settings.BarcodeRule;
-        BarcodeCourierRadio.IsChecked = rule.Kind == BarcodeRuleKind.Courier;
+        BarcodeCourierRadio.IsChecked = rule.Kind == BarcodeRuleKind.CourierLabels;
         BarcodeOwnCodesRadio.IsChecked = rule.Kind == BarcodeRuleKind.OwnCodes;
         BarcodeOwnRulesRadio.IsChecked = rule.OwnCheck == OwnCodeCheck.Rules;
         BarcodeOwnSamplesRadio.IsChecked = rule.OwnCheck == OwnCodeCheck.Samples;
@@ -189,7 +189,7 @@ public partial class MainWindow : System.Windows.Window
     /// minimum 5, maximum 120, 2 confirmation frames, and content mode Any. When normalizeControls
     /// is true, the cleaned values are written back so the form shows what is actually in force.
     /// </summary>
-    private BarcodeScanRule ReadBarcodeRuleFromControls(bool normalizeControls)
+    private BarcodeScanRule ReadBarcodeRuleFromControls(bool normalizeControls = false)
     {
         BarcodeContentMode contentMode = Enum.TryParse(GetSelectedTag(BarcodeContentModeComboBox), out BarcodeContentMode parsedMode)
             ? parsedMode
@@ -215,7 +215,7 @@ public partial class MainWindow : System.Windows.Window
 
         return new BarcodeScanRule(contentMode, minimumLength, maximumLength, prefixes, confirmationFrames)
         {
-            Kind = BarcodeOwnCodesRadio.IsChecked.GetValueOrDefault() ? BarcodeRuleKind.OwnCodes : BarcodeRuleKind.Courier,
+            Kind = BarcodeOwnCodesRadio.IsChecked.GetValueOrDefault() ? BarcodeRuleKind.OwnCodes : BarcodeRuleKind.CourierLabels,
             OwnCheck = BarcodeOwnSamplesRadio.IsChecked.GetValueOrDefault() ? OwnCodeCheck.Samples : OwnCodeCheck.Rules,
             DisabledCouriers = _barcodeCouriers.Where(courier => !courier.Enabled).Select(courier => courier.Id).ToArray(),
             AcceptOtherCouriers = BarcodeOtherCouriersToggle.IsChecked.GetValueOrDefault(),
@@ -412,7 +412,7 @@ public partial class MainWindow : System.Windows.Window
         {
             row = new BarcodeTryRow(code, L("BarcodeTryRejected"), failure);
         }
-        else if (rule.Kind == BarcodeRuleKind.Courier)
+        else if (rule.Kind == BarcodeRuleKind.CourierLabels)
         {
             // In courier mode an unmatched code that passed Normalize is still shown as accepted,
             // as "other courier". This is shown regardless of AcceptOtherCouriers.

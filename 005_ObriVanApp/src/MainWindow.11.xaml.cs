@@ -17,11 +17,9 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using ObriVan.Helpers;
 using System.Runtime.CompilerServices;
-using ObriVan.Services;
 using ObriVan.Core;
-using VideoCodec = ObriVan.Core.VideoCodec;
+using VideoCodec = ObriVan.Core.Models.VideoCodec;
 using WindowsMouseButtons = System.Windows.Forms.MouseButtons;
 using WindowsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using WindowsScreen = System.Windows.Forms.Screen;
@@ -274,6 +272,7 @@ public partial class MainWindow : Window
     internal TextBlock WorkspaceEndCodePrinterText = new();
     internal Border WorkspaceRecordingStatusPanel = new();
     internal TextBlock RecordingStateText = new(), RecordingDetailText = new();
+    internal WpfButton RecoveredOrderCopyButton = new();
     internal WpfButton BackButton = new(), WorkspaceMaximizeButton = new();
     internal WpfPath WorkspaceMaximizeGlyph = new();
     internal WpfButton CloseButton = new();
@@ -325,6 +324,7 @@ public partial class MainWindow : Window
         UsageNotice.Child = Row(UsageNoticeText, UsageBuyButton, UsageNoticeClose);
         Fill(WindowRoot, HomeView, WorkspaceView, UsageNotice);
         Content = WindowRoot;
+        FillChoices();
         ConnectEvents();
     }
 
@@ -866,8 +866,8 @@ public partial class MainWindow : Window
         LabelBottomLeftResizeThumb.DragDelta += LabelBottomLeftResizeThumb_DragDelta;
         LabelBottomLeftResizeThumb.DragCompleted += LabelBottomLeftResizeThumb_DragCompleted;
 
-        WorkspaceShippingModeRadio.Checked += WorkspaceWorkflowMode_Checked;
-        WorkspaceReturnModeRadio.Checked += WorkspaceWorkflowMode_Checked;
+        WorkspaceShippingModeRadio.Checked += WorkflowModeOption_Changed;
+        WorkspaceReturnModeRadio.Checked += WorkflowModeOption_Changed;
         WorkspaceCameraScanOffRadio.Checked += WorkspaceScanSwitch_Checked;
         WorkspaceCameraScanOnRadio.Checked += WorkspaceScanSwitch_Checked;
         WorkspaceGunOffRadio.Checked += WorkspaceScanSwitch_Checked;

@@ -159,7 +159,7 @@ public partial class MainWindow
         MembershipState? state = MembershipSession.State;
         // Any reason the history can't be checked (duplicates allowed, uploads off, no token) lets
         // recording go ahead.
-        if (settings?.DuplicateOrderPolicy == DuplicateOrderPolicy.AllowRecord
+        if (settings?.DuplicateOrderPolicy == DuplicateOrderPolicy.DirectRecord
             || !_cloudUploads.Enabled
             || state?.Token is not { Length: > 0 } token)
             return true;
@@ -204,7 +204,7 @@ public partial class MainWindow
                 return false;
             }
             new RecordHistoryWindow(_activeSettings!.OutputDirectory, _cloudUploads,
-                    searchTerm: trackingNumber)
+                    cloudSearch: trackingNumber)
                 { Owner = this }.ShowDialog();
         }
     }

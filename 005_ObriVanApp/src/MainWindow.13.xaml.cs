@@ -28,7 +28,7 @@ public partial class MainWindow : Window
     /// Stops the active recording, saves the order and returns the workspace to preview. Returns at
     /// once when no session is active, so calling it twice is harmless.
     /// </summary>
-    private async Task StopRecordingAsync(bool announceCompletion = false, bool restartPreview = true,
+    private async Task StopRecordingAsync(bool restartPreview, bool announceCompletion = true,
         bool endedByOperator = false)
     {
         var session = _recordingSession;
@@ -92,10 +92,10 @@ public partial class MainWindow : Window
         if (restartPreview && !_isClosing && WorkspaceView.Visibility == Visibility.Visible)
         {
             await StartPreviewAsync();
-            // An operator-ended stop in HistoryCapture or LabelCapture marks the order's tracking
+            // An operator-ended stop in shipping or return mode marks the order's tracking
             // number as declined; a blank tracking number is skipped.
             if (endedByOperator &&
-                _activeSettings?.WorkflowMode is WorkflowMode.HistoryCapture or WorkflowMode.LabelCapture)
+                _activeSettings?.WorkflowMode is WorkflowMode.Shipping or WorkflowMode.Return)
             {
                 if (!string.IsNullOrWhiteSpace(stoppedOrder?.TrackingNumber))
                 {
@@ -103,13 +103,13 @@ public partial class MainWindow : Window
                 }
                 ResetWorkspaceWorkflow(_activeSettings is
                 {
-                    CameraMode: CameraMode.MultiCamera,
-                    WorkflowMode: WorkflowMode.HistoryCapture
+                    CameraMode: CameraMode.Dual,
+                    WorkflowMode: WorkflowMode.Shipping
                 });
                 RecordingStateText.Text = L("LivePreview");
                 RecordingStateText.ClearValue(Control.ForegroundProperty);
             }
-            else if (_activeSettings?.WorkflowMode == WorkflowMode.LabelCapture)
+            else if (_activeSettings?.WorkflowMode == WorkflowMode.Return)
             {
                 ResetWorkspaceWorkflow(false);
             }
@@ -129,7 +129,7 @@ public partial class MainWindow : Window
         // mode.
         if (_recordingSession is not null)
         {
-            ApplyWorkspaceWorkflowSelection(_activeSettings?.WorkflowMode ?? WorkflowMode.HistoryCapture);
+            ApplyWorkspaceWorkflowSelection(_activeSettings?.WorkflowMode ?? WorkflowMode.Shipping);
             return;
         }
         if (_activeSettings?.WorkflowMode == mode)
@@ -142,17 +142,17 @@ public partial class MainWindow : Window
         _activeSettings = ReadSettings();
         _loadedSettings = _activeSettings;
         ApplyWorkspaceTopBarLayout(_activeSettings);
-        // The label window shows only for MultiCamera with HistoryCapture, and only when the
+        // The label window shows only for two cameras in shipping mode, and only when the
         // toggle is checked.
         var showLabelWindow = _activeSettings is
         {
-            CameraMode: CameraMode.MultiCamera,
-            WorkflowMode: WorkflowMode.HistoryCapture
+            CameraMode: CameraMode.Dual,
+            WorkflowMode: WorkflowMode.Shipping
         } && ShowLabelWindowToggle.IsChecked == true;
         LabelOverlay.Visibility = showLabelWindow ? Visibility.Visible : Visibility.Collapsed;
         _cameraPipeline?.SetPictureInPictureVisible(showLabelWindow);
-        ResetWorkspaceWorkflow(_activeSettings.CameraMode == CameraMode.MultiCamera &&
-            mode == WorkflowMode.HistoryCapture);
+        ResetWorkspaceWorkflow(_activeSettings.CameraMode == CameraMode.Dual &&
+            mode == WorkflowMode.Shipping);
         await _settingsStore.SaveAsync(_loadedSettings);
     }
 }

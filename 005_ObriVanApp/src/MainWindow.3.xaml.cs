@@ -225,7 +225,7 @@ public partial class MainWindow
         _suppressAudioModeChanges = false;
 
         LocalizationService.SetLanguage("vi-VN");
-        Loaded += MainWindow_Loaded;
+        Loaded += Window_OnLoaded;
         Loaded += (_, _) => KeepAwake.Hold(true);
         Loaded += (_, _) =>
         {

@@ -46,8 +46,8 @@ public partial class MainWindow : Window
 
             CaptureDevice? mainDevice = MainCameraComboBox.SelectedItem as CaptureDevice;
             CaptureDevice? labelDevice = LabelCameraComboBox.SelectedItem as CaptureDevice;
-            VideoInputSettings? mainInput = GetSelectedInput(main: true);
-            VideoInputSettings? labelInput = GetSelectedInput(main: false);
+            VideoInputSettings? mainInput = GetSelectedInput(isMain: true);
+            VideoInputSettings? labelInput = GetSelectedInput(isMain: false);
             string mode = GetSelectedTag(CameraModeComboBox);
             bool dual = mode == CameraMode.Dual.ToString();
 
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
                 var settings = _activeSettings;
                 ResetWorkspaceWorkflow(
                     settings?.CameraMode == CameraMode.Dual
-                    && settings.WorkflowMode == WorkflowMode.Simultaneous);
+                    && settings.WorkflowMode == WorkflowMode.Shipping);
             }
         }
         catch (Exception error)

@@ -46,7 +46,7 @@ public partial class MainWindow : System.Windows.Window
 
     private async void OpenWorkspaceButton_Click(object sender, System.Windows.RoutedEventArgs e)
     {
-        SelectByTag(WorkflowModeComboBox, WorkflowMode.AutoCapture.ToString());
+        SelectByTag(WorkflowModeComboBox, WorkflowMode.Shipping.ToString());
         await OpenWorkspaceAsync();
     }
 
@@ -54,11 +54,11 @@ public partial class MainWindow : System.Windows.Window
     {
         bool standardMode = string.Equals(
             GetSelectedTag(CameraModeComboBox),
-            CameraMode.Standard.ToString(),
+            CameraMode.Single.ToString(),
             StringComparison.Ordinal);
         SelectByTag(
             WorkflowModeComboBox,
-            (standardMode ? WorkflowMode.AutoCapture : WorkflowMode.PtzReturnToStationCopy).ToString());
+            (standardMode ? WorkflowMode.Shipping : WorkflowMode.Return).ToString());
         await OpenWorkspaceAsync();
     }
 
@@ -116,8 +116,8 @@ public partial class MainWindow : System.Windows.Window
         // settings pick up the dual-return scan switches. The stored settings keep their general
         // values, so the switches don't leak into other workflows.
         if (settings is not null &&
-            settings.CameraMode == CameraMode.ContinuousRecording &&
-            settings.WorkflowMode == WorkflowMode.PtzReturnToStationCopy)
+            settings.CameraMode == CameraMode.Dual &&
+            settings.WorkflowMode == WorkflowMode.Return)
         {
             _activeSettings = settings with
             {
@@ -133,8 +133,8 @@ public partial class MainWindow : System.Windows.Window
         // only when the user has enabled it. The toggle still reflects the saved preference, even
         // when the inset is hidden.
         bool showSwimAndLabel =
-            settings.CameraMode == CameraMode.ContinuousRecording &&
-            settings.WorkflowMode != WorkflowMode.PtzReturnToStationCopy &&
+            settings.CameraMode == CameraMode.Dual &&
+            settings.WorkflowMode != WorkflowMode.Return &&
             settings.WorkspaceShowLabelWindow;
         ShowLabelWindowToggle.IsChecked = settings.WorkspaceShowLabelWindow;
         LabelOverlay.Visibility = showSwimAndLabel
@@ -153,8 +153,8 @@ public partial class MainWindow : System.Windows.Window
         HomeView.Visibility = System.Windows.Visibility.Collapsed;
         WorkspaceView.Visibility = System.Windows.Visibility.Visible;
         UpdateCaptionArea();
-        ResetWorkspaceWorkflow(settings.CameraMode == CameraMode.ContinuousRecording &&
-                               settings.WorkflowMode == WorkflowMode.AutoCapture);
+        ResetWorkspaceWorkflow(settings.CameraMode == CameraMode.Dual &&
+                               settings.WorkflowMode == WorkflowMode.Shipping);
         RecordingStateText.Text = L("StartingPreview");
         await StartPreviewAsync();
         if (_usbPerformanceWarning)
@@ -248,7 +248,7 @@ public partial class MainWindow : System.Windows.Window
         HomeMainPreviewSurface.Height = main.Height;
         bool useSmallWindow = string.Equals(
             GetSelectedTag(CameraModeComboBox),
-            CameraMode.ContinuousRecording.ToString(),
+            CameraMode.Dual.ToString(),
             StringComparison.Ordinal);
         HomeLabelPip.Visibility = useSmallWindow && _labelPipEnabled
             ? System.Windows.Visibility.Visible
@@ -726,8 +726,8 @@ public partial class MainWindow : System.Windows.Window
             WorkspaceView.Visibility == System.Windows.Visibility.Visible &&
             _activeSettings is not null &&
             _activeSettings.WorkflowMode is
-                WorkflowMode.AutoCapture or
-                WorkflowMode.PtzReturnToStationCopy;
+                WorkflowMode.Shipping or
+                WorkflowMode.Return;
         if (rearmWorkflowBarcodeScanning)
         {
             _barcodeScanner.Reset();

@@ -20,7 +20,7 @@ public partial class MainWindow
         if (WorkspaceView.Visibility != Visibility.Visible) return false;
         var settings = _activeSettings;
         var returnMode = settings?.WorkflowMode == WorkflowMode.Return;
-        var singleCameraSequential = settings is { CameraMode: CameraMode.Single, WorkflowMode: WorkflowMode.Sequential };
+        var singleCameraSequential = settings is { CameraMode: CameraMode.Single, WorkflowMode: WorkflowMode.Shipping };
         if (!returnMode && !singleCameraSequential) return false;
         return _activeSettings!.ScannerGunEnabled;
     }
@@ -35,11 +35,11 @@ public partial class MainWindow
         if (active && _multiStations is null && !_isClosing)
         {
             _multiStations = new MultiStationEngine(SettingsForStations, _cloudUploads);
-            _multiStations.OrderRecorded += OnStationOrderRecorded;
-            _stations.SubStations = ReportSubStations;
+            _multiStations.OrderRecorded += ReportOrderSaved;
+            _stations.SubStations = OnlineSubStations;
             _multiStations.Start();
             StopNativePipelineAsync();
-            MultiStationPanel.Attach(limit, _multiStations, StationsFilePath);
+            MultiStationPanel.Attach(limit, _multiStations, () => CurrentOutputDirectory() ?? string.Empty);
             PreviewWindows.Restore(_multiStations);
             DiagnosticLog.Info("stations", $"Multi-station edition on ({limit} stations, {_multiStations.Stations.Count} set up)");
         }
@@ -217,7 +217,7 @@ public partial class MainWindow
     }
 
     private bool IsSequentialWorkflow()
-        => _activeSettings?.WorkflowMode is WorkflowMode.Sequential or WorkflowMode.Return;
+        => _activeSettings?.WorkflowMode is WorkflowMode.Shipping or WorkflowMode.Return;
 
     // The next order scanned during a recording closes the current one and starts the next.
     private async Task SwitchReturnOrderAsync(string trackingNumber, string detectedMessage)
@@ -245,7 +245,7 @@ public partial class MainWindow
             // The tracking number is trimmed here while the original check above used the
             // untrimmed value.
             DiagnosticLog.Info("recording", "Next order '" + trackingNumber.Trim() + "' scanned during a recording; continuous packing");
-            if (settings.CameraMode == CameraMode.Dual && settings.WorkflowMode == WorkflowMode.Sequential)
+            if (settings.CameraMode == CameraMode.Dual && settings.WorkflowMode == WorkflowMode.Shipping)
             {
                 // Only dual-camera sequential packing tracks whether the new label stays in view.
                 _barcodePresence.Start(trackingNumber.Trim(), DateTimeOffset.UtcNow);
@@ -322,7 +322,7 @@ public partial class MainWindow
         _mainZoomApplied = false;
 
         var returnMode = _activeSettings?.WorkflowMode == WorkflowMode.Return;
-        var sequential = _activeSettings?.WorkflowMode == WorkflowMode.Sequential;
+        var sequential = _activeSettings?.WorkflowMode == WorkflowMode.Shipping;
         RecordingDetailText.Text = returnMode || sequential ? WaitingForScanText() : L("ManualOrderEntry");
         _barcodeScanner.Reset();
         _barcodeScanner.SetLightweightMode(false, null, null);
@@ -337,7 +337,7 @@ public partial class MainWindow
     }
 
     private string WaitingForScanText()
-        => _activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Sequential }
+        => _activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Shipping }
             ? L("WaitingForLabelScan")
             : L("WaitingForReturnScan");
 
@@ -373,7 +373,7 @@ public partial class MainWindow
     // Dual-camera sequential packing always reads the label by camera.
     private bool IsCameraBarcodeScanningAllowed()
     {
-        if (_activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Sequential }) return true;
+        if (_activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Shipping }) return true;
         // With no settings loaded, camera scanning is allowed.
         return _activeSettings?.CameraBarcodeScanningEnabled ?? true;
     }
@@ -381,7 +381,7 @@ public partial class MainWindow
     private void SpeakWorkflowPrompt(VoicePromptCue cue, string resourceKey)
     {
         if (_isClosing || _activeSettings is null) return;
-        if (_activeSettings.WorkflowMode is not (WorkflowMode.Sequential or WorkflowMode.Return)) return;
+        if (_activeSettings.WorkflowMode is not (WorkflowMode.Shipping or WorkflowMode.Return)) return;
         _voicePrompts.Enqueue(cue, L(resourceKey), _activeSettings.UiLanguage);
     }
 

@@ -268,9 +268,10 @@ public partial class MainWindow : Window
             if (!string.IsNullOrWhiteSpace(TrackingNumberTextBox.Text)) SpeakWorkflowPrompt(VoicePromptCue.StartRecording, "VoiceStartRecording");
             _packingTimer.Restart();
             _delayedStopEndsAt = null;
-            // In PiP picking, the main camera scans against the tracking number itself. In a
-            // sequential workflow, the tracking number is passed as the second argument instead.
-            var mainAsScanner = _activeSettings.CameraMode == CameraMode.PiP && _activeSettings.WorkflowMode == WorkflowMode.Picking;
+            // With one camera in shipping mode, the main camera scans against the tracking number
+            // itself. In a sequential workflow, the tracking number is passed as the second
+            // argument instead.
+            var mainAsScanner = _activeSettings.CameraMode == CameraMode.Single && _activeSettings.WorkflowMode == WorkflowMode.Shipping;
             _barcodeScanner.SetLightweightMode(mainAsScanner || IsSequentialWorkflow(),
                 mainAsScanner ? TrackingNumberTextBox.Text : null,
                 mainAsScanner ? null : TrackingNumberTextBox.Text);
@@ -280,7 +281,7 @@ public partial class MainWindow : Window
             MainZoomSelectionCanvas.Visibility = Visibility.Visible;
             UpdateZoomSelectionInteraction();
             ZoomToggleButton.IsEnabled = true;
-            if (_activeSettings.CameraMode == CameraMode.PiP && _activeSettings.WorkflowMode == WorkflowMode.Picking
+            if (_activeSettings.CameraMode == CameraMode.Single && _activeSettings.WorkflowMode == WorkflowMode.Shipping
                 && !string.IsNullOrWhiteSpace(TrackingNumberTextBox.Text))
             {
                 _barcodePresence.Rearm(DateTimeOffset.UtcNow);
@@ -302,10 +303,10 @@ public partial class MainWindow : Window
             MainZoomSelectionCanvas.Visibility = Visibility.Visible;
             ZoomToggleButton.IsEnabled = false;
             // After a failed start the preview is restored and scanning is switched back on. In
-            // picking this happens only when no tracking number was entered yet; in return mode it
+            // shipping this happens only when no tracking number was entered yet; in return mode it
             // always happens.
             await StartPreviewAsync();
-            if (_activeSettings.WorkflowMode == WorkflowMode.Picking && string.IsNullOrWhiteSpace(TrackingNumberTextBox.Text))
+            if (_activeSettings.WorkflowMode == WorkflowMode.Shipping && string.IsNullOrWhiteSpace(TrackingNumberTextBox.Text))
             {
                 EnableConfiguredBarcodeScanning();
             }
@@ -323,13 +324,13 @@ public partial class MainWindow : Window
         var duplicate = RecordingFilePolicy.HasDuplicateOrder(_activeSettings.OutputDirectory, TrackingNumberTextBox.Text);
         // A local file for the same tracking number is checked first. The cloud check across
         // stations runs only when no local duplicate exists.
-        if (!duplicate) return await ConfirmOtherStationDuplicateAsync(TrackingNumberTextBox.Text.Trim());
+        if (!duplicate) return await ResolveDuplicateWithHistoryAsync(TrackingNumberTextBox.Text.Trim());
         if (!RecordingFilePolicy.ShouldPromptForDuplicate(_activeSettings.DuplicateOrderPolicy, duplicate)) return true;
 
         SpeakWorkflowPrompt(VoicePromptCue.DuplicateLabel, "VoiceDuplicateLabel");
         // Under the Ask policy the dialog can be confirmed at once. Every other policy that
         // prompts requires the countdown.
-        var requiresCountdown = _activeSettings.DuplicateOrderPolicy != DuplicateOrderPolicy.Ask;
+        var requiresCountdown = _activeSettings.DuplicateOrderPolicy != DuplicateOrderPolicy.PromptAndCancel;
         var confirmed = new DuplicateOrderCountdownDialog(
             L("DuplicateOrder"),
             string.Format(L("DuplicateOrderCountdownMessage"), TrackingNumberTextBox.Text.Trim()),
@@ -345,28 +346,6 @@ public partial class MainWindow : Window
             return false;
         }
         return true;
-    }
-
-    private async Task<bool> ConfirmOtherStationDuplicateAsync(string trackingNumber)
-    {
-        if (!_cloudOrders.Enabled) return true;
-        OrderCheckResult result;
-        // Any failure of the cloud check allows the recording, so a cloud error never blocks
-        // packing.
-        try { result = await _cloudOrders.CheckAsync(trackingNumber); } catch { return true; }
-        if (result != OrderCheckResult.AlreadyRecorded) return true;
-
-        SpeakWorkflowPrompt(VoicePromptCue.DuplicateLabel, "VoiceDuplicateLabel");
-        var confirmed = new DuplicateOrderCountdownDialog(
-            L("DuplicateOrderElsewhere"),
-            string.Format(L("DuplicateOrderElsewhereMessage"), trackingNumber),
-            L("DuplicateOrderCountdown"),
-            L("Cancel"),
-            L("Confirm"),
-            true)
-        { Owner = this }.ShowDialog() == true;
-        if (!confirmed) _declinedLabel.Decline(trackingNumber, DateTimeOffset.UtcNow);
-        return confirmed;
     }
 
     private void Stations_Changed()
@@ -425,80 +404,6 @@ public partial class MainWindow : Window
         await StopRecordingAsync(restartPreview: true, endedByOperator: true);
     }
 
-    private async Task StopRecordingAsync(bool restartPreview, bool announceCompletion = true, bool endedByOperator = false)
-    {
-        if (_recordingSession is null) return;
-
-        _barcodeScanner.SetLightweightMode(false);
-        _barcodeScanner.SetMobilePhoneMode(false);
-        Interlocked.Exchange(ref _barcodeScanningEnabled, 0);
-        // The session and order are taken into locals and the fields cleared before any await. A
-        // second stop call then returns at the null check instead of stopping the same session
-        // twice.
-        var session = _recordingSession;
-        _recordingSession = null;
-        var order = _recordingOrder;
-        _recordingOrder = null;
-
-        try
-        {
-            RecordingStateText.Text = L("Saving");
-            RecordingDetailText.Text = L("SavingHint");
-            _packingTimer.Stop();
-
-            // Saved first, so the order is safe before anything slow happens around it
-            if (!endedByOperator)
-            {
-                _scale.EndOrder(order?.TrackingNumber, order?.StartedAt);
-                ShowScaleVerdict();
-            }
-            var weightKg = endedByOperator ? null : _scale.OrderWeightKg;
-            await SaveStoppedOrderAsync(session, order, weightKg);
-            _cameraPipeline?.EndRecording();
-            if (announceCompletion)
-            {
-                RecordingStateText.Text = L("Saved");
-                SpeakRecordingState(L("SavedAnnouncement"));
-                if (endedByOperator)
-                    SpeakWorkflowPrompt(VoicePromptCue.OrderComplete, "VoiceOrderComplete");
-            }
-            else
-            {
-                RecordingStateText.Text = L("RealtimeRestartSaved");
-                SpeakRecordingState(L("SavedAnnouncement"));
-            }
-            RecordingDetailText.Text = Path.GetFileName(session.OutputPath);
-            if (announceCompletion)
-                ShowOrderCompleteStamp(order?.TrackingNumber, endedByOperator);
-        }
-        catch (Exception ex)
-        {
-            DiagnosticLog.Error("recording", "Could not finish recording into '" + session.OutputPath + "'; the file may be incomplete", ex);
-            WorkspaceErrorText.Text = ex.Message;
-            RecordingStateText.Text = L("StopFailed");
-            RecordingDetailText.Text = L("StopFailedHint");
-            SpeakRecordingState(announceCompletion ? L("SaveFailedAnnouncement") : L("RealtimeRestartFailedAnnouncement"));
-            // On failure the session is still disposed, so the recording process is released even
-            // though the file may be incomplete.
-            await session.DisposeAsync();
-        }
-        finally
-        {
-            // The finally block always re-enables the controls and focus, so the UI never stays in
-            // the recording state after a failed save.
-            EnforceTemporaryRecordingSizeLimit(announceCompletion);
-
-            LogAvailableSpace(_activeSettings?.OutputDirectory, "after save");
-            SetControlsForRecording(false);
-            MainZoomSelectionCanvas.Visibility = Visibility.Visible;
-            if (TrackingNumberTextBox.IsEnabled) TrackingNumberTextBox.Focus();
-            if (restartPreview)
-            {
-                await StartPreviewAsync();
-            }
-        }
-    }
-
     /// <summary>
     /// Called once when the app opens and a recording from a previous run is still marked as active,
     /// which means the app closed or lost power mid-order. Segments that already reached disk are
@@ -547,7 +452,7 @@ public partial class MainWindow : Window
         var workflow = order.Value.Workflow switch
         {
             WorkflowMode.Return => "return",
-            WorkflowMode.Picking => "shipping",
+            WorkflowMode.Shipping => "shipping",
             _ => "unknown",
         };
         _journal.Append(new RecordedOrder(outputPath, order.Value.TrackingNumber, workflow, order.Value.StartedAt, _stations.Current?.Name, DateTimeOffset.Now, WeightKg: weightKg));
@@ -610,7 +515,7 @@ public partial class MainWindow : Window
         {
             CloudUsageBar.Visibility = Visibility.Collapsed;
             CloudUsageText.Text = string.Empty;
-            ShowCloudRetention(_cloudRetentionDays, giveFreshData: false, CloudRetentionState.BackupOff);
+            ShowCloudRetention(_cloudRetentionDays, enabled: false, CloudRetentionState.BackupOff);
             return;
         }
         // Outside a forced refresh, usage is fetched at most once per minute.
@@ -635,12 +540,12 @@ public partial class MainWindow : Window
                 ? $"{RecordHistoryWindow.FormatCloudBytes(usage.UsedBytes)} / {RecordHistoryWindow.FormatCloudBytes(usage.TotalBytes)}"
                 : string.Empty;
             _cloudRetentionDays = usage.RetentionDays;
-            ShowCloudRetention(usage.RetentionDays, hasQuota, hasQuota ? CloudRetentionState.Current : CloudRetentionState.NoQuota);
+            ShowCloudRetention(usage.RetentionDays, hasQuota, hasQuota ? CloudRetentionState.Ready : CloudRetentionState.NotBought);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or CloudCallException)
         {
             DiagnosticLog.Warn("cloud", "Could not read cloud usage", ex);
-            ShowCloudRetention(_cloudRetentionDays, giveFreshData: false, CloudRetentionState.Failed);
+            ShowCloudRetention(_cloudRetentionDays, enabled: false, CloudRetentionState.Failed);
         }
     }
 }

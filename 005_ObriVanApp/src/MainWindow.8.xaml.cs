@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using ObriVan.App.Services;
@@ -36,7 +37,7 @@ public partial class MainWindow : Window
         // Stored after the guard drops, because the action button's click reads it to choose
         // between retry and buying.
         _cloudRetentionState = state;
-        CloudRetentionReasonRow.Visibility = state == CloudRetentionState.None
+        CloudRetentionReasonRow.Visibility = state == CloudRetentionState.Ready
             ? Visibility.Collapsed : Visibility.Visible;
         // Called after _cloudRetentionState is set, so the summary reflects the new state.
         UpdateSettingsSummaries();
@@ -324,21 +325,29 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task RunAutomaticZoomSequenceAsync()
     {
+        // The sequence owns a fresh source; cancelling it clears the field, which the check after
+        // the delay reads.
+        Interlocked.Exchange(ref _automaticZoomCancellation, new CancellationTokenSource())?.Cancel();
+        var delaySeconds = _orderWorkflowDelaySeconds;
+        var zoomSeconds = _orderWorkflowZoomSeconds;
         try
         {
             // Runs off the UI thread after the delay, so every UI access below goes through the
             // dispatcher.
-            await Task.Delay(TimeSpan.FromSeconds(_orderWorkflowDelaySeconds)).ConfigureAwait(false);
+            await Task.Delay(TimeSpan.FromSeconds(delaySeconds)).ConfigureAwait(false);
             // A null source means the sequence was cancelled during the delay.
             var cancellationToken = _automaticZoomCancellation?.Token
                 ?? throw new OperationCanceledException();
-            // In Label camera with Order workflow, scanning turns on only while no order number is
-            // set. Every other mode turns it on.
-            await Dispatcher.InvokeAsync(() => SetBarcodeScanningEnabled(!(_activeSettings is { CameraMode: CameraMode.Label, WorkflowMode: WorkflowMode.Order } currentSettings) || string.IsNullOrWhiteSpace(currentSettings.OrderNumber)));
+            // Camera scanning comes back as the settings allow it, so a returning label or the
+            // next order is still seen during the zoom.
+            await Dispatcher.InvokeAsync(EnableConfiguredBarcodeScanning);
             // InvokeAsync returns a task of the inner task, and the await here only waits for the
             // animation to start. The zoom can still be running when completion is logged.
-            await Dispatcher.InvokeAsync(() => AnimateMainDigitalZoomAsync(
-                _orderWorkflowZoomSeconds, cancellationToken));
+            await Dispatcher.InvokeAsync(() =>
+            {
+                _automaticZoomApplied = true;
+                return AnimateMainDigitalZoomAsync(zoomSeconds, cancellationToken);
+            });
             DiagnosticLog.Info("workflow", "Automatic label zoom sequence completed");
         }
         catch (OperationCanceledException)
@@ -350,6 +359,16 @@ public partial class MainWindow : Window
             DiagnosticLog.Warn("workflow", "Automatic label zoom sequence failed", ex);
         }
     }
+
+    /// <summary>The wait before the automatic zoom, from the settings of the active work mode.</summary>
+    private double _orderWorkflowDelaySeconds => _activeSettings is { WorkflowMode: WorkflowMode.Return } settings
+        ? settings.ReturnZoomStartDelaySeconds
+        : _activeSettings?.ZoomStartDelaySeconds ?? 0;
+
+    /// <summary>How long the automatic zoom takes, from the settings of the active work mode.</summary>
+    private double _orderWorkflowZoomSeconds => _activeSettings is { WorkflowMode: WorkflowMode.Return } settings
+        ? settings.ReturnZoomDurationSeconds
+        : _activeSettings?.ZoomDurationSeconds ?? 0;
 
     /// <summary>
     /// Zooms from 1x to the size of the selection frame. targetZoom is surface width over frame
@@ -392,76 +411,53 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Detached task that prepares order entry: waits the workflow delay, zooms the label corner,
-    /// arms manual entry, then waits up to 5 s for scanning to resume.
+    /// Detached task that runs the order's automatic steps: the automatic zoom when the work mode
+    /// has it on, and in return mode the stop once the return recording duration is over.
     /// </summary>
     private async Task RunOrderWorkflowAsync()
     {
-        // A late Label→Order stop cannot clear automatic scanning if capture-command lock
-        // forces us onto the GUI thread. Switch this detached task to the pool instead.
-        await Task.Yield();
+        var settings = _activeSettings;
+        var session = _recordingSession;
+        if (settings is null || session is null)
+        {
+            return;
+        }
+
         try
         {
-            // Set once the capture field reports scanning can resume. The subscription returned by
-            // the dispatcher call is not kept.
-            var scanningResumed = new ManualResetEventSlim();
-            await Dispatcher.InvokeAsync(() => TrackingNumberTextBox.DataContext is CaptureFieldController
-                { ScanningCanResume: { } resume } ? resume.Subscribe(() => scanningResumed.Set()) : new DelegateDisposable());
-            // Delay order detection until an actual scan/manual entry after the 40 s
-            // workflow-ready mark.
-            await Task.Delay(TimeSpan.FromSeconds(_orderWorkflowDelaySeconds));
-            await Dispatcher.InvokeAsync(() => SetBarcodeScanningEnabled(!(_activeSettings is { CameraMode: CameraMode.Label, WorkflowMode: WorkflowMode.Order } s) || string.IsNullOrWhiteSpace(s.OrderNumber)));
-            // Shutdown can grab the barcode lock (2 s timeout) while this task still sits in
-            // the Dispatcher queue, and the blocking Invoke then wakes us into a dead dispatcher.
-            if (Volatile.Read(ref _isClosing))
+            var returnMode = settings.WorkflowMode == WorkflowMode.Return;
+            if (returnMode ? settings.ReturnAutomaticZoomEnabled : settings.AutomaticZoomEnabled)
+            {
+                _ = RunAutomaticZoomSequenceAsync();
+            }
+            if (!returnMode)
             {
                 return;
             }
 
-            // Arm from here when the UI grants it, else from entry: the entry zoom then
-            // starts the 40 s clock when zooming begins and the barcode is discarded, so
-            // any scan during the closed-up zoom counts. Either way the corner routine
-            // closes up first, zooms in slower, lets the preview settle, then
-            // unlocks awaiting scans.
-            await Dispatcher.InvokeAsync(() => _cameraPipeline?.BeginZoomSettle(
-                TimeSpan.FromSeconds(_orderWorkflowZoomSeconds), TimeSpan.FromMilliseconds(700)));
-            // Filter a scheduled-but-unrendered OrderEntered, which this sequence supersedes.
-            _orderWorkflowStarted = DateTimeOffset.UtcNow;
-            await Dispatcher.InvokeAsync(() =>
+            // The countdown shows on the packing timer; a stop, a switch to the next order or the
+            // label returning cancels it.
+            var cancellation = new CancellationTokenSource();
+            Interlocked.Exchange(ref _returnWorkflowCancellation, cancellation)?.Cancel();
+            _delayedStopEndsAt = DateTimeOffset.Now.AddSeconds(settings.ReturnRecordingDurationSeconds);
+            UpdateWorkspaceTimers();
+            await Task.Delay(TimeSpan.FromSeconds(settings.ReturnRecordingDurationSeconds), cancellation.Token);
+            if (_isClosing || !ReferenceEquals(_recordingSession, session))
             {
-                _orderZoomEnteredAt = DateTimeOffset.UtcNow;
-                _awaitingManualOrderEntry = true;
-                // Atomic with respect to ScanBarcodeAsync's re-check under the same lock.
-                Volatile.Write(ref _orderEntryArmed, 1);
-                CancelManualOrderEntryTimer();
-                _manualOrderEntryTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
-                _manualOrderEntryTimer.Tick += ManualOrderEntryTimer_Tick;
-                _manualOrderEntryTimer.Start();
-                // Fixed corner zoom. The window is 40% of the width, i.e. 2.5x, with Math.Max
-                // guarding a zero width. The offset is 32% of width and 48% of height.
-                ApplyMainDigitalZoom(
-                    (double)WorkspacePreviewSurface.ActualWidth / Math.Max(1, WorkspacePreviewSurface.ActualWidth * 0.4),
-                    WorkspacePreviewSurface.ActualWidth * 0.32, WorkspacePreviewSurface.ActualHeight * 0.48);
-                MainZoomSelectionCanvas.Visibility = Visibility.Visible;
-                UpdateZoomSelectionInteraction();
-            });
-            // Waits off the UI thread with a 5 s cap, so a missing resume signal cannot block
-            // entry forever.
-            var resumed = await Task.Run(() => scanningResumed.Wait(TimeSpan.FromSeconds(5)));
-            // Disposed on the dispatcher because the resume callback that sets it is also raised
-            // there.
-            await Dispatcher.InvokeAsync(scanningResumed.Dispose);
-            DiagnosticLog.Info("workflow", resumed
-                ? "Manual order entry ready after the camera zoom settled"
-                : "Manual order entry ready after the 5 s settle deadline");
+                return;
+            }
+
+            DiagnosticLog.Info("workflow", "Return recording duration reached; saving the order");
+            await StopRecordingAsync(restartPreview: true);
+        }
+        catch (OperationCanceledException)
+        {
         }
         catch (Exception ex)
         {
             DiagnosticLog.Warn("workflow", "Order entry sequence failed", ex);
-            // On failure the entry state is disarmed and scanning re-enabled, so the operator is
-            // not left unable to scan.
-            Interlocked.Exchange(ref _orderEntryArmed, 0);
-            await Dispatcher.InvokeAsync(() => SetBarcodeScanningEnabled(true));
+            // On failure scanning is re-enabled, so the operator is not left unable to scan.
+            EnableConfiguredBarcodeScanning();
         }
     }
 
@@ -595,7 +591,7 @@ public partial class MainWindow : Window
             // i.e. when a scan is still awaited.
             if (resumeScanning && _activeSettings is not null
                 && string.IsNullOrWhiteSpace(TrackingNumberTextBox.Text)
-                && _activeSettings.WorkflowMode is WorkflowMode.Order or WorkflowMode.ReturnWorkflow)
+                && _activeSettings.WorkflowMode is WorkflowMode.Shipping or WorkflowMode.Return)
             {
                 EnableConfiguredBarcodeScanning();
             }
@@ -615,22 +611,22 @@ public partial class MainWindow : Window
         ApplyLabelImageAdjustments();
         _cameraPipeline?.SetRemarkOverlay(_submittedRemarkOverlayPng);
         UpdatePictureInPictureLayout();
-        // The label picture-in-picture appears only in Label camera with Order workflow, whatever
+        // The label picture-in-picture appears only with two cameras in shipping mode, whatever
         // the toggle says.
         var pipVisible = ShowLabelWindowToggle.IsChecked == true
-            && _activeSettings is { CameraMode: CameraMode.Label, WorkflowMode: WorkflowMode.Order };
+            && _activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Shipping };
         _cameraPipeline?.SetPictureInPictureVisible(pipVisible);
     }
 
     private void ApplyWorkspaceTopBarLayout(RecordingSettings settings)
     {
-        // Label camera with Order workflow hides the command and status panels and makes the top
+        // Two cameras in shipping mode hide the command and status panels and make the top
         // bar fully transparent.
-        var labelOrder = settings.CameraMode == CameraMode.Label && settings.WorkflowMode == WorkflowMode.Order;
-        WorkspaceScanSwitches.Visibility = settings.CameraMode == CameraMode.Label
-            && settings.WorkflowMode == WorkflowMode.ReturnWorkflow ? Visibility.Visible : Visibility.Collapsed;
+        var labelOrder = settings.CameraMode == CameraMode.Dual && settings.WorkflowMode == WorkflowMode.Shipping;
+        WorkspaceScanSwitches.Visibility = settings.CameraMode == CameraMode.Dual
+            && settings.WorkflowMode == WorkflowMode.Return ? Visibility.Visible : Visibility.Collapsed;
         WorkspaceCommandPanel.Visibility = labelOrder ? Visibility.Collapsed : Visibility.Visible;
-        WorkspaceModeSwitch.Visibility = settings.CameraMode != CameraMode.Label ? Visibility.Visible : Visibility.Collapsed;
+        WorkspaceModeSwitch.Visibility = settings.CameraMode != CameraMode.Dual ? Visibility.Visible : Visibility.Collapsed;
         WorkspaceRecordingStatusPanel.Visibility = labelOrder ? Visibility.Collapsed : Visibility.Visible;
         WorkspaceTopBar.Background = new SolidColorBrush(labelOrder
             ? Color.FromArgb(0, 0, 0, 0) : Color.FromArgb(240, 8, 10, 12));
@@ -701,7 +697,7 @@ public partial class MainWindow : Window
 
         // The picture-in-picture preference is always stored, but it is shown only in Label camera
         // with Order workflow.
-        var labelPip = ShowLabelWindowToggle.IsChecked == true && _activeSettings is { CameraMode: CameraMode.Label, WorkflowMode: WorkflowMode.Order };
+        var labelPip = ShowLabelWindowToggle.IsChecked == true && _activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Shipping };
         _labelPipEnabled = ShowLabelWindowToggle.IsChecked == true;
         if (HomeLabelPipOn is not null && HomeLabelPipOff is not null)
         {
@@ -739,318 +735,10 @@ public partial class MainWindow : Window
         UpdateHomePictureInPicture();
     }
 
-    /// <summary>
-    /// Switches workflow mode from the workspace. When idle it only applies settings; during a
-    /// recording it restamps metadata and overlays under the stopping interlock.
-    /// </summary>
-    private async void WorkspaceWorkflowMode_Checked(object sender, RoutedEventArgs e)
-    {
-        if (_showingWorkflowMode || _activeSettings is null
-            || WorkspaceView.Visibility != Visibility.Visible)
-        {
-            return; // programmatic or not in the workspace
-        }
-
-        var workflowMode = WorkspaceShippingModeRadio.IsChecked == true ? WorkflowMode.Label
-            : WorkspaceScanSwitchModeRadio.IsChecked == true ? WorkflowMode.Order : WorkflowMode.ReturnWorkflow;
-        // The entry snapshot tells whether another change replaced the settings during the awaited
-        // save.
-        var entrySettings = _activeSettings;
-        var newSettings = _activeSettings with { WorkflowMode = workflowMode };
-
-        // Label→Order re-seed synchronously (interlocked or not — see the record path
-        // below), after persisting the shared phase, so cheap terminals that answer
-        // before the I/O resume scanning immediately.
-        if (workflowMode == WorkflowMode.Order && _activeSettings.WorkflowMode == WorkflowMode.Label)
-        {
-            _loadedSettings = _loadedSettings with
-            {
-                LastBarcodePhase = BarcodePhase.ReadyToScanOrder
-            };
-            await _settingsStore.SaveAsync(_loadedSettings);
-            // Settings changed during the save, so only the radios are synced and this switch is
-            // dropped.
-            if (!ReferenceEquals(_activeSettings, entrySettings))
-            {
-                ApplyWorkspaceWorkflowSelection(workflowMode);
-                return;
-            }
-            // The fresh sequence finds stale same-order state and restarts.
-            _orderWorkflowSequenceStarted = DateTimeOffset.UtcNow;
-            _ = RunOrderWorkflowAsync();
-        }
-
-        if (_recordingSession is null)
-        {
-            _activeSettings = newSettings;
-            _keyboardScannerBuffer.Reset();
-            // Idle return-mode monitoring wires scanning up immediately.
-            var idleCamera = newSettings is { CameraMode: CameraMode.Label, WorkflowMode: WorkflowMode.ReturnWorkflow }
-                && newSettings.CameraBarcodeScanningEnabled;
-            var idleGun = newSettings is { CameraMode: CameraMode.Label, WorkflowMode: WorkflowMode.ReturnWorkflow }
-                && newSettings.ScannerGunEnabled;
-            // When idle, scanning is on only in Label camera with Return workflow and at least one
-            // input enabled.
-            Interlocked.Exchange(ref _barcodeScanningEnabled, (idleCamera || idleGun) ? 1 : 0);
-            if (idleGun) AttachScannerGun();
-            else DetachScannerGun();
-            _barcodeScanner.Reset();
-            _loadedSettings = workflowMode == WorkflowMode.ReturnWorkflow
-                ? _loadedSettings with
-                {
-                    // Entering return mode opens the 5-second stock-out window,
-                    // so a stably-read barcode already on camera authorises immediately.
-                    ReturnWorkflowStockQueryPending = true,
-                    StockQueryAwaitingInput = false
-                }
-                : _loadedSettings;
-            _ = _settingsStore.SaveAsync(_loadedSettings);
-            ApplyMainDirection();
-            SetModeSelectionStyle();
-            _lastWorkspaceSettingsSaveError = null;
-            RecordingStateText.Text = L("Ready");
-            RecordingDetailText.Text = DiskSpaceForegroundService.Instance.Latest is { } d
-                ? $"{L("RecordingDetail")} · {string.Format(L("DiskFreeAnnouncement"),
-                    (int)Math.Floor(d.FreeBytes / (double)(1L << 30)))}"
-                : L("RecordingDetail");
-            _ = PlayWorkflowSoundAsync(_activeSettings);
-            RefreshHomeLabelIndicators();
-            return;
-        }
-        // A stop or another switch is running. The radios are reverted and the operator is asked
-        // to retry.
-        if (_isStoppingRecording)
-        {
-            _showingWorkflowMode = true;
-            ApplyWorkspaceWorkflowSelection(_activeSettings.WorkflowMode);
-            _showingWorkflowMode = false;
-            WorkspaceErrorText.Text = L("StoppingTryAgain");
-            return;
-        }
-        // Keep this workspace interlocked through the await: orphan-validation
-        // can run up to 400ms, during which the metadata write must not race
-        // the camera viewport or another E toggle.
-        _isStoppingRecording = true;
-        BarcodePhase applyingWorkflow;
-        try
-        {
-            var sessionStarted = _sessionStartedAt;
-            // Label→Order re-seed, kept synchronous: the awaits between here and
-            // _sessionModeChangedReadyAt let a cheap terminal's OrderEntered reach
-            // ScanBarcodeAsync while the new mode is live but the state is not; a
-            // race computing the same deterministic phase from the same input.
-            if (workflowMode == WorkflowMode.Order && _activeSettings.WorkflowMode == WorkflowMode.Label)
-            {
-                // The fresh sequence finds stale same-order state and restarts.
-                _orderWorkflowStarted = null;
-                _awaitingManualOrderEntry = false;
-                _orderEntryArmed = 0;
-                _orderWorkflowSequenceStarted = DateTimeOffset.UtcNow;
-                _ = RunOrderWorkflowAsync();
-            }
-            else if (_activeSettings.ReturnOrderApplied
-                     && sessionStarted is { } started
-                     && DateTimeOffset.UtcNow - started <= TimeSpan.FromSeconds(_orderWorkflowDelaySeconds))
-            {
-                var lastAppliedOrder = _loadedSettings.LastAppliedOrderNumber;
-                var codeToUndo = lastAppliedOrder is { Length: > 0 }
-                    ? lastAppliedOrder
-                    : _sessionFirstOrderNumber;
-                await _orderListService.UndoReturnDeductionAsync(codeToUndo);
-                DiagnosticLog.Info("workflow", $"Reverted return deduction: {codeToUndo}");
-                _activeSettings = _activeSettings with { ReturnOrderApplied = false };
-            }
-            else
-            {
-                DiagnosticLog.Info("workflow", "Revert skipped: no return-mode deduction in this session");
-            }
-
-            // Additional-camera sessions keep their metadata. Return copies the tracking number
-            // into the order. Other modes restore the session's first order and label numbers.
-            var newMetadata = _activeSettings.CameraMode == CameraMode.AdditionalCamera ? _sessionMetadata
-                : workflowMode == WorkflowMode.ReturnWorkflow
-                    ? (_sessionMetadata is null ? null : _sessionMetadata with { OrderNumber = _sessionMetadata.TrackingNumber })
-                : _sessionMetadata with
-                {
-                    OrderNumber = _sessionFirstOrderNumber ?? _sessionMetadata?.OrderNumber,
-                    LabelNumber = _sessionFirstLabelNumber ?? _sessionMetadata?.LabelNumber
-                };
-            // Return keeps the saved phase. Label and Order restart at their ready-to-scan phase.
-            applyingWorkflow = workflowMode == WorkflowMode.Label
-                ? BarcodePhase.ReadyToScanLabel
-                : workflowMode == WorkflowMode.Order
-                    ? BarcodePhase.ReadyToScanOrder
-                    : _loadedSettings.LastBarcodePhase;
-            // Evidence English plus the trimmed sale number, for Label too (the Chinese
-            // barcode rides along separately), so the backend keeps one column per mode.
-            var sourceWorkflow = workflowMode == WorkflowMode.ReturnWorkflow ? "Return"
-                : workflowMode == WorkflowMode.Order ? "Order" : "Label";
-            // The workflow name is taken from the English table so stored metadata does not depend
-            // on the UI language.
-            var metadata = newMetadata with { WorkflowName = LocalizationService.English[_activeSettings.WorkflowMode switch
-            {
-                WorkflowMode.Order => "WorkflowOrder",
-                WorkflowMode.ReturnWorkflow => "WorkflowReturn",
-                _ => "WorkflowLabel"
-            }] } with { SaleNumber = _sessionLabelSourceNumber };
-            var result = await _metadataOverlayRenderer.RenderAsync(metadata.ToPlainFields(), _orderPreview);
-            BindOrderPreview();
-            MainOrderPreviewFullHeightImage.Source = ReadOnlyImageFrame(result.PngBytes);
-            _submittedOrderOverlayPng = result.PngBytes;
-            // Align the live marker with restamping: a camera barcode seen within a
-            // frame of this point must not survive into the adopted session.
-            Interlocked.Exchange(ref _sessionModeChangedReadyAt,
-                DateTimeOffset.UtcNow.AddMilliseconds(50).UtcTicks);
-            // Recompute the deferred auto-stop from below, with a grace so an in-flight
-            // gun line settles first. Seconds go back as "deliver within" seconds; fresh
-            // times measure from this adoption. Zero or a phase claimed elsewhere means
-            // no deadline, never Task.Delay(0).
-            var gracedPhase = await _metadataService.ReadPhaseAfterGraceAsync(_sessionMetadataPath);
-            // A deadline is set only when that mode's completion seconds are positive and the
-            // phase read after the grace matches the mode. For example Order with 30 s in
-            // Delivering gives now + 30 s.
-            var graceDeadline = workflowMode == WorkflowMode.Order && _orderWorkflowCompletedSeconds > 0
-                && gracedPhase == BarcodePhase.Delivering
-                ? DateTimeOffset.UtcNow.AddSeconds(_orderWorkflowCompletedSeconds)
-                        : workflowMode == WorkflowMode.ReturnWorkflow && _returnWorkflowCompletedSeconds > 0
-                        && gracedPhase == BarcodePhase.Intaking
-                    ? DateTimeOffset.UtcNow.AddSeconds(_returnWorkflowCompletedSeconds)
-                    : workflowMode == WorkflowMode.Label && _labelWorkflowCompletedSeconds > 0
-                        && gracedPhase == BarcodePhase.Labeling
-                    ? DateTimeOffset.UtcNow.AddSeconds(_labelWorkflowCompletedSeconds)
-                    : (DateTimeOffset?)null;
-            // Everything above reassigned _sessionMetadata/_sessionFirstLabelNumber
-            // across an await; apply the mode onto the final snapshot, not the one
-            // captured at entry.
-            _sessionMetadata = metadata;
-            var orderDeadline = workflowMode != WorkflowMode.Order || _orderWorkflowCompletedAt is null
-                        ? _sessionMetadata?.OrderDeadlineAt
-                        : DateTimeOffset.UtcNow.AddSeconds(_orderWorkflowCompletedSeconds);
-            var orderAmount = _sessionMetadata?.OrderAmount;
-            var orderAddress = _sessionMetadata?.OrderAddress;
-            // Any mode other than the three listed gets 0, and 0 means no stop deadline is
-            // written.
-            var stopSeconds = workflowMode == WorkflowMode.ReturnWorkflow
-                ? _returnWorkflowCompletedSeconds
-                : workflowMode == WorkflowMode.Order ? _orderWorkflowCompletedSeconds
-                    : workflowMode == WorkflowMode.Label ? _labelWorkflowCompletedSeconds : 0;
-            // RestampAsync returns a path, which replaces the stored one. The order, label and
-            // package fields are passed only in Order mode.
-            _sessionMetadataPath = await _metadataService.RestampAsync(_sessionMetadataPath, _sessionMetadataPreamble,
-                _sessionFirstLabelNumber, sourceWorkflow, _sessionLabelSourceNumber,
-                workflowMode == WorkflowMode.Order ? _sessionFirstLabelBarcode : null,
-                workflowMode == WorkflowMode.Order ? _sessionLabelNumberSource : null,
-                _sessionFirstExtraBarcode, _sessionExtraBarcodeSource,
-                workflowMode == WorkflowMode.Order ? _sessionFirstOrderCode : null,
-                workflowMode == WorkflowMode.Order ? _sessionFirstPackageCode : null,
-                applyingWorkflow, orderDeadline, orderAmount, orderAddress,
-                stopSeconds > 0 ? DateTimeOffset.UtcNow.AddSeconds(stopSeconds) : null);
-            _metadataLog.ResetLastWritten(metadata.ToPlainFields());
-            newSettings = _activeSettings = newSettings with { OrderNumber = _sessionMetadata.OrderNumber };
-            DiagnosticLog.Info("workflow", $"Mode switched; remark restamped in {result.RenderDuration.TotalMilliseconds:0} ms");
-            // A pending retryable submission is rewritten with the new mode so a later retry sends
-            // the mode now shown.
-            if (_loadedSettings.LastStatus == SubmissionStatus.TemporaryFailed)
-            {
-                try
-                {
-                    _submittedPayload = _submittedPayload! with { WorkflowMode = workflowMode };
-                    await File.WriteAllTextAsync(_submittedPayloadPath ?? Path.Combine(_settingsStore.SettingsDirectory, "lastSubmit.json"),
-                        JsonSerializer.Serialize(_submittedPayload, JsonOptions));
-                }
-                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
-                {
-                    DiagnosticLog.Warn("payment", "Failed to update retryable label payload", ex);
-                }
-            }
-        }
-        finally
-        {
-            // Released whether the restamp succeeded or threw.
-            _isStoppingRecording = false;
-        }
-        // Reference equality shows that nothing replaced the settings assigned at the end of the
-        // try.
-        if (!ReferenceEquals(_activeSettings, newSettings))
-        {
-            // A shutdown or second toggle won the race: do not resurrect this workspace's
-            // settings over the newer one or write them with a dead dispatcher.
-            ApplyWorkspaceWorkflowSelection(_activeSettings.WorkflowMode);
-            return;
-        }
-        _loadedSettings = _loadedSettings with
-        {
-            LastWorkflowMode = workflowMode,
-            LastBarcodePhase = applyingWorkflow,
-            OrderNumber = newSettings.OrderNumber ?? _loadedSettings.OrderNumber
-        };
-        await _settingsStore.SaveAsync(_loadedSettings);
-        // Null when idle. During a recording it is the capture toggle of the new mode.
-        bool? captured = _recordingSession is null ? null
-            : workflowMode == WorkflowMode.Label ? _activeSettings.LabelPipCaptureEnabled
-                : _activeSettings.OrderPipCaptureEnabled;
-        ApplyWorkspaceWorkflowSelection(_activeSettings.WorkflowMode);
-        // An existing recording keeps its own overlays and session copies; the
-        // preview objects were renewed above, so the two capture toggles are
-        // recess puts back into the live viewport. Idle starts fresh anyway.
-        if (captured is { } on)
-        {
-            SetCaptureToggle(on);
-            _suppressOptionChanges = true;
-            PipCaptureToggle.IsChecked = on;
-            _suppressOptionChanges = false;
-        }
-        ApplyWorkspacePipelineSettings();
-        UpdatePictureInPictureLayout();
-        UpdateWorkspaceOverlay(forceFrame: true);
-        // Scanning is forced off after a mode change; only the idle return case at the end turns
-        // it back on.
-        Interlocked.Exchange(ref _barcodeScanningEnabled, 0);
-        _barcodeScanner.Reset();
-        // Status text follows the saved phase. The mode-mismatch prompt is used only for phases
-        // not listed.
-        RecordingStateText.Text = _loadedSettings.LastBarcodePhase switch
-        {
-            BarcodePhase.ReadyToScanOrder => L("OrderReady"),
-            BarcodePhase.ReadyToScanLabel => L("Ready"),
-            BarcodePhase.LiftingReturnBarcode => L("ReturnLiftingState"),
-            BarcodePhase.ReadyToScanPayment => L("RecordingRecordingState"),
-            BarcodePhase.ScanningOrderCode => L("OrderReady"),
-            BarcodePhase.ReadyToScanOrderCode => L("OrderReady"),
-            BarcodePhase.ScanningPackage => L("OrderReady"),
-            BarcodePhase.ReadyToScanPackage => L("OrderReady"),
-            BarcodePhase.ScanningReturn => TrackingPhaseState(L("ReturnLiftingState")),
-            BarcodePhase.ScanningOnly => TrackingPhaseState(L("TrackingIntakeState")),
-            BarcodePhase.ScanningLabel => L("Ready"),
-            BarcodePhase.ScanningOrder => L("OrderReady"),
-            BarcodePhase.AwaitingPayment => L("RecordingRecordingState"),
-            BarcodePhase.StockingOut => TrackingPhaseState(L("TrackingStockOutState")),
-            BarcodePhase.Delivering => L("DeliveringState"),
-            BarcodePhase.Labeling => L("LabelingState"),
-            BarcodePhase.Intaking => TrackingPhaseState(TrackingIntakeState(L("ReturnDoneState"))),
-            _ when _activeSettings.ModeMismatchPending => L("ChooseMode"),
-            _ => L("RecordingRecordingState")
-        };
-        // Overwrites the +50 ms marker set earlier with the actual finish time.
-        _sessionModeChangedReadyAt = DateTimeOffset.UtcNow.UtcTicks;
-        UpdateWorkspaceOverlay();
-        UpdateLabelOrderSelection();
-        // Restart in real time: exposure changes re-figure the camera driver and
-        // it can emit an ffmpeg-pts frame whose stale gate timestamp pauses the
-        // preview after a hard switch.
-        _barcodeScanner.Reset();
-        _keyboardScannerBuffer.Reset();
-        if (_recordingSession is null && _activeSettings is { WorkflowMode: WorkflowMode.ReturnWorkflow } active
-            && active.CameraMode == CameraMode.Label && active.CameraBarcodeScanningEnabled)
-        {
-            SetBarcodeScanningEnabled(true); // retry a lost camera open (e.g. backing out of settings)
-        }
-    }
-
     private void ApplyWorkspaceWorkflowSelection(WorkflowMode workflowMode)
     {
-        WorkspaceShippingModeRadio.IsChecked = workflowMode != WorkflowMode.ReturnWorkflow;
-        WorkspaceReturnModeRadio.IsChecked = workflowMode == WorkflowMode.ReturnWorkflow;
+        WorkspaceShippingModeRadio.IsChecked = workflowMode != WorkflowMode.Return;
+        WorkspaceReturnModeRadio.IsChecked = workflowMode == WorkflowMode.Return;
     }
 
     /// <summary>

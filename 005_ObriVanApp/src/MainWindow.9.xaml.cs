@@ -198,7 +198,7 @@ namespace ObriVan.App
             ReturnWorkspaceButton.Foreground = new SolidColorBrush(single ? Color.FromRgb(26, 18, 6) : Color.FromRgb(255, 154, 160));
             ReturnWorkspaceButton.BorderBrush = new SolidColorBrush(single ? Color.FromRgb(240, 180, 87) : Color.FromRgb(88, 35, 42));
             CameraSetupTitle.Text = L(single ? "SingleCameraSetup" : "DualCameraSetup");
-            UpdateUsbTopologyStatus(force: true);
+            UpdateUsbTopologyStatus(resetPerformanceSamples: true);
             // Card sizing is deferred to Loaded priority, after the row heights and visibilities
             // set above have been measured. Calling it directly would read stale ActualHeight
             // values.
@@ -451,11 +451,11 @@ namespace ObriVan.App
 
         private RecordingQuality SelectedRecordingQuality()
         {
-            // Only the high radio selects Lossless. Any other state, including an unloaded
+            // Only the high radio selects High. Any other state, including an unloaded
             // control, is Standard.
             if (QualityHighRadio?.IsChecked == true)
             {
-                return RecordingQuality.Lossless;
+                return RecordingQuality.High;
             }
             return RecordingQuality.Standard;
         }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Controls;
 using System.Windows;
-using ObriVan.App.Models;
 using ObriVan.Core.Models;
 using ObriVan.Core.Services;
 using Microsoft.Win32;
@@ -20,14 +19,14 @@ public partial class MainWindow
             return;
 
         var rule = ReadBarcodeRuleFromControls();
-        BarcodeRulesSummaryText.Text = rule.Kind == BarcodeRuleKind.Courier
+        BarcodeRulesSummaryText.Text = rule.Kind == BarcodeRuleKind.CourierLabels
             ? string.Format(L("BarcodeRulesSummaryCourier"), _barcodeCouriers.Count(courier => courier.Enabled))
-            : rule.OwnCheck == OwnCodeCheck.Structure
+            : rule.OwnCheck == OwnCodeCheck.Samples
                 ? string.Format(L("BarcodeRulesSummaryOwnSamples"), rule.Samples.Count)
                 : L("BarcodeRulesSummaryOwnRules");
         // With courier rules the overview uses its own shorter text; for own codes it reuses the
         // panel text.
-        _barcodeRuleSummary = rule.Kind == BarcodeRuleKind.Courier
+        _barcodeRuleSummary = rule.Kind == BarcodeRuleKind.CourierLabels
             ? string.Format(L("SummaryCouriers"), _barcodeCouriers.Count(courier => courier.Enabled))
             : BarcodeRulesSummaryText.Text;
         UpdateSettingsSummaries();
@@ -54,7 +53,7 @@ public partial class MainWindow
         // refreshed before the rule is read.
         if (sender == BarcodeSamplePrefixToggle)
             RefreshBarcodeSamples();
-        var rule = ReadBarcodeRuleFromControls(explain: true);
+        var rule = ReadBarcodeRuleFromControls(normalizeControls: true);
         // While a barcode sample is being captured, the scanner keeps its current rule; the new
         // rule only reaches the scanner once capture ends. The flag is read with Volatile because
         // capture runs off the UI thread.
@@ -84,7 +83,7 @@ public partial class MainWindow
             _cloudUploads.Enabled = CloudUploadToggle.IsChecked == true;
             // Disabling upload still refreshes usage and queues pending work rather than dropping
             // it.
-            RefreshCloudUsageAsync(queueOnDisable: true);
+            RefreshCloudUsageAsync(force: true);
         }
         SaveCurrentSettingsAsync();
     }
@@ -285,8 +284,8 @@ public partial class MainWindow
         var audioChoice = Enum.Parse<RecordingAudioMode>(GetCheckedTag(AudioMutedRadio, AudioSystemRadio, AudioMicrophoneRadio));
         // Without a selected camera, the main input defaults to 1920×1080 at 30 fps MJPEG and the
         // label input to 1280×720.
-        var main = GetSelectedInput(main: true) ?? new VideoInputSettings("", 1920, 1080, 30, "mjpeg");
-        var label = GetSelectedInput(main: false) ?? new VideoInputSettings("", 1280, 720, 30, "mjpeg");
+        var main = GetSelectedInput(isMain: true) ?? new VideoInputSettings("", 1920, 1080, 30, "mjpeg");
+        var label = GetSelectedInput(isMain: false) ?? new VideoInputSettings("", 1280, 720, 30, "mjpeg");
         var barcodeRule = ReadBarcodeRuleFromControls();
         return new RecordingSettings
         {
@@ -303,7 +302,7 @@ public partial class MainWindow
             Quality = SelectedRecordingQuality(),
             MotionBlurReduction = SelectedDeblur(),
             AudioEnabled = audioChoice != RecordingAudioMode.Muted,
-            AudioDeviceName = audioChoice == RecordingAudioMode.Microphone
+            AudioDeviceName = audioChoice == RecordingAudioMode.SystemMicrophone
                 ? (AudioDeviceComboBox.SelectedItem as CaptureDevice)?.AlternativeName ?? (AudioDeviceComboBox.SelectedItem as CaptureDevice)?.Name
                 : null,
             LabelPlacementDurationSeconds = ParseSeconds(LabelPlacementDurationTextBox.Text, 5, 0, 120),

@@ -42,10 +42,11 @@ public partial class MainWindow
     private MultiStationEngine? _multiStations;
     private OrderPayWindow? _orderPayWindow;
 
-    private (string, WorkflowMode, DateTimeOffset)? _recordingOrder;
+    private (string TrackingNumber, WorkflowMode Workflow, DateTimeOffset StartedAt)? _recordingOrder;
     private NativeCameraPipeline? _cameraPipeline;
     private FfmpegService? _ffmpegService;
     private IRecordingSession? _recordingSession;
+    private ActiveRecordingMarker? _activeRecordingMarker;
     private RecordingProgress _lastRecordingProgress;
     private int _recordingErrorLinesLogged;
     private int _returnOrderSwitchInProgress;

@@ -130,7 +130,7 @@ public partial class MainWindow
     {
         MoreMenu.IsOpen = false;
         if (Application.Current is not App app || app.Updates is not { } updates
-            || updates.State.Stage == UpdateStage.Off)
+            || updates.State.Stage == UpdateStage.Disabled)
         {
             MessageBox.Show(this, L("UpdatesUnavailable"), L("UpdateTitle"),
                 MessageBoxButton.OK, MessageBoxImage.Information);
@@ -174,7 +174,7 @@ public partial class MainWindow
     private void Disclaimer_Click(object sender, RoutedEventArgs e)
     {
         MoreMenu.IsOpen = false;
-        new DisclaimerWindow(force: false) { Owner = this }.ShowDialog();
+        new DisclaimerWindow(mustAccept: false) { Owner = this }.ShowDialog();
     }
 
     private void UserAgreement_Click(object sender, RoutedEventArgs e)
@@ -218,8 +218,8 @@ public partial class MainWindow
     private void StaffReportButton_Click(object sender, RoutedEventArgs e)
     {
         var window = new StaffReportWindow(
-            localProvider: null,
-            cloudProvider: MembershipSession.State is null
+            orders: null,
+            cloud: MembershipSession.State is null
                 ? null
                 : (from, to) => _stations.GetStaffReportAsync(from, to))
         {
@@ -331,7 +331,7 @@ public partial class MainWindow
                 // The file name is taken before the stop, because the session is no longer
                 // available once it has been stopped.
                 var savedFile = Path.GetFileName(recording.OutputPath);
-                await StopRecordingAsync(discard: false, enableBarcodeScanning: false, keepChecking: false);
+                await StopRecordingAsync(restartPreview: false, announceCompletion: false);
                 savedNotice = string.Format(L("CameraLostRecordingSaved"), savedFile);
             }
 
@@ -390,7 +390,7 @@ public partial class MainWindow
             if (WorkspaceView.Visibility == Visibility.Visible && _recordingSession is null)
             {
                 await StartPreviewAsync();
-                ResetWorkspaceWorkflow(_activeSettings is { CameraMode: CameraMode.UsbCamera, WorkflowMode: WorkflowMode.WaitForLabelScanThenPack });
+                ResetWorkspaceWorkflow(_activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Shipping });
                 RecordingStateText.Text = L("LivePreview");
                 RecordingStateText.ClearValue(System.Windows.Controls.Control.ForegroundProperty);
             }
@@ -451,7 +451,7 @@ public partial class MainWindow
     {
         if (CameraModeComboBox is null
             || !string.Equals(GetSelectedTag(CameraModeComboBox),
-                CameraMode.UsbCamera.ToString(), StringComparison.Ordinal))
+                CameraMode.Dual.ToString(), StringComparison.Ordinal))
         {
             return;
         }
@@ -469,10 +469,8 @@ public partial class MainWindow
 
     private void UpdateUsbPerformanceStatus(CaptureRateSnapshot rates)
     {
-        // The low-rate warning is only raised when the two cameras sit on separate controllers or
-        // controller groups.
-        if (_usbTopologyRelation is not
-            (UsbTopologyRelation.SeparateControllers or UsbTopologyRelation.SeparateControllerGroups))
+        // The low-rate warning is only raised when the two cameras sit on separate controllers.
+        if (_usbTopologyRelation is not UsbTopologyRelation.SeparateControllers)
         {
             return;
         }
@@ -529,11 +527,11 @@ public partial class MainWindow
             return;
         }
 
-        // The main camera scans in OrderThenPack, or in combined-camera label-scan mode, where the
+        // The main camera scans in return mode, or with one camera in shipping mode, where the
         // one camera also reads the label.
         var scanned = Volatile.Read(ref _barcodeScanningEnabled) != 0
-            && _activeSettings is { WorkflowMode: WorkflowMode.OrderThenPack }
-                or { CameraMode: CameraMode.Combined, WorkflowMode: WorkflowMode.WaitForLabelScanThenPack };
+            && _activeSettings is { WorkflowMode: WorkflowMode.Return }
+                or { CameraMode: CameraMode.Single, WorkflowMode: WorkflowMode.Shipping };
         if (scanned && ScanFrameDue())
         {
             _barcodeScanner.TrySubmit(frame);
@@ -576,7 +574,7 @@ public partial class MainWindow
         }
 
         if (Volatile.Read(ref _barcodeScanningEnabled) != 0
-            && _activeSettings?.WorkflowMode == WorkflowMode.WaitForLabelScanThenPack)
+            && _activeSettings?.WorkflowMode == WorkflowMode.Shipping)
         {
             _barcodeScanner.TrySubmit(frame);
         }
@@ -667,7 +665,7 @@ public partial class MainWindow
             TrackingNumberTextBox.Text = result.Value;
             RecordingDetailText.Text = string.Format(
                 L("ScanSucceeded"), result.Value, $"{result.Format} · {result.Engine}");
-            if (_activeSettings is { WorkflowMode: WorkflowMode.OrderThenPack })
+            if (_activeSettings is { WorkflowMode: WorkflowMode.Return })
             {
                 if (await StartRecordingAsync())
                 {
@@ -680,12 +678,12 @@ public partial class MainWindow
                 return;
             }
 
-            if (_activeSettings is not { WorkflowMode: WorkflowMode.WaitForLabelScanThenPack })
+            if (_activeSettings is not { WorkflowMode: WorkflowMode.Shipping })
             {
                 return;
             }
 
-            if (_activeSettings.CameraMode == CameraMode.Combined)
+            if (_activeSettings.CameraMode == CameraMode.Single)
             {
                 if (await StartRecordingAsync())
                 {
@@ -727,15 +725,15 @@ public partial class MainWindow
             _declinedLabel.Observe(observation.Values, DateTimeOffset.UtcNow);
         }
 
-        // Label-left / label-returned transitions only drive the recording in USB label-scan mode,
+        // Label-left / label-returned transitions only drive the recording with two cameras in shipping mode,
         // and only while scanning is enabled.
         if (_recordingSession is not null
             && Volatile.Read(ref _barcodeScanningEnabled) != 0
-            && _activeSettings is { CameraMode: CameraMode.UsbCamera, WorkflowMode: WorkflowMode.WaitForLabelScanThenPack })
+            && _activeSettings is { CameraMode: CameraMode.Dual, WorkflowMode: WorkflowMode.Shipping })
         {
             var transition = _barcodePresence.ObserveTransition(
                 observation.Values, DateTimeOffset.UtcNow);
-            if (transition == BarcodePresenceTransition.Left)
+            if (transition == BarcodePresenceTransition.Departed)
             {
                 DiagnosticLog.Info("recording",
                     $"Label left the label camera after {_packingTimer.Elapsed.TotalSeconds:0.0}s; delayed stop started");

@@ -35,11 +35,11 @@ public partial class MainWindow
             return;
         }
 
-        DiagnosticLog.Info("scanner", $"End code from the {source}: saving '{_recordingOrder?.Order}'");
+        DiagnosticLog.Info("scanner", $"End code from the {source}: saving '{_recordingOrder?.TrackingNumber}'");
         RecordingDetailText.Text = L("EndCodeScanned");
 
-        // The order is stopped as if the user stopped it, and the complaint prompt is offered.
-        await StopRecordingAsync(updatePages: true, user: true, offerComplaint: true);
+        // The order is stopped as if the user stopped it.
+        await StopRecordingAsync(restartPreview: true, endedByOperator: true);
     }
 
     // The end-code card opens while the pointer is over the print button and closes

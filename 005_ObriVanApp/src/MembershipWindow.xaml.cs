@@ -113,6 +113,65 @@ public partial class MembershipWindow : Window
         if (!keepStatus) ShowStatus(string.Empty);
     }
 
+    /// <summary>
+    /// Signs in, or in register mode creates the account, then carries on as every sign-in does:
+    /// the token and offline licence are saved and ContinueAfterSignIn decides what comes next.
+    /// When the account has no free computer seat, the seat picker frees one and the sign-in runs
+    /// again.
+    /// </summary>
+    private async void SubmitButton_Click(object sender, RoutedEventArgs e)
+    {
+        var register = _mode == Mode.Register;
+        if (register && PasswordBox.Password.Length < 8)
+        {
+            ShowError(LocalizationService.Text("PasswordTooShort"));
+            return;
+        }
+
+        var retry = false;
+        SubmitButton.IsEnabled = false;
+        try
+        {
+            var account = AccountTextBox.Text.Trim();
+            var result = register
+                ? await _client.RegisterAsync(_state.BaseUrl, account, PasswordBox.Password,
+                    DisplayNameTextBox.Text.Trim().Length > 0 ? DisplayNameTextBox.Text.Trim() : account, _state.DeviceId,
+                    _emailVerificationEnabled ? RegisterEmailTextBox.Text.Trim() : null,
+                    _emailVerificationEnabled ? RegisterCodeTextBox.Text.Trim() : null,
+                    InviteCodeTextBox.Text.Trim().Length > 0 ? InviteCodeTextBox.Text.Trim() : null)
+                : await _client.LoginAsync(_state.BaseUrl, account, PasswordBox.Password, _state.DeviceId);
+            _state = MembershipOfflineAccess.Touch(_state with
+            {
+                Token = result.Token,
+                AccountName = result.User.AccountName,
+                OfflineLicense = result.License ?? _state.OfflineLicense
+            }, DateTimeOffset.UtcNow);
+            // Saved before the screen moves on, so the sign-in survives a window closed early.
+            await _store.SaveAsync(_state);
+            PasswordBox.Clear();
+            DiagnosticLog.Info("membership", register ? "Registered and signed in" : "Signed in");
+            ContinueAfterSignIn(result.User);
+        }
+        catch (MembershipApiException ex) when (ex.SeatToken is { } seatToken)
+        {
+            ShowError(ex.Message);
+            retry = new SeatPickerWindow(_state.BaseUrl, seatToken) { Owner = this }.ShowDialog() == true;
+        }
+        catch (Exception ex) when (ex is MembershipApiException or ArgumentException)
+        {
+            ShowError(ex.Message);
+        }
+        finally
+        {
+            SubmitButton.IsEnabled = true;
+        }
+
+        if (retry)
+        {
+            SubmitButton_Click(sender, e);
+        }
+    }
+
     private void RegisterSendCodeButton_Click(object sender, RoutedEventArgs e)
         => _ = SendCodeAsync("register", RegisterEmailTextBox, RegisterSendCodeButton, RegisterCodeTextBox);
 

@@ -146,7 +146,7 @@ public partial class RecordHistoryWindow : Window
         DiagnosticLog.Info("records", $"Listed {rows.Count} files in {watch.ElapsedMilliseconds} ms");
         // The weight column appears only when at least one listed row has a weight, so an archive
         // without weights shows no empty column.
-        LocalWeightColumn.Visibility = Records.Any(row => row.WeightPounds is not null)
+        LocalWeightColumn.Visibility = Records.Any(row => row.WeightKg is not null)
             ? Visibility.Visible : Visibility.Collapsed;
         // Station counts come from the rows just replaced. They have to be rebuilt before the view
         // is refreshed with the current station filter.

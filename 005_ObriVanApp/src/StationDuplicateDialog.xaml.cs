@@ -38,3 +38,11 @@ public partial class StationDuplicateDialog : Window
         DialogResult = choice == StationDuplicateChoice.Record;
     }
 }
+
+/// <summary>What the person chose for an order another station has already recorded.</summary>
+public enum StationDuplicateChoice
+{
+    Record,
+    View,
+    Cancel,
+}

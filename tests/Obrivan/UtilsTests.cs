@@ -42,7 +42,7 @@ public class UtilsTests
     public void SimpleAssemblyQualifiedNameRoundTrips()
     {
         var name = typeof(ScopedValue<>).GetSimpleAssemblyQualifiedName();
-        Assert.Equal("Obrivan.Utils.ScopedValue`1, Obrivan", name);
+        Assert.Equal("Obrivan.Utils.ScopedValue`1, Obrivan.Framework", name);
         Assert.Equal(typeof(ScopedValue<>), name.GetTypeFromSimpleAssemblyName());
         Assert.Throws<InvalidOperationException>(() => "X.Y, NoSuchAssembly".GetTypeFromSimpleAssemblyName());
     }

@@ -102,7 +102,7 @@ internal sealed partial class GpuRecorder : IDisposable
         _encoder.TrySetCodecValue(MediaTypes.LowLatency, true);
 
         _processor = new GpuPictureProcessor(_device, options.CameraWidth, options.CameraHeight,
-            options.Width, options.Height, crops: 12);
+            options.Width, options.Height, outputs: 12);
         _settings = new GpuPictureSettings
         {
             Crop = new RawRect(0, 0, options.CameraWidth, options.CameraHeight),

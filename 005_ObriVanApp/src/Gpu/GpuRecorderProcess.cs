@@ -38,7 +38,7 @@ internal sealed class GpuRecorderProcess : IAsyncDisposable
             "--fps", N(camera.FramesPerSecond),
             "--width", N(settings.OutputWidth),
             "--height", N(settings.OutputHeight),
-            "--codec", settings.Codec == VideoCodec.Hevc ? "hevc" : "h264",
+            "--codec", settings.Codec == VideoCodec.H265 ? "hevc" : "h264",
             // The same ramp and limit the software encoder gets.
             "--bitrate", N(RecordingBitratePolicy.GetRecordedVideoBitrateKbps(settings)),
             "--maxrate", N(RecordingBitratePolicy.GetPeakVideoBitrateKbps(settings)),

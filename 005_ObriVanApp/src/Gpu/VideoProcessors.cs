@@ -207,11 +207,12 @@ internal sealed class PictureStreamReader {
     static int JpegLength(ReadOnlySpan<byte> data) {
         var at = 2;
         while (true) {
-            if (at + 4 > data.Length) return 0;
+            if (at + 2 > data.Length) return 0;
             if (data[at] != 0xFF) return -1;
             var marker = data[at + 1];
             if (marker == 0xFF) { at++; continue; }
             if (marker == 0xD9) return at + 2; // EOI
+            if (at + 4 > data.Length) return 0;
             var segmentLength = (data[at + 2] << 8) | data[at + 3];
             at += 2 + segmentLength;
             if (marker == 0xDA) { // SOS: entropy-coded data until the next marker

@@ -1,8 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using ObriVan.Core.Api;
-using ObriVan.Core.Domain;
+using System.IO;
 
 namespace ObriVan.App.Services;
 

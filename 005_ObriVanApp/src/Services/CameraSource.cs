@@ -1,4 +1,3 @@
-using ObriVan.Core.Camera;
 using ObriVan.Core.Models;
 using OpenCvSharp;
 

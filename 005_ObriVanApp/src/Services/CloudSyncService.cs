@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using ObriVan.App.Models;
 using ObriVan.Core.Models;
 using IOPath = System.IO.Path;
 

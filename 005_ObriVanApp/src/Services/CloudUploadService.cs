@@ -7,6 +7,11 @@ using ObriVan.Core.Services;
 
 namespace ObriVan.App.Services;
 
+public enum CloudUploadState { Pending, Uploaded }
+
+/// <summary>Why uploads are stopped; None while nothing is in the way.</summary>
+public enum CloudUploadPause { None, Disabled, SignedOut, NotIncluded, Full, Offline }
+
 /// <summary>
 /// One evidence video waiting for, or finished with, its cloud upload.
 /// </summary>
@@ -116,6 +121,17 @@ public sealed class CloudUploadService : IDisposable
     public bool IsPending(string path)
     {
         lock (_gate) return _items.Any(x => x.State == CloudUploadState.Pending && SamePath(x.Path, path));
+    }
+
+    /// <summary>Every queued clip's state by full path (case-insensitive), in one locked snapshot.</summary>
+    public Dictionary<string, CloudUploadState> StatesByPath()
+    {
+        lock (_gate)
+        {
+            var states = new Dictionary<string, CloudUploadState>(StringComparer.OrdinalIgnoreCase);
+            foreach (var item in _items) states[Path.GetFullPath(item.Path)] = item.State;
+            return states;
+        }
     }
 
     public void Start() => _timer.Change(TimeSpan.Zero, RetryInterval);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using OpenCvSharp;
 using ObriVan.App.Gpu;
 using ObriVan.Core.Models;
@@ -33,7 +34,7 @@ internal sealed partial class ContinuousRecorder : IAsyncDisposable
 	readonly string? _gpuOutputPipe;
 	readonly Dictionary<string, string> _gpuDesired = new(StringComparer.Ordinal);
 	(bool Visible, int X, int Y, int Width, int Height) _gpuLabelPlace = (false, 0, 0, 0, 0);
-	(double Brightness, double Contrast) _gpuLabelColor = (1, 0);
+	(double Brightness, double Contrast) _gpuLabelColor = (0, 1);
 	GpuRecorderProcess? _gpuProcess;
 	readonly CameraFrameHistory _cameraFrames;
 	readonly PipeFeeder _cameraFeeder;

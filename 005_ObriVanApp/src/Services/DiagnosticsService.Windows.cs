@@ -56,6 +56,31 @@ public static class DiagnosticsService
         CrashReports.MarkCleanExit();
     }
 
+    /// <summary>Removes the cut-off downloads (".part") that RecordHistoryWindow left in the cloud cache.</summary>
+    public static void RemoveBadDownloadedAudio(int retentionDays) =>
+        RemoveCachedDownloads("*.part", DateTime.UtcNow);
+
+    /// <summary>Removes cloud media downloaded for playback more than retentionDays ago.</summary>
+    public static void RemoveOldAudio(int retentionDays) =>
+        RemoveCachedDownloads("*", DateTime.UtcNow.AddDays(-retentionDays));
+
+    private static void RemoveCachedDownloads(string pattern, DateTime cutoffUtc)
+    {
+        var cache = Path.Combine(DataDirectory, "cloud-cache");
+        if (!Directory.Exists(cache)) return;
+        foreach (var path in Directory.EnumerateFiles(cache, pattern))
+        {
+            try
+            {
+                if (File.GetLastWriteTimeUtc(path) <= cutoffUtc) File.Delete(path);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                DiagnosticLog.Warn("cleanup", "Could not remove " + path, exception);
+            }
+        }
+    }
+
     public static void RecordCrash(Exception exception, string source)
     {
         DiagnosticLog.Error("crash", $"Unhandled exception on {source}", exception);

@@ -137,7 +137,7 @@ public static partial class PictureInPicture
         throw new InvalidOperationException("No encoder could make the inset video.\n" + string.Join("\n", failures));
     }
 
-    private static async Task RunAsync(string ffmpegPath, IReadOnlyList<string> arguments, TimeSpan duration, Action<int> progress, CancellationToken cancellationToken)
+    internal static async Task RunAsync(string ffmpegPath, IReadOnlyList<string> arguments, TimeSpan duration, Action<int> progress, CancellationToken cancellationToken)
     {
         var startInfo = new ProcessStartInfo(ffmpegPath)
         {

@@ -93,7 +93,7 @@ internal sealed class MotionBlurController
         // anti-blur.
         var before = CameraExposure.Read(device);
         // -6 = 1/64 s, -7 = 1/128 s. Extra reductions are digital and bounded.
-        var target = mode == MotionBlurReduction.Maximum ? -7 : -6;
+        var target = mode == MotionBlurReduction.Strong ? -7 : -6;
         if (before is null || !CameraExposure.TrySet(device, target))
         {
             Publish(new MotionBlurStatus(MotionBlurState.Unsupported));
@@ -139,7 +139,7 @@ internal sealed class MotionBlurController
             dark = requested >= 3.92
                 && brightness * MaximumGain < target * 0.8;
             pipeline = _pipeline;
-            exposure = _mode == MotionBlurReduction.Maximum ? "1/128" : "1/64";
+            exposure = _mode == MotionBlurReduction.Strong ? "1/128" : "1/64";
         }
         pipeline?.SetMainAutoGain(gain);
         // Only refines Active or Dark states, and republishes only when gain moves by 0.1 or more

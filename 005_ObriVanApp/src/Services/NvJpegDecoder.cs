@@ -93,6 +93,47 @@ internal sealed class NvJpegDecoder : IDisposable
         return true;
     }
 
+    /// <summary>
+    /// Decodes on the GPU into interleaved BGR (or luma only for Gray) in the device buffer and
+    /// copies the rows into <paramref name="destination"/>; BGRA is made from BGR on the CPU.
+    /// </summary>
+    public unsafe bool TryDecode(byte[] jpeg, JpegOutput output, OpenCvSharp.Mat destination)
+    {
+        if (_handle == IntPtr.Zero || jpeg.Length == 0) return false;
+        try
+        {
+            fixed (byte* data = jpeg)
+            {
+                var widths = stackalloc int[4];
+                var heights = stackalloc int[4];
+                if (nvjpegGetImageInfo(_handle, data, (nuint)jpeg.Length, out _, out _, widths, heights) != 0) return false;
+                int width = widths[0], height = heights[0];
+                if (width <= 0 || height <= 0) return false;
+
+                var gray = output == JpegOutput.Gray;
+                var pitch = (nuint)(width * (gray ? 1 : 3));
+                if (!EnsureCapacity(pitch * (nuint)height)) return false;
+                var image = new NvjpegImage { Channel0 = _deviceBuffer, Pitch0 = pitch };
+                // nvjpegOutputFormat_t: NVJPEG_OUTPUT_Y = 2, NVJPEG_OUTPUT_BGRI = 6.
+                if (nvjpegDecode(_handle, _state, data, (nuint)jpeg.Length, gray ? 2 : 6, ref image, IntPtr.Zero) != 0
+                    || cudaDeviceSynchronize() != 0) return false;
+
+                // A freshly created Mat is continuous, so its rows sit at exactly the decode pitch.
+                using var bgr = output == JpegOutput.Bgra ? new OpenCvSharp.Mat() : null;
+                var target = bgr ?? destination;
+                target.Create(height, width, gray ? OpenCvSharp.MatType.CV_8UC1 : OpenCvSharp.MatType.CV_8UC3);
+                // cudaMemcpyDeviceToHost = 2.
+                if (cudaMemcpy(target.Data, _deviceBuffer, pitch * (nuint)height, 2) != 0) return false;
+                if (bgr is not null) OpenCvSharp.Cv2.CvtColor(bgr, destination, OpenCvSharp.ColorConversionCodes.BGR2BGRA);
+                return true;
+            }
+        }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
+        {
+            return false;
+        }
+    }
+
     public void Dispose()
     {
         if (_deviceBuffer != IntPtr.Zero) cudaFree(_deviceBuffer);

@@ -173,7 +173,7 @@ public sealed class UpdateService : IDisposable
         {
             progress?.Invoke(value);
             Publish(new UpdateState(UpdateStage.Downloading, version, Progress: value));
-        }, cancellationToken: cancellationToken);
+        }, cancelToken: cancellationToken);
         DiagnosticLog.Info("update", "Downloaded " + version);
         Publish(new UpdateState(UpdateStage.Ready, version, 100));
     }

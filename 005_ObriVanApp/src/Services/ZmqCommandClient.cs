@@ -219,4 +219,33 @@ internal sealed partial class ZmqCommandClient : IDisposable
 
     private static byte[] ReadFrame(Stream stream, out bool isCommand) =>
         ReadFrame(stream, out isCommand, out _);
+
+    /// <summary>
+    /// One ZMTP frame: a flags byte (0x01 more, 0x02 long size, 0x04 command), a one-byte or
+    /// eight-byte big-endian size, then the body.
+    /// </summary>
+    private static byte[] ReadFrame(Stream stream, out bool isCommand, out bool more)
+    {
+        var flags = stream.ReadByte();
+        if (flags < 0) throw new EndOfStreamException("zmq peer closed the connection");
+        isCommand = (flags & 0x04) != 0;
+        more = (flags & 0x01) != 0;
+        long size;
+        if ((flags & 0x02) != 0)
+        {
+            Span<byte> length = stackalloc byte[8];
+            stream.ReadExactly(length);
+            size = BinaryPrimitives.ReadInt64BigEndian(length);
+        }
+        else
+        {
+            size = stream.ReadByte();
+            if (size < 0) throw new EndOfStreamException("zmq peer closed the connection");
+        }
+        // Replies here are short status lines; a size beyond this is a broken stream, not a frame.
+        if (size is < 0 or > 16 * 1024 * 1024) throw new InvalidDataException("zmq frame size out of range");
+        var body = new byte[size];
+        stream.ReadExactly(body);
+        return body;
+    }
 }
