@@ -2,6 +2,7 @@ using System;
 using System.Xml.Serialization;
 using System.IO;
 using Obrivan.Utils;
+using Obrivan.UIComposition.Config;
 
 namespace Obrivan.UIComposition
 {

@@ -1,6 +1,4 @@
 using System;
-using Obrivan.UIComposition.LayoutManagement;
-using Obrivan.UIComposition.LayoutManagement.PanelNavigation;
 using System.Windows;
 using Obrivan.UIComposition.Paneling.Definitions;
 

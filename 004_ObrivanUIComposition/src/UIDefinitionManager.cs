@@ -275,7 +275,7 @@ namespace Obrivan.UIComposition
                 // IPerspective.
                 PerspectiveElements = (from prsp in Perspectives 
                                       from panel in Elements 
-                                      where panel.SupportedPerspectives.Any(p => p.IsAssignableFrom(prsp)) 
+                                      where (panel.SupportedPerspectives ?? new[] { typeof(IPerspective) }).Any(p => p.IsAssignableFrom(prsp)) 
                                       select new { prsp, panel }
                 ).GroupBy(g => g.prsp, g => g.panel).ToDictionary(g => g.Key, g => g.ToList());
             }
@@ -358,7 +358,7 @@ namespace Obrivan.UIComposition
             {
                 // If the name is not present, this returns null rather than throwing. The
                 // exception below then depends on throwException.
-                var uiElementDefinition = UniqueNameLookup.GetValueOrDefault(uniqueName, null);
+                var uiElementDefinition = GeneralUtils.GetValueOrDefault(UniqueNameLookup, uniqueName, null);
 
                 if (uiElementDefinition == null && throwException)
                 {

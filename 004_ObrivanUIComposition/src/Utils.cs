@@ -4,7 +4,7 @@ using Obrivan.UIComposition.Commanding;
 
 namespace Obrivan.UIComposition
 {
-    static class Utils
+    static class CommandTypeUtils
     {
         /// <summary>
         /// Walks the base chain looking for the ManagedCommand&lt;&gt; definition, but it stops at

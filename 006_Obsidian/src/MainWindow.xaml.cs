@@ -36,6 +36,11 @@ namespace Obsidian {
 			
 			this.ContainerManager.AttachToContainer(this.grid);
 
+			// The extra toolbar row shows the elements defined for IExtraToolbar (the connection button).
+			var extraToolbarManager = new FreeUIElementManager(UnityContainer.Resolve<UIDefinitionManager>(), typeof(Modules.IExtraToolbar));
+			foreach (var definition in extraToolbarManager.DefinitionManager.GetDefinitionsByContext(typeof(Modules.IExtraToolbar)))
+				this.extraToolbar.Children.Add((UIElement)extraToolbarManager.GetUIElementRuntimeInfo(definition).View);
+
 
 
 			this.ViewModel.OnShellInitialized();
@@ -84,7 +89,5 @@ namespace Obsidian {
 			this.UnityContainer.Resolve<DeviceManager>().Shutdown().Wait(100);
 			base.OnClosing(e);
 		}
-
-		public RegionContainerManager RegionContainerManager { get; set; }
 	}
 }

@@ -15,7 +15,6 @@ using Obsidian.Commands;
 using Obsidian.Events;
 using Obsidian.Resources;
 using Obsidian.Services.Devices;
-using Obsidian.Services.Hardware;
 using Obsidian.Solution;
 using Expr = System.Linq.Expressions.Expression;
 using Obsidian.Services;

@@ -15,7 +15,7 @@ namespace Obrivan.UIComposition.Commanding
         /// One dynamic assembly and module serve the whole process, so every generated subclass
         /// lives in the same module and type names must not collide there.
         /// </summary>
-        private static readonly AssemblyBuilder assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName { Name = "Cmds" }, AssemblyBuilderAccess.Run);
+        private static readonly AssemblyBuilder assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName { Name = "Cmds" }, AssemblyBuilderAccess.Run);
         private static readonly ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule("CmdsModule");
 
         /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Input;
-using Obrivan.Infrastructure.Metadata;
 using Obrivan.UIComposition.Common;
 
 namespace Obrivan.UIComposition.Commanding

@@ -61,7 +61,7 @@ namespace Obrivan.UIComposition.Commanding
             Type cmdType = cmd.AssertParameterNotNull("cmd").GetType();
             // Only generic managed commands are type-checked; any other command is treated as
             // compatible.
-            if (Utils.IsManagedCommnad(cmdType))
+            if (CommandTypeUtils.IsManagedCommnad(cmdType))
             {
                 Type genArg = cmdType.GetGenericArguments().First();
                 // Types are compatible in either direction, e.g. an adapter producing object fits

@@ -41,7 +41,7 @@ namespace Obrivan.UIComposition.Commanding
             // Each manager defines its own run-only dynamic assembly, so container types generated
             // for one manager are never shared with another manager's containers.
             AssemblyName assemblyName = new AssemblyName { Name = "Commands" };
-            AssemblyBuilder assemblyBuilder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+            AssemblyBuilder assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
             this.ModuleBuilder = assemblyBuilder.DefineDynamicModule("Commands");
             this.UnityContainer = container;
             // Containers are cached per interface type, definitions are keyed by unique name, and

@@ -1,20 +1,16 @@
 using System;
+using System.ComponentModel;
 using Unity;
 
 namespace Obrivan.UIComposition.Common
 {
-    /// <summary>
-    /// Each subclass of RegistrationEventArgs fixes one of these values in its constructor.
-    /// </summary>
-    public enum RegistrationAction
-    {
-        Registering,
-        Registered,
-        Unregistering,
-        Unregistered,
-    }
+    // RegistrationAction is declared in IRegistrationService.cs; each subclass below fixes one of
+    // its values in its constructor.
 
-    public class RegistrationEventArgs : EventArgs
+    /// <summary>
+    /// Cancellable: a Registering/Unregistering handler sets Cancel to stop the (un)registration.
+    /// </summary>
+    public class RegistrationEventArgs : CancelEventArgs
     {
         public RegistrationEventArgs(IMetadataOwner owner)
         {            

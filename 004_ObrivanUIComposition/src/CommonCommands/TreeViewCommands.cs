@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Obrivan.Core;
 using Obrivan.UIComposition.Commanding;
-using Obrivan.UIComposition.Data;
 using Obrivan.Utils;
 
 using System.Windows.Input;

@@ -33,7 +33,7 @@ namespace Obrivan.UIComposition.Config
       Resetters = new Dictionary<string, Action<object>>();
       var assemblyName = new AssemblyName { Name = "Config" };
       // Run-only access: the generated type lives in memory and is never saved to disk.
-      var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+      var assembly = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
       var module = assembly.DefineDynamicModule("ConfigModule");
       var typeBuilder = module.DefineType(typeof(TInterface).Name + "Impl", TypeAttributes.Public, typeof(object), new[] { typeof(TInterface) });
       // The loader field is defined first because every generated setter reads it to decide

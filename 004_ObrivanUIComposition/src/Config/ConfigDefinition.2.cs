@@ -1,6 +1,4 @@
 using System;
-using Obrivan.Paneling;
-using Obrivan.Modularity;
 using Obrivan.UIComposition.Paneling.Definitions;
 
 namespace Obrivan.UIComposition.Config

@@ -61,7 +61,7 @@ namespace Obrivan.UIComposition.ContextMenus
            
             get
             {
-                return from md in AllDefinitions
+                return from md in base.MenuDefinitions
                                           let cMd = md as IContextMenuDefinition
                                           where cMd == null || cMd.IsCompatible(this)
                        select md;

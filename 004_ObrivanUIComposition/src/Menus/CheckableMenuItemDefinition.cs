@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Obrivan.Utils;
+using Unity;
 
 namespace Obrivan.UIComposition.Menus
 {

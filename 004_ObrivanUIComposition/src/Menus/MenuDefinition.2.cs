@@ -97,7 +97,7 @@ namespace Obrivan.UIComposition.Menus
             var definitions = MenuDefinitions;
             // CreateMenu starts at depth 0, the first token of each MenuPath.
             rootMenuManager = CreateRootMenuManager(menu, CreateMenu(definitions, 0));
-            rootMenuManager.Attach(this, null);
+            rootMenuManager.Attach(this, null, null);
         }
 
         protected virtual IMenuItemManager CreateRootMenuManager(ItemsControl rootMenu, IEnumerable<Tuple<int, IEnumerable<IMenuItemManager>>> definitions)
@@ -173,16 +173,6 @@ namespace Obrivan.UIComposition.Menus
         }
         #endregion
     }
-    #region Menu Events
-    public class PerspectiveEventArgs : EventArgs
-    {
-        public PerspectiveEventArgs(Type currentPerspective)
-        {
-            CurrentPerspective = currentPerspective;
-        }
-        public Type CurrentPerspective { get; private set; }
-
-    }
-    #endregion
+    // PerspectiveEventArgs (raised by PerspectiveChanged) is in PerspectiveEventArgs.cs.
 
 }

@@ -1,3 +1,4 @@
+using Unity;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;

@@ -15,6 +15,14 @@ namespace Obrivan.UIComposition.Menus
         }
 
         public Type Perspective { get; private set; }
+
+        /// <summary>
+        /// The same type as Perspective, under the name MenuManager's listeners read.
+        /// </summary>
+        public Type CurrentPerspective
+        {
+            get { return Perspective; }
+        }
     }
 
 }

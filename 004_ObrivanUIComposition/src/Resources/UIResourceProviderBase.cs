@@ -58,8 +58,8 @@ namespace Obrivan.UIComposition.Resources
 
         protected void NotifyWatchers(string name)
         {
-            Listeners.GetValueOrDefault(name, null).EmptyIfNull().ForEach(NotifyWatcher);
-            Listeners.GetValueOrDefault("", null).EmptyIfNull().ForEach(NotifyWatcher);
+            GeneralUtils.GetValueOrDefault(Listeners, name, null).EmptyIfNull().ForEach(NotifyWatcher);
+            GeneralUtils.GetValueOrDefault(Listeners, "", null).EmptyIfNull().ForEach(NotifyWatcher);
         }
         
         private void NotifyWatcher(WeakReference w)

@@ -3,7 +3,6 @@ namespace Obrivan.UIComposition.Shortcuts
     using Commanding;
     using Obrivan.Utils;
     using System;
-    using Data.Internal.CodeGeneration;
     using Unity;
 
     /// <summary>

@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.Utils;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.UIComposition.Resources;
 using Obrivan.UIComposition.Resources.Providers;
 using Obrivan.Utils;

@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.Utils;
 using System.Xml.Serialization;

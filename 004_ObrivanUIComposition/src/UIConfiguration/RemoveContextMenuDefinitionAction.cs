@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.ContextMenus;
 using Obrivan.Utils;

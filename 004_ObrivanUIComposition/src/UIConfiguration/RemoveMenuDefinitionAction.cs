@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.UIComposition.Menus;
 using Obrivan.Utils;
 using System;

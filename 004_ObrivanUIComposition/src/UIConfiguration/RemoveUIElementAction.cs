@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.UIComposition.Paneling.Definitions;
 using System;
 using System.Xml.Serialization;

@@ -1,3 +1,4 @@
+using Unity;
 using Obrivan.UIComposition.GlobalParameters;
 using Obrivan.Utils;
 using System;

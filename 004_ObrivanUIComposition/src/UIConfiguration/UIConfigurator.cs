@@ -9,7 +9,6 @@ using Obrivan.Data.ScmlParser;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Common;
 using Obrivan.UIComposition.Common.Registration;
-using Obrivan.UIComposition.Common.Security;
 using Obrivan.UIComposition.ContextMenus;
 using Obrivan.UIComposition.Menus;
 using Obrivan.Utils;

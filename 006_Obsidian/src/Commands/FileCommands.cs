@@ -10,7 +10,6 @@ using Obsidian.Events;
 using Obrivan.UIComposition.Common;
 using Obsidian.Solution;
 using Obrivan.UIComposition.Shortcuts;
-using Obrivan.UIComposition.DragAndDrop;
 using Obrivan.Data;
 using System.Windows;
 using Obsidian.Utils;

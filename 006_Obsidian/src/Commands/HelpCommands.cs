@@ -26,7 +26,7 @@ namespace Obsidian.Commands
             var assemblyLocation = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location)
                 .AssertNotNull();
             var fullPath = Path.Combine(assemblyLocation, @"Help", @"scr", file);
-            Process.Start(new ProcessStartInfo(fullPath));
+            Process.Start(new ProcessStartInfo(fullPath) { UseShellExecute = true });
         }
 
         public IManagedCommand SoundBoardWiring

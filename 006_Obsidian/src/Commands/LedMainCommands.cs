@@ -6,7 +6,6 @@ using System.Windows;
 using Obrivan.Utils;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.UIComposition.Common;
-using Obrivan.UIComposition.Input;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition;
 using Obsidian.Commands;

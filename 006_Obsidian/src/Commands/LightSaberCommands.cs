@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using Obrivan.CAL.Executing;
 using Obrivan.CAL.Selection;
 using Obrivan.CAL.Services;
 using Obrivan.UIComposition;

@@ -89,7 +89,7 @@ namespace Obsidian.Modules
         },
     
         {
-            new UIDefinitionCollection(parts: typeof (IUIParts))
+            new UIDefinitionCollection(Context: typeof (IUIParts))
             {
               {new FreeElementDefinition<IFileExplorerViewModel,FileExplorerViewModel,IFileExplorerView,FileExplorerView>()},
               {new FreeElementDefinition<ILightSaberConfigurationViewModel,LightSaberConfigurationViewModel,ILightSaberConfigurationView,LightSaberConfigurationView>()}
@@ -97,7 +97,7 @@ namespace Obsidian.Modules
         },
 
         {
-            new UIDefinitionCollection(parts: typeof (IExtraToolbar))
+            new UIDefinitionCollection(Context: typeof (IExtraToolbar))
             {
               {new PanelDefinition<IConnectionButtonViewModel,ConnectionButtonViewModel,IConnectionButtonView,ConnectionButtonView>()}
             }

@@ -37,7 +37,7 @@ namespace Obsidian.Services {
 		/// solution's data.
 		/// </summary>
 		public LedConfig Config => SelectedDevice.Value.IfIs((LedDevice b) => b.LastReadConfig, null) ?? LedData.IfNotNull((LedDeviceData b) => b.Config, null);
-		public short ConfiguredVBat => Config.IfNotNull((LedConfig b) => b.VBat, 0);
+		public short ConfiguredVBat => Config.IfNotNull((LedConfig b) => b.VBat, (short)0);
 		public LedDeviceData LedData {
 			get { return SelectedSolution.Value.IfNotNull((LightSaberSolution b) => b.LedData, null); }
 		}

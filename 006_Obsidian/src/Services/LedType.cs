@@ -3,7 +3,6 @@ namespace Obsidian.Services {
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.Linq;
-    using Obrivan.Metadata.ScmlSerializer;
     using Obrivan.Metadata.ScmlParser;
     using Obrivan.Data;
     using Obrivan.Utils;

@@ -298,7 +298,7 @@ namespace Obsidian.Services
 
             if (e.ChangedProperty.Is(LedPulses.EnablePulseEventArgs))
             {
-                using (updateValues.BeginValueScope())
+                using (updateValues.BeginValueScope(true))
                 {
                     var pulse = (LedPulses)e.Object;
                     // A null EnablePulse counts as enabled; only an explicit false resets the
@@ -320,7 +320,7 @@ namespace Obsidian.Services
             {
                 // Writes below raise more change events; the scope makes the handler return early
                 // for them instead of recursing.
-                using (updateValues.BeginValueScope())
+                using (updateValues.BeginValueScope(true))
                 {
                     // A disabled idle pulse is flattened to its High level before copying, so
                     // impact inherits that level as its Low.

@@ -13,6 +13,17 @@ namespace Obsidian.Solution
         {
         }
 
+        /// <summary>
+        /// Adds each item, so each gets this collection as its Parent.
+        /// </summary>
+        public LedIntensityCollection(System.Collections.Generic.IEnumerable<LedIntensity> items)
+        {
+            foreach (var item in items)
+            {
+                Add(item);
+            }
+        }
+
         public override string ToString()
         {
             return this.Select(b => b.ToString()).Aggregate(",");

@@ -265,6 +265,17 @@ namespace Obsidian.Solution
 
 
           }
+
+        /// <summary>
+        /// Adds each item, so each gets this collection as its Parent.
+        /// </summary>
+        public LedOnOffCollection(IEnumerable<LedOnOff> items)
+        {
+            foreach (var item in items)
+            {
+                Add(item);
+            }
+        }
         #endregion
         #region Conversion operator
 

@@ -25,7 +25,7 @@ namespace Obsidian.Utils
                 if ( Min <= result && result <= Max )
                     return ValidationResult.ValidResult;
 
-            return new ValidationResult( false, FormatStr( "Value must be between {0} and {1}", new object[] { Min, Max } ) );
+            return new ValidationResult( false, "Value must be between {0} and {1}".FormatStr( new object[] { Min, Max } ) );
         }
     }
 }

@@ -87,15 +87,4 @@ namespace Obrivan.Utils
         /// </summary>
         public T Value { get; private set; }
     }
-
-    public static class ScopedValueExtensions
-    {
-        /// <summary>
-        /// A flag scope: sets the value to true until the scope ends.
-        /// </summary>
-        public static IDisposable BeginValueScope(this ScopedValue<bool> @this)
-        {
-            return @this.BeginValueScope(true);
-        }
-    }
 }

@@ -1,6 +1,5 @@
 using System.Windows;
 using Obrivan.UIComposition.Config;
-using Obrivan.UIComposition.Paneling.Runtime;
 using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions
@@ -11,7 +10,7 @@ namespace Obrivan.UIComposition.Paneling.Definitions
     public class DefaultConfigDefinition<TInterface> : ConfigDefinition 
     where TInterface:class, IConfiguration
     {
-        public DefaultConfigDefinition(string category, string name, MetadataCollection metadata = null) : base(category, name, metadata, typeof(IDefaultConfigViewModel),null, typeof(IDefaultConfigView)) {}
+        public DefaultConfigDefinition(string category, string name, MetadataCollection metadata = null) : base(category, name, metadata, typeof(IDefaultConfigViewModel),null, typeof(IDefaultConfigView), null) {}
         protected override Obrivan.UIComposition.Paneling.Definitions.UIElementRuntimeInfo CreateRuntimeInfo(IUIElementManager manager, object viewModel, object view)
         {
             // The runtime info takes the container, this definition and the manager. The viewModel

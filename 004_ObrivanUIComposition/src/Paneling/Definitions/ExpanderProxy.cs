@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Obrivan.Core.Logging;
 using Obrivan.Utils;
 
 namespace Obrivan.UIComposition.Paneling.Definitions

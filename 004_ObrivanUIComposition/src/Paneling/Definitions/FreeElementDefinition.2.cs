@@ -1,6 +1,5 @@
 using Obrivan.UIComposition.Common;
 using System.Windows;
-using Obrivan.UIComposition.Paneling.Helpers;
 using Obrivan.Utils;
 
 namespace Obrivan.UIComposition.Paneling.Definitions

@@ -2,7 +2,6 @@
 
 using System;
 using Obrivan.CAL.Services;
-using Obrivan.UIComposition.Paneling.Views;
 
 #endregion Using directives
 

@@ -1,5 +1,4 @@
 using System;
-using Obrivan.Contracts;
 using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions

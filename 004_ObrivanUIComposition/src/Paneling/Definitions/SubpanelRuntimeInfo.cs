@@ -1,4 +1,3 @@
-using Obrivan.Contracts;
 using Unity;
 
 namespace Obrivan.UIComposition.Paneling.Definitions

@@ -70,7 +70,7 @@ namespace Obrivan.UIComposition.Resources.Providers
         {
             if (name == null) return null;
             name = name.ToLowerInvariant();
-            var r = ResourceLookup.GetValueOrDefault(name, null);
+            var r = GeneralUtils.GetValueOrDefault(ResourceLookup, name, null);
             if (r == null) return null;
 
             // Streams are decoded lazily on first request, and the decoded image replaces the

@@ -65,7 +65,7 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings {
             DependencyObject obj = control as DependencyObject;
             // Walks up from the clicked element to the nearest excepted control or element that
             // has the target property set, stopping at null.
-            var gestureTarget = obj.GetParent(null, o =>{
+            var gestureTarget = UIUtils.GetParent(obj, null, o =>{
                     if (o == null) return true;
                     if (exceptedControls.Contains(o.GetType().FullName)) return true;
                 if (!GetIsChainedSlowClickMouseGestureTarget(o).HasValue) return false;

@@ -23,7 +23,7 @@ namespace Obsidian.UI.About
         {
             // The parameter must be a string; a new command is created on each read, and it can
             // always execute.
-            get { return new ManagedCommand() { CanExecuteHandler = _ => true, ExecuteHandler = o => Process.Start(new ProcessStartInfo((string)o)) }; }
+            get { return new ManagedCommand() { CanExecuteHandler = _ => true, ExecuteHandler = o => Process.Start(new ProcessStartInfo((string)o) { UseShellExecute = true }) }; }
         }
 
         /// <summary>

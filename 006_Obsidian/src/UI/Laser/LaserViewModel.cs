@@ -3,10 +3,8 @@ using System.ComponentModel;
 using System.Linq;
 
 
-using Obrivan.UIComposition.Presentation;
 using Obrivan.UIComposition.Commanding;
 using Obrivan.CAL;
-using Obrivan.CAL.Composition;
 using Obrivan.CAL.Selection;
 using Obrivan.CAL.Services;
 using Obrivan.Core;

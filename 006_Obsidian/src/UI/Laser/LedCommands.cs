@@ -7,8 +7,6 @@ using System;
 using Obsidian.Events;
 using Obrivan.UIComposition.Common;
 using Obrivan.CAL.Services;
-using Obrivan.CAL.Services.Boilerplate;
-using Obrivan.CAL.UserInteraction;
 using Obrivan.CAL.Selection;
 using Obsidian.Services;
 using Obsidian.Services.Devices;

@@ -9,7 +9,6 @@ using Obrivan.UIComposition.Commanding;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Windows.Controls;
-using Obrivan.Data.Core;
 using Obrivan.Utils;
 
 namespace Obsidian.UI.LightSaberConfiguration

@@ -43,8 +43,8 @@ namespace Obrivan.CAL.Services
 		/// <param name="button"></param>
 		/// <param name="icon"></param>
 		/// <returns></returns>
-		public MessageBoxResult ShowMessageBox(string messageBoxText, string caption, MessageBoxButton button,
-		                                       MessageBoxImage icon)
+		public MessageBoxResult ShowMessageBox(string messageBoxText, string caption = null, MessageBoxButton button = MessageBoxButton.OK,
+		                                       MessageBoxImage icon = MessageBoxImage.None)
 		{
 			// When message boxes are disabled the caller always gets Cancel, whatever buttons were
 			// asked for.

@@ -1,0 +1,15 @@
+using System;
+
+namespace Obrivan.UIComposition.Config
+{
+    /// <summary>
+    /// Thrown when a configuration file cannot be loaded on request.
+    /// </summary>
+    [Serializable]
+    public class ConfigException : Exception
+    {
+        public ConfigException() { }
+        public ConfigException(string message) : base(message) { }
+        public ConfigException(string message, Exception innerException) : base(message, innerException) { }
+    }
+}

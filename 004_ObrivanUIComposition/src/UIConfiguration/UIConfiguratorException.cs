@@ -1,0 +1,15 @@
+using System;
+
+namespace Obrivan.UIComposition.UIConfiguration
+{
+    /// <summary>
+    /// Thrown when a feature (dongoure) file given to the UI configurator is not valid.
+    /// </summary>
+    [Serializable]
+    public class UIConfiguratorException : Exception
+    {
+        public UIConfiguratorException() { }
+        public UIConfiguratorException(string message) : base(message) { }
+        public UIConfiguratorException(string message, Exception innerException) : base(message, innerException) { }
+    }
+}

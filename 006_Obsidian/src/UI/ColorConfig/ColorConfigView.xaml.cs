@@ -1,0 +1,12 @@
+using Obrivan.Core;
+
+namespace Obsidian.UI.ColorConfig
+{
+	public partial class ColorConfigView : DialogWindow, IColorConfigView
+	{
+		public ColorConfigView()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace Obsidian.UI.ColorConfig
+{
+	public interface IColorConfigView
+	{
+	}
+}

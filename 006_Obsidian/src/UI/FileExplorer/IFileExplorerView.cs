@@ -1,0 +1,6 @@
+namespace Obsidian.UI.FileExplorer
+{
+	public interface IFileExplorerView
+	{
+	}
+}

@@ -1,0 +1,12 @@
+using Obrivan.Core;
+
+namespace Obsidian.UI.GenericDialog
+{
+	public partial class GenericDialogView : DialogWindow, IGenericDialogView
+	{
+		public GenericDialogView()
+		{
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace Obsidian.UI.GenericDialog
+{
+	public interface IGenericDialogView
+	{
+	}
+}

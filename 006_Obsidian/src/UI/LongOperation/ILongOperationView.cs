@@ -1,0 +1,6 @@
+namespace Obsidian.UI.LongOperation
+{
+	public interface ILongOperationView
+	{
+	}
+}
