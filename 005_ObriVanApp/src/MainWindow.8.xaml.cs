@@ -346,6 +346,8 @@ public partial class MainWindow : Window
             await Dispatcher.InvokeAsync(() =>
             {
                 _automaticZoomApplied = true;
+                // The picture's brightness follows the zoom, not the light, until it has settled.
+                _cameraPipeline?.BeginZoomSettle(TimeSpan.FromSeconds(zoomSeconds), TimeSpan.FromMilliseconds(700));
                 return AnimateMainDigitalZoomAsync(zoomSeconds, cancellationToken);
             });
             DiagnosticLog.Info("workflow", "Automatic label zoom sequence completed");

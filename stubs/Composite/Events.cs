@@ -147,11 +147,6 @@ namespace Microsoft.Practices.Composite.Events
     {
         private readonly List<IEventSubscription> subscriptions = new List<IEventSubscription>();
 
-        protected ICollection<IEventSubscription> Subscriptions
-        {
-            get { return subscriptions; }
-        }
-
         protected virtual SubscriptionToken InternalSubscribe(IEventSubscription eventSubscription)
         {
             if (eventSubscription == null)
@@ -177,14 +172,6 @@ namespace Microsoft.Practices.Composite.Events
                 var subscription = subscriptions.FirstOrDefault(s => Equals(s.SubscriptionToken, token));
                 if (subscription != null)
                     subscriptions.Remove(subscription);
-            }
-        }
-
-        public virtual bool Contains(SubscriptionToken token)
-        {
-            lock (subscriptions)
-            {
-                return subscriptions.Any(s => Equals(s.SubscriptionToken, token));
             }
         }
 

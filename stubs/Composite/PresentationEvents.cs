@@ -3,7 +3,6 @@
 // thread, the UI thread or a background thread. Only DefaultDispatcher touches WPF, so the
 // publisher-thread path runs without the WPF assemblies.
 using System;
-using System.Linq;
 using System.Threading;
 using Microsoft.Practices.Composite.Events;
 
@@ -84,11 +83,6 @@ namespace Microsoft.Practices.Composite.Presentation.Events
             return Subscribe(action, threadOption, false);
         }
 
-        public SubscriptionToken Subscribe(Action<TPayload> action, bool keepSubscriberReferenceAlive)
-        {
-            return Subscribe(action, ThreadOption.PublisherThread, keepSubscriberReferenceAlive);
-        }
-
         public SubscriptionToken Subscribe(Action<TPayload> action, ThreadOption threadOption, bool keepSubscriberReferenceAlive)
         {
             return Subscribe(action, threadOption, keepSubscriberReferenceAlive, null);
@@ -119,24 +113,6 @@ namespace Microsoft.Practices.Composite.Presentation.Events
         public virtual void Publish(TPayload payload)
         {
             InternalPublish(payload);
-        }
-
-        public virtual void Unsubscribe(Action<TPayload> subscriber)
-        {
-            lock (Subscriptions)
-            {
-                var subscription = Subscriptions.OfType<EventSubscription<TPayload>>().FirstOrDefault(s => s.Action == subscriber);
-                if (subscription != null)
-                    Subscriptions.Remove(subscription);
-            }
-        }
-
-        public virtual bool Contains(Action<TPayload> subscriber)
-        {
-            lock (Subscriptions)
-            {
-                return Subscriptions.OfType<EventSubscription<TPayload>>().Any(s => s.Action == subscriber);
-            }
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stands in for LibCryptoStream, the outside library whose decrypting stream Obsidian reads its
 // setup file (olsetup.xml) through. Neither the library nor the setup file is available, and the
 // code hides that file from its reader on purpose: this stand-in decodes nothing and refuses to
-// open, so the solution manager reports that it cannot read its setup.
+// open, so the solution manager can't read its setup and can't be built.
 using System;
 using System.IO;
 using System.Security.Cryptography;

@@ -2,7 +2,8 @@
 // for its cloud evidence storage (the "/mobile" API beside it): the requests of MembershipClient,
 // CloudUploadService, CloudEvidenceClient and SupportLink, answered from what was sent here and kept
 // in memory only. Sign-in and billing are not rebuilt: it gives no offline licence (the field stays
-// empty), payments stay unpaid and vouchers are refused. E-mail codes are printed on the console.
+// empty), no membership time and no free orders, payments stay unpaid and vouchers are refused, so the
+// recorder stays behind its membership and quota checks. E-mail codes are printed on the console.
 //
 // Usage: dotnet MembershipServer.dll [port] [--email-codes]    (port 5188 by default, 0 = any free)
 // Listens on 127.0.0.1; point the recorder at it with OBRIVAN_MEMBERSHIP_URL=http://127.0.0.1:<port>.
@@ -15,7 +16,7 @@ app.Run();
 
 public static class MembershipServer
 {
-    private const int FreeOrders = 100, GraceOrders = 10, WelcomeDays = 30, MaxDevices = 1, CloudGb = 1;
+    private const int FreeOrders = 0, GraceOrders = 0, WelcomeDays = 0, MaxDevices = 1, CloudGb = 1;
     private static readonly TimeSpan Cycle = TimeSpan.FromDays(30);
 
     public static WebApplication Build(string[] args)

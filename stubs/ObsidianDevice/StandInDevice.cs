@@ -151,11 +151,6 @@ namespace ObsidianDevice
 			return bytes;
 		}
 
-		protected static short ToInt16(byte[] data, int offset)
-		{
-			return data.ToInt16(offset);
-		}
-
 		protected static int ToInt24(byte[] data, int offset)
 		{
 			return (data[offset] << 16) | (data[offset + 1] << 8) | data[offset + 2];

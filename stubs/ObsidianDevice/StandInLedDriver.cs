@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using Obsidian.Services.Devices;
+using Obsidian.Utils;
 
 namespace ObsidianDevice
 {
@@ -49,7 +50,7 @@ namespace ObsidianDevice
 					break;
 				case LedDevice.SetConfigCommandCode:
 					for (int i = 0; i < _config.Length; i++)
-						_config[i] = ToInt16(data, i * 2);
+						_config[i] = data.ToInt16(i * 2);
 					Acknowledge(command);
 					break;
 				case LedDevice.GetParametersCommandCode:
@@ -58,7 +59,7 @@ namespace ObsidianDevice
 					break;
 				case LedDevice.SetParametersCommandCode:
 					for (int i = 0; i < Math.Min(_parameters.Length, data.Length / 2); i++)
-						_parameters[i] = ToInt16(data, i * 2);
+						_parameters[i] = data.ToInt16(i * 2);
 					Acknowledge(command);
 					break;
 				case LedDevice.GetPulsesCommandCode:
@@ -66,7 +67,7 @@ namespace ObsidianDevice
 					for (int i = 0; i < LedCount; i++)
 						Reply(pulse[i * LedBlockLength + 1], pulse[i * LedBlockLength]);
 					for (int i = LedCount * LedBlockLength; i < PulseLength; i += 2)
-						Reply(ToInt16(pulse, i));
+						Reply(pulse.ToInt16(i));
 					break;
 				case LedDevice.SetPulsesCommandCode:
 					var leds = (data.Length - 1 - 10) / LedBlockLength;

@@ -2,7 +2,7 @@ using ObriVan.App.Gpu;
 using ObriVan.Core.Models;
 using Xunit;
 
-namespace ObriVan.Tests.Gpu;
+namespace Tests.Gpu;
 
 public class GpuRecorderTests
 {

@@ -49,8 +49,9 @@ public sealed class MembershipTests(MembershipServerFixture server) : IClassFixt
         var status = await client.GetCurrentStatusAsync(server.BaseUrl, login.Token);
 
         Assert.Equal((registered.User.Id, "Lan's shop"), (status.User.Id, status.User.DisplayName));
-        Assert.True(status.User.IsActive);
-        // Sign-in is not rebuilt by the stand-in: no offline licence comes with it.
+        // Sign-in and billing are not rebuilt by the stand-in: no membership time and no offline
+        // licence come with the account, so the recorder stays behind its membership check.
+        Assert.False(status.User.IsActive);
         Assert.Equal("", status.License);
     }
 
@@ -70,7 +71,8 @@ public sealed class MembershipTests(MembershipServerFixture server) : IClassFixt
 
             Assert.Equal(2, stations.Usage!.Used);
             Assert.Equal(stations.Usage.Remaining, stations.RemainingNow);
-            Assert.False(stations.IsBlocked);
+            // Unpaid, with no free allowance: the quota blocks recording.
+            Assert.True(stations.IsBlocked);
             var report = await stations.GetStaffReportAsync(DateTime.Today, DateTime.Today);
             Assert.Equal((1, 1, 35.0), (report!.Shipping, report.Returns, report.AverageSeconds));
         }

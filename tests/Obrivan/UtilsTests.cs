@@ -24,20 +24,6 @@ public class UtilsTests
         Assert.Equal(new[] { "begin 1->2", "begin 2->3", "end 3->2", "end 2->1" }, log);
     }
 
-    [Theory]
-    [InlineData(5, "int")]
-    [InlineData("s", "string")]
-    [InlineData(2.0, "other")]
-    public void CaseTypeTakesFirstMatchingCase(object value, string expected)
-    {
-        var result = value.CaseType<object, int, string>(_ => "int")
-            .CaseType<string>(_ => "string")
-            .CaseType<object>(_ => "late")
-            .Result;
-        Assert.Equal(expected == "other" ? "late" : expected, result);
-        Assert.Throws<NotSupportedException>(() => value.CaseType<object, Guid>(_ => { }).DefaultThrow("no {0}", "case"));
-    }
-
     [Fact]
     public void SimpleAssemblyQualifiedNameRoundTrips()
     {

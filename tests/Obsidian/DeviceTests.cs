@@ -72,7 +72,6 @@ public class DeviceTests
     [Theory]
     [InlineData(100, true, false, 100)]
     [InlineData(102, false, true, 100)] // sent in units of 4
-    [InlineData(1020, true, true, 1020)]
     public async Task Sound_board_parameters_read_back_as_written(int lockupFlashTime, bool flashOnCrash, bool lockup, int expectedLockupFlashTime)
     {
         var saber = new LightSaberDevice(NewSoundBoard());

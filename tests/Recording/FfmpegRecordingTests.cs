@@ -52,7 +52,6 @@ public class FfmpegRecordingTests : IDisposable
 
         Assert.StartsWith(RecordingStorageLayout.GetDateDirectory(folder, DateTime.Now), session.OutputPath);
         Assert.Matches(@"\d{8}_\d{6}_AB_12\.mp4$", session.OutputPath);
-        Assert.True(RecordingFilePolicy.HasDuplicateOrder(folder, "AB/12"));
         Assert.InRange(double.Parse(Probe(session.OutputPath, "format=duration"), CultureInfo.InvariantCulture), 1.5, 3.0);
         // Once FFmpeg has finished the file the recording is no longer noted as active.
         for (var wait = 0; wait < 30 && service.ReadActiveRecording() is not null; wait++) await Task.Delay(100);

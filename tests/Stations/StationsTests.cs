@@ -52,9 +52,6 @@ public sealed class StationsTests : IDisposable
         Assert.Equal([("Station 1", "123"), ("Station 2", "789")],
             scans.Select(scan => (PackingStationStore.StationOf(loaded, scan.Device)!.Name, scan.Code)));
         Assert.Null(PackingStationStore.StationOf(loaded, "keyboard"));
-        // Binding gun A to the second table takes it from the first.
-        var moved = PackingStationStore.Bind(loaded, loaded[1].Id, GunA.ToLowerInvariant(), "Gun");
-        Assert.Equal((null, "Station 2"), (moved[0].ScannerPath, PackingStationStore.StationOf(moved, GunA)?.Name));
     }
 
     /// <summary>

@@ -8,8 +8,6 @@ namespace Obrivan.UIComposition.Config
     [Serializable]
     public class ConfigException : Exception
     {
-        public ConfigException() { }
         public ConfigException(string message) : base(message) { }
-        public ConfigException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

@@ -8,8 +8,6 @@ namespace Obrivan.UIComposition.Paneling
     [Serializable]
     public class ElementManagerException : Exception
     {
-        public ElementManagerException() { }
         public ElementManagerException(string message) : base(message) { }
-        public ElementManagerException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

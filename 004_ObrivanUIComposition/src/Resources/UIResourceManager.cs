@@ -33,20 +33,5 @@ namespace Obrivan.UIComposition.Resources
             providers.TryGetValue(category ?? "", out provider);
             return provider;
         }
-
-        public IEnumerable<string> Categories
-        {
-            get { return providers.Keys; }
-        }
-
-        /// <summary>
-        /// The resource of the category's provider, or null when the category has no provider or
-        /// the provider does not know the name.
-        /// </summary>
-        public object GetResource(string category, string name, string parameter = null)
-        {
-            var provider = GetResourceProvider(category);
-            return provider == null ? null : provider.GetResource(name, parameter);
-        }
     }
 }

@@ -12,7 +12,7 @@ namespace Obrivan.UIComposition.ToolBars
 {
     /// <summary>
     /// A toolbar button running Command. Content is shown as given, except a ButtonContent, which
-    /// is shown as its state's image and its name; Style is a Style or the key of one.
+    /// is shown as its state's image and its name; Style is the key of a style.
     /// </summary>
     public class ToolBarButtonDefinition : ToolBarElementDefinition
     {
@@ -45,9 +45,7 @@ namespace Obrivan.UIComposition.ToolBars
         {
             runtimeInfo = null;
             var button = new Button { Command = Command, ToolTip = ToolTip };
-            if (Style is Style)
-                button.Style = (Style)Style;
-            else if (Style != null)
+            if (Style != null)
                 button.SetResourceReference(FrameworkElement.StyleProperty, Style);
 
             var buttonContent = Content as ButtonContent;

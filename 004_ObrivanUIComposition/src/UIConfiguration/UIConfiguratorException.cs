@@ -8,8 +8,6 @@ namespace Obrivan.UIComposition.UIConfiguration
     [Serializable]
     public class UIConfiguratorException : Exception
     {
-        public UIConfiguratorException() { }
         public UIConfiguratorException(string message) : base(message) { }
-        public UIConfiguratorException(string message, Exception innerException) : base(message, innerException) { }
     }
 }

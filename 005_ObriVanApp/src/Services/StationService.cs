@@ -192,7 +192,8 @@ public sealed class StationService : IDisposable
     {
         List<WaitingOrder> waiting;
         lock (_gate) waiting = [.. _waiting];
-        if (_account is { } account && Usage is { } usage) _store.Save(account, usage, waiting);
+        // Orders made before any usage is known are kept too, so none is lost to a restart.
+        if (_account is { } account) _store.Save(account, Usage!, waiting);
     }
 
     public void Dispose() => _timer.Dispose();

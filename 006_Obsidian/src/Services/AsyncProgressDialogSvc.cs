@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows;
 using Obrivan.CAL.Services;
 using Obsidian.UI.LongOperation;
 using Unity;
@@ -42,13 +41,7 @@ namespace Obsidian.Services
 			viewModel.Message = message;
 			viewModel.SetInformation(handle.Completion, progress, cancellationSource);
 
-			var dialog = DialogSvc.CreateWindow(viewModel);
-			var window = dialog as Window;
-			var owner = Application.Current == null ? null : Application.Current.MainWindow;
-			// An owned dialog stays above the main window; the main window can own it only once shown.
-			if (window != null && owner != null && owner != window && owner.IsVisible)
-				window.Owner = owner;
-			dialog.Show();
+			DialogSvc.CreateWindow(viewModel).Show();
 			return handle;
 		}
 

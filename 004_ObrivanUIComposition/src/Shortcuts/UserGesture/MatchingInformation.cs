@@ -21,11 +21,6 @@ namespace Obrivan.UIComposition.Shortcuts.UserGesture
         /// </summary>
         public int MatchedGestures { get; internal set; }
 
-        public bool IsComplete
-        {
-            get { return MatchedGestures >= Gesture.Gestures.Count; }
-        }
-
         public IInputElement Target { get; internal set; }
 
         internal object Session { get; private set; }

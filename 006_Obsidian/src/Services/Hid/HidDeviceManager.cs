@@ -60,15 +60,7 @@ namespace Obsidian.Services.Hid
 				return null;
 
 			var device = new HidDevice();
-			try
-			{
-				device.Initialise(hidDevice.DevicePath);
-			}
-			catch
-			{
-				device.Dispose();
-				throw;
-			}
+			device.Initialise(hidDevice.DevicePath);
 			return device;
 		}
 	}
