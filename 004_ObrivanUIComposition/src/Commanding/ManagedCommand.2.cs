@@ -7,7 +7,7 @@ using Obrivan.UIComposition.Common;
 namespace Obrivan.UIComposition.Commanding
 {
     [DebuggerDisplay("{DisplayName}")]
-    public class ManagedCommand : IManagedCommand
+    public class ManagedCommand : IManagedCommand, IInvalidateableObject
     {
         public ManagedCommand()
         {

@@ -1,0 +1,42 @@
+using Microsoft.Practices.Composite.Events;
+using Obrivan.CAL.Services;
+using Obrivan.UIComposition.Commanding;
+using Obsidian.Commands;
+using Obsidian.UI.Laser;
+using Unity;
+using Unity.Lifetime;
+using Xunit;
+
+namespace ObsidianTests;
+
+public class CommandRegistrationTests
+{
+    /// <summary>
+    /// The device and LED panel commands, registered as UIModule registers them (the others build WPF toolbar
+    /// buttons or key gestures while they register).
+    /// </summary>
+    [Fact]
+    public void Device_and_LED_commands_register_and_run_their_handlers()
+    {
+        var unity = new UnityContainer();
+        unity.RegisterType<IEventAggregator, UnityEventAggregator>(new ContainerControlledLifetimeManager());
+        unity.RegisterType<UICommandManager>(new ContainerControlledLifetimeManager());
+        unity.RegisterType<IObjectInitializationService, ObjectInitializationService>(new ContainerControlledLifetimeManager());
+        unity.Resolve<IObjectInitializationService>().RegisterInitializer(new CommandInitProvider());
+        var manager = unity.Resolve<UICommandManager>();
+
+        new CommandDefinitionCollection
+        {
+            new CommandDefinitionsFromClass<DeviceCommands, IDeviceCommands>(unity),
+            new CommandDefinitionsFromClass<LedCommands, ILedCommands>(unity),
+        }.RegisterAll(manager);
+        var device = manager.GetCommandContainer<IDeviceCommands>();
+        var led = manager.GetCommandContainer<ILedCommands>();
+
+        // The handlers read the selections the generated class resolves: no device, nothing running.
+        Assert.True(device.ConnectToDevice.CanExecute(null));
+        Assert.False(device.ResetDevice.CanExecute(null));
+        Assert.False(led.ApplyIdle.CanExecute(null));
+        device.DeviceConnection.Execute(null);
+    }
+}
