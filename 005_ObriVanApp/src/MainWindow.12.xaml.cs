@@ -142,6 +142,7 @@ public partial class MainWindow
 
             _ffmpegService = new FfmpegService(ffmpegPath);
             EngineStatusText.Text = L("FfmpegReady");
+            await FinalizeRecordingAfterCrashAsync();
             await RefreshHardwareEncoderChoicesAsync();
             await RefreshDevicesAsync();
         }

@@ -413,11 +413,11 @@ public partial class MainWindow : Window
     internal async Task FinalizeRecordingAfterCrashAsync()
     {
         var marker = _activeRecordingMarker ??= _ffmpegService?.ReadActiveRecording();
-        if (marker is null || _activeSettings is null || _ffmpegService is null) return;
+        if (marker is null || _ffmpegService is null) return;
 
         RecordingStateText.Text = LF("RecoveringOrder", Path.GetFileName(marker.CurrentRecordingPath));
         RecordingDetailText.Text = L("RecoveringOrderHint");
-        var result = await _ffmpegService.RecoverActiveRecordingAsync(_activeSettings, marker, CancellationToken.None);
+        var result = await _ffmpegService.RecoverActiveRecordingAsync(_activeSettings ?? _loadedSettings, marker, CancellationToken.None);
         // The marker is cleared after the recovery attempt, whatever its result, so the same
         // recording is not recovered again at the next start.
         _ffmpegService.ClearActiveRecording();

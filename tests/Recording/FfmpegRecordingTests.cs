@@ -20,33 +20,13 @@ public class FfmpegRecordingTests : IDisposable
     public async Task RawOrderRecording_LandsAsAPlayableVideoOfTheRecordedLength()
     {
         var folder = TemporaryFolder();
-        var settings = new RecordingSettings
-        {
-            MainCamera = new VideoInputSettings("Test camera", 320, 240, 25),
-            OutputWidth = 320, OutputHeight = 240, OutputFramesPerSecond = 25,
-            Codec = VideoCodec.H264, OutputDirectory = folder,
-        };
+        var settings = Settings(folder);
         var service = new FfmpegService(Ffmpeg);
         var encoder = await service.SelectEncoderAsync(VideoCodec.H264, EncoderPreference.Software, CancellationToken.None);
         var session = service.StartRawRecording(settings, encoder, "AB/12", null);
         Assert.Equal(session.OutputPath, service.ReadActiveRecording()?.CurrentRecordingPath);
 
-        // Two seconds of FFmpeg's test picture, fed in real time as the camera pipeline feeds frames.
-        using (var source = Run("-loglevel", "error", "-re", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-t", "2",
-                   "-pix_fmt", "nv12", "-f", "rawvideo", "-"))
-        {
-            var frame = new byte[320 * 240 * 3 / 2];
-            var pinned = GCHandle.Alloc(frame, GCHandleType.Pinned);
-            try
-            {
-                while (source.StandardOutput.BaseStream.ReadAtLeast(frame, frame.Length, throwOnEndOfStream: false) == frame.Length)
-                    session.WriteRawVideoFrame(pinned.AddrOfPinnedObject(), frame.Length);
-            }
-            finally
-            {
-                pinned.Free();
-            }
-        }
+        Feed(session);
         await session.StopAsync();
         await session.DisposeAsync();
 
@@ -56,6 +36,35 @@ public class FfmpegRecordingTests : IDisposable
         // Once FFmpeg has finished the file the recording is no longer noted as active.
         for (var wait = 0; wait < 30 && service.ReadActiveRecording() is not null; wait++) await Task.Delay(100);
         Assert.Null(service.ReadActiveRecording());
+    }
+
+    [Fact]
+    public async Task CrashRecovery_StopsTheRunningRecordingAndSavesItReadable()
+    {
+        var service = new FfmpegService(Ffmpeg);
+        var encoder = await service.SelectEncoderAsync(VideoCodec.H264, EncoderPreference.Software, CancellationToken.None);
+        var settings = Settings(TemporaryFolder());
+        await using var session = service.StartRawRecording(settings, encoder, "AB/12", null);
+        Feed(session);
+
+        var result = await service.RecoverActiveRecordingAsync(settings, service.ReadActiveRecording()!, CancellationToken.None);
+
+        Assert.True(result.HasSavedOrder);
+        Assert.InRange(double.Parse(Probe(result.RecoveryPath!, "format=duration"), CultureInfo.InvariantCulture), 1.5, 3.0);
+    }
+
+    [Fact]
+    public async Task CrashRecovery_SetsAsideARecordingWithNothingReadable()
+    {
+        var recording = Path.Combine(TemporaryFolder(), "order.mp4");
+        File.WriteAllText(recording, "no video");
+
+        var result = await new FfmpegService(Ffmpeg).RecoverActiveRecordingAsync(new RecordingSettings(),
+            new ActiveRecordingMarker(recording, "AB/12", DateTimeOffset.Now), CancellationToken.None);
+
+        Assert.False(result.HasSavedOrder);
+        Assert.True(File.Exists(recording + ".unfinished"));
+        Assert.False(File.Exists(recording));
     }
 
     [Fact]
@@ -122,6 +131,31 @@ public class FfmpegRecordingTests : IDisposable
         Directory.CreateDirectory(folder);
         _folders.Add(folder);
         return folder;
+    }
+
+    private static RecordingSettings Settings(string folder) => new()
+    {
+        MainCamera = new VideoInputSettings("Test camera", 320, 240, 25),
+        OutputWidth = 320, OutputHeight = 240, OutputFramesPerSecond = 25,
+        Codec = VideoCodec.H264, OutputDirectory = folder,
+    };
+
+    /// <summary>Two seconds of FFmpeg's test picture, fed in real time as the camera pipeline feeds frames.</summary>
+    private static void Feed(RecordingSession session)
+    {
+        using var source = Run("-loglevel", "error", "-re", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-t", "2",
+            "-pix_fmt", "nv12", "-f", "rawvideo", "-");
+        var frame = new byte[320 * 240 * 3 / 2];
+        var pinned = GCHandle.Alloc(frame, GCHandleType.Pinned);
+        try
+        {
+            while (source.StandardOutput.BaseStream.ReadAtLeast(frame, frame.Length, throwOnEndOfStream: false) == frame.Length)
+                session.WriteRawVideoFrame(pinned.AddrOfPinnedObject(), frame.Length);
+        }
+        finally
+        {
+            pinned.Free();
+        }
     }
 
     private static Process Run(params string[] arguments)

@@ -44,6 +44,8 @@ public sealed partial class FfmpegService(string ffmpegPath)
     /// <summary>Whether each encoder worked, so it is tried once per run.</summary>
     private readonly ConcurrentDictionary<EncoderSelection, bool> _probed = new();
     private readonly object _markerGate = new();
+    /// <summary>The raw recordings this program's FFmpeg still writes, by their file.</summary>
+    private readonly ConcurrentDictionary<string, RecordingSession> _running = new();
 
     /// <summary>
     /// Where an order's video goes: the day's folder under the output folder, named
@@ -84,7 +86,12 @@ public sealed partial class FfmpegService(string ffmpegPath)
         }
         // An exit of any kind means FFmpeg finished the file itself; only a crash of this program
         // leaves the note behind.
-        session.Exited += (_, _) => ClearActiveRecording(outputPath);
+        _running[outputPath] = session;
+        session.Exited += (_, _) =>
+        {
+            _running.TryRemove(outputPath, out _);
+            ClearActiveRecording(outputPath);
+        };
         return session;
     }
 
@@ -201,14 +208,16 @@ public sealed partial class FfmpegService(string ffmpegPath)
     }
 
     /// <summary>
-    /// Saves what the unfinished recording holds: its streams are copied into a Matroska file
-    /// beside it (written as .part.mkv, renamed to .mkv once whole). A recording with nothing
+    /// Saves what the unfinished recording holds: an FFmpeg this program still runs for it is
+    /// first stopped as a normal stop does, so the file is whole; then its streams are copied into
+    /// a Matroska file beside it (written as .part.mkv, renamed to .mkv once whole). A recording with nothing
     /// readable is set aside as .unfinished so nobody mistakes it for a saved order.
     /// </summary>
     public async Task<RecordingRecoveryResult> RecoverActiveRecordingAsync(RecordingSettings settings, ActiveRecordingMarker marker,
         CancellationToken cancellationToken)
     {
         var recording = marker.CurrentRecordingPath;
+        if (_running.TryGetValue(recording, out var running)) await running.StopAsync(cancellationToken);
         if (!File.Exists(recording)) return new RecordingRecoveryResult(false, null, recording);
 
         var part = Path.ChangeExtension(recording, ".part.mkv");
