@@ -115,7 +115,8 @@ public partial class MembershipWindow : Window
 
     /// <summary>
     /// Signs in, or in register mode creates the account, then carries on as every sign-in does:
-    /// the token and offline licence are saved and ContinueAfterSignIn decides what comes next.
+    /// the token and offline licence are saved for an active account (an inactive one is saved only
+    /// after a voucher redemption) and ContinueAfterSignIn decides what comes next.
     /// When the account has no free computer seat, the seat picker frees one and the sign-in runs
     /// again.
     /// </summary>
@@ -146,8 +147,9 @@ public partial class MembershipWindow : Window
                 AccountName = result.User.AccountName,
                 OfflineLicense = result.License ?? _state.OfflineLicense
             }, DateTimeOffset.UtcNow);
-            // Saved before the screen moves on, so the sign-in survives a window closed early.
-            await _store.SaveAsync(_state);
+            // Saved before the screen moves on, so the sign-in survives a window closed early; an
+            // inactive account's is not, or a restart would pass the membership check.
+            if (result.User.IsActive) await _store.SaveAsync(_state);
             PasswordBox.Clear();
             DiagnosticLog.Info("membership", register ? "Registered and signed in" : "Signed in");
             ContinueAfterSignIn(result.User);

@@ -2,11 +2,15 @@
 // for its cloud evidence storage (the "/mobile" API beside it): the requests of MembershipClient,
 // CloudUploadService, CloudEvidenceClient and SupportLink, answered from what was sent here and kept
 // in memory only. Sign-in and billing are not rebuilt: it gives no offline licence (the field stays
-// empty), no membership time and no free orders, payments stay unpaid and vouchers are refused, so the
-// recorder stays behind its membership and quota checks. E-mail codes are printed on the console.
+// empty), no membership time, no free orders and no cloud storage, payments stay unpaid and vouchers
+// are refused, so the recorder stays behind its membership and quota checks and its uploads are
+// refused; only a test gives an account cloud storage (GiveCloudStorage). E-mail codes are printed on
+// the console.
 //
-// Usage: dotnet MembershipServer.dll [port] [--email-codes]    (port 5188 by default, 0 = any free)
+// Usage: dotnet MembershipServer.dll [port] [--email-codes] [--support <link>]
+//        (port 5188 by default, 0 = any free; /api/member/support answers the link, none without it)
 // Listens on 127.0.0.1; point the recorder at it with OBRIVAN_MEMBERSHIP_URL=http://127.0.0.1:<port>.
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Http.Features;
@@ -16,20 +20,22 @@ app.Run();
 
 public static class MembershipServer
 {
-    private const int FreeOrders = 0, GraceOrders = 0, WelcomeDays = 0, MaxDevices = 1, CloudGb = 1;
+    private const int FreeOrders = 0, GraceOrders = 0, WelcomeDays = 0, MaxDevices = 1;
     private static readonly TimeSpan Cycle = TimeSpan.FromDays(30);
 
     public static WebApplication Build(string[] args)
     {
         var port = args.Length > 0 && int.TryParse(args[0], out var p) ? p : 5188;
         var emailCodes = args.Contains("--email-codes");
+        var support = args.SkipWhile(a => a != "--support").Skip(1).FirstOrDefault();
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
         builder.WebHost.ConfigureKestrel(o => o.Limits.MaxRequestBodySize = null);
         builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = long.MaxValue);
-        var app = builder.Build();
         var s = new State();
+        builder.Services.AddSingleton(s);
+        var app = builder.Build();
 
         // ---- accounts, tokens, e-mail codes
         app.MapGet("/api/member/otp/status", () => new { enabled = emailCodes, inviteWelcomeDays = 0, signupWelcomeDays = WelcomeDays, freeOrders = FreeOrders });
@@ -243,7 +249,7 @@ public static class MembershipServer
                 return Results.Json(new { code });
             }
         });
-        app.MapGet("/api/member/support", () => new { zaloUrl = (string?)null, hours = (string?)null });
+        app.MapGet("/api/member/support", () => new { zaloUrl = support, hours = (string?)null });
 
         // ---- cloud evidence ("/mobile")
         app.MapGet("/mobile/api/membership/me", (HttpContext c) =>
@@ -254,7 +260,7 @@ public static class MembershipServer
                 s.Prune(a.Account);
                 return Results.Json(new
                 {
-                    deviceLimit = MaxDevices, cloudUsedBytes = s.Used(a.Account), effectiveStorageBytes = CloudGb * 1_000_000_000L,
+                    deviceLimit = MaxDevices, cloudUsedBytes = s.Used(a.Account), effectiveStorageBytes = s.CloudBytes(a.Account),
                     trial = false, retentionDays = a.Account.RetentionDays,
                 });
             }
@@ -280,9 +286,11 @@ public static class MembershipServer
             {
                 if (s.Auth(c) is not { } a) return Error(401, "Signed out.");
                 s.Prune(a.Account);
-                if (s.Used(a.Account) + content.Length > CloudGb * 1_000_000_000L) return Error(413, "Cloud storage is full.", "cloud_full");
+                if (s.CloudBytes(a.Account) == 0) return Error(403, "Your plan does not include cloud backup.", "cloud_not_included");
+                if (s.Used(a.Account) + content.Length > s.CloudBytes(a.Account)) return Error(413, "Cloud storage is full.", "cloud_full");
                 var evidence = new Evidence(Guid.NewGuid(), a.Account.Id, form["trackingNumber"].ToString().Trim(), form["type"].ToString(),
-                    form["workflowMode"].ToString(), file.FileName, content.Length, DateTime.UtcNow,
+                    form["workflowMode"].ToString(), file.FileName, content.Length,
+                    DateTime.TryParse(form["recordedAt"], CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal | DateTimeStyles.AdjustToUniversal, out var recordedAt) ? recordedAt : DateTime.UtcNow,
                     string.IsNullOrWhiteSpace(form["stationName"]) ? null : form["stationName"].ToString(), content.ToArray());
                 s.Evidence.Add(evidence);
                 return Results.Json(new { id = evidence.Id });
@@ -308,6 +316,13 @@ public static class MembershipServer
                     : Error(404, "Not found.");
         });
         return app;
+    }
+
+    /// <summary>Gives an account cloud storage until a date: the stand-in takes no payments, so only a test calls this.</summary>
+    public static void GiveCloudStorage(WebApplication app, string accountName, int gb, DateTimeOffset until)
+    {
+        var s = app.Services.GetRequiredService<State>();
+        lock (s) s.Find(accountName)!.Cloud = (gb, until);
     }
 
     private static readonly Plan[] Plans =
@@ -418,9 +433,11 @@ public static class MembershipServer
             return new
             {
                 state, limit = FreeOrders, used, remaining = Math.Max(0, FreeOrders + GraceOrders - used), cycleEndsAtUtc = cycleStart + Cycle,
-                unlimited = false, trial = false, planUntilUtc = (DateTimeOffset?)null, cloudGb = CloudGb, cloudUntilUtc = account.ValidUntil,
+                unlimited = false, trial = false, planUntilUtc = (DateTimeOffset?)null, cloudGb = account.Cloud?.Gb ?? 0, cloudUntilUtc = account.Cloud?.Until,
             };
         }
+
+        public long CloudBytes(Account account) => account.Cloud is { } c && c.Until > DateTimeOffset.UtcNow ? c.Gb * 1_000_000_000L : 0;
 
         public long Used(Account account) => Evidence.Where(e => e.AccountId == account.Id).Sum(e => e.FileSize);
 
@@ -437,6 +454,7 @@ public static class MembershipServer
         public int UnbindsLeft { get; set; } = 3;
         public int RetentionDays { get; set; } = 30;
         public (int Version, DateTimeOffset AcceptedAt)? Disclaimer { get; set; }
+        public (int Gb, DateTimeOffset Until)? Cloud { get; set; }
     }
 
     private sealed record Station(string Id, string AccountId, string? DeviceId, string Kind)

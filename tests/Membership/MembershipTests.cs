@@ -13,6 +13,9 @@ public sealed class MembershipServerFixture : IAsyncLifetime
 
     public string BaseUrl { get; private set; } = "";
 
+    /// <summary>The stand-in sells nothing, so a test gives its account cloud storage itself.</summary>
+    public void GiveCloudStorage(string accountName) => MembershipServer.GiveCloudStorage(_app!, accountName, 1, DateTimeOffset.UtcNow.AddDays(30));
+
     public async Task InitializeAsync()
     {
         _app = MembershipServer.Build(["0"]);
@@ -73,6 +76,8 @@ public sealed class MembershipTests(MembershipServerFixture server) : IClassFixt
             Assert.Equal(stations.Usage.Remaining, stations.RemainingNow);
             // Unpaid, with no free allowance: the quota blocks recording.
             Assert.True(stations.IsBlocked);
+            // Nor cloud storage: the account menu shows none.
+            Assert.Equal((0, null), (stations.Usage.CloudGb, stations.Usage.CloudUntilUtc));
             var report = await stations.GetStaffReportAsync(DateTime.Today, DateTime.Today);
             Assert.Equal((1, 1, 35.0), (report!.Shipping, report.Returns, report.AverageSeconds));
         }
@@ -84,21 +89,38 @@ public sealed class MembershipTests(MembershipServerFixture server) : IClassFixt
     }
 
     [Fact]
+    public async Task UploadWithoutCloudStoragePausesAsNotIncluded()
+    {
+        var state = await SignedInAsync(new MembershipClient());
+        var clip = Path.Combine(_dir, "SPX778.mp4");
+        File.WriteAllBytes(clip, RandomNumberGenerator.GetBytes(1024));
+        using var uploads = new CloudUploadService(() => state, queuePath: Path.Combine(_dir, "cloud-uploads.json"));
+
+        uploads.Enqueue(clip, "SPX778", "shipping", DateTimeOffset.Now);
+        await uploads.DrainAsync();
+
+        Assert.Equal(CloudUploadPause.NotIncluded, uploads.Pause);
+        Assert.True(uploads.IsPending(clip));
+    }
+
+    [Fact]
     public async Task UploadedRecordingIsListedAndDownloadedBack()
     {
         var state = await SignedInAsync(new MembershipClient());
+        server.GiveCloudStorage(state.AccountName!);
         var clip = Path.Combine(_dir, "SPX777.mp4");
         var bytes = RandomNumberGenerator.GetBytes(4096);
         File.WriteAllBytes(clip, bytes);
         using var uploads = new CloudUploadService(() => state, queuePath: Path.Combine(_dir, "cloud-uploads.json"));
+        var recorded = new DateTimeOffset(DateTime.Today.AddHours(-5));
 
-        uploads.Enqueue(clip, "SPX777", "shipping", DateTimeOffset.Now, "Desk 1");
+        uploads.Enqueue(clip, "SPX777", "shipping", recorded, "Desk 1");
         await uploads.DrainAsync();
 
         Assert.True(uploads.IsUploaded(clip));
         var cloud = new CloudEvidenceClient();
         var listed = Assert.Single(await cloud.ListAsync(state, "spx777"));
-        Assert.Equal(("Desk 1", 4096L), (listed.StationName, listed.FileSize));
+        Assert.Equal(("Desk 1", 4096L, recorded.DateTime), (listed.StationName, listed.FileSize, listed.CreatedAt.ToLocalTime()));
         var back = Path.Combine(_dir, "back", "SPX777.mp4");
         await cloud.DownloadAsync(state, listed.Id, back);
         Assert.Equal(bytes, File.ReadAllBytes(back));
