@@ -1,3 +1,4 @@
+using System.Reflection;
 using Obrivan.CAL.Services;
 using Obsidian.Services;
 using Obsidian.Services.Devices;
@@ -113,6 +114,28 @@ public class DeviceTests
         Assert.Equal(Crc(image, 5000), await saber.CheckCrc(0, 5000));
     }
 
+    /// <summary>
+    /// LightSaberConfigurator's own flash steps (WriteSolutionToDevice itself needs the setup file): the image is written
+    /// from its tail back, in 1k blocks, and passes the configurator's CRC check, also with a single byte after its blocks.
+    /// </summary>
+    [Theory]
+    [InlineData(1025)]
+    [InlineData(2500)]
+    public async Task Configurator_writes_the_flash_image_whole(int length)
+    {
+        var configurator = new LightSaberConfigurator(new NoInitialization()) { Device = new LightSaberDevice(NewSoundBoard()) };
+        var image = new byte[length];
+        new Random(length).NextBytes(image);
+        object? Call(string method, params object?[] args) =>
+            typeof(LightSaberConfigurator).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(configurator, args);
+        typeof(LightSaberConfigurator).GetField("deviceMemoryBuffer", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(configurator, image);
+        Call("ComputeCrcs", CancellationToken.None);
+
+        await configurator.Device.ClearFlash();
+        await (Task)Call("WriteDataToDevice", 0, length, CancellationToken.None, null)!;
+        Assert.True(await (Task<bool>)Call("CheckCrc", CancellationToken.None, null)!);
+    }
+
     [Fact]
     public async Task Led_config_and_parameters_read_back_as_written()
     {
@@ -128,13 +151,13 @@ public class DeviceTests
         Assert.Equal(leds.Select(b => (b.On, b.Off)), read.LED.Select(b => (b.On, b.Off)));
     }
 
-    static LedPulses Pulse(PulseType type, int rise, int on, int fall, int off, int repetitions, byte[] highs, byte[] lows) => new()
+    /// <summary>Sets a pulse's timings and LED colours, as the laser panel and the colour dialog do.</summary>
+    static LedPulses Pulse(LedPulses p, int rise, int on, int fall, int off, int repetitions, byte[] highs, byte[] lows)
     {
-        PulseType = type, Rise = (short)rise, On = (short)on, Fall = (short)fall, Off = (short)off, Repetitions = (short)repetitions,
-        LED = new LedIntensityCollection(highs.Zip(lows, (h, l) => new LedIntensity { High = h, Low = l })),
-        High = highs.Select(h => new LedOnOff { On = 1, Off = h }).ToArray(),
-        Low = lows.Select(l => new LedOnOff { On = 1, Off = l }).ToArray(),
-    };
+        (p.Rise, p.On, p.Fall, p.Off, p.Repetitions) = ((short)rise, (short)on, (short)fall, (short)off, (short)repetitions);
+        p.LED = new LedIntensityCollection(highs.Zip(lows, (h, l) => new LedIntensity { High = h, Low = l }));
+        return p;
+    }
 
     static string Describe(LedPulses p) => $"{p.PulseType} {p.LED} {p.Rise} {p.On} {p.Fall} {p.Off} {p.Repetitions} {p.EnablePulse}";
 
@@ -150,8 +173,9 @@ public class DeviceTests
     {
         var board = NewLedDriver();
         var led = new LedDevice(board);
-        var idle = Pulse(PulseType.Idle, rise, on, fall, off, 3, [9, 8, 7, 6], lows);
-        var impact = Pulse(PulseType.Impact, 1, 2, 3, 4, 5, [200, 150, 100, 50], [1, 2, 3, 4]);
+        // Made as LedDeviceData makes a new solution's pulses (it can't be built here: its LedType holds WPF colours).
+        var idle = Pulse(new LedPulses(), rise, on, fall, off, 3, [9, 8, 7, 6], lows);
+        var impact = Pulse(new LedPulses { PulseType = PulseType.Impact }, 1, 2, 3, 4, 5, [200, 150, 100, 50], [1, 2, 3, 4]);
         await led.SetPulses(idle);
         await led.SetPulses(impact);
         await led.StartPulse(PulseType.Impact);

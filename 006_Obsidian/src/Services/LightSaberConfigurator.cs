@@ -173,12 +173,12 @@ namespace Obsidian.Services
 			int loc = write;
 			int lessLength = (write - startPositon - blockCount * WriteBlockLength) / 2;
 			
-			if (lessLength != 0) {
+			if (length > blockCount * WriteBlockLength) {
 				loc = startPositon + blockCount * WriteBlockLength + lessLength;
 				await Device.WriteLess(loc, BufferUtils.Section(deviceMemoryBuffer, loc, write - loc));
 				
 				loc -= lessLength;
-				await Device.WriteLess(loc, BufferUtils.Section(deviceMemoryBuffer, loc, lessLength));
+				if (lessLength != 0) await Device.WriteLess(loc, BufferUtils.Section(deviceMemoryBuffer, loc, lessLength));
 			}
 
 			for (int i = 0; i < blockCount; i++) {

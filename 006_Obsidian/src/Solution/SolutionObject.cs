@@ -99,7 +99,7 @@ namespace Obsidian.Solution
         {
             Config = new LedConfig();
             IdlePulses = new LedPulses();
-            ImpactPulses = new LedPulses();
+            ImpactPulses = new LedPulses { PulseType = PulseType.Impact };
             
         }
 
