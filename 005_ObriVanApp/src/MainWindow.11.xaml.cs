@@ -321,7 +321,7 @@ public partial class MainWindow : Window
     {
         BuildHomeView();
         BuildWorkspaceView();
-        UsageNotice.Child = Row(UsageNoticeText, UsageBuyButton, UsageNoticeClose);
+        UsageNotice.Child = Row(UsageNoticeText, UsageBuyButton, Text(UsageNoticeClose, "DisclaimerClose"));
         Fill(WindowRoot, HomeView, WorkspaceView, UsageNotice);
         Content = WindowRoot;
         FillChoices();
@@ -343,10 +343,10 @@ public partial class MainWindow : Window
         AccountMenu.Child = Stack(
             AccountMenuTitleText,
             AccountMenuExpiryText,
-            ActionButton(OpenMembershipCenter_Click),
-            ActionButton(ConnectPhone_Click),
+            Text(ActionButton(OpenMembershipCenter_Click), "MemberCenter"),
+            Text(ActionButton(ConnectPhone_Click), "PhoneConnectTitle"),
             StationModeButton,
-            SignOutButton);
+            Text(SignOutButton, "SignOut"));
         HomeAlwaysOnTopButton.Content = HomeAlwaysOnTopIcon;
         // All three language items share one handler with no content. LanguageMenuItem_Click can
         // only tell them apart by the sender it receives.
@@ -359,21 +359,22 @@ public partial class MainWindow : Window
         MoreMenu.Child = Stack(
             ActionButton(MoreLanguage_Click, MoreLanguageValueText),
             ZaloSupportButton,
-            UserGuideButton,
-            OnboardingButton,
-            UserAgreementButton,
-            DisclaimerButton,
-            SendLogsButton,
-            CheckUpdatesButton,
+            Text(UserGuideButton, "GuideOpenHelp"),
+            Text(OnboardingButton, "GuideTitle"),
+            Text(UserAgreementButton, "DisclaimerTerms"),
+            Text(DisclaimerButton, "DisclaimerTitle"),
+            Text(SendLogsButton, "SendLogs"),
+            Text(CheckUpdatesButton, "CheckUpdates"),
             ActionButton(About_Click, AboutVersionText));
         HomeMaximizeButton.Content = HomeMaximizeGlyph;
         // Each Popup is placed inside the bar next to the button that opens it. That keeps it in
         // the logical tree without taking part in the row's layout.
         TopNavigationBar.Child = Row(
-            HomeAppIcon, versionText, UpdateButton, StationButton, MultiPreviewButton, StaffReportButton,
-            ViewRecordsButton, MultiSettingsButton, AccountButton, AccountMenu, HomeAlwaysOnTopButton,
-            LanguageButton, LanguageMenu, LanguageComboBox, MoreButton, MoreMenu,
-            ActionButton(MinimizeWindow_Click), HomeMaximizeButton, ActionButton(CloseButton_Click));
+            HomeAppIcon, versionText, UpdateButton, StationButton, Text(MultiPreviewButton, "LiveView"),
+            Text(StaffReportButton, "StaffReport"), Text(ViewRecordsButton, "RecordManagerTitle"), MultiSettingsButton,
+            AccountButton, AccountMenu, HomeAlwaysOnTopButton, Text(LanguageButton, "Language"), LanguageMenu,
+            LanguageComboBox, Text(MoreButton, "More"), MoreMenu, Text(ActionButton(MinimizeWindow_Click), "WindowMinimize"),
+            HomeMaximizeButton, Text(ActionButton(CloseButton_Click), "DisclaimerClose"));
 
         BuildCameraColumn();
         BuildSettingsColumn();
@@ -408,10 +409,19 @@ public partial class MainWindow : Window
     {
         // The header row is wrapped in a Grid rather than used directly, so CameraHeaderPanel
         // stays a Grid field that can be laid out like the other header cells.
-        Fill(CameraHeaderPanel, Row(CameraSetupTitle, EngineStatusDot, EngineStatusText, RefreshDevicesButton));
-        CameraModeHeaderPanel.Child = Row(CameraModeComboBox, HomeSingleCameraModeRadio, HomeDualCameraModeRadio, HomeMultiStationButton);
+        Fill(CameraHeaderPanel, Row(CameraSetupTitle, EngineStatusDot, EngineStatusText, Text(RefreshDevicesButton, "GuideRefreshDevices")));
+        CameraModeHeaderPanel.Child = Row(CameraModeComboBox, Text(HomeSingleCameraModeRadio, "GuideSingleCamera"),
+            Text(HomeDualCameraModeRadio, "GuideDualCamera"), Text(HomeMultiStationButton, "MsMenuTitle"));
+        // The list shows the rows RefreshTodayPanel puts in TodayOrders: time, tracking number,
+        // workflow and cloud state.
+        TodayOrdersList.ItemsSource = TodayOrders;
+        TodayOrdersList.ItemTemplate = (DataTemplate)System.Windows.Markup.XamlReader.Parse(
+            "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'><StackPanel Orientation='Horizontal'>"
+            + "<TextBlock Text='{Binding Time}' Margin='0,0,8,0'/><TextBlock Text='{Binding TrackingNumber}' Margin='0,0,8,0'/>"
+            + "<Border Background='{Binding WorkflowBackground}' Margin='0,0,8,0'><TextBlock Text='{Binding WorkflowText}' Foreground='{Binding WorkflowForeground}'/></Border>"
+            + "<TextBlock Text='{Binding CloudText}' Foreground='{Binding CloudForeground}'/></StackPanel></DataTemplate>");
         TodayPanel.Child = Stack(
-            Row(TodayDateText, ActionButton(ViewRecordsButton_Click)),
+            Row(TodayDateText, Text(ActionButton(ViewRecordsButton_Click), "RecordManagerTitle")),
             Row(TodayRecordedText, TodayShippingText, TodayReturnText, TodayCloudText),
             TodayOrdersList,
             TodayEmptyText);
@@ -423,14 +433,16 @@ public partial class MainWindow : Window
         HomeMainPreviewSurface.RenderTransform = HomeMainDirectionScale;
         // HomeLabelPip is added after the image, so it is drawn over the preview.
         Fill(HomeMainPreviewSurface, MainPreviewImage, HomeLabelPip);
-        Fill(BlockedCameraPanel, BlockedCameraList, ActionButton(OpenWindowsCameraSettings_Click));
-        Fill(CameraRetryPanel, Stack(CameraRetryTitleText, CameraRetryDetailText, CameraBusyHelpText, BlockedCameraPanel, CameraRetryNowButton));
+        Fill(BlockedCameraPanel, BlockedCameraList, Text(ActionButton(OpenWindowsCameraSettings_Click), "WindowsCameraSettings"));
+        Fill(CameraRetryPanel, Stack(CameraRetryTitleText, CameraRetryDetailText, CameraBusyHelpText, BlockedCameraPanel,
+            Text(CameraRetryNowButton, "CloudRetentionRetry")));
         MainCameraControlPanel.Child = Row(MainCameraComboBox, MainFormatComboBox, ZoomFactorTextBox);
         // Children share one Grid cell and stack in this order: backdrop at the bottom, then
         // preview, status text and retry panel, with the camera controls topmost.
         MainCameraCard.Child = Fill(new Grid(), MainPreviewBackdrop, HomeMainPreviewSurface, MainPreviewStatusText, CameraRetryPanel, MainCameraControlPanel);
 
-        LabelCameraControlPanel.Child = Row(LabelCameraComboBox, LabelFormatComboBox, HomeLabelPipOff, HomeLabelPipOn);
+        LabelCameraControlPanel.Child = Row(LabelCameraComboBox, LabelFormatComboBox, Text(HomeLabelPipOff, "HideLabelWindow"),
+            Text(HomeLabelPipOn, "ShowLabelWindow"));
         LabelCameraCard.Child = Fill(new Grid(), LabelPreviewBackdrop, LabelPreviewImage, LabelPreviewStatusText, LabelCameraControlPanel);
 
         // Row 0 is Auto for the header stack. Row 1 is the main card, row 2 the gap and row 3 the
@@ -459,11 +471,13 @@ public partial class MainWindow : Window
         // without replacing the radio's content.
         QualityStandardRadio.Content = QualityStandardSizeText;
         QualityHighRadio.Content = QualityHighSizeText;
-        Fill(HardwareEncoderSummaryRow, Row(HardwareEncoderSummaryText, HardwareEncoderChangeButton));
+        Fill(HardwareEncoderSummaryRow, Row(HardwareEncoderSummaryText, Text(HardwareEncoderChangeButton, "HardwareEncoderChange")));
+        HomeH264CodecRadio.Content = "H.264";
+        HomeH265CodecRadio.Content = "H.265";
         Fill(HardwareEncoderPanel, HardwareEncoderComboBox);
         ProcessingStatusBorder.Child = Row(ProcessingStatusDot, Stack(ProcessingStatusTitle, ProcessingStatusDetail));
         RecordingSettingsGroup.Child = Stack(
-            Row(AudioMutedRadio, AudioSystemRadio, AudioMicrophoneRadio),
+            Row(Text(AudioMutedRadio, "AudioMuted"), Text(AudioSystemRadio, "AudioSystem"), Text(AudioMicrophoneRadio, "AudioSystemMicrophone")),
             MicrophonePanel,
             CodecComboBox,
             Row(HomeH264CodecRadio, HomeH265CodecRadio),
@@ -472,11 +486,11 @@ public partial class MainWindow : Window
             RecordingQualityHintText,
             HardwareEncoderSummaryRow,
             HardwareEncoderPanel,
-            Row(ProcessingAutoRadio, ProcessingGpuRadio, ProcessingCpuRadio),
+            Row(Text(ProcessingAutoRadio, "EncoderAuto"), Text(ProcessingGpuRadio, "ProcessingGpu"), Text(ProcessingCpuRadio, "ProcessingCpu")),
             ProcessingStatusBorder,
             ProcessingHintText,
             WorkflowModeComboBox,
-            AudioCheckBox);
+            Text(AudioCheckBox, "RecordAudio"));
         // Each settings section follows the same layout: a toggle whose content is a summary row,
         // and the group it collapses. All five toggles share SettingsSection_Click.
         RecordingSection.Child = Stack(RecordingSectionToggle, RecordingSettingsGroup);
@@ -484,16 +498,18 @@ public partial class MainWindow : Window
         Fill(ScanSectionSummaryRow, Row(ScanSectionDot, ScanSectionSummary));
         ScanSectionToggle.Content = ScanSectionSummaryRow;
         DuplicateOrderRow.Child = DuplicateOrderComboBox;
-        Fill(BarcodeCourierPanel, BarcodeCourierList, BarcodeOtherCouriersToggle);
+        Fill(BarcodeCourierPanel, BarcodeCourierList, Text(BarcodeOtherCouriersToggle, "BarcodeOtherCouriers"));
         Fill(BarcodeOwnRulesPanel, BarcodeContentModeComboBox, BarcodeMinimumLengthTextBox, BarcodeMaximumLengthTextBox, BarcodeConfirmationComboBox, BarcodePrefixesTextBox);
         CaptureBarcodeSampleButton.Content = CaptureBarcodeSampleText;
-        Fill(BarcodeSamplesPanel, BarcodeNoSamplesText, BarcodeSampleList, CaptureBarcodeSampleButton, BarcodeSampleTextBox, BarcodeSamplePrefixToggle);
-        Fill(BarcodeOwnPanel, Row(BarcodeOwnRulesRadio, BarcodeOwnSamplesRadio), BarcodeOwnRulesPanel, BarcodeSamplesPanel);
+        Fill(BarcodeSamplesPanel, BarcodeNoSamplesText, BarcodeSampleList, CaptureBarcodeSampleButton, BarcodeSampleTextBox,
+            Text(BarcodeSamplePrefixToggle, "BarcodeSamplePrefix"));
+        Fill(BarcodeOwnPanel, Row(Text(BarcodeOwnRulesRadio, "BarcodeOwnRules"), Text(BarcodeOwnSamplesRadio, "BarcodeOwnSamples")),
+            BarcodeOwnRulesPanel, BarcodeSamplesPanel);
         // The header is a Row containing the summary text and the chevron TextBlock, so both can
         // be updated on expand or collapse.
         BarcodeRulesExpander.Header = Row(BarcodeRulesSummaryText, BarcodeRulesChevron);
         BarcodeRulesExpander.Content = Stack(
-            Row(BarcodeCourierRadio, BarcodeOwnCodesRadio),
+            Row(Text(BarcodeCourierRadio, "BarcodeCourier"), Text(BarcodeOwnCodesRadio, "BarcodeOwnCodes")),
             BarcodeCourierPanel,
             BarcodeOwnPanel,
             BarcodeTryTextBox,
@@ -510,8 +526,8 @@ public partial class MainWindow : Window
             ScalePortComboBox,
             ScaleSpeedComboBox,
             ScaleDetectButton,
-            ScaleOnVideoToggle,
-            ScaleGramsToggle);
+            Text(ScaleOnVideoToggle, "ScaleOnVideo"),
+            Text(ScaleGramsToggle, "ScaleGrams"));
         ScaleSection.Child = Stack(ScaleSectionToggle, ScaleSettingsPanel);
 
         Fill(StorageSectionSummaryRow, Row(StorageSectionDot, StorageSectionSummary));
@@ -522,12 +538,12 @@ public partial class MainWindow : Window
         DiskUsageBar.ColumnDefinitions.Add(DiskUsedColumn);
         DiskUsageBar.ColumnDefinitions.Add(DiskFreeColumn);
         StorageSettingsPanel.Child = Stack(
-            Row(OutputDirectoryTextBox, ActionButton(BrowseOutputButton_Click)),
+            Row(OutputDirectoryTextBox, Text(ActionButton(BrowseOutputButton_Click), "GuideBrowse")),
             DiskUsageBar,
             DiskUsageText,
             DiskHoursText,
             RetentionDaysComboBox,
-            AutoCleanupToggle,
+            Text(AutoCleanupToggle, "AutoCleanup"),
             RetentionHintText);
         StorageSection.Child = Stack(StorageSectionToggle, StorageSettingsPanel);
 
@@ -539,7 +555,7 @@ public partial class MainWindow : Window
         CloudRetentionRow.Child = CloudRetentionComboBox;
         Fill(CloudRetentionReasonRow, CloudRetentionAction, CloudRetentionReason);
         CloudSettingsGroup.Child = Stack(
-            CloudUploadToggle,
+            Text(CloudUploadToggle, "CloudUpload"),
             CloudUsageBar,
             CloudUploadStatusText,
             CloudUsageText,
@@ -564,15 +580,15 @@ public partial class MainWindow : Window
             LabelPlacementDurationTextBox,
             ZoomStartLabel,
             ZoomDelayTextBox,
-            Row(AutomaticZoomOffRadio, AutomaticZoomOnRadio),
+            Row(Text(AutomaticZoomOffRadio, "AutomaticZoomOff"), Text(AutomaticZoomOnRadio, "GuideAutomaticZoom")),
             ZoomDurationLabel,
             ZoomDurationTextBox,
-            OpenWorkspaceButton);
+            Text(OpenWorkspaceButton, "StartWorkMode"));
 
         SingleWorkbenchIconHost.Child = SingleWorkbenchIcon;
         Fill(ReturnZoomDurationRow, Row(ReturnZoomDurationLabel, ReturnZoomDurationTextBox));
-        Fill(ReturnScannerRow, Row(ScannerGunOffRadio, ScannerGunOnRadio));
-        Fill(SingleWorkbenchOptions, Row(CameraScanOffRadio, CameraScanOnRadio));
+        Fill(ReturnScannerRow, Row(Text(ScannerGunOffRadio, "ScannerGunOff"), Text(ScannerGunOnRadio, "GuideScannerGun")));
+        Fill(SingleWorkbenchOptions, Row(Text(CameraScanOffRadio, "CameraScanOff"), Text(CameraScanOnRadio, "GuideCameraScan")));
         Fill(ReturnModeContent,
             SingleWorkbenchIconHost,
             ReturnModeIconHost,
@@ -581,7 +597,7 @@ public partial class MainWindow : Window
             ReturnRecordingDurationTextBox,
             ReturnZoomStartLabel,
             ReturnZoomDelayTextBox,
-            Row(ReturnAutomaticZoomOffRadio, ReturnAutomaticZoomOnRadio),
+            Row(Text(ReturnAutomaticZoomOffRadio, "AutomaticZoomOff"), Text(ReturnAutomaticZoomOnRadio, "GuideAutomaticZoom")),
             ReturnZoomDurationRow,
             ReturnScannerRow,
             SingleWorkbenchOptions);
@@ -615,7 +631,7 @@ public partial class MainWindow : Window
         Fill(MainZoomSelectionCanvas, MainZoomSelection);
         // The adjust button and resize thumb are placed after the label image in the overlay's
         // Grid, so they are drawn above it and receive clicks first.
-        LabelOverlay.Child = Fill(new Grid(), WorkspaceLabelPreviewImage, LabelCameraAdjustButton, LabelBottomLeftResizeThumb);
+        LabelOverlay.Child = Fill(new Grid(), WorkspaceLabelPreviewImage, Text(LabelCameraAdjustButton, "ImageAdjust"), LabelBottomLeftResizeThumb);
         // The snap guides come before LabelOverlay, so the overlay being dragged is drawn above
         // its guides. Canvas children keep their own Left/Top, which code elsewhere must set.
         Fill(LabelOverlayCanvas, LabelSnapGuideHorizontal, LabelSnapGuideVertical, LabelOverlay);
@@ -626,15 +642,15 @@ public partial class MainWindow : Window
         Fill(WorkspacePreviewSurface,
             WorkspaceMainDirectionHost,
             StampPreviewImage,
-            MainImageAdjustButton,
+            Text(MainImageAdjustButton, "ImageAdjust"),
             MainZoomSelectionCanvas,
             LabelOverlayCanvas,
             PreviewPlaceholderPanel);
 
-        WorkspaceModeSwitch.Child = Row(WorkspaceShippingModeRadio, WorkspaceReturnModeRadio);
+        WorkspaceModeSwitch.Child = Row(Text(WorkspaceShippingModeRadio, "WorkflowShipping"), Text(WorkspaceReturnModeRadio, "WorkflowReturn"));
         Fill(WorkspaceScanSwitches,
-            Row(WorkspaceCameraScanOffRadio, WorkspaceCameraScanOnRadio),
-            Row(WorkspaceGunOffRadio, WorkspaceGunOnRadio));
+            Row(Text(WorkspaceCameraScanOffRadio, "CameraScanOff"), Text(WorkspaceCameraScanOnRadio, "GuideCameraScan")),
+            Row(Text(WorkspaceGunOffRadio, "ScannerGunOff"), Text(WorkspaceGunOnRadio, "GuideScannerGun")));
         WorkspaceEndCodeCard.Child = Stack(
             WorkspaceEndCodePreview,
             ActionButton(WorkspaceChooseEndCodePrinter_Click, WorkspaceEndCodePrinterText));
@@ -643,57 +659,66 @@ public partial class MainWindow : Window
             WorkspaceScanSwitches,
             Fill(new Grid(), TrackingNumberTextBox, TrackingPlaceholderText),
             ZoomToggleButton,
-            StartButton,
-            StopButton,
-            WorkspacePrintEndCodeButton,
+            Text(StartButton, "StartRecording"),
+            Text(StopButton, "StopRecording"),
+            Text(WorkspacePrintEndCodeButton, "PrintEndCode"),
             WorkspaceEndCodeCard);
-        WorkspaceRecordingStatusPanel.Child = Stack(RecordingStateText, RecordingDetailText);
+        // After a crash recovery FinalizeRecordingAfterCrashAsync writes the copy label into the
+        // TextBlock held in the Tag; the button copies the path shown above it.
+        RecoveredOrderCopyButton.Content = RecoveredOrderCopyButton.Tag = new TextBlock();
+        WorkspaceRecordingStatusPanel.Child = Stack(RecordingStateText, RecordingDetailText, RecoveredOrderCopyButton);
         WorkspaceMaximizeButton.Content = WorkspaceMaximizeGlyph;
         // The top bar is a Grid holding a single Row, so the bar can be positioned within
         // WorkspaceView's cell.
         Fill(WorkspaceTopBar, Row(
             WorkspaceCommandPanel,
             WorkspaceRecordingStatusPanel,
-            BackButton,
-            ActionButton(MinimizeWindow_Click),
+            Text(BackButton, "GuideBack"),
+            Text(ActionButton(MinimizeWindow_Click), "WindowMinimize"),
             WorkspaceMaximizeButton,
-            CloseButton));
+            Text(CloseButton, "DisclaimerClose")));
 
+        LabelFlicker50Radio.Content = MainFlicker50Radio.Content = "50 Hz";
+        LabelFlicker60Radio.Content = MainFlicker60Radio.Content = "60 Hz";
         LabelImageAdjustPanel.Child = Stack(
-            CloseLabelImageAdjustButton,
+            Text(CloseLabelImageAdjustButton, "DisclaimerClose"),
             LabelImageAdjustEnabledToggle,
             LabelBrightnessSlider,
             LabelExposureSlider,
             LabelContrastSlider,
             LabelSharpnessSlider,
             Row(LabelFlicker50Radio, LabelFlicker60Radio),
-            ResetLabelImageAdjustmentsButton);
+            Text(ResetLabelImageAdjustmentsButton, "ResetImageAdjustments"));
         MainImageAdjustPanel.Child = Stack(
-            CloseMainImageAdjustButton,
+            Text(CloseMainImageAdjustButton, "DisclaimerClose"),
             MainImageAdjustEnabledToggle,
             MainBrightnessSlider,
             MainExposureSlider,
             MainContrastSlider,
             MainSharpnessSlider,
             Row(MainFlicker50Radio, MainFlicker60Radio),
-            ResetMainImageAdjustmentsButton);
+            Text(ResetMainImageAdjustmentsButton, "ResetImageAdjustments"));
 
-        SubmittedRemarkPanel.Child = Row(SubmittedRemarkText, ClearSubmittedRemarkButton);
+        SubmittedRemarkPanel.Child = Row(SubmittedRemarkText, Text(ClearSubmittedRemarkButton, "RemarkRemove"));
         ResolutionBadge.Child = Row(LiveRateDot, ResolutionBadgeText, LiveFrameRateText);
         PackingTimerPanel.Child = PackingTimerText;
 
+        LabelRotation0Radio.Content = "0°";
+        LabelRotation90Radio.Content = "90°";
+        LabelRotation180Radio.Content = "180°";
+        LabelRotation270Radio.Content = "270°";
         DeblurStatusBorder.Child = Row(DeblurStatusDot, Stack(DeblurStatusTitle, DeblurStatusDetail));
         WorkspaceSettingsPanel.Child = Stack(
-            ActionButton(CloseWorkspaceSettings_Click),
-            ActionButton(OpenCameraSettings_Click),
-            LockZoomFrameToggle,
-            ShowLabelWindowToggle,
-            MainDirectionToggle,
-            Row(MainViewDefaultRadio, MainViewRotatedRadio),
+            Text(ActionButton(CloseWorkspaceSettings_Click), "DisclaimerClose"),
+            Text(ActionButton(OpenCameraSettings_Click), "CameraSettings"),
+            Text(LockZoomFrameToggle, "LockZoomFrame"),
+            Text(ShowLabelWindowToggle, "ShowLabelWindow"),
+            Text(MainDirectionToggle, "MainViewRotated"),
+            Row(Text(MainViewDefaultRadio, "MainViewDefault"), Text(MainViewRotatedRadio, "MainViewRotated")),
             Row(LabelRotation0Radio, LabelRotation90Radio, LabelRotation180Radio, LabelRotation270Radio),
             LabelPipSizeSlider,
-            LabelPipCornerButton,
-            Row(DeblurOffRadio, DeblurStandardRadio, DeblurStrongRadio),
+            Text(LabelPipCornerButton, "LabelPipToCorner"),
+            Row(Text(DeblurOffRadio, "DeblurOff"), Text(DeblurStandardRadio, "QualityStandard"), Text(DeblurStrongRadio, "DeblurStrong")),
             DeblurStatusBorder);
 
         // Every workspace child shares the single cell. Later entries are drawn above earlier
@@ -705,7 +730,7 @@ public partial class MainWindow : Window
             LabelImageAdjustPanel,
             MainImageAdjustPanel,
             WorkspaceErrorText,
-            Stack(SubmittedRemarkPanel, Row(RemarksTextBox, SendRemarksButton)),
+            Stack(SubmittedRemarkPanel, Row(RemarksTextBox, Text(SendRemarksButton, "RemarkAdd"))),
             ResolutionBadge,
             PackingTimerPanel,
             WorkspaceSettingsPanel);
@@ -884,6 +909,7 @@ public partial class MainWindow : Window
         WorkspacePrintEndCodeButton.MouseLeave += WorkspaceEndCode_MouseLeave;
         WorkspaceEndCodeCard.MouseEnter += WorkspaceEndCode_MouseEnter;
         WorkspaceEndCodeCard.MouseLeave += WorkspaceEndCode_MouseLeave;
+        RecoveredOrderCopyButton.Click += (_, _) => System.Windows.Clipboard.SetText(RecordingDetailText.Text);
         BackButton.Click += BackButton_Click;
         WorkspaceMaximizeButton.Click += MaximizeRestoreWindow_Click;
         CloseButton.Click += CloseButton_Click;
@@ -986,5 +1012,15 @@ public partial class MainWindow : Window
         var button = new WpfButton { Content = content };
         button.Click += click;
         return button;
+    }
+
+    /// <summary>
+    /// The control's content follows the string resource under the key, so a language switch
+    /// reaches it; the control is returned for placing in the tree.
+    /// </summary>
+    private static T Text<T>(T control, string key) where T : ContentControl
+    {
+        control.SetResourceReference(ContentControl.ContentProperty, key);
+        return control;
     }
 }
