@@ -36,7 +36,6 @@ internal sealed class BarcodeScannerService : IDisposable
     private BarcodeScanRule _rule = new();
     private (double Left, double Top, double Width, double Height)? _focus;
     private bool _lightweight;
-    private bool _mobilePhone;
     private string[] _quiet = [];
 
     public BarcodeScannerService() => _worker = Task.Run(WorkAsync);
@@ -86,12 +85,6 @@ internal sealed class BarcodeScannerService : IDisposable
             _quiet = new[] { watchedCode, currentOrder }
                 .Where(code => !string.IsNullOrWhiteSpace(code)).Select(code => code!.Trim()).ToArray();
         }
-    }
-
-    /// <summary>Codes shown on a phone screen: inverted (light on dark) codes are searched too, harder.</summary>
-    public void SetMobilePhoneMode(bool enabled)
-    {
-        lock (_gate) _mobilePhone = enabled;
     }
 
     /// <summary>Forgets the codes seen so far, so a label still in view counts as a new scan.</summary>
@@ -145,8 +138,8 @@ internal sealed class BarcodeScannerService : IDisposable
     {
         BarcodeScanRule rule;
         (double Left, double Top, double Width, double Height)? focus;
-        bool lightweight, mobilePhone;
-        lock (_gate) (rule, focus, lightweight, mobilePhone) = (_rule, _focus, _lightweight, _mobilePhone);
+        bool lightweight;
+        lock (_gate) (rule, focus, lightweight) = (_rule, _focus, _lightweight);
 
         var reader = new ZXing.BarcodeReaderGeneric
         {
@@ -154,8 +147,7 @@ internal sealed class BarcodeScannerService : IDisposable
             Options = new ZXing.Common.DecodingOptions
             {
                 PossibleFormats = Formats,
-                TryHarder = !lightweight || mobilePhone,
-                TryInverted = mobilePhone,
+                TryHarder = !lightweight,
             },
         };
         var found = new List<BarcodeScanResult>();
