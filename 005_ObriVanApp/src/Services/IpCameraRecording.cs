@@ -1,4 +1,5 @@
 using System.IO;
+using ObriVan.Core.Services;
 namespace ObriVan.App.Services;
 
 /// <summary>
@@ -10,9 +11,6 @@ public static class IpCameraRecording
 {
     /// <summary>The socket timeout, in microseconds: a camera silent this long counts as lost.</summary>
     private const string SocketTimeout = "10000000";
-
-    /// <summary>The name of the list FFmpeg keeps of the pieces it has finished, beside them.</summary>
-    public const string PieceList = "pieces.csv";
 
     /// <summary>
     /// The URI with the account put in, escaped, in place of any account it already held. A blank
@@ -58,7 +56,7 @@ public static class IpCameraRecording
 
     /// <summary>
     /// The stream copied as it comes (sound made AAC so it fits an MP4) into one-second MPEG-TS
-    /// pieces in <paramref name="directory"/>, each listed in <see cref="PieceList"/> once it is
+    /// pieces in <paramref name="directory"/>, each listed in <see cref="FfmpegCommandBuilder.SegmentListFileName"/> once it is
     /// finished. Progress goes to standard error, where RecordingSession reads it.
     /// </summary>
     public static IReadOnlyList<string> PieceArguments(string uri, string directory) =>
@@ -67,7 +65,7 @@ public static class IpCameraRecording
         "-nostats", "-progress", "pipe:2",
         "-map", "0:v", "-map", "0:a?", "-c:v", "copy", "-c:a", "aac",
         "-f", "segment", "-segment_time", "1", "-segment_format", "mpegts", "-reset_timestamps", "0",
-        "-segment_list", Path.Combine(directory, PieceList), "-segment_list_type", "csv",
-        Path.Combine(directory, "piece_%06d.ts"),
+        "-segment_list", Path.Combine(directory, FfmpegCommandBuilder.SegmentListFileName), "-segment_list_type", "csv",
+        Path.Combine(directory, FfmpegCommandBuilder.SegmentFilePattern),
     ];
 }

@@ -37,8 +37,6 @@ public sealed class StationRecorder : IAsyncDisposable
     private const double KeepWithoutOrders = 20;
     /// <summary>How long a save waits for the camera's pieces to reach the end of the order.</summary>
     private static readonly TimeSpan SaveWait = TimeSpan.FromSeconds(20);
-    /// <summary>Waits before the camera is opened again after each failure in a row.</summary>
-    private static readonly TimeSpan[] Retry = [TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(5), TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(30)];
 
     private readonly string _stationId;
     private readonly string _uri;
@@ -225,7 +223,7 @@ public sealed class StationRecorder : IAsyncDisposable
             if (stopping.IsCancellationRequested) break;
 
             failures = wasOnline ? 0 : failures + 1;
-            var wait = Retry[Math.Min(Math.Max(failures - 1, 0), Retry.Length - 1)];
+            var wait = CameraReconnectPolicy.Delay(failures);
             DiagnosticLog.Warn("stations", $"Station {_stationId}: camera {IpCameraRecording.ForLog(_uri)} stopped ({lastError.Trim()}); opening it again in {wait.TotalSeconds:0} s");
             try { await Task.Delay(wait, stopping); }
             catch (OperationCanceledException) { break; }
@@ -265,7 +263,7 @@ public sealed class StationRecorder : IAsyncDisposable
     /// <summary>Reads the pieces FFmpeg has finished since the last read into the camera's timeline.</summary>
     private void ReadPieces(Camera camera)
     {
-        var listPath = Path.Combine(camera.Directory, IpCameraRecording.PieceList);
+        var listPath = Path.Combine(camera.Directory, FfmpegCommandBuilder.SegmentListFileName);
         try
         {
             if (!File.Exists(listPath)) return;
