@@ -38,16 +38,21 @@ public class FfmpegRecordingTests : IDisposable
         Assert.Null(service.ReadActiveRecording());
     }
 
-    [Fact]
-    public async Task CrashRecovery_StopsTheRunningRecordingAndSavesItReadable()
+    /// <summary>The crash comes while recording, or while a stop of the order waits for FFmpeg to finish the file.</summary>
+    [Theory]
+    [InlineData(false, 320, 240)]
+    [InlineData(true, 1920, 1080)]
+    public async Task CrashRecovery_StopsTheRunningRecordingAndSavesItReadable(bool stopBegun, int width, int height)
     {
         var service = new FfmpegService(Ffmpeg);
         var encoder = await service.SelectEncoderAsync(VideoCodec.H264, EncoderPreference.Software, CancellationToken.None);
-        var settings = Settings(TemporaryFolder());
+        var settings = Settings(TemporaryFolder(), width, height);
         await using var session = service.StartRawRecording(settings, encoder, "AB/12", null);
-        Feed(session);
+        Feed(session, width, height);
+        var marker = service.ReadActiveRecording()!;
+        if (stopBegun) _ = session.StopAsync();
 
-        var result = await service.RecoverActiveRecordingAsync(settings, service.ReadActiveRecording()!, CancellationToken.None);
+        var result = await service.RecoverActiveRecordingAsync(settings, marker, CancellationToken.None);
 
         Assert.True(result.HasSavedOrder);
         Assert.InRange(double.Parse(Probe(result.RecoveryPath!, "format=duration"), CultureInfo.InvariantCulture), 1.5, 3.0);
@@ -133,19 +138,19 @@ public class FfmpegRecordingTests : IDisposable
         return folder;
     }
 
-    private static RecordingSettings Settings(string folder) => new()
+    private static RecordingSettings Settings(string folder, int width = 320, int height = 240) => new()
     {
-        MainCamera = new VideoInputSettings("Test camera", 320, 240, 25),
-        OutputWidth = 320, OutputHeight = 240, OutputFramesPerSecond = 25,
+        MainCamera = new VideoInputSettings("Test camera", width, height, 25),
+        OutputWidth = width, OutputHeight = height, OutputFramesPerSecond = 25,
         Codec = VideoCodec.H264, OutputDirectory = folder,
     };
 
     /// <summary>Two seconds of FFmpeg's test picture, fed in real time as the camera pipeline feeds frames.</summary>
-    private static void Feed(RecordingSession session)
+    private static void Feed(RecordingSession session, int width = 320, int height = 240)
     {
-        using var source = Run("-loglevel", "error", "-re", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=25", "-t", "2",
+        using var source = Run("-loglevel", "error", "-re", "-f", "lavfi", "-i", $"testsrc=size={width}x{height}:rate=25", "-t", "2",
             "-pix_fmt", "nv12", "-f", "rawvideo", "-");
-        var frame = new byte[320 * 240 * 3 / 2];
+        var frame = new byte[width * height * 3 / 2];
         var pinned = GCHandle.Alloc(frame, GCHandleType.Pinned);
         try
         {

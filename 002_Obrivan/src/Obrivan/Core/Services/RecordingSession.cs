@@ -130,6 +130,9 @@ public sealed class RecordingSession : IRecordingSession
 
     public async Task StopAsync(CancellationToken cancellationToken = default)
     {
+        // A stop already under way is waited for, so the caller finds the file finished.
+        if (_stopping)
+            await _process.WaitForExitAsync(cancellationToken);
         if (_stopping || _process.HasExited)
             return;
 
