@@ -24,7 +24,7 @@ namespace Obsidian.Solution
         {
 
             LED = new LedIntensityCollection();
-            // One on/off pair for each of the driver's four LEDs, as LedDevice.GetPulses reads them.
+            // One on/off pair for each of the driver's four LEDs, as LedDevice.SetPulses sends them.
             High = new LedOnOffCollection(Enumerable.Range(0, 4).Select(_ => new LedOnOff()));
             Low = new LedOnOffCollection(Enumerable.Range(0, 4).Select(_ => new LedOnOff()));
 
