@@ -148,7 +148,9 @@ public partial class MainWindow : Window
     internal Border ScanSettingsGroup = new(), DuplicateOrderRow = new();
     internal WpfComboBox DuplicateOrderComboBox = new();
     internal Expander BarcodeRulesExpander = new();
-    internal TextBlock BarcodeRulesSummaryText = new(), BarcodeRulesChevron = new();
+    internal TextBlock BarcodeRulesSummaryText = new();
+    // Points sideways; BarcodeRulesExpander_Toggled turns it down while the rules are open.
+    internal TextBlock BarcodeRulesChevron = new() { Text = "›", RenderTransform = new RotateTransform(), RenderTransformOrigin = new WpfPoint(0.5, 0.5) };
     internal WpfRadioButton BarcodeCourierRadio = new(), BarcodeOwnCodesRadio = new();
     internal StackPanel BarcodeCourierPanel = new();
     internal ItemsControl BarcodeCourierList = new();
@@ -265,14 +267,14 @@ public partial class MainWindow : Window
     internal StackPanel WorkspaceScanSwitches = new();
     internal WpfRadioButton WorkspaceCameraScanOffRadio = new(), WorkspaceCameraScanOnRadio = new(), WorkspaceGunOffRadio = new(), WorkspaceGunOnRadio = new();
     internal WpfTextBox TrackingNumberTextBox = new();
-    internal TextBlock TrackingPlaceholderText = new();
+    internal TextBlock TrackingPlaceholderText = new() { IsHitTestVisible = false };
     internal WpfButton ZoomToggleButton = new(), StartButton = new(), StopButton = new(), WorkspacePrintEndCodeButton = new();
     internal Popup WorkspaceEndCodeCard = new();
     internal ContentControl WorkspaceEndCodePreview = new();
     internal TextBlock WorkspaceEndCodePrinterText = new();
     internal Border WorkspaceRecordingStatusPanel = new();
     internal TextBlock RecordingStateText = new(), RecordingDetailText = new();
-    internal WpfButton RecoveredOrderCopyButton = new();
+    internal WpfButton RecoveredOrderCopyButton = new() { Visibility = Visibility.Collapsed };
     internal WpfButton BackButton = new(), WorkspaceMaximizeButton = new();
     internal WpfPath WorkspaceMaximizeGlyph = new();
     internal WpfButton CloseButton = new();
@@ -424,7 +426,7 @@ public partial class MainWindow : Window
             Row(TodayDateText, Text(ActionButton(ViewRecordsButton_Click), "RecordManagerTitle")),
             Row(TodayRecordedText, TodayShippingText, TodayReturnText, TodayCloudText),
             TodayOrdersList,
-            TodayEmptyText);
+            Text(TodayEmptyText, "TodayEmpty"));
 
         // There are two nested transforms. HomeMainPreviewScale scales only the image.
         // HomeMainDirectionScale on the surface scales the image and HomeLabelPip together, so a
@@ -434,7 +436,7 @@ public partial class MainWindow : Window
         // HomeLabelPip is added after the image, so it is drawn over the preview.
         Fill(HomeMainPreviewSurface, MainPreviewImage, HomeLabelPip);
         Fill(BlockedCameraPanel, BlockedCameraList, Text(ActionButton(OpenWindowsCameraSettings_Click), "WindowsCameraSettings"));
-        Fill(CameraRetryPanel, Stack(CameraRetryTitleText, CameraRetryDetailText, CameraBusyHelpText, BlockedCameraPanel,
+        Fill(CameraRetryPanel, Stack(CameraRetryTitleText, CameraRetryDetailText, Text(CameraBusyHelpText, "CameraBusyHelp"), BlockedCameraPanel,
             Text(CameraRetryNowButton, "CloudRetentionRetry")));
         MainCameraControlPanel.Child = Row(MainCameraComboBox, MainFormatComboBox, ZoomFactorTextBox);
         // Children share one Grid cell and stack in this order: backdrop at the bottom, then
@@ -500,8 +502,8 @@ public partial class MainWindow : Window
         DuplicateOrderRow.Child = DuplicateOrderComboBox;
         Fill(BarcodeCourierPanel, BarcodeCourierList, Text(BarcodeOtherCouriersToggle, "BarcodeOtherCouriers"));
         Fill(BarcodeOwnRulesPanel, BarcodeContentModeComboBox, BarcodeMinimumLengthTextBox, BarcodeMaximumLengthTextBox, BarcodeConfirmationComboBox, BarcodePrefixesTextBox);
-        CaptureBarcodeSampleButton.Content = CaptureBarcodeSampleText;
-        Fill(BarcodeSamplesPanel, BarcodeNoSamplesText, BarcodeSampleList, CaptureBarcodeSampleButton, BarcodeSampleTextBox,
+        CaptureBarcodeSampleButton.Content = Text(CaptureBarcodeSampleText, "BarcodeScanSample");
+        Fill(BarcodeSamplesPanel, Text(BarcodeNoSamplesText, "BarcodeNoSamples"), BarcodeSampleList, CaptureBarcodeSampleButton, BarcodeSampleTextBox,
             Text(BarcodeSamplePrefixToggle, "BarcodeSamplePrefix"));
         Fill(BarcodeOwnPanel, Row(Text(BarcodeOwnRulesRadio, "BarcodeOwnRules"), Text(BarcodeOwnSamplesRadio, "BarcodeOwnSamples")),
             BarcodeOwnRulesPanel, BarcodeSamplesPanel);
@@ -519,13 +521,12 @@ public partial class MainWindow : Window
 
         Fill(ScaleSectionSummaryRow, Row(ScaleSectionDot, ScaleSectionSummary));
         ScaleSectionToggle.Content = ScaleSectionSummaryRow;
-        ScaleDetectButton.Content = ScaleDetectText;
         ScaleSettingsPanel.Child = Stack(
             ScaleLiveText,
             Row(ScaleStateDot, ScaleStateText),
             ScalePortComboBox,
             ScaleSpeedComboBox,
-            ScaleDetectButton,
+            Row(Text(ScaleDetectButton, "ScaleDetect"), ScaleDetectText),
             Text(ScaleOnVideoToggle, "ScaleOnVideo"),
             Text(ScaleGramsToggle, "ScaleGrams"));
         ScaleSection.Child = Stack(ScaleSectionToggle, ScaleSettingsPanel);
@@ -578,15 +579,15 @@ public partial class MainWindow : Window
         ShippingModeCard.Child = Stack(
             ShippingModeIcon,
             LabelPlacementDurationTextBox,
-            ZoomStartLabel,
+            Text(ZoomStartLabel, "ZoomDelaySeconds"),
             ZoomDelayTextBox,
             Row(Text(AutomaticZoomOffRadio, "AutomaticZoomOff"), Text(AutomaticZoomOnRadio, "GuideAutomaticZoom")),
-            ZoomDurationLabel,
+            Text(ZoomDurationLabel, "ZoomDurationSeconds"),
             ZoomDurationTextBox,
             Text(OpenWorkspaceButton, "StartWorkMode"));
 
         SingleWorkbenchIconHost.Child = SingleWorkbenchIcon;
-        Fill(ReturnZoomDurationRow, Row(ReturnZoomDurationLabel, ReturnZoomDurationTextBox));
+        Fill(ReturnZoomDurationRow, Row(Text(ReturnZoomDurationLabel, "ZoomDurationSeconds"), ReturnZoomDurationTextBox));
         Fill(ReturnScannerRow, Row(Text(ScannerGunOffRadio, "ScannerGunOff"), Text(ScannerGunOnRadio, "GuideScannerGun")));
         Fill(SingleWorkbenchOptions, Row(Text(CameraScanOffRadio, "CameraScanOff"), Text(CameraScanOnRadio, "GuideCameraScan")));
         Fill(ReturnModeContent,
@@ -595,7 +596,7 @@ public partial class MainWindow : Window
             ReturnModeTitleText,
             ReturnModeDescriptionText,
             ReturnRecordingDurationTextBox,
-            ReturnZoomStartLabel,
+            Text(ReturnZoomStartLabel, "ZoomDelaySeconds"),
             ReturnZoomDelayTextBox,
             Row(Text(ReturnAutomaticZoomOffRadio, "AutomaticZoomOff"), Text(ReturnAutomaticZoomOnRadio, "GuideAutomaticZoom")),
             ReturnZoomDurationRow,
@@ -657,14 +658,14 @@ public partial class MainWindow : Window
         WorkspaceCommandPanel.Child = Row(
             WorkspaceModeSwitch,
             WorkspaceScanSwitches,
-            Fill(new Grid(), TrackingNumberTextBox, TrackingPlaceholderText),
+            Fill(new Grid(), TrackingNumberTextBox, Text(TrackingPlaceholderText, "RecordingDetail")),
             ZoomToggleButton,
             Text(StartButton, "StartRecording"),
             Text(StopButton, "StopRecording"),
             Text(WorkspacePrintEndCodeButton, "PrintEndCode"),
             WorkspaceEndCodeCard);
-        // After a crash recovery FinalizeRecordingAfterCrashAsync writes the copy label into the
-        // TextBlock held in the Tag; the button copies the path shown above it.
+        // The button stays hidden until a crash recovery: FinalizeRecordingAfterCrashAsync then writes
+        // the copy label into the TextBlock held in the Tag and shows it; it copies the path above it.
         RecoveredOrderCopyButton.Content = RecoveredOrderCopyButton.Tag = new TextBlock();
         WorkspaceRecordingStatusPanel.Child = Stack(RecordingStateText, RecordingDetailText, RecoveredOrderCopyButton);
         WorkspaceMaximizeButton.Content = WorkspaceMaximizeGlyph;
@@ -1015,12 +1016,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The control's content follows the string resource under the key, so a language switch
-    /// reaches it; the control is returned for placing in the tree.
+    /// The control's content (a TextBlock's text) follows the string resource under the key, so a
+    /// language switch reaches it; the control is returned for placing in the tree.
     /// </summary>
-    private static T Text<T>(T control, string key) where T : ContentControl
+    private static T Text<T>(T control, string key) where T : FrameworkElement
     {
-        control.SetResourceReference(ContentControl.ContentProperty, key);
+        control.SetResourceReference(control is TextBlock ? TextBlock.TextProperty : ContentControl.ContentProperty, key);
         return control;
     }
 }

@@ -427,7 +427,10 @@ public partial class MainWindow : Window
         // recovery file exists.
         RecordingDetailText.Text = result.RecoveryPath?.Replace(".part.mkv", ".mkv") ?? result.MarkerPath;
         if (RecoveredOrderCopyButton.Tag is TextBlock resultTextBlock && !string.IsNullOrWhiteSpace(RecordingDetailText.Text))
+        {
             resultTextBlock.Text = L("CommonCopy");
+            RecoveredOrderCopyButton.Visibility = Visibility.Visible;
+        }
     }
 
     private async Task SaveStoppedOrderAsync(IRecordingSession session, (string TrackingNumber, WorkflowMode Workflow, DateTimeOffset StartedAt)? order, double? weightKg = null)
