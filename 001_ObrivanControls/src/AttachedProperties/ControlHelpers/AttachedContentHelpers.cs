@@ -21,6 +21,7 @@ namespace Obrivan.Controls.AttachedProperties.ControlHelpers
             if (items == null) return;
 
             DataTemplate dt = (DataTemplate)e.NewValue;
+            if (dt == null) return;
 
             var content = (dt.LoadContent()).SafeCast<System.Windows.FrameworkElement>("AttachedContent template must have a FrameworkElement as root");
             content.DataContext = ((System.Windows.FrameworkElement)d).DataContext;
