@@ -142,9 +142,8 @@ namespace Obrivan.Controls.AttachedProperties.ItemsControlHelpers
                 {
                     waitingForEvent = true;
                     lastAutoScroll = DateTime.Now;
-                    // The item count is passed as an offset; in item-based scrolling this is past
-                    // the last item and the viewer clamps it to the end.
-                    viewer.ScrollToVerticalOffset(itemsControl.Items.Count);
+                    // Scrolls to the bottom of the content in both pixel- and item-based scrolling.
+                    viewer.ScrollToBottom();
                 }
                 else if (itemsControl.ItemContainerGenerator.Status == System.Windows.Controls.Primitives.GeneratorStatus.ContainersGenerated)
                 {
