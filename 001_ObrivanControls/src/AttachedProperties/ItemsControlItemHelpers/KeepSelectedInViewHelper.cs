@@ -67,8 +67,9 @@ namespace Obrivan.Controls.AttachedProperties.ItemsControlItemHelpers
         {
             var vmi = uiItem.DataContext as ViewModelItem;
 
-            // Without an owner there is no selection list to check, so the helper detaches itself.
-            if (vmi == null || vmi.ViewModelOwner == null)
+            // Without a view model item there is nothing to track, so the helper detaches itself.
+            // A missing owner is checked again once the delayed call runs.
+            if (vmi == null)
             {
                 Dispose();
                 return;
