@@ -16,9 +16,11 @@ namespace Obrivan.Controls.AttachedProperties.ListBoxItemHelpers
 
         private void listItem_SelectedChanged(object sender, RoutedEventArgs arg)
         {
-            // Selected is routed, so OriginalSource is used to act on the item that was actually
-            // selected.
-            var item = arg.OriginalSource as System.Windows.Controls.ListBoxItem;
+            // Selected is routed, so events that bubble up from nested items are ignored and only
+            // this item is acted on.
+            var item = sender as System.Windows.Controls.ListBoxItem;
+            if (item == null || !ReferenceEquals(arg.OriginalSource, item))
+                return;
 
             var vmItem = item.DataContext as Core.ViewModelItem;
 
