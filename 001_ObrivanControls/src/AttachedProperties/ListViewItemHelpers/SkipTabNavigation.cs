@@ -41,8 +41,8 @@ namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 
             if (listView == null) return;
 
-            // The container itself is assigned as SelectedItem.
-            listView.SelectedItem = lvi;
+            // The item behind the container is assigned as SelectedItem.
+            listView.SelectedItem = listView.ItemContainerGenerator.ItemFromContainer(lvi);
         }
 
         static void listViewItem_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
@@ -72,7 +72,7 @@ namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
                     }
                 }
 
-                listView.SelectedItem = lvi;
+                listView.SelectedItem = generator.ItemFromContainer(lvi);
             }
         }
     }
