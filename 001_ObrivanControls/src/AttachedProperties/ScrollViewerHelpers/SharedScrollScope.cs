@@ -82,6 +82,9 @@ namespace Obrivan.Controls.AttachedProperties.ScrollViewerHelpers
 			/// </summary>
 			private void RegisterScope(ScrollViewer scrollViewer, string scope, Dictionary<string, List<ScrollViewer>> lookup)
 			{
+				if (scope == null)
+					return;
+				
 				List<ScrollViewer> scrollScope;
 				if (!lookup.TryGetValue(scope, out scrollScope))
 				{
@@ -102,10 +105,9 @@ namespace Obrivan.Controls.AttachedProperties.ScrollViewerHelpers
 					string scope = AttachedProperties.ScrollViewer.GetHorizontalSharedScrollScope(scrollViewer);
 					if (!string.IsNullOrEmpty(scope))
 					{
-						// With CanContentScroll the range comes from the content's IScrollInfo
-						// (logical units) instead of ScrollableWidth; the content must implement
-						// IScrollInfo or the cast throws.
-						NotifyScope(scrollViewer, scope, horizontalScrollScopes, s => s.CanContentScroll ? ((IScrollInfo)s.Content).ExtentWidth - ((IScrollInfo)s.Content).ViewportWidth : s.ScrollableWidth, (s, offset) => s.ScrollToHorizontalOffset(offset), s => s.HorizontalOffset);
+						// With CanContentScroll the range comes from the viewer's extent and
+						// viewport (logical units) instead of ScrollableWidth.
+						NotifyScope(scrollViewer, scope, horizontalScrollScopes, s => s.CanContentScroll ? s.ExtentWidth - s.ViewportWidth : s.ScrollableWidth, (s, offset) => s.ScrollToHorizontalOffset(offset), s => s.HorizontalOffset);
 					}
 				}
 				
@@ -114,7 +116,7 @@ namespace Obrivan.Controls.AttachedProperties.ScrollViewerHelpers
 					string scope = AttachedProperties.ScrollViewer.GetVerticalSharedScrollScope(scrollViewer);
 					if (!string.IsNullOrEmpty(scope))
 					{
-						NotifyScope(scrollViewer, scope, verticalScrollScopes, s => s.CanContentScroll ? ((IScrollInfo)s.Content).ExtentHeight - ((IScrollInfo)s.Content).ViewportHeight : s.ScrollableHeight, (s, offset) => s.ScrollToVerticalOffset(offset), s => s.VerticalOffset);
+						NotifyScope(scrollViewer, scope, verticalScrollScopes, s => s.CanContentScroll ? s.ExtentHeight - s.ViewportHeight : s.ScrollableHeight, (s, offset) => s.ScrollToVerticalOffset(offset), s => s.VerticalOffset);
 					}
 				}
 			}
