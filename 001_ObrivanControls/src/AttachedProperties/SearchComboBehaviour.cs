@@ -99,7 +99,7 @@ namespace Obrivan.Controls.AttachedProperties
 				ShowTextBox = Visibility.Visible;
 				SetInitialSearchText();
 				
-				TextBox.Focus();
+				if (TextBox != null) TextBox.Focus();
 			}
 		}
 		
@@ -156,7 +156,7 @@ namespace Obrivan.Controls.AttachedProperties
 			
 			if (isUp && (isFirstListItemHighlighted || isPageUpKey))
 			{
-				TextBox.Focus();
+				if (TextBox != null) TextBox.Focus();
 			}
 		}
 
