@@ -69,9 +69,11 @@ namespace Obrivan.Controls.AttachedProperties.TabControlHelpers
 			}
 			else
 			{
-				// When the template root is not a TabItem, the template itself becomes the Content
+				// When the template root is not a TabItem, the loaded element becomes the Content
 				// of a new TabItem.
-				tc.Items.Add(new TabItem { Name = "X", Content = e.NewValue });
+				var wrapperTab = new TabItem { Name = "X", Content = element };
+				SetPreviousTabContent(d, wrapperTab);
+				tc.Items.Add(wrapperTab);
 			}
 		}
 
