@@ -55,7 +55,7 @@ namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
             owner.SelectedItemChanged += OnSelectedItemChanged;
             // Passing true also receives MouseDown events already marked handled by items or inner
             // controls.
-            owner.AddHandler(TreeViewItem.MouseDownEvent, new MouseButtonEventHandler(OnMouseButtonDown), true);
+            owner.AddHandler(global::System.Windows.Controls.TreeViewItem.MouseDownEvent, new MouseButtonEventHandler(OnMouseButtonDown), true);
         }
 
         private void OnMouseButtonDown(object s, MouseButtonEventArgs ee)
@@ -65,7 +65,7 @@ namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
                 return;
 
             var source = (DependencyObject)ee.OriginalSource;
-            var treeViewItem = source.GetParent(Owner, typeof(TreeViewItem)) as TreeViewItem;
+            var treeViewItem = source.GetParent(Owner, typeof(global::System.Windows.Controls.TreeViewItem)) as global::System.Windows.Controls.TreeViewItem;
             IListViewModel viewModel = Owner.DataContext as IListViewModel;
             // A null item means the click landed outside every item; a single selection is left
             // alone.
@@ -103,7 +103,7 @@ namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
             // New delegates over the same target and method compare equal, so these removals
             // detach the handlers added in the constructor.
             Owner.SelectedItemChanged -= new RoutedPropertyChangedEventHandler<object>(OnSelectedItemChanged);
-            Owner.RemoveHandler(TreeViewItem.MouseDownEvent, new MouseButtonEventHandler(OnMouseButtonDown));
+            Owner.RemoveHandler(global::System.Windows.Controls.TreeViewItem.MouseDownEvent, new MouseButtonEventHandler(OnMouseButtonDown));
         }
     }
 }
