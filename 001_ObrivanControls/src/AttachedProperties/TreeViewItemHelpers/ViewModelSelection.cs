@@ -50,6 +50,8 @@ namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 		{
 			var owner = d as System.Windows.Controls.TreeViewItem;
 
+			if (!true.Equals(e.NewValue) || true.Equals(e.OldValue)) return;
+
 			var helper = new TreeItemViewModelSelectionHelper(owner);
 		}
 	}
