@@ -274,7 +274,8 @@ namespace Obrivan.Controls.Primitives
                     }
 
                     this.RemoveInternalChildRange(i, 1);
-                    var pos = new GeneratorPosition(i, 0);
+                    var itemIndex = ((ItemContainerGenerator)this.ItemContainerGenerator).IndexFromContainer(child);
+                    var pos = iGenerator.GeneratorPositionFromIndex(itemIndex);
 
                     // A failed recycle of one container is ignored so the remaining skipped
                     // children are still removed.
