@@ -25,8 +25,12 @@ namespace Obrivan.Controls.Primitives
 		protected override Size MeasureOverride(Size constraint) { var v = base.MeasureOverride(new Size(double.PositiveInfinity, double.PositiveInfinity));
 			ExtentWidth = v.Width;
 			ExtentHeight = v.Height;
-			return new Size(Math.Min(constraint.Width, v.Width),
-			                Math.Min(constraint.Height, v.Height));
+			var s = new Size(Math.Min(constraint.Width, v.Width),
+			                 Math.Min(constraint.Height, v.Height));
+			ViewportWidth = s.Width;
+			ViewportHeight = s.Height;
+			InvalidateScrollInfo();
+			return s;
 		}
 		
 		protected override Size ArrangeOverride(Size finalSize) { var child = this.GetVisualChild(0).SafeCast<FrameworkElement>("Child of a ScrollingHost must be a {0}");
