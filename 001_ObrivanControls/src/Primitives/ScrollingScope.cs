@@ -213,6 +213,7 @@ namespace Obrivan.Controls.Primitives
             // children.
             if (HorizontalOffset != offset) {
                 HorizontalOffset = offset;
+                transform.X = -offset;
                 InvalidateMeasure();
                 InvalidateScrollInfo();
             }
@@ -256,6 +257,7 @@ namespace Obrivan.Controls.Primitives
 
             if (VerticalOffset != offset) {
                 VerticalOffset = offset;
+                transform.Y = -offset;
                 InvalidateMeasure();
                 InvalidateScrollInfo();
             }
