@@ -44,7 +44,8 @@ namespace Obrivan.Controls.Primitives
                     EndLineCap = StrokeEndLineCap,
                     DashCap = StrokeDashCap,
                     LineJoin = StrokeLineJoin,
-                    MiterLimit = StrokeMiterLimit
+                    MiterLimit = StrokeMiterLimit,
+                    DashStyle = new DashStyle(StrokeDashArray, StrokeDashOffset)
                 };
                 _pen.Freeze();
             }
