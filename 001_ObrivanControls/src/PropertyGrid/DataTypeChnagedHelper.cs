@@ -50,9 +50,15 @@ namespace Obrivan.Controls.PropertyGrid
                 return;
             }
             // At most one helper per element, so the handler is subscribed only once.
-            if (GetHelper(element) != null)
+            DataTypeChnagedHelper existing = GetHelper(element);
+            if (existing != null)
             {
-                return;
+                if (existing.DataContext == item)
+                {
+                    return;
+                }
+                existing.DataContext.DataTypeChnaged -= new EventHandler(existing.OnChanged);
+                SetHelper(element, null);
             }
             INotifyDataTypeChanged dn = item as INotifyDataTypeChanged;
             if (dn == null)
@@ -64,8 +70,8 @@ namespace Obrivan.Controls.PropertyGrid
                 Element = element,
                 DataContext = dn
             };
-            // The item's event holds the helper and its element for as long as the item lives;
-            // nothing here unsubscribes.
+            // The item's event holds the helper and its element until the container is reused
+            // for another item.
             helper.DataContext.DataTypeChnaged += new EventHandler(helper.OnChanged);
             SetHelper(element, helper);
         }

@@ -53,7 +53,7 @@ namespace Obrivan.Controls.PropertyGrid
                     }
                 }
                 // Hooks the container so a later data type change re-runs this selection; it is a
-                // no-op if the container already has a helper.
+                // no-op if the container's helper is already for this item.
                 DataTypeChnagedHelper.CreateIfNeeded(item, container as FrameworkElement);
                 return currentModeStyle;
             }
