@@ -129,7 +129,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
                 // GetGenericTypeDefinition branch for a closed type.
                 if (type == typeof(ObjectDynamicPropertyListAdapter<,>)) result = true;
                 result = result || IsDynamicPropertyAdapter(type.BaseType);
-                if (type.IsGenericType)
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
                 {
                     result = result || IsDynamicPropertyAdapter(type.GetGenericTypeDefinition());
                 }
