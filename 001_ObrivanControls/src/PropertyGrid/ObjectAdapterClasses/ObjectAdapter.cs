@@ -274,8 +274,11 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
             e.AssertParameterNotNull( "e" );
 
             // A null or empty PropertyName, which by INotifyPropertyChanged convention means all
-            // properties changed, matches no registered name and refreshes nothing.
-            this.InvalidateProperty( e.PropertyName );
+            // properties changed, refreshes every value.
+            if ( string.IsNullOrEmpty( e.PropertyName ) )
+                this.InvalidateAllValues();
+            else
+                this.InvalidateProperty( e.PropertyName );
         }
 
         public bool IsDisposed { get; set; }
