@@ -42,10 +42,15 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 
                         if (gType == typeof(IEnumerable<>) || gType == typeof(IList<>))
                         {
-                            // Only a type that is itself IEnumerable<T> or IList<T> yields T; a
-                            // concrete generic list falls back to Object.
+                            // A type that is itself IEnumerable<T> or IList<T> yields T; other
+                            // types are checked for an implemented IList<T> below.
                             return Type.GetGenericArguments().First();
                         }
+                    }
+                    var listInterface = Type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IList<>));
+                    if (listInterface != null)
+                    {
+                        return listInterface.GetGenericArguments().First();
                     }
                     return typeof(Object);
                 }
@@ -126,9 +131,8 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
                             il.Emit(OpCodes.Castclass, Type);
                             il.Emit(OpCodes.Ldarg_1);
                             il.Emit(OpCodes.Callvirt, getter);
-                            // Boxing follows ListItemType, which is Object for most non-array
-                            // types, so a value type returned by the indexer would not be boxed
-                            // here.
+                            // Boxing follows ListItemType, so a value type returned by the
+                            // indexer is boxed here.
                             if (ListItemType.IsValueType)
                             {
                                 il.Emit(OpCodes.Box, ListItemType);
