@@ -140,6 +140,8 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         protected virtual void SetValueWithClone(AdapterValueChangingArgs e)
         {
             var newEvnt = RaiseSubPropValueChanging(e);
+            e.Cancel = newEvnt.Cancel;
+            if (e.Cancel) return;
 
             var subValuesEtor = newEvnt.NewValues.GetEnumerator();
 
@@ -170,7 +172,9 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         }
         protected virtual void SetValueNoClone(AdapterValueChangingArgs e)
         {
-            RaiseSubPropValueChanging(e);
+            var newEvnt = RaiseSubPropValueChanging(e);
+            e.Cancel = newEvnt.Cancel;
+            e.NewValues = newEvnt.NewValues;
         }
 
         protected AdapterValueChangingArgs RaiseSubPropValueChanging(AdapterValueChangingArgs e)
