@@ -155,7 +155,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
                 var cat = categories.ElementAtOrDefault(catIndex);
                 if (cat == null)
                 {
-                    var children = new ObservableCollection<ObjectItemAdapterBase>(descCat.Select(CreateItemAdapter));
+                    var children = new ObservableCollection<ObjectItemAdapterBase>(descCat.Select(CreateItemAdapter).Where(a => a != null));
                     categories.Add(CreateCategory(descCat.Key, children));
                 }
                 else
@@ -165,8 +165,11 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
                     if (!ReferenceEquals(cat.CategryName, descCat.Key))
                     {
                         categories.RemoveAt(catIndex);
-                        // Removing the mismatched category and retrying at the same index without
-                        // advancing catIndex.
+                        // Removing the mismatched category and creating the expected one in its
+                        // place.
+                        categories.Insert(catIndex, CreateCategory(descCat.Key,
+                            new ObservableCollection<ObjectItemAdapterBase>(descCat.Select(CreateItemAdapter).Where(a => a != null))));
+                        catIndex++;
                         continue;
                     }
 
