@@ -192,9 +192,8 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 
         public void RaiseCommandsChnaged()
         {
-            // The commands cache is cleared only while it holds commands, so an empty cached list
-            // is kept.
-            if (HasCommands)
+            // The commands cache is cleared whenever it has been computed, including an empty list.
+            if (commands != null)
             {
                 commands = null;
                 RaisePropertyChanged(new PropertyChangedEventArgs("Commands"));
