@@ -292,7 +292,9 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
             get
             {
                 return changeFavouriteCommands ??
-                       (changeFavouriteCommands = ObjectAdapter.CommandManager.GetChangeFavouriteCommand(this));
+                       (changeFavouriteCommands = ObjectAdapter.CommandManager == null
+                                                      ? Enumerable.Empty<ICommand>()
+                                                      : ObjectAdapter.CommandManager.GetChangeFavouriteCommand(this));
             }
         }
         public override void InvalidateAllCommnads()
