@@ -241,10 +241,11 @@ namespace Obrivan.CAL.Selection
                 OnSelectionChanging(previewArgs);
                 if (previewArgs.Cancel)
                 {
-                    // Cancelling replays OldSelection through the normal add path; this marks the
-                    // state dirty again and triggers another notification cycle.
+                    // Cancelling replays OldSelection through the normal add path; the restore is
+                    // not a new change, so the dirty mark it leaves is cleared.
                     Values.Clear();
                     previewArgs.OldSelection.ForEach(internalValues.Add);
+                    isDirty = false;
                 }
                 newDirtyness = isDirty;
             }
@@ -502,11 +503,10 @@ namespace Obrivan.CAL.Selection
 
         SubscriptionToken ISelection.Subscribe(Action<ISelection> act, ThreadOption threadOpt, bool keepSubscriberReferenceAlive)
         {
-            var proxy = new HandlerProxy(new DelegateReference(act, false));
-            // The proxy adapts this typed event to an untyped listener;
-            // keepSubscriberReferenceAlive is not passed on, so the default weak reference is
-            // always used.
-            return Subscribe(new Action<SelectionBase<T>>(proxy.HandlerWithConversion<SelectionBase<T>, ISelection>), threadOpt);
+            var proxy = new HandlerProxy(new DelegateReference(act, keepSubscriberReferenceAlive));
+            // The proxy adapts this typed event to an untyped listener; keepSubscriberReferenceAlive
+            // decides how both the proxy and the listener are held.
+            return Subscribe(new Action<SelectionBase<T>>(proxy.HandlerWithConversion<SelectionBase<T>, ISelection>), threadOpt, keepSubscriberReferenceAlive);
         }
 
         void ISelection.Unsubscribe(SubscriptionToken token)
@@ -524,8 +524,8 @@ namespace Obrivan.CAL.Selection
 
         SubscriptionToken ISelection<T>.Subscribe(Action<ISelection<T>> act, ThreadOption threadOpt, bool keepSubscriberReferenceAlive)
         {
-            var proxy = new HandlerProxy(new DelegateReference(act, false));
-            return Subscribe(new Action<SelectionBase<T>>(proxy.HandlerWithConversion<SelectionBase<T>, ISelection<T>>), threadOpt);
+            var proxy = new HandlerProxy(new DelegateReference(act, keepSubscriberReferenceAlive));
+            return Subscribe(new Action<SelectionBase<T>>(proxy.HandlerWithConversion<SelectionBase<T>, ISelection<T>>), threadOpt, keepSubscriberReferenceAlive);
         }
         #endregion
 
