@@ -184,13 +184,17 @@ namespace Obrivan.CAL.Services.ObjectInitializers
                     il.Emit(OpCodes.Newobj, actionType
                         .GetConstructor(new[] { typeof(object), typeof(IntPtr) }).AssertNotNull(ErrorMessages.MissingDelegateObjectAndIntPtrConstructor));
 
-                    // ThreadOption is pushed as its int value. Subscribe must exist on the event
-                    // type with exactly (Action<T>, ThreadOption).
-                    il.Emit(OpCodes.Ldc_I4, (int)attr.ThreadOption);
+                    // ThreadOption is pushed as its int value when the event type has
+                    // Subscribe(Action<T>, ThreadOption); otherwise Subscribe(Action<T>) is used.
                     var subscribeMethod = attr.EventType.GetMethod("Subscribe", new [] { actionType, typeof(ThreadOption) });
+                    if (subscribeMethod != null)
+                        il.Emit(OpCodes.Ldc_I4, (int)attr.ThreadOption);
+                    else
+                        subscribeMethod = attr.EventType.GetMethod("Subscribe", new [] { actionType });
 
                     il.Emit(OpCodes.Callvirt, subscribeMethod);
-                    il.Emit(OpCodes.Pop); // We don't use the subscription return value.
+                    if (subscribeMethod.ReturnType != typeof(void))
+                        il.Emit(OpCodes.Pop); // We don't use the subscription return value.
                 }
             }
         }
