@@ -98,7 +98,7 @@ namespace Obrivan.Controls.AttachedProperties
 
         /// <summary>
         /// Clearing the command turns off AllowDrop and detaches the handlers; setting it attaches
-        /// them, so setting it twice without clearing adds the handlers twice.
+        /// them once, and replacing one command with another keeps the existing handlers.
         /// </summary>
         private static void AcceptCommandChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -116,9 +116,12 @@ namespace Obrivan.Controls.AttachedProperties
             {
                 adapter.AllowDrop = true;
 
-                adapter.DragEnter += AcceptTest;
-                adapter.DragOver += AcceptTest;
-                adapter.Drop += DoAccept;
+                if (e.OldValue == null)
+                {
+                    adapter.DragEnter += AcceptTest;
+                    adapter.DragOver += AcceptTest;
+                    adapter.Drop += DoAccept;
+                }
             }
         }
 
