@@ -4,14 +4,26 @@ using System.Drawing;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
 using System.Windows;
+using System.Runtime.InteropServices;
 
 namespace Obrivan.Converters
 {
     public class BitmapSourceConverter : IValueConverter
     {
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         private static BitmapSource GetBitmapSource(Bitmap bitmap)
         {
-            return Imaging.CreateBitmapSourceFromHBitmap(bitmap.GetHbitmap(), IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            IntPtr hBitmap = bitmap.GetHbitmap();
+            try
+            {
+                return Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            }
+            finally
+            {
+                DeleteObject(hBitmap);
+            }
         }
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
