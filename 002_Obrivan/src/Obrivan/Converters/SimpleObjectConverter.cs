@@ -54,14 +54,29 @@ namespace Obrivan.Converters
                                             BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy);
                 // FromString is preferred over TryParse. FlattenHierarchy lets public static
                 // methods inherited from base types count. The method must be the only one of its
-                // name and take a single string. Otherwise GetMethod or Expression.Call throws.
+                // name. FromString must take a single string, and TryParse a string and an out
+                // value. Otherwise GetMethod or Expression.Call throws.
                 if (method == null)
                 {
                     throw new NotSupportedException(ErrorMessages.TypeRequiresFromStringMethod);
                 }
                 var param = Expression.Parameter(typeof (String), "v");
                 // Value-type results are boxed so that any type fits Func<string, object>.
-                var lambda = Expression.Lambda<Func<String, Object>>(Expression.Convert(Expression.Call(method, param), typeof (Object)), param);
+                Expression body;
+                if (method.Name == "TryParse")
+                {
+                    // A failed TryParse throws FormatException instead of yielding a default value.
+                    var result = Expression.Variable(method.GetParameters()[1].ParameterType.GetElementType(), "result");
+                    body = Expression.Block(new[] { result },
+                        Expression.IfThen(Expression.Not(Expression.Call(method, param, result)),
+                                          Expression.Throw(Expression.New(typeof (FormatException)))),
+                        Expression.Convert(result, typeof (Object)));
+                }
+                else
+                {
+                    body = Expression.Convert(Expression.Call(method, param), typeof (Object));
+                }
+                var lambda = Expression.Lambda<Func<String, Object>>(body, param);
                 del = lambda.Compile();
                 // Nothing is cached when the lookup throws, so a failing type is looked up again
                 // on each call.
