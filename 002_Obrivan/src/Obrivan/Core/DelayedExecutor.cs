@@ -20,12 +20,13 @@ namespace Obrivan.Core
             // Zero, including the default, means one second.
             interval = interval == TimeSpan.Zero ? TimeSpan.FromSeconds(1) : interval;
 
+            this.dispatcher = dispatcher ?? Dispatcher.CurrentDispatcher;
+
             // This DispatcherTimer constructor starts the timer, so it is stopped at once until
             // Reset supplies a target.
-            timer = new DispatcherTimer(interval, priority, (s, e) => OnTimeout(), dispatcher);
+            timer = new DispatcherTimer(interval, priority, (s, e) => OnTimeout(), this.dispatcher);
             timer.Stop();
 
-            this.dispatcher = dispatcher ?? Dispatcher.CurrentDispatcher;
             // Stops the timer and releases the target when the dispatcher shuts down.
             this.dispatcher.ShutdownStarted += Dispatcher_ShutdownStarted;
             this.onTimeout = onTimeout;
