@@ -89,13 +89,20 @@ namespace Obrivan.Core.DragDropUtil
         }
 
         /// <summary>
-        /// Shows the drop adorner over the item under the pointer; nothing happens unless both an
-        /// item and an adorner template are found.
+        /// Shows the drop adorner over the item under the pointer, or removes it when isVisible is
+        /// false; showing does nothing unless both an item and an adorner template are found.
         /// </summary>
         public void EnableAdorner(bool isVisible, object originalSource)
         {
             FrameworkElement targetElement = GetDataItemFromControl(originalSource);
             FrameworkElement adornerToDisplay = DragDrop.GetDropTargetAdorner(view) as FrameworkElement;
+            if (!isVisible)
+            {
+                DragDropAdorner shown = adornerToDisplay != null ? VisualTreeHelper.GetParent(adornerToDisplay) as DragDropAdorner : null;
+                if (shown != null && shown.Parent != null)
+                    ((AdornerLayer)shown.Parent).Remove(shown);
+                return;
+            }
             if (adornerToDisplay != null && targetElement != null)
             {
                 AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(view);
