@@ -219,7 +219,16 @@ namespace Obrivan.Core
 				this.oldFilter = filterText;
 			}
 
-			this.searchEtor.MoveNext();
+			if (!this.searchEtor.MoveNext())
+			{
+				this.searchEtor = Children
+					.Where(vmi => ItemFilter((T)vmi.Value, filterText))
+					.GetEnumerator();
+				if (!this.searchEtor.MoveNext())
+				{
+					return;
+				}
+			}
 			this.SelectedItem = this.searchEtor.Current;
 		}
 
@@ -417,9 +426,9 @@ namespace Obrivan.Core
 		}
 
 		/// <summary>
-		/// The anchor is the first selected item. The range runs from whichever endpoint comes
-		/// first in Children up to, but not including, the other. The clicked item is appended
-		/// afterwards so it is always included.
+		/// The anchor is the first selected item. The items between it and the clicked item in
+		/// Children follow it, and the clicked item is appended afterwards so it is always
+		/// included.
 		/// </summary>
 		protected virtual bool RangeMultiSelect(ViewModelItem addedViewModelItem){
 			if(!SelectedItems.Any()) return false;
@@ -434,6 +443,7 @@ namespace Obrivan.Core
 			children
 				.SkipWhile(o => { lastItem = o == anchorItem ? addedViewModelItem : o == addedViewModelItem ? anchorItem : null; return lastItem == null;})
 				.TakeWhile(o => o != lastItem)
+				.Where(o => o != anchorItem && o != addedViewModelItem)
 				.ForEach(SelectedItemsInternal.Add);
 			// 마지막에 가서 추가 선택한 아이템을 넣을 것
 			SelectedItemsInternal.Add(addedViewModelItem);
