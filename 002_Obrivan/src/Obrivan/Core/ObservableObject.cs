@@ -19,7 +19,7 @@ namespace Obrivan.Core
         private Dictionary<string, PropertyChangedEventArgs> DefferedNotifications;
 
         /// <summary>
-        /// Each call discards notifications still queued from an earlier open scope.
+        /// Only the outermost scope starts a fresh queue; nested scopes keep notifications already queued.
         /// </summary>
         public IDisposable BeginDeferredNotificationScope()
         {
@@ -28,7 +28,8 @@ namespace Obrivan.Core
                 DeffereNotification = new ScopedValue<bool>();
                 DeffereNotification.OnScopeEnd += DeffereNotification_OnScopeEnd;
             }
-            DefferedNotifications = new Dictionary<string, PropertyChangedEventArgs>();
+            if (false == DeffereNotification.Value || DefferedNotifications == null)
+                DefferedNotifications = new Dictionary<string, PropertyChangedEventArgs>();
             return DeffereNotification.BeginValueScope(true);
         }
 
