@@ -234,7 +234,8 @@ namespace Obrivan.Core
                                        null;
                         return realLastItem == null;
                     })
-                .TakeWhile(o => o != realLastItem);
+                .TakeWhile(o => o != realLastItem)
+                .Skip(1);
 
             // The anchor stays first in the selection, because the next range select reads
             // SelectedItems.First() as its anchor.
