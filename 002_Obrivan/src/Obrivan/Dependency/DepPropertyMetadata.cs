@@ -148,7 +148,7 @@ namespace Obrivan.Dependency
         }
 
         /// <summary>
-        /// Reverses GetFullName using the first ':' and the first '.'. Examples: "ns:Cls.P" gives
+        /// Reverses GetFullName using the first ':' and the first '.' after it. Examples: "ns:Cls.P" gives
         /// (ns, Cls, P), "Cls.P" gives (null, Cls, P), and "ns:P" gives (ns, null, P). A leading
         /// ':' yields a null namespace.
         /// </summary>
@@ -158,7 +158,7 @@ namespace Obrivan.Dependency
 
             nsName = ix > 0 ? propFullName.Substring(0, ix) : null;
 
-            var ix2 = propFullName.IndexOf('.');
+            var ix2 = propFullName.IndexOf('.', ix + 1);
 
             // A '.' counts as the class separator only when it appears after the ':'. If a '.'
             // appears only inside the namespace, the whole remainder becomes the property name.
