@@ -64,7 +64,7 @@ namespace Obrivan.Metadata.PropertyGrid
             // Once the delegate exists, a null value gives an empty list and the method is not
             // called.
             if (value != null && methodInvoker != null)
-                return methodInvoker(value, adapter).Cast<object>();
+                return methodInvoker(adapter, value).Cast<object>();
             return Enumerable.Empty<object>();
         }
     }
