@@ -90,10 +90,10 @@ namespace Obrivan.Utils {
 			return min < nr && nr < max;
 		}
 		/// <summary>
-		/// Checks if the value is strictly between min and max, but max is included
+		/// Checks if the value is strictly between min and max, but min is included
 		/// </summary>
 		public static bool BetweenExcludeTop(this int nr, int min, int max) {
-			return min < nr && nr <= max;
+			return min <= nr && nr < max;
 		}
 
 		/// <summary>
@@ -129,7 +129,8 @@ namespace Obrivan.Utils {
 				// If the formatted text does not parse back to the same float, for example 1.25f
 				// with format "0.0", the round-trip form is returned instead. Parsing uses the
 				// current culture, as ToString does.
-				if(value != float.Parse(str))
+				float parsed;
+				if(!float.TryParse(str, out parsed) || value != parsed)
 					return value.ToString("r");
 
 				return str;
