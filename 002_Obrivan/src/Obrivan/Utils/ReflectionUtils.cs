@@ -393,7 +393,7 @@ namespace Obrivan.Utils
         {
             pi = pi.AssertParameterNotNull("pi");
             Action<object, object> res;
-            if (!CachedSetters.TryGetValue(pi, out res))
+            if (!CachedSetters.TryGetValue(pi, out res) || (res == null && nonPublic))
             {
                 // When the property has no setter under the requested accessibility, res stays
                 // null and that null is cached.
@@ -440,8 +440,8 @@ namespace Obrivan.Utils
                         throw new NotSupportedException();
                     }
                 }
-                // The cache is keyed only by PropertyInfo. The first call for a property decides
-                // which delegate, or null, later calls receive, whatever nonPublic they pass.
+                // The cache is keyed only by PropertyInfo. A cached null is rebuilt when a later
+                // call passes nonPublic; otherwise the cached delegate is reused.
                 CachedSetters[pi] = res;
             }
             return res;
