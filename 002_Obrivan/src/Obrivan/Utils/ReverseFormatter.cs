@@ -87,7 +87,7 @@ namespace Obrivan.Utils
 			TypeFormats = new Dictionary<Type, Func<CultureInfo, string>>();
 		}
 
-		private static readonly Regex matchTokens = new Regex(@"{(?<index>[0-9]+)(,[\d]+)?(:(?<format>[\w\.\,#\\]+))?}", RegexOptions.Compiled);
+		private static readonly Regex matchTokens = new Regex(@"{(?<index>[0-9]+)(,[\d]+)?(:(?<format>[\w\.\,#\\/: \-]+))?}", RegexOptions.Compiled);
 
 		public IEnumerable<object> Parse(string format, string data)
 		{
