@@ -190,13 +190,13 @@ namespace Obrivan.Utils
 	        var labelLineNumber = startAt != null ? startAt.LineIndex : 0;
 	        while (lastKnownLineEnd < labelStart)
 	        {
-		        lastValidLineStart = lastKnownLineEnd;
+		        lastValidLineStart = Math.Max(0, lastKnownLineEnd);
 		        labelLineNumber++;
 
 		        lastKnownLineEnd = @this.IndexOf(
                     endOfLineChars,
                     Math.Max(0, lastKnownLineEnd),
-                    StringComparison.InvariantCulture);
+                    StringComparison.Ordinal);
 		        if (lastKnownLineEnd == -1)
 			        break; // No more line breaks in the file
 
