@@ -92,8 +92,8 @@ namespace Obrivan.Data.ScmlParser
 		private ScmlReverseObjectBuilder ObjectUnbuilder { get; set; }
 
 		protected void CreateParserClasses() {
-			// Built lazily and only once. A converter registered afterwards is not applied until
-			// something clears ScmlParser and forces a rebuild.
+			// Built lazily and only once. Registering a converter or namespace afterwards clears
+			// ScmlParser and forces a rebuild.
 			if ( this.ScmlParser != null ) return;
 
 			this.ScmlParser = new ScmlParser( null );
@@ -151,6 +151,7 @@ namespace Obrivan.Data.ScmlParser
 
         public void RegisterConverter<TSourceType, TTargetType>() {
 			converters.Add( a => a.RegisterConverter<TSourceType, TTargetType>() );
+			this.ScmlParser = null;
 		}
 
 		#endregion
