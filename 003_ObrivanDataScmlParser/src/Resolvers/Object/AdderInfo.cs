@@ -104,7 +104,7 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
 			var memberType = GetMemberType(lastMember);
 			// Only array members get this setter, because an array cannot grow, so the whole array
 			// is replaced.
-			if (!memberType.IsArray)
+			if (!memberType.IsArray || (lastMember is PropertyInfo && ((PropertyInfo)lastMember).GetSetMethod(true) == null))
 				return null;
 			var method = new DynamicMethod("adder", typeof(object), new[] { typeof(object), typeof(IEnumerable) }, true);
 			var il = method.GetILGenerator();
