@@ -57,6 +57,10 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
 		{
 			// Text-to-value conversion goes through the sub converter's ConvertBack, because that
 			// converter's direction is value to text.
+			if (nullableCtor != null && string.IsNullOrEmpty(value))
+			{
+				return null;
+			}
 			var newValue = (subConverter != null ?
 					subConverter.ConvertBack(value, InternalType, null, null) :
 					System.Convert.ChangeType(value, InternalType));
@@ -69,6 +73,10 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
 
 		public override TypeResolverResult CanConvertOverride(string value)
 		{
+			if (nullableCtor != null && string.IsNullOrEmpty(value))
+			{
+				return TypeResolverResult.NoError;
+			}
 			try
 			{
 				if (subConverter != null)
