@@ -146,8 +146,13 @@ namespace Obrivan.Data.ScmlParser.Scml
 
             // For the first element, with no previous token, formatting starts from its own first
             // text token.
+            // For the last child, with no next token, formatting ends at the element's own tail.
+            IScmlToken endToken = element.NextScmlToken != null
+                ? GetTextToken(element.NextScmlToken, true)
+                : !recursive && element.PreviousScmlToken != null ? (IScmlToken)element : GetTextToken(element, false);
+
             UpdateFormat(GetTextToken(element.PreviousScmlToken ?? element.TextTokens.FirstOrDefault(), false),
-                GetTextToken(element.NextScmlToken, true), recursive, removeSpaces);
+                endToken, recursive, removeSpaces);
         }
 
         public void UpdateAttributeFormat(ScmlAttribute attribute)
@@ -240,7 +245,7 @@ namespace Obrivan.Data.ScmlParser.Scml
 
             // Both inserts go directly after the same token, so the newline added second ends up
             // before the tabs.
-            InsertAfter(token, new ScmlTextToken(ScmlTextTokenType.WhiteSpace, new string('\t', GetDepth(nextToken.Owner))));
+            InsertAfter(token, new ScmlTextToken(ScmlTextTokenType.WhiteSpace, new string('\t', Math.Max(0, GetDepth(nextToken.Owner)))));
             InsertAfter(token, new ScmlTextToken(ScmlTextTokenType.WhiteSpace, Environment.NewLine));
         }
 
