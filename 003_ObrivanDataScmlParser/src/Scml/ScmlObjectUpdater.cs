@@ -44,6 +44,7 @@ namespace Obrivan.Data.ScmlParser.Scml
             if (scmlDoc == null)
             {
                 scmlDoc = UnBuilder.DecomposeRootObject(target);
+                target.IfIs<IScmlDocumentOwner, ScmlDocument>(obj => obj.ScmlDocument = scmlDoc);
                 scmlDoc.Formatter.UpdateElementFormat(scmlDoc.Children.First(), true, false);
             }
             else
@@ -321,12 +322,12 @@ namespace Obrivan.Data.ScmlParser.Scml
                     // A default value yields no child, which removes the property element entirely
                     // further down.
                     var newChild = prop.IsDefaultValue(obj, val) ? null : UpdateObject(val, exitingPropertyChild);
-                    if (exitingPropertyChild == null)
+                    if (exitingPropertyChild == null && newChild != null)
                     {
                         exitingProperty.Children.Append(newChild);
                         exitingProperty.ParentElement.Document.Formatter.UpdateElementFormat(newChild, true, false);
                     }
-                    else if (newChild != exitingPropertyChild)
+                    else if (newChild != exitingPropertyChild || newChild == null)
                     {
                         if (newChild == null)
                         {
