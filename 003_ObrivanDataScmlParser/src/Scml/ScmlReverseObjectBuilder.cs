@@ -29,6 +29,7 @@ namespace Obrivan.Data.ScmlParser.Scml
         public ScmlReverseObjectBuilder(ITypeResolver resolver)
         {
             this.Resolver = resolver;
+            this.BuilderCulture = System.Globalization.CultureInfo.CurrentCulture;
         }
 
 
