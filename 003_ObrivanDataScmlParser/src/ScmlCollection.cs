@@ -113,9 +113,10 @@ namespace Obrivan.Data.ScmlParser
             }
             else
             {
+                item.NextObject = previousItem.NextObject;
+                if (item.NextObject != null) item.NextObject.PreviousObject = item;
                 previousItem.NextObject = item;
                 item.PreviousObject = previousItem;
-                item.NextObject = null;
 
                 if (previousItem == this.Tail)
                 {
@@ -136,6 +137,11 @@ namespace Obrivan.Data.ScmlParser
 
         public virtual void Clear()
         {
+            while (this.Head != null)
+            {
+                this.Remove(this.Head);
+            }
+
             this.Tail = this.Head = null;
         }
 
