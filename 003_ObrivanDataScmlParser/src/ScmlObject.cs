@@ -300,10 +300,10 @@ namespace Obrivan.Data.ScmlParser
                         closeToken = GetTokenOfType(ScmlTextTokenType.CloseTagMark);
                     }
 
-                    // Steps back from "</" past at most one token, e.g. trailing text, so
-                    // insertion lands after the opening tag's ">" or that token.
+                    // Steps back from "/" past the "<" that opens the closing tag, so insertion
+                    // lands after the last content before the closing tag.
                     fromToken = closeToken.PreviousScmlToken;
-                    if (fromToken.TokenType != ScmlTextTokenType.EndTagMark)
+                    if (fromToken.TokenType == ScmlTextTokenType.OpenTagMark)
                         fromToken = fromToken.PreviousScmlToken;
                 }
                 else
@@ -348,12 +348,14 @@ namespace Obrivan.Data.ScmlParser
                 tokenToInsert.PreviousScmlToken = insertAfterToken;
 
                 // Neighbour links are patched before the anchor's next is overwritten, since that
-                // next is the old successor. The tail is not moved, so inserting after the tail
-                // leaves it stale.
+                // next is the old successor. The tail moves when the anchor was the tail.
                 if (insertAfterToken.NextScmlToken != null)
                     insertAfterToken.NextScmlToken.PreviousScmlToken = tokenToInsert;
 
                 insertAfterToken.NextScmlToken = tokenToInsert;
+
+                if (TailTextToken == insertAfterToken)
+                    TailTextToken = tokenToInsert;
             }
         }
 
