@@ -46,7 +46,8 @@ namespace Obrivan.Data.ScmlParser
         public ScmlObjectBuilderResult BuildObject(ScmlDocument rootElement)
         {
             rootElement = rootElement.AssertParameterNotNull("rootElement");
-            using (cultureInfoScope.BeginValueScope(BuilderCulture))
+            using (cultureInfoScope.BeginValueScope(
+                BuilderCulture ?? System.Threading.Thread.CurrentThread.CurrentCulture))
             {
                 var worker = new ScmlBuilderWorker {Resolver = Resolver};
                 // Only the document's first child becomes the root object; any further top-level
