@@ -356,6 +356,11 @@ namespace Obrivan.Data.ScmlParser.XmlParser
                         ProcessProcessingInstructionStart(node);
                         break;
                     case XmlNodeType.ProcessingInstructionEnd:
+                        if (currentOpenTag == null)
+                        {
+                            if (hasListener) listener.OnError(CreateError(node, XmlErrors.FoundUnexpectedEndProcessingInstruction));
+                            break;
+                        }
                         ProcessProcessingInstructionEnd();
                         break;
                 }
@@ -380,7 +385,7 @@ namespace Obrivan.Data.ScmlParser.XmlParser
             /// </summary>
             private void ProcessProcessingInstructionStart(XmlParserNode node)
             {
-                if (node.NodeName.IsNullOrEmpty()) listener.OnError(CreateError(currentOpenTag, XmlErrors.ProcessingInstructionNameExpected));
+                if (node.NodeName.IsNullOrEmpty()) listener.OnError(CreateError(node, XmlErrors.ProcessingInstructionNameExpected));
 
                 validatorOpenTags.Push(currentOpenTag = new ValidatorStackFrame {IsTagClosed = false, Node = node, TagName = node.NodeName});
             }
