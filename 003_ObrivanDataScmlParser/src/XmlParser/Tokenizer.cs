@@ -113,9 +113,12 @@ namespace Obrivan.Data.ScmlParser.XmlParser
 
                 // Compute rows fed
                 if (destination.AdvanceBy != 0
-                    && currentCharacter == '\r')
+                    && (currentCharacter == '\n'
+                        || (currentCharacter == '\r'
+                            && (location.Position >= chars.Length
+                                || chars[location.Position] != '\n'))))
                 {
-                    // LineStart holds the absolute buffer offset just past the '\r', not a count
+                    // LineStart holds the absolute buffer offset just past the line break, not a count
                     // of characters within the line. CreateNode passes this offset on as the
                     // node's column values. For example, after "ab\r" the line starts at offset 3
                     // on line 2.
