@@ -40,9 +40,9 @@ namespace Obrivan.UIComposition.Commanding
         /// </summary>
         public T CreateCommandContainer(UICommandManager cmdManager)
         {
-            // The type name is T's name plus "Impl", so calling this twice for one T on the same
-            // module defines a duplicate name.
-            var typeBuilder = moduleBuilder.DefineType(typeof(T).Name + "Impl",
+            // The type name is T's name plus "Impl" and a unique suffix, so calling this twice for
+            // one T on the same module defines distinct names.
+            var typeBuilder = moduleBuilder.DefineType(typeof(T).Name + "Impl" + Guid.NewGuid().ToString("N"),
                                                        TypeAttributes.Public,
                                                        typeof(object),
                                                        new[] { typeof(T) });
@@ -218,6 +218,7 @@ namespace Obrivan.UIComposition.Commanding
             il.Emit(OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ldnull);
             il.Emit(OpCodes.Stfld, cmdField);
+            il.Emit(OpCodes.Ret);
             return invalidateMethod;
         }
     }
