@@ -75,10 +75,12 @@ namespace Obrivan.UIComposition.Commanding
 		{
 			cmd = cmd.AssertParameterNotNull("cmd");
 			// A parameter of the type that the handler rejects allows the command; other parameter
-			// types fall through to the set check.
+			// types also allow it.
 			if (originalParam is TParamType && !ExcludeHandler((TParamType)originalParam))
 				return false;
 			if (convertedParameter is TParamType && !ExcludeHandler((TParamType)convertedParameter))
+				return false;
+			if (!(originalParam is TParamType) && !(convertedParameter is TParamType))
 				return false;
 			var cSets = cmd.Metadata.GetValue<CommandSet, TypeCollection>(s => s.CommandSets, null);
 			// Commands with no CommandSet metadata count as outside the set and are blocked.
