@@ -120,7 +120,7 @@ namespace Obrivan.UIComposition.Commanding
                 
                 // Stack here holds the object and the final command, matching the setter's
                 // instance and value.
-                il.Emit(OpCodes.Callvirt, cmdInfo.PropertyInfo.GetSetMethod());
+                il.Emit(OpCodes.Callvirt, cmdInfo.PropertyInfo.GetSetMethod(true));
             }
         }
 
