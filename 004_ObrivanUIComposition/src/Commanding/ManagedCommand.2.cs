@@ -119,11 +119,10 @@ namespace Obrivan.UIComposition.Commanding
         public virtual IManagedCommand CreateCommandWrapper<TDestination>(Func<object, TDestination> paramSelector,
           Func<TDestination, bool> canExecuteExtraHandler = null)
         {
-            // The extra check receives an object and casts it to TDestination, so a value of
-            // another type throws InvalidCastException; a null handler stays null so no extra
-            // check is added.
+            // The extra check receives the source parameter and runs it through paramSelector
+            // to get a TDestination; a null handler stays null so no extra check is added.
             return new ManagedCommandWrapper(this, o => paramSelector(o),
-                canExecuteExtraHandler == null ? null : (Func<object, bool>)(o => canExecuteExtraHandler((TDestination) o)));
+                canExecuteExtraHandler == null ? null : (Func<object, bool>)(o => canExecuteExtraHandler(paramSelector(o))));
         }
 
         public void Invalidate()
