@@ -37,10 +37,11 @@ namespace Obrivan.UIComposition.Commanding
                 if (bodyUnary.NodeType != ExpressionType.Convert)
                     throw new NotSupportedException(ErrorMessages.WrongExpressionFormat);
 
-                // Builds o => o.Operand is TDestination from the cast's operand, so CanConvert
-                // never runs the conversion itself.
+                // Builds o => o.Operand is TDestination from the cast's operand (or a test against the
+                // operand's own type when it is a value type), so CanConvert never runs the conversion itself.
+                var testType = bodyUnary.Operand.Type.IsValueType ? bodyUnary.Operand.Type : typeof(TDestination);
                 canConvExp = Expression.Lambda<Func<TSource, bool>>(
-                    Expression.TypeIs(bodyUnary.Operand, typeof(TDestination)),
+                    Expression.TypeIs(bodyUnary.Operand, testType),
                     converter.Parameters.ToArray()).Compile();
             }
             else
