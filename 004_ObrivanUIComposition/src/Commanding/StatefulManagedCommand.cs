@@ -61,10 +61,9 @@ namespace Obrivan.UIComposition.Commanding
         /// <returns></returns>
         public override IManagedCommand CreateCommandWrapper<TDest>(Func<object, TDest> paramSelector, Func<TDest, bool> canExecuteExtraHandler = null)
         {
-            // The extra predicate receives the raw parameter cast to TDest, not the selected
-            // value, so it throws when the parameter is not a TDest.
+            // The extra predicate receives the value chosen by the parameter selector.
             return new StatefulManagedCommandWrapper(this, o => paramSelector(o),
-                canExecuteExtraHandler == null ? null : (Func<object, bool>)(o => canExecuteExtraHandler((TDest)o)));
+                canExecuteExtraHandler == null ? null : (Func<object, bool>)(o => canExecuteExtraHandler(paramSelector(o))));
         }
 
         /// <summary>
