@@ -174,9 +174,9 @@ namespace Obrivan.UIComposition.Config
             if (!config_loaded_successfully)
                 throw new ConfigException("Config failed to load");
 
-            if (preserveInstance)
+            if (preserveInstance && _Instance != null)
             {
-                // Relies on _Instance already existing; Instance is not read first here.
+                // Copies only into an existing _Instance; Instance is not read first here.
                 copyToMethod(config, _Instance);   
             }
             else
