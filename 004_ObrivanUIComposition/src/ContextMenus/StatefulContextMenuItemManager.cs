@@ -42,6 +42,8 @@ namespace Obrivan.UIComposition.ContextMenus
             // The base call raises CanExecuteChanged first, so the state read afterwards is
             // current. It also triggers the handler below, which means the state is read twice.
             base.Invalidate();
+            if (MenuItem == null)
+                return;
 
             var cmd = MenuItem.Command.SafeCast<IStatefulManagedCommand>(ErrorMessages.CommandMustImplementIStatefulManagedCommand);
             MenuItem.IsChecked = cmd.GetState(MenuItem.CommandParameter);
