@@ -16,7 +16,7 @@ namespace Obrivan.UIComposition.GlobalParameters
         protected override void Initialize()
         {
             registrations = new Dictionary<Type, Type>();
-            Context.Registering += (s, e) => registrations[e.TypeFrom] = e.TypeTo;
+            Context.Registering += (s, e) => registrations[e.TypeFrom ?? e.TypeTo] = e.TypeTo;
             Context.RegisteringInstance += (s, e) => registrations[e.RegisteredType] = e.RegisteredType;
         }
 
