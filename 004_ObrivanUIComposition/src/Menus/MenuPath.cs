@@ -161,7 +161,7 @@ namespace Obrivan.UIComposition.Menus
 		{
 			// The order-insensitive sum keeps equal sequences equal in hash, as Equals compares
 			// tokens in order.
-			return path.Sum (a => a.GetHashCode ());
+			return path.Aggregate (0, (h, a) => unchecked (h + a.GetHashCode ()));
 		}
 	}
 }
