@@ -15,7 +15,7 @@ namespace Obrivan.UIComposition.Menus
 
         public override int GetHashCode()
         {
-            return TokenType.GetHashCode() * Name.GetHashCode() * Index.GetHashCode();
+            return TokenType.GetHashCode() * Name.GetHashCode();
         }
 
         public override bool Equals(object obj)
