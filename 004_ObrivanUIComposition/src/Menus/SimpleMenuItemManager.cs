@@ -103,8 +103,9 @@ namespace Obrivan.UIComposition.Menus
 
         void shortCutManager_ShortcutsChanged(object sender, EventArgs e)
         {
-            // MenuItem is null until CreateMenuItem has run, so this handler needs the control to
-            // be created first.
+            // MenuItem is null until CreateMenuItem has run; there is nothing to update until then.
+            if (MenuItem == null)
+                return;
             MenuItem.InputGestureText = CreateInputGestureText();
         }
 
