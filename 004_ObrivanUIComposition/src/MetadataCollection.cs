@@ -113,9 +113,9 @@ namespace Obrivan.UIComposition
 				}
 				else
 				{
-					// Add always passes false here. Merge passes the source collection's
-					// registration state.
-					if (wasRegistered)
+					// The replaced entry is announced only while this collection is
+					// registered.
+					if (isRegistered)
 					{
 						internalMetadataCollection[index].Overridden(registeredTo, owner);
 					}
