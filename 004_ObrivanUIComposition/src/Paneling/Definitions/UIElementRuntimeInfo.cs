@@ -147,12 +147,13 @@ namespace Obrivan.UIComposition.Paneling.Definitions {
 	    public Action<object, UIElementRuntimeInfo> Detacher { get; set; }
 
         public virtual void DetachFromPanel() {
-            // Resources are released before Detacher runs, so Detacher may receive null when the
-            // view was an IDisposableView.
+            // Resources are released before Detacher runs; Detacher receives the view that was
+            // held before the release.
+            var view = ViewInternal;
             ReleaseResources();
 
             if (Detacher != null) {
-		        Detacher(ViewInternal, this);
+		        Detacher(view, this);
 		    }
 		}
 
