@@ -24,22 +24,26 @@ namespace Obrivan.UIComposition.Paneling
                     {
 
                         FrameworkElement current = d as FrameworkElement;
-                        // If no ancestor is a root, current ends as null and the GetValue after
-                        // the loop throws.
+                        // If no ancestor is a root, current ends as null and nothing is recorded.
                         while (current != null &&
                                 ((current as FrameworkElement).GetValue(IsContainerRootProperty) as Boolean?) != true)
                         {
                             current = current.Parent as FrameworkElement;
                         }
+                        if (current == null)
+                            return;
                         // The map is created lazily on the root the first time a region is
                         // registered there.
                         Dictionary<Type, ContentControl> regions = (Dictionary<Type, ContentControl>)current.GetValue(RegionsProperty);
                         if (regions == null)
                             current.SetValue(RegionsProperty, regions = new Dictionary<Type, ContentControl>());
-                        // Dictionary.Add throws on a duplicate type under the same root, and
-                        // changing the value again adds a second key instead of replacing the
-                        // first.
-                        regions.Add((Type)e.NewValue, d as ContentControl);
+                        // A changed value drops this control's old entry; a later control for the
+                        // same type under the same root replaces the earlier one.
+                        ContentControl oldControl;
+                        if (e.OldValue != null && regions.TryGetValue((Type)e.OldValue, out oldControl) && oldControl == d)
+                            regions.Remove((Type)e.OldValue);
+                        if (e.NewValue != null)
+                            regions[(Type)e.NewValue] = d as ContentControl;
                     }));
 
         public static Type GetPanelViewModel(
