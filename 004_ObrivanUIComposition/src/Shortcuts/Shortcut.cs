@@ -41,9 +41,9 @@ namespace Obrivan.UIComposition.Shortcuts
             var shortcutBinding = CreateShortcutBinding(managedCommand);
             this.supportedShortcutMetadata = new SupportedShortcutType(GetShortcutType(managedCommand, shortcutBinding));
             this.supportedPanelMetadata = new SupportedPanel(GetSupportedPanel(managedCommand));
-            // An existing definition is reused as is, so a new binding, Context or PanelViewModel
-            // set after the first registration does not reach it.
-            this.definedShortCut = definedShortCut ?? new ShortcutDefinition()
+            // A new definition is built on every registration, so the current binding, Context
+            // and PanelViewModel reach it.
+            this.definedShortCut = new ShortcutDefinition()
             {
                 Command = managedCommand,
                 Context = Context,
