@@ -114,8 +114,8 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             {
                 if (keyEventArgs.KeyboardDevice.Modifiers == binding.Modifiers && keyEventArgs.Key == binding.Key)
                 {
-                    // True when modifiers are held, or when the source is not an excepted control.
-                    if (binding.Modifiers != ModifierKeys.None || !exceptedControls.Contains(inputEventArgs.OriginalSource.GetType().FullName))
+                    // True when modifiers are held, when the key is high-priority, or when the source is not an excepted control.
+                    if (binding.Modifiers != ModifierKeys.None || highPriorityKeys.Contains(binding.Key) || !exceptedControls.Contains(inputEventArgs.OriginalSource.GetType().FullName))
                         return true;
                 }
             }
