@@ -202,8 +202,8 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             if (keyEventArgs == null || keyEventArgs.IsRepeat)
                 return false;
 
-            // With Alt held WPF reports Key.System, and the real key is in SystemKey. Only this
-            // check uses it; the later steps compare the raw Key.
+            // With Alt held WPF reports Key.System, and the real key is in SystemKey. The later
+            // steps use the same resolved key.
             var key = keyEventArgs.Key == Key.System ? keyEventArgs.SystemKey : keyEventArgs.Key;
             if (!IsDefinedKey(key))
                 return false;
@@ -212,7 +212,7 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             // key.
             Gestures = binding.KeyGestures;
 
-            Key k = keyEventArgs.Key;
+            Key k = key;
             if (IsIgnorableModifierKey(k))
                 return false;
 
@@ -285,7 +285,8 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             KeyEventArgs keyEventArgs = inputEventArgs as KeyEventArgs;
             if (keyEventArgs != null)
             {
-                if (keyEventArgs.KeyboardDevice.Modifiers == Modifiers && keyEventArgs.Key == Key)
+                Key pressedKey = keyEventArgs.Key == Key.System ? keyEventArgs.SystemKey : keyEventArgs.Key;
+                if (keyEventArgs.KeyboardDevice.Modifiers == Modifiers && pressedKey == Key)
                 {
                     if (Modifiers == ModifierKeys.None && LowPriorityKeyInputGesture.exceptedControls.Contains(inputEventArgs.OriginalSource.GetType().FullName) &&
                         !LowPriorityKeyInputGesture.highPriorityKeys.Contains(Key))
