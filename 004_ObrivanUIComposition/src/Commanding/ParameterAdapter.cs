@@ -63,6 +63,10 @@ namespace Obrivan.UIComposition.Commanding
             // compatible.
             if (CommandTypeUtils.IsManagedCommnad(cmdType))
             {
+                // The argument is read from the ManagedCommand<> base itself, since the command's
+                // own type may be non-generic.
+                while (!cmdType.IsGenericType || cmdType.GetGenericTypeDefinition() != typeof(ManagedCommand<>))
+                    cmdType = cmdType.BaseType;
                 Type genArg = cmdType.GetGenericArguments().First();
                 // Types are compatible in either direction, e.g. an adapter producing object fits
                 // a ManagedCommand<string> and one producing string fits a ManagedCommand<object>.
