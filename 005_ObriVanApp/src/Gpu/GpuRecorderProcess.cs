@@ -66,7 +66,7 @@ internal sealed class GpuRecorderProcess : IAsyncDisposable
     /// </summary>
     long _frames = -1;
     /// <summary>
-    /// The stall clock starts at construction, so a recorder with no frames at all is killed five
+    /// The stall clock starts again with the watchdog, so a recorder with no frames at all is killed five
     /// seconds after the watchdog starts.
     /// </summary>
     long _framesChangedAt = Stopwatch.GetTimestamp();
@@ -123,6 +123,7 @@ internal sealed class GpuRecorderProcess : IAsyncDisposable
             var adapter = await _ready.Task.WaitAsync(ReadyTimeout, cancellationToken);
             // The watchdog runs only after "ready", so startup time counts against ReadyTimeout
             // rather than StallTimeout.
+            Interlocked.Exchange(ref _framesChangedAt, Stopwatch.GetTimestamp());
             _watchdog = new Timer(_ => CheckProgress(), null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
             return adapter;
         }
