@@ -47,7 +47,7 @@ public partial class MainWindow
         if (sender is ToggleButton { IsChecked: true } opened)
         {
             // Scroll the opened section's header into view.
-            Dispatcher.BeginInvoke(opened.BringIntoView, DispatcherPriority.Loaded);
+            Dispatcher.BeginInvoke(new Action(opened.BringIntoView), DispatcherPriority.Loaded);
         }
     }
 
@@ -260,7 +260,9 @@ public partial class MainWindow
             return;
         }
 
-        // Settings are saved first, before anything is torn down.
+        // Settings are saved first, before anything is torn down. The close is held while the
+        // save runs and queued again once the teardown below is done.
+        e.Cancel = true;
         await SaveCurrentSettingsAsync();
         var multiAtClose = _multiStations;
         if (multiAtClose is not null)
@@ -300,9 +302,11 @@ public partial class MainWindow
         }
         else
         {
+            _isClosing = true;
             _barcodeScanner.Dispose();
             _voicePrompts.Dispose();
             _scale.Dispose();
+            Dispatcher.BeginInvoke(Close);
         }
     }
 
