@@ -296,6 +296,23 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             DiagnosticLog.Error("recording", "Could not start recording order '" + TrackingNumberTextBox.Text.Trim() + "'", ex);
+            if (_recordingSession is { } failedSession)
+            {
+                _recordingSession = null;
+                _recordingOrder = null;
+                _packingTimer.Stop();
+                try
+                {
+                    await failedSession.StopAsync();
+                    failedSession.ErrorReceived -= RecordingSession_ErrorReceived;
+                    await failedSession.DisposeAsync();
+                }
+                catch (Exception stopEx)
+                {
+                    DiagnosticLog.Error("recording", "Could not release recording '" + failedSession.OutputPath + "'", stopEx);
+                }
+                _cameraPipeline?.EndRecording();
+            }
             WorkspaceErrorText.Text = ex.Message;
             RecordingStateText.Text = L("StartFailed");
             RecordingDetailText.Text = L("StartFailedHint");
