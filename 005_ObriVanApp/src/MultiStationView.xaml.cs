@@ -719,8 +719,12 @@ public partial class MultiStationView : UserControl
         card.LabelPicture = updated.LabelStreamUri is null
             ? null
             : CameraSettingsDialog.LoadPicture(CameraSettingsDialog.LabelPicturePath(updated.Id));
-        // The label preview is dropped even if its station Id is still wanted, so that
-        // UpdatePreviews starts a new one from the updated label source.
+        // The main and label previews are dropped even if their station Id is still wanted, so that
+        // UpdatePreviews starts new ones from the updated sources.
+        if (_previews.Remove(updated.Id, out StationPreview? main))
+        {
+            main.Dispose();
+        }
         if (_labelPreviews.Remove(updated.Id, out StationPreview? label))
         {
             label.Dispose();
