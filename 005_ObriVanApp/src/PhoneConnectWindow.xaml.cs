@@ -24,6 +24,7 @@ public partial class PhoneConnectWindow : Window
     private DateTimeOffset _expiresAt;
     private DateTimeOffset _nextStatus;
     private bool _busy;
+    private bool _closed;
     private readonly ObriVan.App.Services.OrderUsage _usage;
     private const int PhoneStaleDays = 60;
     // DispatcherTimer chạy trên luồng giao diện; dừng khi đóng cửa sổ.
@@ -47,6 +48,7 @@ public partial class PhoneConnectWindow : Window
         // The first code is fetched before the timer starts so the first tick sees a real expiry
         // rather than the default value.
         await NewCodeAsync();
+        if (_closed) return;
         _tick.Start();
         await LoadPhonesAsync();
     }
@@ -278,7 +280,11 @@ public partial class PhoneConnectWindow : Window
 
     private void Close_Click(object sender, RoutedEventArgs e) => Close();
 
-    private void Window_Closed(object sender, EventArgs e) => _tick.Stop();
+    private void Window_Closed(object sender, EventArgs e)
+    {
+        _closed = true;
+        _tick.Stop();
+    }
 
     private static string L(string key) => LocalizationService.Text(key);
 }
