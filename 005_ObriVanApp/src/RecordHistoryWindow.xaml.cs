@@ -705,7 +705,14 @@ public partial class RecordHistoryWindow : Window
     {
         if (GetRow(sender) is { } row && ConfirmDelete(1))
         {
-            MoveToRecycleBin(row.Record.FilePath);
+            try
+            {
+                MoveToRecycleBin(row.Record.FilePath);
+            }
+            catch (Exception exception)
+            {
+                ShowError(exception);
+            }
             // The list is rescanned instead of removing the row, so the station counts and the
             // summary stay consistent.
             RefreshRecords();
@@ -724,9 +731,16 @@ public partial class RecordHistoryWindow : Window
         {
             return;
         }
-        foreach (var row in selected)
+        try
         {
-            MoveToRecycleBin(row.Record.FilePath);
+            foreach (var row in selected)
+            {
+                MoveToRecycleBin(row.Record.FilePath);
+            }
+        }
+        catch (Exception exception)
+        {
+            ShowError(exception);
         }
         RefreshRecords();
     }
