@@ -399,8 +399,15 @@ public sealed class MembershipClient
 
                 // A body of literal JSON null deserializes to null and is reported as invalid data
                 // rather than returned.
-                return await response.Content.ReadFromJsonAsync<T>(JsonOptions, cancellationToken)
-                    ?? throw new MembershipApiException(LocalizationService.Text("MemberServerInvalidData"));
+                try
+                {
+                    return await response.Content.ReadFromJsonAsync<T>(JsonOptions, cancellationToken)
+                        ?? throw new MembershipApiException(LocalizationService.Text("MemberServerInvalidData"));
+                }
+                catch (JsonException exception)
+                {
+                    throw new MembershipApiException(LocalizationService.Text("MemberServerInvalidData"), exception, retriable: false);
+                }
             }
         }
         finally
