@@ -97,7 +97,7 @@ public partial class StationNameWindow : Window
     private void NameTextBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
     {
         if (e.Key != System.Windows.Input.Key.Enter) return;
-        Save_Click(sender, e);
+        if (SaveButton.IsEnabled) Save_Click(sender, e);
         e.Handled = true;
     }
 }
