@@ -215,6 +215,8 @@ namespace Obsidian.Services
                         {
                             //IGNORED
                         }
+                        rawDevice.DataEvent -= OnHidDeviceDataEvent;
+                        rawDevice.Dispose();
                         throw innerEx;
                     }
 
