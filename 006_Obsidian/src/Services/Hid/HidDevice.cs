@@ -106,6 +106,7 @@ namespace Obsidian.Services.Hid
                     OnTimeOut();
                     throw new ConnectionLostException(UserMessages.WriteConnectionLost);
                 }
+                await writeTask;
             }
             catch (IOException)
             {
@@ -145,6 +146,7 @@ namespace Obsidian.Services.Hid
                     OnTimeOut();
                     throw new ConnectionLostException();
                 }
+                await readTask;
             }
             catch (IOException)
             {
