@@ -158,13 +158,14 @@ namespace Obsidian.Services {
             // gives 0.85.
             divFactor = divFactor > 255.0 ? 255.0 / divFactor : 1.0;
 
-            var final = normalizedValues.ToDictionary(b => b.Color, b => (byte)Math.Round(b.Value * divFactor));
+            var final = normalizedValues.GroupBy(b => b.Color).ToDictionary(g => g.Key, g => (byte)Math.Round(g.First().Value * divFactor));
+            Func<System.Windows.Media.Color, byte> byColor = (color) => final.ContainsKey(color) ? final[color] : (byte)0;
 
             return new System.Windows.Media.Color {
                 A = 255,
-                R = final[System.Windows.Media.Colors.Red],
-                G = final[System.Windows.Media.Colors.Green],
-                B = final[System.Windows.Media.Colors.Blue]
+                R = byColor(System.Windows.Media.Colors.Red),
+                G = byColor(System.Windows.Media.Colors.Green),
+                B = byColor(System.Windows.Media.Colors.Blue)
             };
         }
 
