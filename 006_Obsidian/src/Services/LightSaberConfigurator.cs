@@ -103,7 +103,7 @@ namespace Obsidian.Services
 							throw new DeviceConfigurationFailedException();
 						}
 					}
-					catch (TaskCanceledException) {
+					catch (OperationCanceledException) {
 						// Swallowed here so the reset and disconnect below still run; the token is
 						// rethrown afterwards.
 						disconnectCanceled = true;
@@ -358,7 +358,7 @@ namespace Obsidian.Services
 					
 					// Scales the loudest sample to 999 times the volume. At volume 1, 999 >> 2 =
 					// 249 still fits a byte.
-					double coeff = 999.0 / maxSample * record.GetActualVolume();
+					double coeff = maxSample == 0 ? 0 : 999.0 / maxSample * record.GetActualVolume();
 
 					cancelToken.ThrowIfCancellationRequested();
 					ReportProgress(progress, UserMessages.CodindDataProgreessLabel, currentDataLocation, deviceMemoryBuffer.Length);
