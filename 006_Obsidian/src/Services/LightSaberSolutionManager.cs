@@ -288,7 +288,8 @@ namespace Obsidian.Services
             // so only a nonzero UID with no match warns the user.
             if (e.ChangedProperty.Is(LedDeviceData.ConfigEventArgs))
             {
-                Solution.LedData.LedType = LedConfigrations.FirstOrDefault(b => b.UID == Solution.LedData.Config.UID);
+                using (updateValues.BeginValueScope(true))
+                    Solution.LedData.LedType = LedConfigrations.FirstOrDefault(b => b.UID == Solution.LedData.Config.UID);
                 if (Solution.LedData.LedType == null && Solution.LedData.Config.UID != 0)
                 {
                     DialogSvc.ShowMessageBox(UserMessages.UnknownLEDTypeLabel, "", MessageBoxButton.OK, MessageBoxImage.Warning);
