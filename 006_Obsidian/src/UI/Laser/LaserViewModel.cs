@@ -68,7 +68,7 @@ namespace Obsidian.UI.Laser
             // Every property change checks the pending settings again. The warning is cleared only
             // when the pending config equals the solution's config and that config is marked as
             // the device's. Otherwise it names the current LED type.
-            MustApplyTemplate = SelectedLedNewConfigSelection.Value.IsEqual(LedData.Config) && LedData.Config.IsDeviceConfig ? null : UserMessages.MustApplyLedTypeLabel.FormatStr(CurrentLedType.IfNotNull(b => b.Name));
+            MustApplyTemplate = LedData != null && SelectedLedNewConfigSelection.Value.IsEqual(LedData.Config) && LedData.Config.IsDeviceConfig ? null : UserMessages.MustApplyLedTypeLabel.FormatStr(CurrentLedType.IfNotNull(b => b.Name));
 		}
 		#endregion
 
