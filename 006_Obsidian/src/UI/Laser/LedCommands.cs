@@ -91,7 +91,7 @@ namespace Obsidian.UI.Laser
 				var cmd = new ManagedCommand();
 				// Unlike the other commands, Idle High stays editable even when the idle pulse is
 				// disabled.
-				cmd.CanExecuteHandler = _ => LedDevice != null && LedType != null;
+				cmd.CanExecuteHandler = _ => LedDevice != null && LedType != null && LedDeviceData != null;
 				cmd.ExecuteHandler =
 					o =>
 						{
@@ -115,7 +115,7 @@ namespace Obsidian.UI.Laser
 			get
 			{
 				var cmd = new ManagedCommand();
-				cmd.CanExecuteHandler = _ => LedDevice != null && LedType != null && LedDeviceData.IdlePulses.EnablePulse != false;
+				cmd.CanExecuteHandler = _ => LedDevice != null && LedType != null && LedDeviceData != null && LedDeviceData.IdlePulses.EnablePulse != false;
 				cmd.ExecuteHandler =
 					o =>
 						{
@@ -134,7 +134,7 @@ namespace Obsidian.UI.Laser
 			get
 			{
 				var cmd = new ManagedCommand();
-				cmd.CanExecuteHandler = o => LedDevice != null && LedType != null && LedDeviceData.ImpactPulses.EnablePulse != false;
+				cmd.CanExecuteHandler = o => LedDevice != null && LedType != null && LedDeviceData != null && LedDeviceData.ImpactPulses.EnablePulse != false;
 				// Impact edits are not copied back to the idle pulse.
 				cmd.ExecuteHandler = o => EditColor(LedType, LedDeviceData.ImpactPulses, b => b.High, (b, v) => b.High = v);
 				cmd.Metadata.Add(new AutoInvalidateOnSelection<SelectedDevice, Device>());
@@ -154,7 +154,7 @@ namespace Obsidian.UI.Laser
 				// a time.
 				cmd.CanExecuteHandler =
 					_ =>
-					LedDevice != null && LedDeviceData.LedType != null && LedDeviceData.IdlePulses.EnablePulse != false && CommandExecuting.Value != true;
+					LedDevice != null && LedDeviceData != null && LedDeviceData.LedType != null && LedDeviceData.IdlePulses.EnablePulse != false && CommandExecuting.Value != true;
 				cmd.ExecuteHandler =
 					async _ =>
 						{
@@ -181,7 +181,7 @@ namespace Obsidian.UI.Laser
 				var cmd = new ManagedCommand();
 				cmd.CanExecuteHandler =
 					_ =>
-						LedDevice != null && LedDeviceData.LedType != null && LedDeviceData.ImpactPulses.EnablePulse != false && CommandExecuting.Value != true;
+						LedDevice != null && LedDeviceData != null && LedDeviceData.LedType != null && LedDeviceData.ImpactPulses.EnablePulse != false && CommandExecuting.Value != true;
 
 				cmd.ExecuteHandler =
 					async _ =>
