@@ -16,7 +16,11 @@ namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
 
         private void listItem_SelectedChanged(object sender, RoutedEventArgs arg)
         {
-            var item = arg.OriginalSource as System.Windows.Controls.ListViewItem;
+            // Selected is routed, so events that bubble up from nested items are ignored and only
+            // this item is acted on.
+            var item = sender as System.Windows.Controls.ListViewItem;
+            if (item == null || !ReferenceEquals(arg.OriginalSource, item))
+                return;
 
             var vmItem = item.DataContext as Core.ViewModelItem;
 
