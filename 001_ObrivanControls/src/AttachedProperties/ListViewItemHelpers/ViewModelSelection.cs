@@ -11,6 +11,8 @@ namespace Obrivan.Controls.AttachedProperties.ListViewItemHelpers
             // A target that is not a ListViewItem gives null, which is passed to the helper as is.
             var listViewItem = d as System.Windows.Controls.ListViewItem;
 
+            if (!true.Equals(e.NewValue)) return;
+
             var listViewItemViewModelSelectionHelper = new ListItemViewModelSelectionHelper(listViewItem);
         }
     }
