@@ -132,35 +132,35 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         {
             get
             {
-                return CommandManager.GetListItemInsertBeforeCommand(this);
+                return CommandManager == null ? EmptyCommand.Instance : CommandManager.GetListItemInsertBeforeCommand(this);
             }
         }
         public virtual ICommand InsertAfterItemCommand
         {
             get
             {
-                return CommandManager.GetListItemInsertAfterCommand(this);
+                return CommandManager == null ? EmptyCommand.Instance : CommandManager.GetListItemInsertAfterCommand(this);
             }
         }
         public virtual ICommand MoveItemUpCommand
         {
             get
             {
-                return CommandManager.GetListItemMoveUpCommand(this);
+                return CommandManager == null ? EmptyCommand.Instance : CommandManager.GetListItemMoveUpCommand(this);
             }
         }
         public virtual ICommand MoveItemDownCommand
         {
             get
             {
-                return CommandManager.GetListItemMoveDownCommand(this);
+                return CommandManager == null ? EmptyCommand.Instance : CommandManager.GetListItemMoveDownCommand(this);
             }
         }
         public virtual ICommand DeleteItemCommand
         {
             get
             {
-                return CommandManager.GetListItemDeleteCommand(this);
+                return CommandManager == null ? EmptyCommand.Instance : CommandManager.GetListItemDeleteCommand(this);
             }
         }
 
