@@ -192,7 +192,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         {
             get
             {
-                return CommandManager.GetListAppendCommand(this);
+                return CommandManager == null ? EmptyCommand.Instance : CommandManager.GetListAppendCommand(this);
             }
         }
 
