@@ -92,12 +92,12 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         /// </summary>
         public ICommand CreateValueCommand
         {
-            get { return ObjectAdapter.CommandManager.GetCreateValueCommand(this); }
+            get { return ObjectAdapter.CommandManager == null ? EmptyCommand.Instance : ObjectAdapter.CommandManager.GetCreateValueCommand(this); }
         }
 
         public ICommand CreateValueAdvancedCommand
         {
-            get { return ObjectAdapter.CommandManager.GetCreateValueAdvancedCommand(this); }
+            get { return ObjectAdapter.CommandManager == null ? EmptyCommand.Instance : ObjectAdapter.CommandManager.GetCreateValueAdvancedCommand(this); }
         }
 
         /// <summary>
