@@ -49,6 +49,16 @@ public class Target
 [CompileInit]
 public class FastTarget : Target { }
 
+/// <summary>Initialized by emitted IL; its event has no Subscribe taking a ThreadOption.</summary>
+[CompileInit]
+public class ChangingWatcher
+{
+    public List<string?> Seen { get; } = new();
+
+    [Handles(typeof(StringChanging))]
+    public void OnChanging(SelectionChangingEventArgs<string> a) => Seen.Add(a.NewSelection.FirstOrDefault());
+}
+
 public class SelectionAndInitializationTests
 {
     static IUnityContainer NewContainer()
@@ -76,6 +86,19 @@ public class SelectionAndInitializationTests
         Assert.Equal("a", selection.Value);
         Assert.DoesNotContain("locked", published);
         Assert.Equal("a", published.Last());
+    }
+
+    [Fact]
+    public void ChangingListenerCancellingEveryChangeKeepsTheOldSelection()
+    {
+        var agg = NewContainer().Resolve<IEventAggregator>();
+        var selection = agg.GetEvent<StringSelection>();
+        agg.GetEvent<StringChanging>().Subscribe(a => a.Cancel = true, true);
+
+        selection.Value = "a";
+
+        Assert.Null(selection.Value);
+        Assert.Empty(selection.Values);
     }
 
     [Fact]
@@ -117,5 +140,17 @@ public class SelectionAndInitializationTests
         Assert.Equal(new[] { 7 }, target.Numbers);
         Assert.Equal(1, target.Pings);
         Assert.Equal("x", target.LastSelected);
+    }
+
+    [Fact]
+    public void EmittedInitializationSubscribesToSelectionChangingEvents()
+    {
+        var container = NewContainer();
+        var watcher = new ChangingWatcher();
+
+        container.Resolve<IObjectInitializationService>().Initialize(watcher);
+        container.Resolve<IEventAggregator>().GetEvent<StringSelection>().Value = "x";
+
+        Assert.Equal(new[] { "x" }, watcher.Seen);
     }
 }
