@@ -1,3 +1,4 @@
+using Obrivan.Core;
 using Obrivan.Utils;
 using Xunit;
 
@@ -31,5 +32,46 @@ public class UtilsTests
         Assert.Equal("Obrivan.Utils.ScopedValue`1, Obrivan.Framework", name);
         Assert.Equal(typeof(ScopedValue<>), name.GetTypeFromSimpleAssemblyName());
         Assert.Throws<InvalidOperationException>(() => "X.Y, NoSuchAssembly".GetTypeFromSimpleAssemblyName());
+    }
+
+    [Fact]
+    public void NestedDeferredScopeKeepsTheOuterScopesNotifications()
+    {
+        var obj = new ObservableObject();
+        var raised = new List<string?>();
+        obj.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+
+        using (obj.BeginDeferredNotificationScope())
+        {
+            obj.RaisePropertyChanged("A");
+            using (obj.BeginDeferredNotificationScope())
+                obj.RaisePropertyChanged("B");
+            Assert.Empty(raised);
+        }
+
+        Assert.Equal(new[] { "A", "B" }, raised);
+    }
+
+    [Fact]
+    public void ToStringExtWithAFormatThatDoesNotParseBackGivesTheRoundTripForm()
+    {
+        Assert.Equal(0.5f.ToString("r"), 0.5f.ToStringExt("0%"));
+    }
+
+    private class PrivateSetter
+    {
+        public int Number { get; private set; }
+    }
+
+    [Fact]
+    public void NonPublicSetterIsBuiltAfterAPublicOnlyRequest()
+    {
+        var pi = typeof(PrivateSetter).GetProperty(nameof(PrivateSetter.Number))!;
+        var target = new PrivateSetter();
+
+        Assert.Null(pi.BuildSetter());
+        pi.BuildSetter(true)(target, 3);
+
+        Assert.Equal(3, target.Number);
     }
 }
