@@ -353,10 +353,9 @@ namespace Obrivan.Core
                 searchEtor.MoveNext();
             }
 
-            SelectedItem = searchEtor.Current;
-
             if (searchEtor.Current != null)
             {
+                SelectedItem = searchEtor.Current;
                 // Expands every ancestor so the found node is visible.
                 foreach (var item in ((TreeViewModelItem)searchEtor.Current).Ancestors)
                 {
