@@ -62,6 +62,57 @@ public class ScmlParserTests
         Assert.NotNull(result.RootElement);
     }
 
+    [Fact]
+    public void Parse_CountsLinesOfLineFeedText()
+    {
+        var error = Assert.Single(Parse("<Root>\n<Child>\n</Root>").Errors);
+
+        Assert.Equal(nameof(XmlErrors.ElementNotClosed), error.ErrorCode);
+        Assert.Equal(2, error.StartLine);
+    }
+
+    private static ScmlElement Element(string tagName) => Parse("<" + tagName + "/>").RootElement.Children.Single();
+
+    // Inserting, clearing and appending keep the collection and the element's text in the same
+    // order, also in an element whose closing tag was just written for a self-closing one.
+    [Fact]
+    public void Collections_EditedInPlace_KeepItemsAndTextInStep()
+    {
+        var doc = Parse("<r><a/><b/><c/></r>").RootElement;
+        var r = doc.Children.Single();
+
+        r.Children.Insert(r.Children.First(), Element("x"));
+        Assert.Equal(new[] { "a", "x", "b", "c" }, r.Children.Select(e => e.TagName));
+
+        r.Children.Clear();
+        Assert.Empty(r.Children);
+        Assert.Equal("<r></r>", doc.ToString());
+
+        r.Children.Append(Element("y"));
+        var y = r.Children.Single();
+        y.Children.Append(Element("z"));
+        y.Children.Insert(null, Element("w"));
+        r.Children.Append(Element("v"));
+
+        Assert.Equal(new[] { "z", "w" }, y.Children.Select(e => e.TagName));
+        Assert.Equal("<r>\n\t<y>\n\t\t<z/>\n\t\t<w/></y>\n\t<v/></r>", doc.ToString().Replace("\r\n", "\n"));
+    }
+
+    // A document built by code, as the serializer builds one, has no token after its root.
+    [Fact]
+    public void Formatter_LaysOutDocumentLevelComment_AndTheWholeLastRoot()
+    {
+        var doc = Parse("<?xml version=\"1.0\"?><!-- c --><a><b/></a>").RootElement;
+        doc.Formatter.UpdateFormat(doc, null, true);
+        Assert.Equal("<?xml version=\"1.0\"?>\n<!-- c -->\n<a>\n\t<b/>\n</a>", doc.ToString().Replace("\r\n", "\n"));
+
+        var built = new ScmlDocument();
+        var root = Parse("<a><b><c/></b></a>").RootElement.Children.Single();
+        built.Children.Add(root);
+        built.Formatter.UpdateElementFormat(root, true);
+        Assert.Equal("<a>\n\t<b>\n\t\t<c/>\n\t</b>\n</a>", built.ToString().Replace("\r\n", "\n"));
+    }
+
     // Edits through the collections reformat only the gap they leave; a formatter pass lays out
     // tokens that have no whitespace yet and leaves existing whitespace and comments as they are.
     [Fact]
