@@ -159,7 +159,7 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             KeyEventArgs keyEventArgs = inputEventArgs as KeyEventArgs;
             if (keyEventArgs != null)
             {
-                if (keyEventArgs.KeyboardDevice.Modifiers == binding.Modifiers && keyEventArgs.Key == binding.Key)
+                if (keyEventArgs.KeyboardDevice.Modifiers == binding.Modifiers && (keyEventArgs.Key == Key.System ? keyEventArgs.SystemKey : keyEventArgs.Key) == binding.Key)
                 {
                     // An unmodified key pressed in a registered text-entry control is left for
                     // typing unless it is a function key; modified keys always pass.
