@@ -112,7 +112,7 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             KeyEventArgs keyEventArgs = inputEventArgs as KeyEventArgs;
             if (keyEventArgs != null)
             {
-                if (keyEventArgs.KeyboardDevice.Modifiers == binding.Modifiers && keyEventArgs.Key == binding.Key)
+                if (keyEventArgs.KeyboardDevice.Modifiers == binding.Modifiers && (keyEventArgs.Key == Key.System ? keyEventArgs.SystemKey : keyEventArgs.Key) == binding.Key)
                 {
                     // True when modifiers are held, when the key is high-priority, or when the source is not an excepted control.
                     if (binding.Modifiers != ModifierKeys.None || highPriorityKeys.Contains(binding.Key) || !exceptedControls.Contains(inputEventArgs.OriginalSource.GetType().FullName))
