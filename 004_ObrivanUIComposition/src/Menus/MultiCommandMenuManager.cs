@@ -158,6 +158,7 @@ namespace Obrivan.UIComposition.Menus
         public override void Invalidate()
         {
             base.Invalidate();
+            if (MenuControl == null) return;
             UpdateMenuItems();
         }
 
