@@ -108,6 +108,7 @@ namespace Obrivan.UIComposition.Menus
         }
         public override void Invalidate()
         {
+            if (MenuControl == null) return;
             UpdateMenuItems();
         }
     }
