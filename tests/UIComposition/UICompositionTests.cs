@@ -2,6 +2,7 @@ using Microsoft.Practices.Composite.Events;
 using Obrivan.CAL.Services;
 using Obrivan.UIComposition;
 using Obrivan.UIComposition.Commanding;
+using Obrivan.UIComposition.Config;
 using Obrivan.UIComposition.GlobalParameters;
 using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition.Paneling;
@@ -69,6 +70,27 @@ public interface IViewA { }
 public class ViewA : IViewA { }
 public interface IViewB { }
 public class ViewB : IViewB { }
+
+/// <summary>A second command interface whose short name is that of <see cref="IDocCommands"/>.</summary>
+public static class OtherModule
+{
+    public interface IDocCommands : ICommandContainer { IManagedCommand Print { get; } }
+}
+
+public class SaveDocCommand : ManagedCommand<string> { }
+
+public interface IInspectorCommandSet { }
+
+public interface IViewerSettings : IConfiguration
+{
+    int Zoom { get; set; }
+}
+
+public class ViewerSettingsLoader : ConfigLoader<IViewerSettings>
+{
+    public string FileName = Path.Combine(Path.GetTempPath(), "viewer-" + Guid.NewGuid().ToString("N") + ".xml");
+    public override string ConfigFileName => FileName;
+}
 
 public class UICompositionTests
 {
@@ -163,5 +185,65 @@ public class UICompositionTests
         Assert.Equal(new UIElementDefinition[] { everywhere }, manager.GetDefinitionsByPerspective(null, typeof(IPerspective)));
         Assert.Same(toolbar, manager.GetDefinitionsByContext(null).OfType<IToolBarDefinition>().Single());
         Assert.Equal(new UIElementDefinition[] { ledButton, anyButton }, manager.GetDefinitionsByPerspective(typeof(IMainToolbar), typeof(ILedPerspective)));
+    }
+
+    [Fact]
+    public void MenuPathsDifferingOnlyInIndexAreOneKeyInHashedSets()
+    {
+        var paths = new HashSet<MenuPath> { "{Edit~2}/Copy~1" };
+        Assert.Contains((MenuPath)"{Edit~3}/Copy", paths);
+    }
+
+    [Fact]
+    public void CommandInterfacesWithOneShortNameBothGetContainers()
+    {
+        var manager = new UICommandManager(new UnityContainer());
+        Assert.NotNull(manager.GetCommandContainer<IDocCommands>());
+        Assert.NotNull(manager.GetCommandContainer<OtherModule.IDocCommands>());
+    }
+
+    [Fact]
+    public void TypedWrappersGiveTheSelectedValueToTheirExtraCheck()
+    {
+        var plain = new ManagedCommand().CreateCommandWrapper<int>(o => ((string)o).Length, n => n > 2);
+        var stateful = new StatefulManagedCommand<object>().CreateCommandWrapper<int>(o => ((string)o).Length, n => n > 2);
+        Assert.True(plain.CanExecute("abc"));
+        Assert.False(plain.CanExecute("ab"));
+        Assert.True(stateful.CanExecute("abc"));
+    }
+
+    [Fact]
+    public void AdaptersAndInhibitorsMatchTheParametersTheyAreWrittenFor()
+    {
+        var command = new ManagedCommand();
+        // A numeric cast takes every int.
+        var adapters = new ParameterAdapterCollection<int> { (int n) => (double)n };
+        Assert.True(adapters.Single().CanConvert(command, 3));
+        // A subclass of ManagedCommand<string> takes no int.
+        Assert.False(new ParameterAdapter<object, int>().IsCompatible(new SaveDocCommand()));
+        Assert.True(new ParameterAdapter<object, string>().IsCompatible(new SaveDocCommand()));
+        // Only parameters of the inhibitor's type are held back outside its set.
+        var inhibitor = new ExcludeAllExceptCommandSet<string, IInspectorCommandSet>();
+        Assert.False(inhibitor.IsInhibited(command, null, null));
+        Assert.False(inhibitor.IsInhibited(command, 4, 4));
+        Assert.True(inhibitor.IsInhibited(command, "doc", "doc"));
+    }
+
+    [Fact]
+    public void ASavedConfigurationLoadsIntoAFreshLoader()
+    {
+        var saved = new ViewerSettingsLoader();
+        saved.Instance.Zoom = 7;
+        saved.Save();
+        try
+        {
+            var fresh = new ViewerSettingsLoader();
+            fresh.LoadFrom(saved.FileName);
+            Assert.Equal(7, fresh.Instance.Zoom);
+        }
+        finally
+        {
+            File.Delete(saved.FileName);
+        }
     }
 }
