@@ -53,7 +53,14 @@ public sealed class CloudEvidenceClient
         using var response = await SendAsync(state, "/api/evidence" + suffix, cancellationToken);
         var body = await response.Content.ReadAsStringAsync(cancellationToken);
         // A JSON null body gives an empty list rather than null.
-        return JsonSerializer.Deserialize<List<CloudEvidence>>(body, Json) ?? new List<CloudEvidence>();
+        try
+        {
+            return JsonSerializer.Deserialize<List<CloudEvidence>>(body, Json) ?? new List<CloudEvidence>();
+        }
+        catch (JsonException)
+        {
+            throw new CloudCallException(LocalizationService.Text("CloudListFailed"), (int)response.StatusCode);
+        }
     }
 
     /// <summary>How full the cloud is and how long it keeps evidence.</summary>
