@@ -47,6 +47,31 @@ public class GpuRecorderTests
     }
 
     [Fact]
+    public async Task ChildThatIsSlowToGetReadyIsNotKilledBeforeItsFirstFrames()
+    {
+        // Four seconds to get ready, its first frame count a second and a half later; it ends on
+        // the parent's quit.
+        var script = Path.Combine(Path.GetTempPath(), $"gpu-child-{Guid.NewGuid():N}.sh");
+        File.WriteAllText(script, "#!/bin/sh\nsleep 4.2\necho 'ready test adapter'\nsleep 1.5\necho 'frames 1'\nread line\n");
+        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", script);
+        try
+        {
+            await using var process = new GpuRecorderProcess([]);
+            var exited = new TaskCompletionSource<string>();
+            process.Exited += (_, reason) => exited.TrySetResult(reason);
+            Assert.Equal("test adapter", await process.StartAsync(CancellationToken.None));
+            await Task.WhenAny(exited.Task, Task.Delay(TimeSpan.FromSeconds(2.5)));
+            Assert.False(exited.Task.IsCompleted, exited.Task.IsCompleted ? exited.Task.Result : null);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", null);
+            File.Delete(script);
+        }
+    }
+
+    [Fact]
     public void ParentArgumentsParseInTheChild()
     {
         var options = GpuRecorderHost.Options.Parse(ChildArguments());
