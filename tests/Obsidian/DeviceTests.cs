@@ -1,7 +1,10 @@
+using System.IO.Pipes;
 using System.Reflection;
+using Microsoft.Win32.SafeHandles;
 using Obrivan.CAL.Services;
 using Obsidian.Services;
 using Obsidian.Services.Devices;
+using Obsidian.Services.Hid;
 using Obsidian.Solution;
 using Obsidian.Utils;
 using ObsidianDevice;
@@ -186,5 +189,25 @@ public class DeviceTests
         idle.EnablePulse = enabled;
         Assert.Equal(Describe(idle), Describe(await led.GetPulses(PulseType.Idle)));
         Assert.Equal(Describe(impact), Describe(await led.GetPulses(PulseType.Impact)));
+    }
+
+    /// <summary>
+    /// HidDevice over a board that is gone (here a pipe whose reader is closed, as HidDevice.Initialise would open the
+    /// device's handle): the failed write is a lost connection, not a success.
+    /// </summary>
+    [Fact]
+    public async Task Hid_write_to_a_gone_board_loses_the_connection()
+    {
+        using var pipe = new AnonymousPipeServerStream(PipeDirection.Out);
+        new AnonymousPipeClientStream(PipeDirection.In, pipe.ClientSafePipeHandle).Dispose();
+        pipe.DisposeLocalCopyOfClientHandle();
+        var hid = new HidDevice();
+        void Set(string field, object value) => typeof(HidDevice).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(hid, value);
+        Set("_fileStream", new FileStream(new SafeFileHandle(pipe.SafePipeHandle.DangerousGetHandle(), false), FileAccess.Write, 65));
+        Set("_outputReportLength", (short)65);
+        Set("_isConnected", true);
+
+        await Assert.ThrowsAsync<ConnectionLostException>(() => hid.WriteDataAsync(new[] { Device.GetIdCommandCode }));
+        Assert.False(hid.IsConnected);
     }
 }
