@@ -234,7 +234,8 @@ namespace Obrivan.Core
                                        null;
                         return realLastItem == null;
                     })
-                .TakeWhile(o => o != realLastItem);
+                .TakeWhile(o => o != realLastItem)
+                .Skip(1);
 
             // The anchor stays first in the selection, because the next range select reads
             // SelectedItems.First() as its anchor.
@@ -352,10 +353,9 @@ namespace Obrivan.Core
                 searchEtor.MoveNext();
             }
 
-            SelectedItem = searchEtor.Current;
-
             if (searchEtor.Current != null)
             {
+                SelectedItem = searchEtor.Current;
                 // Expands every ancestor so the found node is visible.
                 foreach (var item in ((TreeViewModelItem)searchEtor.Current).Ancestors)
                 {
