@@ -1,4 +1,4 @@
-// Stands in for the membership server the recorder (ObriVan.App, ObriVan.App) signs in to, and
+// Stands in for the membership server the recorder (ObriVan.App) signs in to, and
 // for its cloud evidence storage (the "/mobile" API beside it): the requests of MembershipClient,
 // CloudUploadService, CloudEvidenceClient and SupportLink, answered from what was sent here and kept
 // in memory only. Sign-in and billing are not rebuilt: it gives no offline licence (the field stays
