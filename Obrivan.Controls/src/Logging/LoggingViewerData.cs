@@ -18,7 +18,7 @@ namespace Obrivan.Controls.Logging
 		private ObservableCollection<FilterItem> filters;
     private FilebackedDataList<Object> dataList;
 
-    int hz = 0;
+    int markerNo = 0;
 
     #endregion
 
@@ -33,8 +33,8 @@ namespace Obrivan.Controls.Logging
 
     public int MarkerNo
     {
-      get { return hz; }
-      set { hz = value; }
+      get { return markerNo; }
+      set { markerNo = value; }
     }
     
     public void AddMarker(int index) {

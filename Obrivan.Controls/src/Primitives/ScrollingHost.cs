@@ -69,74 +69,74 @@ namespace Obrivan.Controls.Primitives
 		public void PageLeft() { SetHorizontalOffset(HorizontalOffset - 25.0); }
 		public void PageRight() { SetHorizontalOffset(HorizontalOffset + 25.0); }
 		
-		bool chs;
+		bool canHorizontallyScroll;
 		public bool CanHorizontallyScroll
 		{
-			get { return chs; }
-			set { chs = value; }
+			get { return canHorizontallyScroll; }
+			set { canHorizontallyScroll = value; }
 		}
 		
-		bool cvs;
+		bool canVerticallyScroll;
 		public bool CanVerticallyScroll
 		{
-			get { return cvs; }
-			set { cvs = value; }
+			get { return canVerticallyScroll; }
+			set { canVerticallyScroll = value; }
 		}
 
-		double eh;
+		double extentHeight;
 		public double ExtentHeight
 		{
-			get { return eh; }
-			set { eh = value; }
+			get { return extentHeight; }
+			set { extentHeight = value; }
 		}
 		
-		double ew;
+		double extentWidth;
 		public double ExtentWidth
 		{
-			get { return ew; }
-			set { ew = value; }
+			get { return extentWidth; }
+			set { extentWidth = value; }
 		}
 		
-		double ho;
+		double horizontalOffset;
 		public double HorizontalOffset
 		{
-			get { return ho; }
-			protected set { ho = value; }
+			get { return horizontalOffset; }
+			protected set { horizontalOffset = value; }
 		}
 
-		double vo;
+		double verticalOffset;
 		public double VerticalOffset
 		{
-			get { return vo; }
-			protected set { vo = value; }
+			get { return verticalOffset; }
+			protected set { verticalOffset = value; }
 		}
 
-		double vh;
+		double viewportHeight;
 		public double ViewportHeight
 		{
-			get { return vh; }
-			protected set { vh = value; }
+			get { return viewportHeight; }
+			protected set { viewportHeight = value; }
 		}
 
-		double vw;
+		double viewportWidth;
 		public double ViewportWidth
 		{
-			get { return vw; }
-			protected set { vw = value; }
+			get { return viewportWidth; }
+			protected set { viewportWidth = value; }
 		}
 
-		ScrollViewer so;
+		ScrollViewer scrollOwner;
 		public ScrollViewer ScrollOwner
 		{
-			get { return so; }
-			set { so = value; }
+			get { return scrollOwner; }
+			set { scrollOwner = value; }
 		}
 
-		bool cst;
+		bool clipScrollToExtent;
 		public bool ClipScrollToExtent
 		{
-			get { return cst; }
-			set { cst = value; }
+			get { return clipScrollToExtent; }
+			set { clipScrollToExtent = value; }
 		}
 		
 		public void SetHorizontalOffset(double offset)

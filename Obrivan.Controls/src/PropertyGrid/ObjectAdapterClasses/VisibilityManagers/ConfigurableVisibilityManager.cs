@@ -258,12 +258,12 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses.VisibilityManagers
         {
             // A type-wide setting is checked first, so it overrides any per-property setting for
             // the same owner type.
-            var key = GetPropertyName(ownerType, null);
-            if (isVisibleData.TryGetValue(key, out value))
+            var typeKey = GetPropertyName(ownerType, null);
+            if (isVisibleData.TryGetValue(typeKey, out value))
                 return true;
 
-            var key2 = GetPropertyName(ownerType, propertyName);
-            return isVisibleData.TryGetValue(key2, out value);
+            var propertyKey = GetPropertyName(ownerType, propertyName);
+            return isVisibleData.TryGetValue(propertyKey, out value);
         }
 
         /// <summary>
@@ -279,12 +279,12 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses.VisibilityManagers
 
         protected override bool TryGetReadOnly(Type ownerType, string propertyName, out bool value)
         {
-            var key = GetPropertyName(ownerType, null);
-            if (isReadOnlyData.TryGetValue(key, out value))
+            var typeKey = GetPropertyName(ownerType, null);
+            if (isReadOnlyData.TryGetValue(typeKey, out value))
                 return true;
 
-            var key2 = GetPropertyName(ownerType, propertyName);
-            return isReadOnlyData.TryGetValue(key2, out value);
+            var propertyKey = GetPropertyName(ownerType, propertyName);
+            return isReadOnlyData.TryGetValue(propertyKey, out value);
         }
 
         protected override void CacheReadOnlyLookupResult(Type ownerType, string propertyName, bool value)
