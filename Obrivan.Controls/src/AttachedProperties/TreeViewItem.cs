@@ -86,7 +86,7 @@ namespace Obrivan.Controls.AttachedProperties
 		/// </summary>
 		public static readonly DependencyProperty DisableDoubleClickExpandProperty =
 			DependencyProperty.RegisterAttached("DisableDoubleClickExpand", typeof(bool), typeof(TreeViewItem),
-					new PropertyMetadata((bool)false, DisableDoubleClickExpand.OnPropertyChanged));
+					new PropertyMetadata(false, DisableDoubleClickExpand.OnPropertyChanged));
 
 		public static bool GetDisableDoubleClickExpand([NotNull] DependencyObject obj)
 		{

@@ -92,8 +92,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         {
             get
             {
-                TPropName name = DynamicPropertyName;
-                return ((object) name).ToString();
+                return DynamicPropertyName.ToString();
             }
         }
 

@@ -331,11 +331,11 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         public virtual object MinValue
         {
             // Without a descriptor the range is unbounded, given as boxed double infinities.
-            get { return propertyDescriptor == null ? (object)Double.NegativeInfinity : propertyDescriptor.MinValue; }
+            get { return propertyDescriptor == null ? Double.NegativeInfinity : propertyDescriptor.MinValue; }
         }
         public virtual object MaxValue
         {
-            get { return propertyDescriptor == null ? (object)Double.PositiveInfinity : propertyDescriptor.MaxValue; }
+            get { return propertyDescriptor == null ? Double.PositiveInfinity : propertyDescriptor.MaxValue; }
         }
         
         public virtual IEnumerable AvailableValues

@@ -211,7 +211,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses.VisibilityManagers
         public void RegisterTypeAdapter<T>()
             where T : ITypeAdapter, new()
         {
-            typeAdapters.Add(() => (T)new T());
+            typeAdapters.Add(() => new T());
         }
 
         private readonly Dictionary<string, bool> isVisibleData = new Dictionary<string, bool>();
