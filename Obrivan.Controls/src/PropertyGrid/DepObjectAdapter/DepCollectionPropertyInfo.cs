@@ -35,8 +35,7 @@ namespace Obrivan.Controls.PropertyGrid.DepObjectAdapter
 
     protected override IEnumerable<T> GetCustomAttribute<T>()
     {
-      var att = propertyMetadata.GetMetadata<T>(true);
-      return att;
+      return propertyMetadata.GetMetadata<T>(true);
     }
 
     protected override TValue GetAttributeValue<TValue, TAttribute>(Func<TAttribute, TValue> getter, TValue defaultValue)

@@ -14,8 +14,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
 
         protected override ObjectItemAdapterBase CreateItemAdapter(ObjectAdapter objectAdapter)
         {
-            var oa = objectAdapter;
-            return new ObjectCategoryAdapter(oa, this);
+            return new ObjectCategoryAdapter(objectAdapter, this);
         }
     }
 }
