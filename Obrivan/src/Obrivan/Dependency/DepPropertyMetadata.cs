@@ -154,24 +154,24 @@ namespace Obrivan.Dependency
         /// </summary>
         public static void SplitFullName(string propFullName, out string nsName, out string className, out string propName)
         {
-            var ix = propFullName.IndexOf(':');
+            var colonIndex = propFullName.IndexOf(':');
 
-            nsName = ix > 0 ? propFullName.Substring(0, ix) : null;
+            nsName = colonIndex > 0 ? propFullName.Substring(0, colonIndex) : null;
 
-            var ix2 = propFullName.IndexOf('.', ix + 1);
+            var dotIndex = propFullName.IndexOf('.', colonIndex + 1);
 
             // A '.' counts as the class separator only when it appears after the ':'. If a '.'
             // appears only inside the namespace, the whole remainder becomes the property name.
-            if (ix2 > ix)
+            if (dotIndex > colonIndex)
             {
-                className = propFullName.Substring(ix + 1, ix2 - (ix + 1));
-                propName = propFullName.Substring(ix2 + 1);
+                className = propFullName.Substring(colonIndex + 1, dotIndex - (colonIndex + 1));
+                propName = propFullName.Substring(dotIndex + 1);
             }
             else
             {
 
                 className = null;
-                propName = ix == -1 ? propFullName : propFullName.Substring(ix + 1);
+                propName = colonIndex == -1 ? propFullName : propFullName.Substring(colonIndex + 1);
             }
         }
 

@@ -38,20 +38,20 @@ namespace Obrivan.Core.Utils
 
 		private static void WriteMessageInternal(string logName, string message, params object[] args)
 		{
-			var sub = message.FormatStr(args);
-			var fn = LogPathFormat.FormatStr(logName);
-			var ln = LogLineFormat.FormatStr(DateTime.Now, logName, sub);
+			var text = message.FormatStr(args);
+			var logPath = LogPathFormat.FormatStr(logName);
+			var line = LogLineFormat.FormatStr(DateTime.Now, logName, text);
 
 			// Every call opens, appends and closes the file, with no locking between threads.
-			File.AppendAllLines(fn, ln.ToEnumerable());
+			File.AppendAllLines(logPath, line.ToEnumerable());
 
 
 			// Names starting with "$" stay out of the shared Global file; all others are written
 			// twice.
 			if (logName.StartsWith("$") == false) {
-				var fn2 = LogPathFormat.FormatStr("Global");
-				ln = LogGlobalLineFormat.FormatStr(DateTime.Now, logName, sub);
-				File.AppendAllLines(fn2, ln.ToEnumerable());
+				var globalLogPath = LogPathFormat.FormatStr("Global");
+				line = LogGlobalLineFormat.FormatStr(DateTime.Now, logName, text);
+				File.AppendAllLines(globalLogPath, line.ToEnumerable());
 			}
 
 		}
