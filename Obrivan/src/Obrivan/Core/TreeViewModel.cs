@@ -464,10 +464,7 @@ namespace Obrivan.Core
                     var stacked = new List<Func<IEnumerator<ViewModelItem>>>();
                     while (etor.MoveNext())
                     {
-                        {
-                            var retBool = etor.Current;
-                            yield return retBool;
-                        }
+                        yield return etor.Current;
 
                         var item = etor.Current as TreeViewModelItem;
                         if (item != null)

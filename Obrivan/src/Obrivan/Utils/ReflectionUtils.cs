@@ -690,8 +690,7 @@ namespace Obrivan.Utils
                 var setter = BuildSetter(pi, true);
                 setter(@object, getter(@this));
             }
-            var result = (T) @object;
-            return result;
+            return (T) @object;
         }
 
         #endregion
