@@ -6,7 +6,7 @@ public sealed class MjpegFrameReader
     private const int DefaultMaximumFrameBytes = 4194304;
     private readonly int _maximumFrameBytes;
 
-    public MjpegFrameReader(int maximumFrameBytes = 4194304)
+    public MjpegFrameReader(int maximumFrameBytes = DefaultMaximumFrameBytes)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(maximumFrameBytes);
         _maximumFrameBytes = maximumFrameBytes;
