@@ -150,9 +150,9 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
 			Type ienumerable = null;
 			// Interfaces declared on base types are found by walking up the hierarchy, and the
 			// walk stops at object.
-			for (var inter = type; inter != null && inter != typeof(object) && ienumerable == null; inter = inter.BaseType)
+			for (var currentType = type; currentType != null && currentType != typeof(object) && ienumerable == null; currentType = currentType.BaseType)
 			{
-				ienumerable = inter.GetInterfaces()
+				ienumerable = currentType.GetInterfaces()
 					.FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
 			}
 			if (ienumerable != null)

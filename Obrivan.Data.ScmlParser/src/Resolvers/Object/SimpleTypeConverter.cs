@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection.Emit;
-using x = System.Windows.Data;
+using WpfData = System.Windows.Data;
 using Obrivan.Utils;
 using Obrivan.Data.Resources;
 
@@ -13,10 +13,10 @@ namespace Obrivan.Data.ScmlParser.Resolvers.Object
 	/// </summary>
 	public class SimpleTypeConverter : ValueConverterBase
 	{
-		private readonly x.IValueConverter subConverter;
+		private readonly WpfData.IValueConverter subConverter;
 		private readonly Func<object, object> nullableCtor;
 
-		public SimpleTypeConverter(Type destinationType, x.IValueConverter subConverter)
+		public SimpleTypeConverter(Type destinationType, WpfData.IValueConverter subConverter)
 		{
 			destinationType.AssertParameterNotNull("destinationType");
 
