@@ -132,7 +132,7 @@ namespace Obrivan.Data.ScmlParser.Scml
         {
             // Descends through nested objects until it reaches a plain text token at the requested
             // end.
-            while ((object)token is ScmlObject)
+            while (token is ScmlObject)
             {
                 var obj = (ScmlObject)token;
                 token = head ? obj.HeadTextToken : obj.TailTextToken;
