@@ -454,10 +454,8 @@ namespace Obrivan.Data.ScmlParser.Scml
 
                     var simpleProperties = objectType.GetSimpleProperties(source);
 
-                    foreach (var prop in simpleProperties)
+                    foreach (var property in simpleProperties)
                     {
-                        var property = prop;
-
                         var attr = this.DecomposeAttribute(property, source);
 
                         if (attr == null)
@@ -472,10 +470,8 @@ namespace Obrivan.Data.ScmlParser.Scml
 
                     var complexProperties = objectType.GetComplexProperties(source);
 
-                    foreach (var prop in complexProperties)
+                    foreach (var property in complexProperties)
                     {
-                        var property = prop;
-
                         var attr = this.DecomposeComplexAttribute(tagName, property, source);
 
                         if (attr == null)
