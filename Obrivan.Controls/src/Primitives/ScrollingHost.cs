@@ -15,7 +15,7 @@ namespace Obrivan.Controls.Primitives
 		/// Both axes scroll by default, and offsets are clipped so the content's far edge stops at
 		/// the viewport's edge.
 		/// </summary>
-		public ScrollingHost() { var a = true; CanHorizontallyScroll = a; CanVerticallyScroll = a; ClipScrollToExtent = a; }
+		public ScrollingHost() { CanHorizontallyScroll = true; CanVerticallyScroll = true; ClipScrollToExtent = true; }
 		
 		/// <summary>
 		/// Measuring with infinite space gives the child's full size, which becomes the extent. The
