@@ -244,7 +244,7 @@ namespace Obsidian.Services
         protected virtual Task<LedDevice> CreateLedDevice(Device rawDevice)
         {
             var ret = new LedDevice(rawDevice, true);
-            return TaskEx.FromResult(ret);
+            return Task.FromResult(ret);
         }
 
         /// <summary>
@@ -298,7 +298,7 @@ namespace Obsidian.Services
                     // after the goodbye; waiting on it for at most 1000 ms keeps shutdown from
                     // hanging if no removal event arrives.
                     deviceDisconnectEvent = new TaskCompletionSource<bool>();
-                    await TaskEx.WhenAny(new Task[] { deviceDisconnectEvent.Task, TaskEx.Delay(1000) });
+                    await Task.WhenAny(new Task[] { deviceDisconnectEvent.Task, Task.Delay(1000) });
                 }
                 ForceDisconnectDevice();
             }
@@ -324,7 +324,7 @@ namespace Obsidian.Services
 
 
                 //sleep for a bit to try to catch insert event..
-                await TaskEx.Delay(1000);
+                await Task.Delay(1000);
                 waitCount--;
                 await UpdateDevice();
 

@@ -11,12 +11,12 @@ namespace Obsidian.Services
         public async Task WriteDataAsync(byte[] data, int length = -1, CancellationToken cancellationToken = default(CancellationToken))
 
         {
-            await TaskEx.Delay(10);
+            await Task.Delay(10);
         }
 
         public async Task<byte[]> ReadDataAsync(CancellationToken cancellationToken = default(CancellationToken))
         {
-            await TaskEx.Delay(10);
+            await Task.Delay(10);
             return new byte[100];
         }
 

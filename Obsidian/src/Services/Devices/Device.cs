@@ -47,7 +47,7 @@ namespace Obsidian.Services.Devices {
       await this.RawDevice.WriteDataAsync(this.BuildBuffer(0x01));
       // Both reads start before either is awaited, and the digits are joined in array order.
       var reads = this.ReadAll(2);
-      await TaskEx.WhenAll(reads);
+      await Task.WhenAll(reads);
       this.SerialNumber = reads.SelectMany(b => this.UnpackBcd(b.Result)).Select(b => b.ToString(CultureInfo.InvariantCulture)).Aggregate("");
       // An all-0xF hardware ID and firmware version (from 0xFF bytes in the ID reply) are replaced
       // only when the serial starts with "1212", so UpdateId must run before this method for the
@@ -134,7 +134,7 @@ namespace Obsidian.Services.Devices {
       }
     }
     protected virtual Task<bool> OnBye() {
-      return TaskEx.FromResult(true);
+      return Task.FromResult(true);
     }
 
     #region IDisposable Members

@@ -93,9 +93,9 @@ namespace Obsidian.Services.Hid
             {
                 // The write gets one second. If it is still pending after that, it counts as a
                 // lost connection.
-                var delayTask = TaskEx.Delay(ReadTimeout);
+                var delayTask = Task.Delay(ReadTimeout);
                 var writeTask = _fileStream.WriteAsync(outData, 0, outData.Length, cancellationToken);
-                await TaskEx.WhenAny(delayTask, writeTask);
+                await Task.WhenAny(delayTask, writeTask);
                 if (!writeTask.IsCompleted)
                 {
                     // Awaiting the abandoned task observes any later fault, which .NET 4.0 would
@@ -132,14 +132,14 @@ namespace Obsidian.Services.Hid
                 throw new DeviceIsNotConnectedException();
 
             // The one-second timer starts before the buffer is allocated and the read is issued.
-            var delayTask = TaskEx.Delay(ReadTimeout);
+            var delayTask = Task.Delay(ReadTimeout);
 
             var inData = new byte[(int) _inputReportLength];
 
             try
             {
                 var readTask = _fileStream.ReadAsync(inData, 0, (int) _inputReportLength, cancellationToken);
-                await TaskEx.WhenAny(delayTask, readTask);
+                await Task.WhenAny(delayTask, readTask);
                 if (!readTask.IsCompleted)
                 {
                     Task.Factory.StartNew(() => IgnoreFailedIoTask(readTask));

@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
+using System.Threading.Tasks;
 using Obsidian.Commands;
 using Obsidian.Controls;
 using Obrivan.CAL.Selection;
@@ -67,7 +68,7 @@ namespace Obsidian.ToolbarElements.ConnectionButton
             {
                 // The image is refreshed only after a one-second delay and only when a device
                 // value is present.
-                await TaskEx.Delay(1000);
+                await Task.Delay(1000);
                 RaisePropertyChanged(ImageEventArgs);
             }
         }
