@@ -79,8 +79,8 @@ namespace Obrivan.UIComposition.Commanding
 		private TNameAttr GetCommandName<TNameAttr>(IManagedCommand cmd)
 			where TNameAttr : class, INameCommandMetadata, new()
 		{
-			var nname = cmd.Metadata.GetValue<TNameAttr, string>(u => u.Name, null) + " ! " + CanExecuteExtraHandler + " ! " + CommandParameter;
-			return new TNameAttr { Name = nname };
+			var nameText = cmd.Metadata.GetValue<TNameAttr, string>(u => u.Name, null) + " ! " + CanExecuteExtraHandler + " ! " + CommandParameter;
+			return new TNameAttr { Name = nameText };
 		}
 
 		public void Overridden(IUnityContainer container, object oldOwner)

@@ -126,12 +126,12 @@ namespace Obrivan.UIComposition.Commanding
             // The text combines extra name, type names, the original name and the expression text,
             // e.g. "Print String->Document ! Save ! o => o.IsReady ! o => o.Doc", so aliases of
             // one command with different expressions get different names.
-            string nuevoNombre = this.ExtraName + " " + typeof(TSourceParameter).Name + "->"
+            string nameText = this.ExtraName + " " + typeof(TSourceParameter).Name + "->"
                 + typeof(TDestinationParameter).Name + " ! " +
                 cmd.Metadata.GetValue<TBaseNameMetadata, string>(u => u.Name) + " ! " +
                 this.CanExecuteExtraHandler + " ! " + this.CommandParameter;
             TBaseNameMetadata newName = new TBaseNameMetadata();
-            newName.Name = nuevoNombre;
+            newName.Name = nameText;
             return newName;
         }
         public override object Clone()
@@ -214,10 +214,10 @@ namespace Obrivan.UIComposition.Commanding
         {
             // Unlike GetName, this omits ExtraName and type names, so two aliases differing only
             // in ExtraName get the same names.
-            string nuevoNombre = cmd.Metadata.GetValue<TNameAttr, string>(u => u.Name) + " ! " +
+            string nameText = cmd.Metadata.GetValue<TNameAttr, string>(u => u.Name) + " ! " +
                 this.CanExecuteExtraHandler + " ! " + this.CommandParameter;
             TNameAttr newName = new TNameAttr();
-            newName.Name = nuevoNombre;
+            newName.Name = nameText;
             return newName;
         }
 

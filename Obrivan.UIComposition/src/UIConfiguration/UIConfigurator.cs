@@ -184,9 +184,9 @@ namespace Obrivan.UIComposition.UIConfiguration
 
         #region parameters
 
-        private readonly List<Type> registeredParameterNamespaces = new List<Type>();
+        private readonly List<Type> registeredParameterTypes = new List<Type>();
 
-        public IEnumerable<Type> RegisteredParameterTypes { get { return registeredParameterNamespaces; } }
+        public IEnumerable<Type> RegisteredParameterTypes { get { return registeredParameterTypes; } }
 
         public void RegisterParameterType<T>()
         {
@@ -200,7 +200,7 @@ namespace Obrivan.UIComposition.UIConfiguration
         public void RegisterParameterType(Type type)
         {
             type = type.AssertParameterNotNull("type");
-            registeredParameterNamespaces.Add(type);
+            registeredParameterTypes.Add(type);
             featureSerializer.RegisterNamespace(type.Assembly.GetName().Name, type.Namespace);
         }
 
