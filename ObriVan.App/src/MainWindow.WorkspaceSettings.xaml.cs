@@ -176,9 +176,9 @@ public partial class MainWindow : Window
         MoreMenu.IsOpen = false;
         // The button is disabled during the send so a second click cannot start a parallel bundle;
         // it is re-enabled in finally.
-        if (sender is Button b)
+        if (sender is Button sendButton)
         {
-            b.IsEnabled = false;
+            sendButton.IsEnabled = false;
         }
 
         try
@@ -211,9 +211,9 @@ public partial class MainWindow : Window
         }
         finally
         {
-            if (sender is Button b2)
+            if (sender is Button sendButtonToEnable)
             {
-                b2.IsEnabled = true;
+                sendButtonToEnable.IsEnabled = true;
             }
         }
     }
