@@ -1,14 +1,14 @@
 using Obrivan.CAL.Selection;
 using Obrivan.CAL.Services;
 using Obrivan.Utils;
-using IConfig = Obsidian.Solution.LightSaberConfiguration;
+using Obsidian.Solution;
 
 namespace Obsidian.Events
 {
   /// <summary>
   /// Selected configuration, kept in step with the configuration of the selected solution.
   /// </summary>
-  public class SelectedConfig : SingleSelection<IConfig>
+  public class SelectedConfig : SingleSelection<LightSaberConfiguration>
   {
     SelectedSolution selectedSolution;
 

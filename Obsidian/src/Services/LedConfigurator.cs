@@ -81,9 +81,9 @@ namespace Obsidian.Services {
 		public async Task ApplyConfig(LedType ledType, short overdrive, short vBat) {
 			// VMin is scaled by ten to match vBat. For example, VMin 3.2 gives 32, and the warning
 			// shows the threshold back at VMin's scale.
-			double vmaxVedShouldBe = ledType.Channels.Max(ls => ls.VMin)*10;
-			if (vBat < vmaxVedShouldBe) {
-				var popRes = DialogSvc.ShowMessageBox(UserMessages.InvalidVBatWarning.FormatStr(vmaxVedShouldBe/10), UserMessages.InvalidVBatTitle, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning);
+			double minimumVBat = ledType.Channels.Max(ls => ls.VMin)*10;
+			if (vBat < minimumVBat) {
+				var popRes = DialogSvc.ShowMessageBox(UserMessages.InvalidVBatWarning.FormatStr(minimumVBat/10), UserMessages.InvalidVBatTitle, System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning);
 				// Answering No leaves both the solution data and the device unchanged.
 				if (popRes == System.Windows.MessageBoxResult.No) return;
 			}

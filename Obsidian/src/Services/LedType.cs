@@ -99,7 +99,7 @@ namespace Obsidian.Services {
             }
             // Channels pair with setters by position. Channels lacking L0 or L1 are left out and
             // never set.
-            var vars = Channels.Zip(
+            var channelParams = Channels.Zip(
                 intensities,
                 (c, s) => new { Channel = c, Setter = s })
                 .Where(b => b.Channel.L0 != null && b.Channel.L1 != null).Select(
@@ -107,7 +107,7 @@ namespace Obsidian.Services {
 
             // This is the largest luminance every channel can reach without its duty passing 100.
             // For example, L0 10 and L1 0.9 give 100.
-            var maxLum = vars.Min(b => (100 - b.L0) / b.L1);
+            var maxLum = channelParams.Min(b => (100 - b.L0) / b.L1);
 
             // Colours without a matching channel drop out of the join and their setters are not
             // called. Each duty percent is scaled to a byte: with L0 10, L1 0.9 and maxLum 100, a
@@ -119,27 +119,27 @@ namespace Obsidian.Services {
             };
 
             // Compute these values
-            var finalLums = definedColors
-                .Join(vars, c => c.Color, p => p.Channel.Color, (c, p) => new { Color = c, Params = p })
+            var channelValues = definedColors
+                .Join(channelParams, c => c.Color, p => p.Channel.Color, (c, p) => new { Color = c, Params = p })
                 .Select(b => new { b, lTargetLum = b.Color.Value / 255.0 * maxLum })
                 .Select(b => new { b, dc = b.lTargetLum * b.b.Params.L1 + b.b.Params.L0 }).Select(
                     b => new { b.b.b.Params.Setter, Value = 255 * b.dc / 100 });
             // Update channels
-            finalLums.ForEach(b => b.Setter((byte)Math.Round(b.Value)));
+            channelValues.ForEach(b => b.Setter((byte)Math.Round(b.Value)));
         }
 
         private System.Windows.Media.Color GetColorFidelity(IEnumerable<byte> intensities, double vBat) {
             // No intensities? Something went wrong.. return black
             if (!intensities.Any()) return System.Windows.Media.Colors.Black;
 
-            var vars = Channels.Zip(
+            var channelParams = Channels.Zip(
                 intensities,
                 (c, s) => new { Channel = c, Value = s })
                 .Where(b => b.Channel.L0 != null && b.Channel.L1 != null).Select(
                 b => new { b.Channel, b.Value, L0 = ComputeParam(b.Channel, vBat, b.Channel.L0), L1 = ComputeParam(b.Channel, vBat, b.Channel.L1) })
                 .ToArray();
 
-            var maxLum = vars.Min(b => (100 - b.L0) / b.L1);
+            var maxLum = channelParams.Min(b => (100 - b.L0) / b.L1);
 
             var definedColors = new[] {
                 new { Color = System.Windows.Media.Colors.Red },
@@ -148,17 +148,17 @@ namespace Obsidian.Services {
             };
 
             var normalizedValues = definedColors
-                .Join(vars, c => c.Color, p => p.Channel.Color, (c, p) => new { Color = c, Params = p })
+                .Join(channelParams, c => c.Color, p => p.Channel.Color, (c, p) => new { Color = c, Params = p })
                 .Select(b => new { b, dc = b.Params.Value * 100 / 255 })
                 .Select(b => new { b, lTargetLum = Math.Max(0, (b.dc - b.b.Params.L0) / b.b.Params.L1) })
                 .Select(b => new { Color = b.b.b.Color.Color, Value = b.lTargetLum * 255 / maxLum }).ToList();
 
-            var divFactor = normalizedValues.Max(b => b.Value);
+            var scaleFactor = normalizedValues.Max(b => b.Value);
             // The factor only ever scales down, keeping channel ratios. A largest value of 300
             // gives 0.85.
-            divFactor = divFactor > 255.0 ? 255.0 / divFactor : 1.0;
+            scaleFactor = scaleFactor > 255.0 ? 255.0 / scaleFactor : 1.0;
 
-            var final = normalizedValues.GroupBy(b => b.Color).ToDictionary(g => g.Key, g => (byte)Math.Round(g.First().Value * divFactor));
+            var final = normalizedValues.GroupBy(b => b.Color).ToDictionary(g => g.Key, g => (byte)Math.Round(g.First().Value * scaleFactor));
             Func<System.Windows.Media.Color, byte> byColor = (color) => final.ContainsKey(color) ? final[color] : (byte)0;
 
             return new System.Windows.Media.Color {
