@@ -76,10 +76,9 @@ namespace Obrivan.UIComposition.Commanding
 		protected virtual bool Selector(TDerived arg)
 		{
 			EnsureHandlers();
-			var bobj = (object)arg;
 			// True when the property is read-only or hidden, which selects the blocking
 			// subcommand.
-			return customReadOnlyHandler(bobj) || !customVisibilityHandler(bobj);
+			return customReadOnlyHandler(arg) || !customVisibilityHandler(arg);
 		}
 
 		public override bool SupportsMultiple

@@ -97,8 +97,7 @@ namespace Obrivan.UIComposition.Menus
         
         public override ItemsControl CreateMenuItem()
         {
-            var item = new MenuItem { Header = Header };
-            return item;
+            return new MenuItem { Header = Header };
         }
 
         protected override void OnPerspectiveChanged(object sender, PerspectiveEventArgs e)

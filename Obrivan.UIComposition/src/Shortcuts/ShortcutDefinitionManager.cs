@@ -299,8 +299,7 @@ namespace Obrivan.UIComposition.Shortcuts
                                                  null) ?? managedCmd.ToString();
             }
 
-            string commandName = uniqueName;
-            return commandName;
+            return uniqueName;
        }
 
        /// <summary>

@@ -135,8 +135,7 @@ namespace Obrivan.UIComposition.Shortcuts
 
 		public static ShortcutProfile Load(TextReader reader)
 		{
-			var retVal = profileSerializer.Deserialize(reader);
-			return retVal;
+			return profileSerializer.Deserialize(reader);
 		}
 
 		public void Save(TextWriter writer)

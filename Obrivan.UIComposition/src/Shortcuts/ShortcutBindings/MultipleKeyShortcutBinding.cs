@@ -212,8 +212,7 @@ namespace Obrivan.UIComposition.Shortcuts.ShortcutBindings
             // key.
             Gestures = binding.KeyGestures;
 
-            Key k = key;
-            if (IsIgnorableModifierKey(k))
+            if (IsIgnorableModifierKey(key))
                 return false;
 
 

@@ -118,8 +118,7 @@ namespace Obrivan.CAL.Services
 			if ( DisableAllDialogs ) return false;
 			IDialogView dlgWindow = CreateWindow(viewModel);
 			dlgWindow.IsDialog = true;
-			var result = dlgWindow.ShowDialog();
-			return result;
+			return dlgWindow.ShowDialog();
 		}
 
 		public bool ResetIgnoredDialogBoxes()
