@@ -67,7 +67,7 @@ internal static class SimdImageProcessor
             var luma = (byte*)nv12.Data;
             // The chroma rows start just past the luma rows and share nv12's stride, so each
             // interleaved UV row holds chromaWidth pairs, which fills the full frame width.
-            var chroma = (byte*)(luma + (nint)source.Height * nv12.Step());
+            var chroma = luma + source.Height * nv12.Step();
             SimdBgrToYuv420pV2(
                 (byte*)source.Data, (nuint)source.Step(), (nuint)source.Width, (nuint)source.Height,
                 luma, (nuint)nv12.Step(),
