@@ -243,8 +243,7 @@ namespace Obsidian.Services
 
         protected virtual Task<LedDevice> CreateLedDevice(Device rawDevice)
         {
-            var ret = new LedDevice(rawDevice, true);
-            return Task.FromResult(ret);
+            return Task.FromResult(new LedDevice(rawDevice, true));
         }
 
         /// <summary>

@@ -80,12 +80,11 @@ namespace Obsidian.Services.Devices
 
             result.Repetitions = await ReadInt16();
 
-            var pulse = result;
             // With all four timings zero, the pulse counts as enabled only if some LED has High
             // different from Low; any nonzero timing always enables it.
-            pulse.EnablePulse =
-                pulse.Rise == 0 && pulse.On == 0 && pulse.Off == 0 && pulse.Fall == 0 ?
-                pulse.LED.All(_ => _.High == _.Low) == false
+            result.EnablePulse =
+                result.Rise == 0 && result.On == 0 && result.Off == 0 && result.Fall == 0 ?
+                result.LED.All(_ => _.High == _.Low) == false
                     : true;
 
             return result;

@@ -42,13 +42,13 @@ namespace Obsidian.Services.Devices
 
         public async Task ClearSector(int address, CancellationToken cancelToken = new CancellationToken())
         {
-            await this.RawDevice.WriteDataAsync(this.BuildBuffer((byte) ClearSectorCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3)));
+            await this.RawDevice.WriteDataAsync(this.BuildBuffer(ClearSectorCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3)));
             await this.RawDevice.ReadDataAsync();
         }
 
         public async Task<ushort> CheckCrc(int address, int length)
         {
-            await this.RawDevice.WriteDataAsync(this.BuildBuffer((byte)CheckCrcSectorCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3), BufferUtils.TrimStart(OBitConverter.GetBytes(length), 3)));
+            await this.RawDevice.WriteDataAsync(this.BuildBuffer(CheckCrcSectorCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3), BufferUtils.TrimStart(OBitConverter.GetBytes(length), 3)));
             var data = await this.RawDevice.ReadDataAsync();
             // The CRC is the first two bytes of the reply.
             return OBitConverter.ToUInt16(data, 0);
@@ -57,7 +57,7 @@ namespace Obsidian.Services.Devices
         public async Task WriteLess(int address, byte[] bytes)
         {
             Trace.WriteLine("{0},{1}".FormatStr(address, bytes.Length));
-            await this.RawDevice.WriteDataAsync(this.BuildBuffer((byte) WriteLessCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3), BufferUtils.TrimStart(OBitConverter.GetBytes(bytes.Length), 3), bytes));
+            await this.RawDevice.WriteDataAsync(this.BuildBuffer(WriteLessCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3), BufferUtils.TrimStart(OBitConverter.GetBytes(bytes.Length), 3), bytes));
             await this.RawDevice.ReadDataAsync();
         }
 
@@ -68,7 +68,7 @@ namespace Obsidian.Services.Devices
         public async Task Write1k(int address, byte[] bytes)
         {
             Trace.WriteLine("{0},{1}".FormatStr(address, bytes.Length));
-            await this.RawDevice.WriteDataAsync(this.BuildBuffer((byte) Write1kCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3), bytes));
+            await this.RawDevice.WriteDataAsync(this.BuildBuffer(Write1kCommandCode, BufferUtils.TrimStart(OBitConverter.GetBytes(address), 3), bytes));
             await this.RawDevice.ReadDataAsync();
         }
 
@@ -98,7 +98,7 @@ namespace Obsidian.Services.Devices
         {
             // These seven bytes follow the order in which UpdateParameters reads them. A
             // LockupFlashTime above 1020 does not fit in the byte.
-            await this.RawDevice.WriteDataAsync(this.BuildBuffer((byte)SetParameterCommandCode,
+            await this.RawDevice.WriteDataAsync(this.BuildBuffer(SetParameterCommandCode,
                 new[]
                     {
                         new []{cfg.MotionThreshold, cfg.MotionIntegrationTime, cfg.ImpactThreshold,cfg.ImpactDebouncingTime,cfg.MinimumTimeBetweenImpacts,(byte)(cfg.LockupFlashTime/4),(byte)((cfg.EnableFlashOnCrash?0x80:0)|(cfg.EnableLockup?0x40:0))}

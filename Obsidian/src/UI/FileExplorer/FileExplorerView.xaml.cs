@@ -27,7 +27,7 @@ namespace Obsidian.UI.FileExplorer
                 ? Assembly.GetEntryAssembly().Location 
                 : Settings.Default.LastSelectedPath;
 
-            ((object)this.DataContext).IfIs((FileExplorerViewModel _) => { _.SelectPath(path); });
+            this.DataContext.IfIs((FileExplorerViewModel _) => { _.SelectPath(path); });
         }
     }
 }
