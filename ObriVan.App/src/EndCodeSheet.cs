@@ -139,11 +139,11 @@ public static class EndCodeSheet
     public static FrameworkElement Codes(double qrSize, double barWidth)
     {
         var panel = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
-        panel.Children.Add(QrCode("WK-END", qrSize));
+        panel.Children.Add(QrCode(Code128.EndCode, qrSize));
         // Total modules include 10 quiet modules on each side, matching the padding Barcode adds.
-        var modules = Code128.Encode("WK-END").Sum() + 20;
-        panel.Children.Add(Barcode("WK-END", barWidth / modules, qrSize * 0.3, new Thickness(0, 10, 0, 0)));
-        panel.Children.Add(Text("WK-END", 13, FontWeights.Normal, Brushes.Black, new Thickness(0, 4, 0, 0), true, true));
+        var modules = Code128.Encode(Code128.EndCode).Sum() + 20;
+        panel.Children.Add(Barcode(Code128.EndCode, barWidth / modules, qrSize * 0.3, new Thickness(0, 10, 0, 0)));
+        panel.Children.Add(Text(Code128.EndCode, 13, FontWeights.Normal, Brushes.Black, new Thickness(0, 4, 0, 0), true, true));
         return panel;
     }
 
@@ -167,7 +167,7 @@ public static class EndCodeSheet
     static FrameworkElement Label(double width, double height)
     {
         // Largest quiet-zoned modulus that fits on the printable width.
-        var modules = Code128.Encode("WK-END").Sum() + 20;
+        var modules = Code128.Encode(Code128.EndCode).Sum() + 20;
         const double quiet = 12;
         // At least 2 dots per module, even if the barcode then overflows a very narrow label.
         var module = Math.Max(2, Math.Floor((width - quiet * 2) / modules / Dot));
@@ -186,9 +186,9 @@ public static class EndCodeSheet
         var stack = new StackPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center };
         stack.Children.Add(Text(L("EndCodeTileTitle"), titleSize, FontWeights.ExtraBold, null, new Thickness(0), true));
         stack.Children.Add(Text(L("EndCodeTileSubtitle"), titleSize * 0.66, FontWeights.Normal, Brushes.Black, new Thickness(0, 2, 0, 8), true));
-        stack.Children.Add(QrCode("WK-END", qrSize));
-        stack.Children.Add(Barcode("WK-END", barModule, barHeight, new Thickness(0, 8, 0, 0)));
-        stack.Children.Add(Text("WK-END", titleSize * 0.66, FontWeights.Normal, Brushes.Black, new Thickness(0, 4, 0, 0), true, true));
+        stack.Children.Add(QrCode(Code128.EndCode, qrSize));
+        stack.Children.Add(Barcode(Code128.EndCode, barModule, barHeight, new Thickness(0, 8, 0, 0)));
+        stack.Children.Add(Text(Code128.EndCode, titleSize * 0.66, FontWeights.Normal, Brushes.Black, new Thickness(0, 4, 0, 0), true, true));
         // Only right and bottom edges are drawn; the sheet's outer border supplies top and left,
         // so adjacent tiles never double a line.
         return new Border { Height = height, BorderBrush = Brushes.Gray, BorderThickness = new Thickness(0, 0, 1, 1), Child = stack };

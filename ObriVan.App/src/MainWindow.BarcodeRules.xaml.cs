@@ -173,7 +173,7 @@ public partial class MainWindow : System.Windows.Window
         UpdateCloudUploadStatus();
         RefreshTodayPanel();
         // Retention days are clamped to 1 to 180 before the choice list is built.
-        FillRetentionChoices(Math.Clamp(settings.RecordingRetentionDays, 1, 180));
+        FillRetentionChoices(Math.Clamp(settings.RecordingRetentionDays, RecordingSettings.MinimumRecordingRetentionDays, RecordingSettings.MaximumRecordingRetentionDays));
         UpdateRetentionControls();
         UpdateBarcodeRulesSummary();
         UpdateHardwareEncoderSummary();

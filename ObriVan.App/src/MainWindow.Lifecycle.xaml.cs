@@ -175,7 +175,7 @@ public partial class MainWindow
     private readonly object _previewDecoderLock = new();
     private readonly NextOrderScanPolicy _nextOrderScan = new();
     private double _labelPipX = 0.7541666667;
-    private double _labelPipY = 0.0125;
+    private double _labelPipY = LabelPipEdgeMargin;
     private double _labelPipWidth = 0.2333333333;
     private int _labelPipAnchorX = 1;
     private int _labelPipAnchorY = -1;

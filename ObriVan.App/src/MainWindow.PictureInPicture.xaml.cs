@@ -349,8 +349,8 @@ public partial class MainWindow : System.Windows.Window
         if (!_labelDragMoved)
         {
             System.Windows.Vector travelled = e.GetPosition(this) - _labelDragStart;
-            if (Math.Abs(travelled.X) < 6 &&
-                Math.Abs(travelled.Y) < 6)
+            if (Math.Abs(travelled.X) < LabelDragStartDistance &&
+                Math.Abs(travelled.Y) < LabelDragStartDistance)
             {
                 return;
             }

@@ -85,7 +85,7 @@ internal sealed class GpuRecorderProcess : IAsyncDisposable
             RedirectStandardOutput = true,
             StandardOutputEncoding = Encoding.UTF8,
         };
-        info.ArgumentList.Add("--gpu-recorder");
+        info.ArgumentList.Add(GpuRecorderHost.Switch);
         foreach (var argument in arguments) info.ArgumentList.Add(argument);
 
         _process = new Process { StartInfo = info, EnableRaisingEvents = true };

@@ -623,7 +623,7 @@ internal sealed partial class ContinuousRecorder : IAsyncDisposable
 
 	void ReadNewPieces()
 	{
-		string listPath = Path.Combine(_directory, "pieces.csv");
+		string listPath = Path.Combine(_directory, FfmpegCommandBuilder.SegmentListFileName);
 		try
 		{
 			if (!File.Exists(listPath))

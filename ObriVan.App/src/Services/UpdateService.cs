@@ -46,7 +46,7 @@ public sealed class UpdateService : IDisposable
 
     /// <summary>Where the verified policy found on the server is cached.</summary>
     private static readonly string CachedPolicyPath =
-        Path.Combine(DiagnosticsService.DataDirectory, "update-policy.txt");
+        Path.Combine(DiagnosticsService.DataDirectory, UpdatePolicies.FileName);
 
     public UpdateService(string deviceId, string? feed = null)
     {
@@ -306,7 +306,7 @@ public sealed class UpdateService : IDisposable
             return await response.Content.ReadAsStringAsync(cancellationToken);
         }
 
-        var path = Path.Combine(_feed, "update-policy.txt");
+        var path = Path.Combine(_feed, UpdatePolicies.FileName);
         return File.Exists(path) ? await File.ReadAllTextAsync(path, cancellationToken) : null;
     }
 
