@@ -39,12 +39,12 @@ namespace Obsidian.Services.Devices {
       this.SecurityKey = preDevice.SecurityKey;
     }
     public async Task Reset() {
-      await this.RawDevice.WriteDataAsync(this.BuildBuffer(0x00));
+      await this.RawDevice.WriteDataAsync(this.BuildBuffer(ResetCommandCode));
     }
 
     public string SerialNumber { get => _SerialNumber; set => _SerialNumber = value; }
     public async Task UpdateSerialNumbar() {
-      await this.RawDevice.WriteDataAsync(this.BuildBuffer(0x01));
+      await this.RawDevice.WriteDataAsync(this.BuildBuffer(GetSerialNumberCommandCode));
       // Both reads start before either is awaited, and the digits are joined in array order.
       var reads = this.ReadAll(2);
       await Task.WhenAll(reads);
@@ -93,7 +93,7 @@ namespace Obsidian.Services.Devices {
     public int HardwareId { get => _HardwareId; set => _HardwareId = value; }
 
     public async Task UpdateId() {
-      await this.RawDevice.WriteDataAsync(this.BuildBuffer(0x03));
+      await this.RawDevice.WriteDataAsync(this.BuildBuffer(GetIdCommandCode));
       var buffer = await this.RawDevice.ReadDataAsync();
       var id = this.UnpackBcd(buffer);
       this.HardwareId = id[0];
