@@ -246,9 +246,7 @@ public sealed record RecordingSettings
         {
             errors.Add("Chưa chọn thư mục lưu video.");
         }
-        // Uses the literal 1 while the upper bound uses MaximumRecordingRetentionDays; both must
-        // agree with MinimumRecordingRetentionDays.
-        if (RecordingRetentionDays is < 1 or > MaximumRecordingRetentionDays)
+        if (RecordingRetentionDays is < MinimumRecordingRetentionDays or > MaximumRecordingRetentionDays)
         {
             errors.Add("Số ngày lưu video không hợp lệ.");
         }

@@ -36,7 +36,7 @@ public static class ReleaseUploadPlan
             .OfType<string>()
             .ToArray();
         // The policy is mandatory even in policyOnly mode, where it is the only item.
-        var policyName = allNames.FirstOrDefault(name => name == "update-policy.txt")
+        var policyName = allNames.FirstOrDefault(name => name == UpdatePolicies.FileName)
             ?? throw new InvalidOperationException(
                 "update-policy.txt is missing; sign the policy before uploading."
             );
