@@ -26,24 +26,12 @@ public class GpuRecorderTests
         Assert.StartsWith("error NotSupportedException: ", line);
 
         // A child that says the same and exits, as the real one does on such a machine.
-        var script = Path.Combine(Path.GetTempPath(), $"gpu-child-{Guid.NewGuid():N}.sh");
-        File.WriteAllText(script, $"#!/bin/sh\necho '{line}'\nsleep 0.3\nexit 1\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", script);
-        try
+        await WithChildAsync($"#!/bin/sh\necho '{line}'\nsleep 0.3\nexit 1\n", async (process, exited) =>
         {
-            await using var process = new GpuRecorderProcess([]);
-            var exited = new TaskCompletionSource<string>();
-            process.Exited += (_, reason) => exited.TrySetResult(reason);
             var error = await Assert.ThrowsAsync<InvalidOperationException>(() => process.StartAsync(CancellationToken.None));
             Assert.Equal("The GPU recorder stopped: " + line, error.Message);
-            Assert.Equal(line, await exited.Task.WaitAsync(TimeSpan.FromSeconds(5)));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", null);
-            File.Delete(script);
-        }
+            Assert.Equal(line, await exited.WaitAsync(TimeSpan.FromSeconds(5)));
+        });
     }
 
     [Fact]
@@ -51,23 +39,32 @@ public class GpuRecorderTests
     {
         // Four seconds to get ready, its first frame count a second and a half later; it ends on
         // the parent's quit.
-        var script = Path.Combine(Path.GetTempPath(), $"gpu-child-{Guid.NewGuid():N}.sh");
-        File.WriteAllText(script, "#!/bin/sh\nsleep 4.2\necho 'ready test adapter'\nsleep 1.5\necho 'frames 1'\nread line\n");
-        File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", script);
+        await WithChildAsync("#!/bin/sh\nsleep 4.2\necho 'ready test adapter'\nsleep 1.5\necho 'frames 1'\nread line\n", async (process, exited) =>
+        {
+            Assert.Equal("test adapter", await process.StartAsync(CancellationToken.None));
+            await Task.WhenAny(exited, Task.Delay(TimeSpan.FromSeconds(2.5)));
+            Assert.False(exited.IsCompleted, exited.IsCompleted ? exited.Result : null);
+        });
+    }
+
+    /// <summary>Runs <paramref name="test"/> with a GpuRecorderProcess whose child is the given shell script.</summary>
+    private static async Task WithChildAsync(string script, Func<GpuRecorderProcess, Task<string>, Task> test)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"gpu-child-{Guid.NewGuid():N}.sh");
+        File.WriteAllText(path, script);
+        File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", path);
         try
         {
             await using var process = new GpuRecorderProcess([]);
             var exited = new TaskCompletionSource<string>();
             process.Exited += (_, reason) => exited.TrySetResult(reason);
-            Assert.Equal("test adapter", await process.StartAsync(CancellationToken.None));
-            await Task.WhenAny(exited.Task, Task.Delay(TimeSpan.FromSeconds(2.5)));
-            Assert.False(exited.Task.IsCompleted, exited.Task.IsCompleted ? exited.Task.Result : null);
+            await test(process, exited.Task);
         }
         finally
         {
             Environment.SetEnvironmentVariable("OBRIVAN_GPU_RECORDER_EXE", null);
-            File.Delete(script);
+            File.Delete(path);
         }
     }
 

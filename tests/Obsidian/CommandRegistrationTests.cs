@@ -21,12 +21,7 @@ public class CommandRegistrationTests
     [Fact]
     public void Device_and_LED_commands_register_and_run_their_handlers()
     {
-        var unity = new UnityContainer();
-        unity.RegisterType<IEventAggregator, UnityEventAggregator>(new ContainerControlledLifetimeManager());
-        unity.RegisterType<UICommandManager>(new ContainerControlledLifetimeManager());
-        unity.RegisterType<IObjectInitializationService, ObjectInitializationService>(new ContainerControlledLifetimeManager());
-        unity.Resolve<IObjectInitializationService>().RegisterInitializer(new CommandInitProvider());
-        var manager = unity.Resolve<UICommandManager>();
+        var (unity, manager) = CommandServices();
 
         new CommandDefinitionCollection
         {
@@ -43,9 +38,8 @@ public class CommandRegistrationTests
         device.DeviceConnection.Execute(null);
     }
 
-    /// <summary>A LED driver plugged in while no solution is open: the pulse commands stay disabled.</summary>
-    [Fact]
-    public void LED_pulse_commands_are_disabled_without_a_solution()
+    /// <summary>The services the commands are initialised with, as the bootstrapper registers them.</summary>
+    private static (UnityContainer, UICommandManager) CommandServices()
     {
         var unity = new UnityContainer();
         unity.RegisterType<IEventAggregator, UnityEventAggregator>(new ContainerControlledLifetimeManager());
@@ -53,6 +47,14 @@ public class CommandRegistrationTests
         unity.RegisterType<IObjectInitializationService, ObjectInitializationService>(new ContainerControlledLifetimeManager());
         unity.Resolve<IObjectInitializationService>().RegisterInitializer(new CommandInitProvider());
         var manager = unity.Resolve<UICommandManager>();
+        return (unity, manager);
+    }
+
+    /// <summary>A LED driver plugged in while no solution is open: the pulse commands stay disabled.</summary>
+    [Fact]
+    public void LED_pulse_commands_are_disabled_without_a_solution()
+    {
+        var (unity, manager) = CommandServices();
         // Selected before the commands subscribe to it: their invalidation runs on the WPF dispatcher.
         unity.Resolve<IEventAggregator>().GetEvent<SelectedDevice>().Value = new LedDevice(new StandInLedDriver(0, new Version(2, 0, 1), "12345678", "00012345"));
         new CommandDefinitionCollection { new CommandDefinitionsFromClass<LedCommands, ILedCommands>(unity) }.RegisterAll(manager);
