@@ -44,7 +44,6 @@ namespace Obrivan.Data.ScmlParser.Scml
             if (scmlDoc == null)
             {
                 scmlDoc = UnBuilder.DecomposeRootObject(target);
-                target.IfIs<IScmlDocumentOwner, ScmlDocument>(obj => obj.ScmlDocument = scmlDoc);
                 scmlDoc.Formatter.UpdateElementFormat(scmlDoc.Children.First(), true, false);
             }
             else
