@@ -72,7 +72,7 @@ namespace Obrivan.UIComposition
 
 		public void Add(IDefinitionMetadata metadata)
 		{
-			AddInternal(metadata, false);
+			AddInternal(metadata);
 		}
 
 		/// <summary>
@@ -95,7 +95,7 @@ namespace Obrivan.UIComposition
 			}
 		}
 
-		protected void AddInternal(IDefinitionMetadata metadata, bool wasRegistered)
+		protected void AddInternal(IDefinitionMetadata metadata)
 		{
 			if (Owner != null && metadata.IsContainerSupported(Owner) == false)
 			{
@@ -153,7 +153,7 @@ namespace Obrivan.UIComposition
 				}
 
 				// Stores clones, so the source's entries stay with the source.
-				AddInternal((IDefinitionMetadata)metadata.Clone(), mergeWith.isRegistered);
+				AddInternal((IDefinitionMetadata)metadata.Clone());
 			}
 		}
 
