@@ -174,7 +174,6 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         {
             var newEvnt = RaiseSubPropValueChanging(e);
             e.Cancel = newEvnt.Cancel;
-            e.NewValues = newEvnt.NewValues;
         }
 
         protected AdapterValueChangingArgs RaiseSubPropValueChanging(AdapterValueChangingArgs e)
