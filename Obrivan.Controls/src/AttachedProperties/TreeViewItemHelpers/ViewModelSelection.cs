@@ -50,7 +50,7 @@ namespace Obrivan.Controls.AttachedProperties.TreeViewItemHelpers
 		{
 			var owner = d as System.Windows.Controls.TreeViewItem;
 
-			if (!true.Equals(e.NewValue) || true.Equals(e.OldValue)) return;
+			if (!true.Equals(e.NewValue)) return;
 
 			var helper = new TreeItemViewModelSelectionHelper(owner);
 		}
