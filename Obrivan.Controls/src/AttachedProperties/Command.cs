@@ -116,7 +116,7 @@ namespace Obrivan.Controls.AttachedProperties
             return (ICommand)obj.CheckedGetValue(SearchProperty);
         }
 
-        public static void SetSearch(DependencyObject obj, IComparable value)
+        public static void SetSearch(DependencyObject obj, ICommand value)
         {
             obj.CheckedSetValue(SearchProperty, value);
         }
@@ -125,12 +125,20 @@ namespace Obrivan.Controls.AttachedProperties
         {
             var txt = d.SafeCast<System.Windows.Controls.TextBox>(SearchProperty);
             var cmd = e.NewValue as ICommand;
+            // The old command's handlers go first, so a replaced command neither runs twice nor
+            // keeps setting the box's read-only state.
+            var oldCmd = e.OldValue as ICommand;
+            if (oldCmd != null)
+                oldCmd.CanExecuteChanged -= (EventHandler)txt.GetValue(SearchCanExecuteHandlerProperty);
+            txt.TextChanged -= txt_TextChanged;
+            txt.KeyDown -= txt_KeyDown;
             if (cmd != null)
             {
-                // Keeps the box read-only while the command cannot run on the current text. This
-                // handler captures the text box and is never removed.
-                cmd.CanExecuteChanged +=
-                    delegate { txt.IsReadOnly = !cmd.CanExecute(txt.Text); };
+                // Keeps the box read-only while the command cannot run on the current text. The
+                // handler is stored on the text box so that it can be removed again.
+                EventHandler handler = delegate { txt.IsReadOnly = !cmd.CanExecute(txt.Text); };
+                txt.SetValue(SearchCanExecuteHandlerProperty, handler);
+                cmd.CanExecuteChanged += handler;
                 // Sets the initial state, because CanExecuteChanged may not fire until later.
                 txt.IsReadOnly = !cmd.CanExecute(txt.Text);
                 // Every text change runs the command with the whole current text, so the search
@@ -138,12 +146,10 @@ namespace Obrivan.Controls.AttachedProperties
                 txt.TextChanged += txt_TextChanged;
                 txt.KeyDown += txt_KeyDown;
             }
-            else
-            {
-                txt.TextChanged -= txt_TextChanged;
-                txt.KeyDown -= txt_KeyDown;
-            }
         }
+
+        private static readonly DependencyProperty SearchCanExecuteHandlerProperty =
+            DependencyProperty.RegisterAttached("SearchCanExecuteHandler", typeof(EventHandler), typeof(Command));
 
         static void txt_KeyDown(object sender, KeyEventArgs e)
         {
@@ -318,10 +324,9 @@ namespace Obrivan.Controls.AttachedProperties
             var uiElement = d as UIElement;
             var newCmd = e.NewValue as ICommand;
             if (uiElement == null) return;
+            uiElement.MouseLeftButtonDown -= MouseLeftButtonDown;
             if (newCmd != null)
                 uiElement.AddHandler(UIElement.MouseLeftButtonDownEvent, new MouseButtonEventHandler(MouseLeftButtonDown), true);
-            else
-                uiElement.MouseLeftButtonDown -= MouseLeftButtonDown;
         }
 
         static void MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -375,7 +380,8 @@ namespace Obrivan.Controls.AttachedProperties
             // Replaces every existing binding on the element, including any F2 or Delete bindings
             // added by this class.
             element.InputBindings.Clear();
-            element.InputBindings.AddRange((InputBindingCollection)e.NewValue);
+            if (e.NewValue != null)
+                element.InputBindings.AddRange((InputBindingCollection)e.NewValue);
         }
 
         public static InputBindingCollection GetInputBindings(UIElement element)
