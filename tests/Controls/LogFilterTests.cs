@@ -17,4 +17,11 @@ public class LogFilterTests
         Assert.False(filter("error warn"));
         Assert.False(filter("disk"));
     }
+
+    // A comparison has no substring meaning, so the text is refused as it is compiled.
+    [Fact]
+    public void ComparisonsAreRefusedWhenCompiled()
+    {
+        Assert.Throws<NotSupportedException>(() => NCalc.Expression.Compile("error = 1", true).Accept(new DynamicMethodCreatingVisitor()));
+    }
 }

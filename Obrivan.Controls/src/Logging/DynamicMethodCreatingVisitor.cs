@@ -95,6 +95,11 @@ namespace Obrivan.Controls.Logging
 
         il.MarkLabel(labelEnd);
       }
+      else
+      {
+        // Only and/or leave a bool for each side; other operators have no substring meaning.
+        throw new NotSupportedException();
+      }
     }
 
     /// <summary>
@@ -122,6 +127,7 @@ namespace Obrivan.Controls.Logging
 
     public override void Visit(Function function)
     {
+      throw new NotSupportedException();
     }
 
     /// <summary>

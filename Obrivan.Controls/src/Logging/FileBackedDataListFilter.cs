@@ -81,10 +81,11 @@ namespace Obrivan.Controls.Logging
 				var position = traceStream.Position;
 				globalPos++;
 				var message = (T) formatter.Deserialize(traceStream);
+				// Counted for rejected messages too, as AddMessage does, so Clear hides them all.
+				globalIndexCount = globalPos;
 				if (FilterMessage(globalPos, message))
 				{
 					AddMessageToIndex(message, globalPos, position);
-					globalIndexCount = globalPos;
 					itemsCount++;
 					currentPage.Add(message);
 				}

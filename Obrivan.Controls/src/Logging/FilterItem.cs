@@ -37,6 +37,8 @@ namespace Obrivan.Controls.Logging
 		{
 			listFilter.AssertParameterNotNull("listFilter");
 			this.listFilter = listFilter;
+			// Every message passes until a filter text compiles, also when the first one fails.
+			Filter = _ => true;
 			// Triggers a full rebuild. FilterText is still null here, so every message passes.
 			this.listFilter.Filter = FilterMessage;
 			FilterTextGetter = o => o.ToString();
@@ -55,8 +57,7 @@ namespace Obrivan.Controls.Logging
 		public bool FilterMessage(object message)
 		{
 			var result = true;
-			// Markers are always shown. The empty-text check also keeps the still-null Filter from
-			// being called.
+			// Markers are always shown.
 			if (!(message is MarkerItem) && !FilterText.IsNullOrEmpty())
 			{
 				// Both the message text and the expression are lowercased, so matching ignores
