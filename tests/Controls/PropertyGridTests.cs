@@ -28,6 +28,37 @@ public class PropertyGridTests
         Assert.Equal(2, property.Value);
     }
 
+    // Two selected objects whose texts differ show no value; clearing it clears both.
+    [Fact]
+    public void ClearingDifferingValuesSetsEveryObject()
+    {
+        var first = new Source { Text = "a" };
+        var second = new Source { Text = "b" };
+        var adapter = new ObjectAdapter(null, new object[] { first, second }, new ObjectTypeAdapter(), false, null, typeof(Source));
+        var descriptor = new ObjectPropertyDescriptor(null, null)
+        {
+            Name = "Text",
+            PropertyName = "Text",
+            Getter = o => ((Source)o).Text,
+            Setter = (o, v) => ((Source)o).Text = (string?)v,
+            IsVisible = o => true,
+            IsReadOnly = o => false,
+        };
+        var property = (ObjectPropertyAdapter)descriptor.GetItemAdapter(adapter);
+
+        property.Value = null;
+
+        Assert.Null(first.Text);
+        Assert.Null(second.Text);
+    }
+
+    [Fact]
+    public void AlphabeticModeSortsPropertiesByName()
+    {
+        var descriptors = new ObjectTypeAdapter().GetTypeDescriptors(typeof(Source), false, "Alphabetic");
+        Assert.Equal(new[] { "Number", "Text" }, descriptors.Select(d => d.Name));
+    }
+
     // ObjectTypeAdapter gives a List<int> property this type info.
     [Fact]
     public void ListOfIntsIsReadAndWrittenByIndex()
@@ -75,6 +106,7 @@ public class PropertyGridTests
 
     class Source : INotifyPropertyChanged
     {
+        public string? Text { get; set; }
         public int Number { get; set; }
         public event PropertyChangedEventHandler? PropertyChanged;
         public void RaiseAllChanged() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(null));

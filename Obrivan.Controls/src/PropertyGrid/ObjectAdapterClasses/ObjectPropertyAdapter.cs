@@ -318,9 +318,10 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
             set
             {
                 if (disableValueSet.Value) return;
-                // Setting an equal value does nothing. ValueInternal is stored before SetValue so
-                // bindings read back during notifications see the new value.
-                if (ValueEqualityComparer.Equals(ValueInternal, value)) return;
+                // Setting an equal value does nothing, unless the objects differ (then ValueInternal
+                // is only a null placeholder). ValueInternal is stored before SetValue so bindings
+                // read back during notifications see the new value.
+                if (!IsUndefined && ValueEqualityComparer.Equals(ValueInternal, value)) return;
                 using (disableValueSet.BeginValueScope(true))
                 {
                     ValueInternal = value;

@@ -150,7 +150,7 @@ namespace Obrivan.Controls.PropertyGrid.ObjectAdapterClasses
         {
             return
                 this.GetPropertyInfoForType(type)
-                    .OrderBy(pa => pa.OrderIndex)
+                    .OrderBy(pa => pa.Name)
                     .Select(pa => CreatePropertyDescriptor(pa, displayMode))
                     .Cast<IItemDescriptor>()
                     .ToList();
