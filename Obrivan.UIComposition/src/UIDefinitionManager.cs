@@ -111,6 +111,13 @@ namespace Obrivan.UIComposition
 			// immediately.
 			GlobalExtenderDefinitions.Add(extender);
 			extender.RegisterExtender(Container);
+			// Once the extenders have been created, a late one joins them and the per-type lists
+			// are built again.
+			if (AllExtenders != null)
+			{
+				AllExtenders.Add(Tuple.Create(extender, extender.CreateExtender()));
+				ExtendersByType.Clear();
+			}
 		}
 		/// <summary>
 		///     Gets the global extenders.

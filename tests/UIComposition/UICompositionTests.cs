@@ -8,6 +8,8 @@ using Obrivan.UIComposition.Menus;
 using Obrivan.UIComposition.Paneling;
 using Obrivan.UIComposition.Paneling.Definitions;
 using Obrivan.UIComposition.ToolBars;
+using Obrivan.UIComposition.UIConfiguration;
+using Obrivan.Controls.PropertyGrid.ObjectAdapterClasses.VisibilityManagers;
 using Unity;
 using Unity.Lifetime;
 using Xunit;
@@ -70,6 +72,8 @@ public interface IViewA { }
 public class ViewA : IViewA { }
 public interface IViewB { }
 public class ViewB : IViewB { }
+
+public class Extender : IUIExtender { }
 
 /// <summary>A second command interface whose short name is that of <see cref="IDocCommands"/>.</summary>
 public static class OtherModule
@@ -185,6 +189,34 @@ public class UICompositionTests
         Assert.Equal(new UIElementDefinition[] { everywhere }, manager.GetDefinitionsByPerspective(null, typeof(IPerspective)));
         Assert.Same(toolbar, manager.GetDefinitionsByContext(null).OfType<IToolBarDefinition>().Single());
         Assert.Equal(new UIElementDefinition[] { ledButton, anyButton }, manager.GetDefinitionsByPerspective(typeof(IMainToolbar), typeof(ILedPerspective)));
+    }
+
+    [Fact]
+    public void AMenuItemWithoutPerspectivesTakesItsCollections()
+    {
+        var item = new MenuDefinition();
+        new MenuDefinitionCollection(Perspectives: new Types<ILightPerspective>()).MergeWithDefinition(item);
+        Assert.Equal(new[] { typeof(ILightPerspective) }, item.Perspectives);
+    }
+
+    [Fact]
+    public void GlobalExtendersRegisteredAfterTheFirstQueryAreListed()
+    {
+        var manager = new UIDefinitionManager(new UnityContainer());
+        manager.RegisterGlobalExtender(new ExtenderDefinition<Extender>());
+        Assert.Single(manager.GetGlobalUIExtenders<IUIExtender>());
+        manager.RegisterGlobalExtender(new ExtenderDefinition<Extender>());
+        Assert.Equal(2, manager.GetGlobalUIExtenders<IUIExtender>().Count());
+    }
+
+    [Fact]
+    public void TheReadOnlyActionMakesThePropertyReadOnly()
+    {
+        var container = new UnityContainer();
+        var manager = new ConfigurableVisibilityManager();
+        container.RegisterInstance(manager);
+        SetPropertyReadOnly.FromPropertyName("Copies", typeof(Printer)).Run(container);
+        Assert.True(manager.GetIsReadOnly(typeof(Printer), "Copies"));
     }
 
     [Fact]

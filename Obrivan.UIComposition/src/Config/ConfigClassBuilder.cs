@@ -262,8 +262,8 @@ namespace Obrivan.UIComposition.Config
     }
 
     /// <summary>
-    /// The generated delegate takes the destination first and the source second, despite the local
-    /// names.
+    /// The generated delegate takes the source first and the destination second, as
+    /// ConfigLoader.LoadFrom calls it, despite the local names.
     /// </summary>
     public static Action<TInterface, TInterface> BuildCopyMethod(IEnumerable<PropertyInfo> interfaceProps)
     {
@@ -280,8 +280,8 @@ namespace Obrivan.UIComposition.Config
       {
         il.Emit(OpCodes.Ldloc, srcLocVar);
         il.Emit(OpCodes.Ldloc, destLocVar);
-        // The getter is called on the second argument and the setter on the first, so values flow
-        // from the second argument into the first.
+        // The getter is called on the first argument and the setter on the second, so values flow
+        // from the first argument into the second.
         il.Emit(OpCodes.Callvirt, prop.GetGetMethod());
         il.Emit(OpCodes.Callvirt, prop.GetSetMethod());
       }

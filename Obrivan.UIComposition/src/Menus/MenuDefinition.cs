@@ -38,7 +38,7 @@ namespace Obrivan.UIComposition.Menus
             get { return perspectives ?? new[] { typeof(IPerspective) }; }
             set { perspectives = value; }
         }
-        private IEnumerable<Type> perspectives;
+        internal IEnumerable<Type> perspectives;
 
         public Type PanelViewModel { get; set; }
 

@@ -34,10 +34,12 @@ namespace Obrivan.UIComposition.Menus
                 // "Tools", the result is "View", "Tools".
                 definition.MenuPath = new MenuPath { menuPath, definition.MenuPath };
             }
-            // Either side may be null and is treated as empty. The array is materialised so later
-            // changes to this collection do not alter the result.
-            definition.Perspectives =
-                new DynamicTypeCollection((definition.Perspectives ?? Enumerable.Empty<Type>()).Concat(perspectives ?? Enumerable.Empty<Type>()).ToArray());
+            // A definition without its own perspectives takes only the collection's, not the
+            // catch-all that its getter gives. The array is materialised so later changes to this
+            // collection do not alter the result.
+            if (perspectives != null)
+                definition.Perspectives =
+                    new DynamicTypeCollection((definition.perspectives ?? Enumerable.Empty<Type>()).Concat(perspectives).ToArray());
         }
         /// <summary>
         /// The sub-collection inherits this collection's path and perspectives before its own

@@ -15,10 +15,10 @@ namespace Obrivan.UIComposition.UIConfiguration
 
         #region Static Methods
 
-        public static SetPropertyVisibility FromDepProperty(DepProperty depProperty, Type forType = null, bool value = true)
+        public static SetPropertyReadOnly FromDepProperty(DepProperty depProperty, Type forType = null, bool value = true)
         {
             depProperty.AssertParameterNotNull("depProperty");
-            var retval = new SetPropertyVisibility()
+            var retval = new SetPropertyReadOnly()
             {
                 PropertyName = depProperty.Name,
                 TypeName = (forType ?? depProperty.OwnerType).GetSimpleAssemblyQualifiedName(),
@@ -29,11 +29,11 @@ namespace Obrivan.UIComposition.UIConfiguration
             return retval;
         }
 
-        public static SetPropertyVisibility FromPropertyName(string propertyName, Type type, bool value = true)
+        public static SetPropertyReadOnly FromPropertyName(string propertyName, Type type, bool value = true)
         {
             type = type.AssertParameterNotNull("type");
             propertyName = propertyName.AssertParameterNotNull("propertyName");
-            var retval = new SetPropertyVisibility()
+            var retval = new SetPropertyReadOnly()
             {
                 PropertyName = propertyName,
                 TypeName = type.GetSimpleAssemblyQualifiedName(),
