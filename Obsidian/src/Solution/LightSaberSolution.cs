@@ -221,9 +221,9 @@ public class SoundRecord : SolutionObject
         get { return FileName.IfNotNull(_ => RelativePath(this.GetAncestor<LightSaberSolution>().DirectoryName, this.FileName)); }
         set
         {
-            // The value is stored as given, and the FileName setter re-checks IsInvalid against
-            // that string.
-            FileName = value;
+            // The value is resolved against the working directory, which LoadSolution sets to the
+            // solution's folder, so FileName holds a full path that later saves and plays find.
+            FileName = value.IfNotNull(v => System.IO.Path.GetFullPath(v));
         }
     }
 
