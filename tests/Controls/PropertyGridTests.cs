@@ -13,14 +13,7 @@ public class PropertyGridTests
     {
         var source = new Source { Number = 1 };
         var adapter = new ObjectAdapter(null, new object[] { source }, null, false, null, typeof(Source));
-        var descriptor = new ObjectPropertyDescriptor(null, null)
-        {
-            Name = "Number",
-            PropertyName = "Number",
-            Getter = o => ((Source)o).Number,
-            IsVisible = o => true,
-        };
-        var property = (ObjectPropertyAdapter)descriptor.GetItemAdapter(adapter);
+        var property = PropertyOf(adapter, "Number", o => ((Source)o).Number);
 
         source.Number = 2;
         source.RaiseAllChanged();
@@ -35,16 +28,7 @@ public class PropertyGridTests
         var first = new Source { Text = "a" };
         var second = new Source { Text = "b" };
         var adapter = new ObjectAdapter(null, new object[] { first, second }, new ObjectTypeAdapter(), false, null, typeof(Source));
-        var descriptor = new ObjectPropertyDescriptor(null, null)
-        {
-            Name = "Text",
-            PropertyName = "Text",
-            Getter = o => ((Source)o).Text,
-            Setter = (o, v) => ((Source)o).Text = (string?)v,
-            IsVisible = o => true,
-            IsReadOnly = o => false,
-        };
-        var property = (ObjectPropertyAdapter)descriptor.GetItemAdapter(adapter);
+        var property = PropertyOf(adapter, "Text", o => ((Source)o).Text, (o, v) => ((Source)o).Text = (string?)v);
 
         property.Value = null;
 
@@ -99,6 +83,17 @@ public class PropertyGridTests
 
         Assert.Equal(new[] { "B:b1", "C:c1" }, Shown(list));
     }
+
+    static ObjectPropertyAdapter PropertyOf(ObjectAdapter adapter, string name, Func<object, object?> getter, Action<object, object?>? setter = null) =>
+        (ObjectPropertyAdapter)new ObjectPropertyDescriptor(null, null)
+        {
+            Name = name,
+            PropertyName = name,
+            Getter = getter,
+            Setter = setter,
+            IsVisible = o => true,
+            IsReadOnly = o => false,
+        }.GetItemAdapter(adapter);
 
     static IEnumerable<string> Shown(CategoryList list) =>
         list.Children.Cast<ObjectDynamicPropertyCategoryAdapter<string>>()
